@@ -1,0 +1,30 @@
+using System;
+using System.Diagnostics;
+
+namespace AutoUpdate
+{
+    public static class ExecuteProcess
+    {
+        public static int StartProcess(string cmd, string commandLineArgs = "")
+        {
+            int exitCode = Constants.ERROR_INVALID_COMMAND;
+            try
+            {
+                var bat = Process.Start(new ProcessStartInfo(cmd, commandLineArgs)
+                {
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    WindowStyle = ProcessWindowStyle.Hidden
+                });
+                bat.WaitForExit();
+                exitCode = bat.ExitCode;
+            }
+            catch (Exception)
+            {
+                exitCode = Constants.ERROR_INVALID_COMMAND;
+            }
+
+            return exitCode;
+        }
+    }
+}

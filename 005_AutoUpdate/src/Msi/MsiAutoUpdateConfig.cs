@@ -1,0 +1,22 @@
+using AutoUpdate.Enumerations;
+
+namespace AutoUpdate.Msi
+{
+    public class MsiAutoUpdateConfig : AutoUpdateConfig
+    {
+        public MsiAutoUpdateConfig(string uri, string appVersion, string fileName, string productCode, string commandLineParams = "", string secondaryUri = "", InstallTypeEnum installType = InstallTypeEnum.InstallOrUpdate)
+            : base(uri, appVersion, fileName, commandLineParams, secondaryUri, installType)
+        {
+            ProductCode = productCode;
+        }
+
+        public string ProductCode { get; private set; }
+
+        public override bool IsValid()
+        {
+            return (InstallationType == InstallTypeEnum.Update && string.IsNullOrEmpty(ProductCode) && string.IsNullOrEmpty(Method))
+                ? false
+                : base.IsValid();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace AutoUpdate
+{
+    public class UpdateConstants
+    {
+        public const string UPDATEFAILEDTEXT = "Update Failed. Please try again later";
+
+        /// <summary>
+        /// Msi constants
+        /// </summary>
+        public const string MSIEXEC_FILENAME = "msiexec.exe";
+        public const string MSIEXEC_INSTALL = "/i";
+        public const string MSIEXEC_UNINSTALL = "/x";
+        public const string MSIEXEC_SILENT = "/qn";
+
+        public static string UNINSTALL = "uninstall";
+        public static string INSTALL = "install";
+        public static string PRODUCTINFO_LOCALPACKAGE = "LocalPackage";
+        public static string BACKUP = "backup.msi";
+    }
+}

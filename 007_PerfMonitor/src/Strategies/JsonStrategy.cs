@@ -1,0 +1,23 @@
+using JSONAdaptor;
+using System.Collections.Generic;
+using PerfMonitor.Interfaces;
+using System;
+
+namespace PerfMonitor.Strategies
+{
+    /// <summary>
+    /// Strategy to export metric data in JSON format
+    /// </summary>
+    public class JsonStrategy : IStrategy
+    {
+        public string Export(IMetricManager metricManager, String instancename)
+        {
+            // A null manager yields an empty string rather than throwing, so callers always get
+            // text.
+            if (metricManager == null) return string.Empty;
+
+            Dictionary<string, object> json = metricManager.ToJson(instancename);
+               return JSONFormatter.Instance.ToJSON(json);        
+        }
+    }
+}
