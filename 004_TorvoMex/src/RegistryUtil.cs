@@ -1,4 +1,5 @@
 using TorvoMex.Utils;
+using DotNetAgent.Util;
 
 using Microsoft.Win32;
 using System;

@@ -6,7 +6,7 @@ using System.Text;
 using System.Data.SqlClient;
 using System.Windows;
 using System.IO;
-using DotNetAgent.Util.JSON;
+using JSONAdaptor;
 
 namespace TorvoMex.Utils
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Data.SqlClient;
 using System.Windows;
 using System.Windows.Controls;
-using DotNetAgent.Util.JSON;
+using JSONAdaptor;
 
 namespace TorvoMex.Utils
 {

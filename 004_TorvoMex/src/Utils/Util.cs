@@ -1,6 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
-using JSONAdaptor = DotNetAgent.Util.JSON.JSONAdaptor;
+using JSONAdaptor;
 using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Windows.Controls;
@@ -37,12 +37,5 @@ namespace TorvoMex.Utils
             }
             return serviceStatus;
         }
-    }
-    static class ProcessUtility
-    {
-        /// <summary>
-        /// Pointer size is 8 bytes only in a 64-bit process.
-        /// </summary>
-        public static bool Is64BitProcess { get { return (IntPtr.Size == 8); } }
     }
 }

@@ -97,7 +97,7 @@ namespace GalreTix.Apps
                     sqlutil.ConnectAndCollectData(ref remoteDataDic, ref overallExceptions, false, null,sqlCon);
                 
 
-                Global.log.PrintText("SQLRemoteAG :: CollectData :: overallExceptions json - " + GalreTix.JSONAdaptor.JSONFormatter.Instance.ToJSON(overallExceptions), 2);
+                Global.log.PrintText("SQLRemoteAG :: CollectData :: overallExceptions json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(overallExceptions), 2);
                 if(remoteDataDic!=null)
                 {
                     Global.log.PrintText("SQLRemoteAG :: CollectData :: status success", 2);
@@ -115,7 +115,7 @@ namespace GalreTix.Apps
                     // then just logs the empty case.
                     perfData = remoteDataDic["Perf"] as Dictionary<String,Object>;
                     ProcessPerfData();
-                    Global.log.PrintText("SQLRemoteAG :: CollectData :: finalPerfData json - " + GalreTix.JSONAdaptor.JSONFormatter.Instance.ToJSON(finalPerfData), 4);
+                    Global.log.PrintText("SQLRemoteAG :: CollectData :: finalPerfData json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(finalPerfData), 4);
                     // overallData and finalPerfData are the same object; the next call clears and
                     // refills it, so the caller sees that change.
                     overallData = finalPerfData;
@@ -140,7 +140,7 @@ namespace GalreTix.Apps
                     // Cleared before every run so that groups left out of this cycle are not
                     // reported with old values.
                     finalPerfData.Clear();
-                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: perf data - "+ GalreTix.JSONAdaptor.JSONFormatter.Instance.ToJSON(perfData),4);
+                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: perf data - "+ JSONAdaptor.JSONFormatter.Instance.ToJSON(perfData),4);
                     Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: calling LoadSQLAGMetricsConfig", 2);
                     LoadSQLAGMetricsConfig();
                     ProcessAndGetData();

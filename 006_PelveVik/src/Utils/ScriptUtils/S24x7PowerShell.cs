@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using PelveVik.Constants;
 using PelveVik.Interface;
-using PelveVik.JSONAdaptor;
+using JSONAdaptor;
 using System.ServiceProcess;
 using System.Collections;
 using System.Management;
