@@ -17,7 +17,7 @@ namespace GalreTix.Script
                 using (Process process = new Process())
                 {
                     process.StartInfo.FileName = "powershell.exe";
-                    process.StartInfo.Arguments = "-NoProfile -ExecutionPolicy Bypass -File \"" + scriptPath + "\" " + arguments;
+                    process.StartInfo.Arguments = "\"&'" + scriptPath + "'\" " + arguments;
                     if (!string.IsNullOrEmpty(workingDirectory))
                     {
                         process.StartInfo.WorkingDirectory = workingDirectory;
