@@ -69,6 +69,7 @@ namespace PerfMonitor
                 XmlNode xmlProcesses = xdoc.SelectSingleNode("Metrics");
                 string computerNode = GetAttributeValue(xmlProcesses, "Name");
                 returnMetrics = new PerformanceMetrics(computerNode);
+                returnMetrics.Initialize(metricManager);
 
                 string hostName = GetAttributeValue(xmlProcesses, "Host");
                 // With no Host attribute, the local machine name is used.

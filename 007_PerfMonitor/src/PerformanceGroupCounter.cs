@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Xml.Serialization;
+using PerfMonitor.Interfaces;
 
 namespace PerfMonitor
 {
@@ -249,7 +250,7 @@ namespace PerfMonitor
                 if (globalCounter != null)
                 {
                     value = GetCounterValue(globalCounter, GetCounterPath("Total"));
-                    metricManager.CreateMetricData(this.Group, "Total", this.CategoryDisplayName, this.Name).RecordData(value);
+                    metricManager.CreateMetricData(this.Group, "Total", this.CategoryDisplayName, this.DisplayName).RecordData(value);
                     return value;
                 }
             }
@@ -320,6 +321,7 @@ namespace PerfMonitor
                         switch (counter.CounterType)
                         {
                             case PerformanceCounterType.Timer100Ns:
+                            case PerformanceCounterType.Timer100NsInverse:
                                 // The call to NextSample() shouldn't be made within 50 milliseconds of a prior call. 
                                 // This adds a 50-millisecond delay after calling NextSample() the first time
                                 Thread.Sleep(50);

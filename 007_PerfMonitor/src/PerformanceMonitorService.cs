@@ -24,9 +24,8 @@ namespace PerfMonitor
         {
             _instanceTypeDictionary = new Dictionary<string, Type>();
             var instanceTypes = new List<Type>(Assembly.GetExecutingAssembly().GetTypes());
-            Type perfType = typeof(U);
-            // Only types assignable to U are scanned, so a class must implement the attribute type
-            // itself to be registered.
+            Type perfType = typeof(T);
+            // Only types assignable to T are scanned; each is registered under its U attribute's name.
             instanceTypes = instanceTypes.FindAll(delegate(Type p) { return perfType.IsAssignableFrom(p); });
             instanceTypes.ForEach(delegate(Type p) {
                 var a = p.GetCustomAttributes(typeof(U), false);
