@@ -107,6 +107,10 @@ namespace PerfMonitor.Services
 					this.metricManager = null;
 				}
 
+				if (this.metrics != null)
+				{
+					this.metrics.Clear();
+				}
 				ResetData(true);
 				bSuccess = true;
 			}
@@ -204,9 +208,6 @@ namespace PerfMonitor.Services
 
 				if (bForceGCCollection)
 				{
-					// Runs even when metrics is null; the resulting exception is swallowed and the
-					// collection is skipped.
-					this.metrics.Clear();
 					// The delay lets the caller finish releasing references before collecting.
 					ThreadPool.QueueUserWorkItem(p => { Thread.Sleep(100); GC.Collect(); });
 				}
