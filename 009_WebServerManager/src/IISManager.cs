@@ -712,6 +712,7 @@ namespace WebServerManager
                 return null;
             }
             var appModel = new ApplicationModel(siteModel, app.Path, app.ApplicationPoolName, app.EnabledProtocols);
+            appModel.AddSection(LoadConfigSection(appModel, app));
             return appModel;
         }
 
