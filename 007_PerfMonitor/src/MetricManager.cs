@@ -282,9 +282,9 @@ namespace PerfMonitor
         }
 
         /// <summary>
-        /// [node →] [group →] [instance →] [category →] counter → value, as the Show* flags allow,
-        /// merged with GetConfiguration; logged errors go under "Err". An instance name limits the
-        /// export to that instance.
+        /// [node →] [group →] [instance →] [category →] counter → value, as the Show* flags allow
+        /// (the node only once a metrics file named it), merged with GetConfiguration; logged
+        /// errors go under "Err". An instance name limits the export to that instance.
         /// </summary>
         public Dictionary<string, object> ToJson(string instanceName)
         {
@@ -321,10 +321,10 @@ namespace PerfMonitor
             data = ConfigParserUtility.MergeDictionaries(data, GetConfiguration(instanceName));
 
             Dictionary<string, object> json = data;
-            if (this.showNode)
+            if (this.showNode && this.nodeName != null)
             {
                 json = new Dictionary<string, object>();
-                json[this.nodeName ?? Constants.DEFAULT_GROUP] = data;
+                json[this.nodeName] = data;
             }
 
             lock (this.exceptions)
