@@ -20,6 +20,12 @@ namespace PerfMonitor
         {
 			// Closes the old counters first so each cycle does not leave open handles.
 			ResetInstanceMetrics();
+			// The instance names are read again, so instances started since the last cycle count.
+			if (!string.IsNullOrEmpty(this.instancePattern))
+			{
+				Instances.Clear();
+				Instances.AddRange(ConfigParserUtility.FilterInstances(ConfigParserUtility.GetCategoryInstanceNames(Category), this.instancePattern));
+			}
 			// Reuses the pattern saved by the first SetInstanceCounters call, with the manager's
 			// instance limit.
 			SetInstanceCounters(this.instancePattern, this.EnableInstanceMetrics, metricManager.MaxInstances);

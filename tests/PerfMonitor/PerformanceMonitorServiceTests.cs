@@ -113,6 +113,25 @@ namespace Tests.PerfMonitor
         }
 
         [Fact]
+        public void M1_VolatileCounterPicksUpInstancesStartedLater()
+        {
+            string sleep = Path.Combine(dir, "issue5sleep");
+            File.Copy("/bin/sleep", sleep);
+            Process.Start("chmod", "+x " + sleep).WaitForExit();
+            service = new PerformanceMonitorService();
+            Assert.True(service.Start(new PerfMonServiceConfig(Metrics("ShowNode='false'", @"<Group Name='P'><Category Name='Process' HasInstances='true'>
+  <Instances><Instance Pattern='/issue5sleep$' /></Instances><Counter Name='Thread Count' IsVolatile='true' /></Category></Group>"), null)));
+
+            using (Process child = Process.Start(sleep, "30"))
+            {
+                Thread.Sleep(300);
+                service.RecordData();
+                child.Kill();
+                Assert.Equal(1.0, At(Json(service.Export()), "P", child.Id + "/issue5sleep", "Process", "Thread Count"));
+            }
+        }
+
+        [Fact]
         public void M2_TimedCollectionRaisesOnDataCollectedEveryInterval()
         {
             service = new PerformanceMonitorService();
