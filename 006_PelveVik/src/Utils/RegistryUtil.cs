@@ -14,11 +14,11 @@ namespace PelveVik.Utils
         /// <summary>
         /// Registry key name for 64 bit OS
         /// </summary>
-        internal const string regKeyName_64 = "SOFTWARE\\\\Wow6432Node\\\\WelreRel\\\\Site24x7WindowsAgent";
+        internal const string regKeyName_64 = "SOFTWARE\\\\Wow6432Node\\\\WelreRel\\\\EvsavoWindowsAgent";
         /// <summary>
         /// Registry key name for 32 bit OS
         /// </summary>
-        internal const string regKeyName_32 = "SOFTWARE\\\\WelreRel\\\\Site24x7WindowsAgent";
+        internal const string regKeyName_32 = "SOFTWARE\\\\WelreRel\\\\EvsavoWindowsAgent";
         #endregion
 
         /// <summary>

@@ -9,8 +9,6 @@ using System.Runtime.InteropServices;
 using System.Management;
 using System.Threading;
 using System.Xml.Serialization;
-using M2.Agent.Framework.Utilities;
-using M2.Agent.Framework.Globals;
 
 namespace PelveVik.Utils
 {
@@ -1560,7 +1558,7 @@ namespace PelveVik.Utils
                 if (pythonPath != "path")
                 {
                     Global.log.PrintText("GetPythonPath From Registry");
-                    pythonPath = RegistryUtil.ReadRegwithDoubleCheck(@"SOFTWARE\Python\PythonCore", "InstallPath");
+                    pythonPath = RegistryUtil.ReadRegwithDoubleCheck(@"SOFTWARE\Python\PythonCore", "InstallPath", "");
                     if (!string.IsNullOrEmpty(pythonPath))
                     {
                         Global.log.PrintText("Init :: python path is " + pythonPath);

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using PelveVik.Constants;
 using PelveVik.Interface;
 using JSONAdaptor;
 using System.ServiceProcess;

@@ -1,0 +1,95 @@
+#!/usr/bin/env python3
+"""Stand-in for the outside agent's install step, which normally creates what the agent's
+services read at start: the install folder, the agent's registry values and the one-time
+plugin key file (monitoring/conf/script-output/conf.txt).
+
+The registry values go to the private Mono registry named by MONO_REGISTRY_PATH (Mono keeps
+HKEY_LOCAL_MACHINE in <MONO_REGISTRY_PATH>/LocalMachine/<lower-case key path>/values.xml).
+
+Usage: MONO_REGISTRY_PATH=<dir> python3 stubs/AgentSetup/setup.py <installDir> [options]
+  --reg  Key\\Name=value   add or change a registry value; Key is relative to the agent key
+                          ("" for the agent key itself, e.g. \\AgentLogLevel=3)
+  --info name=value       add or change a value of monitoring/bin/Pluginbin/info.config
+To add values for another service, add them to REGISTRY below.
+"""
+import json, os, secrets, shutil, sys
+import xml.etree.ElementTree as ET
+
+# 64-bit Mono: DotNetAgent.Util.ProcessUtility.Is64BitProcess picks the Wow6432Node key.
+AGENT_KEY = r"SOFTWARE\Wow6432Node\WelreRel\EvsavoWindowsAgent"
+
+# Registry values, by key relative to AGENT_KEY. "{install}" is the install dir (ends with /).
+REGISTRY = {
+    "": {
+        "AgentInstallDir": "{install}",
+        "AgentLogLevel": "1",           # 3 or more writes the debug lines
+    },
+    "Monitoring": {
+        "MonitoringAgentKey": "{agentkey}",
+        "PluginDCInterval": "300",      # seconds between plugin data collections
+        "PluginMaxthread": "5",
+        "PluginPowershell7": "FALSE",   # TRUE runs .ps1 plugins with pwsh.exe, else powershell.exe
+        "PluginOutputRedirect": "FALSE",
+        "PreviousTimeDiff": "0",
+    },
+}
+
+# monitoring/bin/Pluginbin/info.config (UTF-16): plugin limits and timeouts in seconds.
+INFO = {"maxplugins": 50, "scripttimeout": 30, "dlltimeout": 30, "DisablePlugin": "NO"}
+
+FOLDERS = ["Plugins", "bin/PluginRegister", "bin/PluginData", "bin/Pluginbin/x64", "bin/Pluginbin/x86",
+           "bin/WinCommunicationExtBin", "conf/script-output", "conf/pluginconf", "logs/Details"]
+
+
+def write_values(regroot, key, values):
+    folder = os.path.join(regroot, "LocalMachine", *key.lower().split("\\"))
+    os.makedirs(folder, exist_ok=True)
+    path = os.path.join(folder, "values.xml")
+    root = ET.parse(path).getroot() if os.path.exists(path) else ET.Element("values")
+    for name, value in values.items():
+        for old in [v for v in root if v.get("name") == name]:
+            root.remove(old)
+        item = ET.SubElement(root, "value", name=name, type="int" if isinstance(value, int) else "string")
+        item.text = str(value)
+    ET.ElementTree(root).write(path)
+
+
+def main(argv):
+    regroot = os.environ.get("MONO_REGISTRY_PATH")
+    if len(argv) < 1 or not regroot:
+        sys.exit(__doc__)
+    install = os.path.abspath(argv[0]) + "/"
+    args = argv[1:]
+    while args:
+        option, setting = args[0], args[1]
+        name, value = setting.split("=", 1)
+        if option == "--reg":
+            key, name = name.rsplit("\\", 1)
+            REGISTRY.setdefault(key, {})[name] = value
+        else:
+            INFO[name] = int(value) if value.isdigit() else value
+        args = args[2:]
+
+    monitoring = os.path.join(install, "monitoring")
+    for folder in FOLDERS:
+        os.makedirs(os.path.join(monitoring, folder), exist_ok=True)
+    # Windows paths are not case sensitive; the code writes both Monitoring\ and monitoring\.
+    if not os.path.lexists(os.path.join(install, "Monitoring")):
+        os.symlink("monitoring", os.path.join(install, "Monitoring"))
+    with open(os.path.join(monitoring, "bin/Pluginbin/info.config"), "w", encoding="utf-16") as f:
+        f.write(json.dumps(INFO))
+    with open(os.path.join(monitoring, "conf/script-output/conf.txt"), "w") as f:
+        f.write(secrets.token_hex(16))
+    helper = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "AgentHelper")
+    for name in os.listdir(helper):
+        shutil.copy(os.path.join(helper, name), os.path.join(monitoring, "bin/WinCommunicationExtBin", name))
+
+    fill = {"install": install, "agentkey": secrets.token_hex(8)}
+    for key, values in REGISTRY.items():
+        full = AGENT_KEY + ("\\" + key if key else "")
+        write_values(regroot, full, {n: v.format(**fill) if isinstance(v, str) else v for n, v in values.items()})
+    print("agent set up in " + install + ", registry in " + regroot)
+
+
+if __name__ == "__main__":
+    main(sys.argv[1:])
