@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using JSONAdaptor;
+using PerfMonitor.Model;
 
 namespace GalreTix
 {
@@ -22,11 +23,20 @@ namespace GalreTix
         internal long lastConfRunTime;
         internal string outputDir;
         internal Dictionary<string, object> DCErrors = new Dictionary<string, object>();
+        /// <summary>
+        /// The PerformanceMonitorService settings for the metrics file beside the program; null
+        /// when Initialise got no metrics file.
+        /// </summary>
+        internal PerfMonServiceConfig config;
 
         internal void Initialise(string name, string lastCreatedJSONNum, string metricsXml, Dictionary<string, string> replacePatterns, string outputDir = null)
         {
             this.name = name;
             int.TryParse(lastCreatedJSONNum, out fileCount);
+            if (!string.IsNullOrEmpty(metricsXml))
+            {
+                config = new PerfMonServiceConfig(Global.appExecutableDirectory + metricsXml, replacePatterns);
+            }
             this.outputDir = outputDir ?? Global.filePath;
             if (!Directory.Exists(this.outputDir))
             {
