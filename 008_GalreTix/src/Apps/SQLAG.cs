@@ -194,7 +194,7 @@ namespace GalreTix.Apps
                                 }
                             }
 
-                            replacements["[1]"] = "SQLAG_" + agElement[i] + "__ID"; // ag name
+                            replacements["[1]"] = "SQLAG_" + agElement[i] + "_ID"; // ag name
 
                             // Per-AG file name handed to Util.MapIds in CollectData when the
                             // replica role is PRIMARY or SECONDARY.
@@ -257,7 +257,7 @@ namespace GalreTix.Apps
                     if (ischildDiscover.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) && !Global.skipDC)
                     {
                         Global.log.PrintText("SQLAG :: CollectData :: going to start ConnectAndDiscoverSQLAGChild :: ischilddiscover - true", 2);
-                        ConnectAndDiscoverSQLAGChild(sqlAGApp[i].instanceName, agName, sqlUtil[i]);
+                        ConnectAndDiscoverSQLAGChild(agElement[i], agName, sqlUtil[i]);
                     }
 
                     string monitorActivated = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "MONITORACTIVATED");
@@ -351,7 +351,7 @@ namespace GalreTix.Apps
                                     ((Dictionary<string, object>)databaseDict[sqlAGApp[i].instanceName]).ContainsKey(agName))
                             {
                                 Global.log.PrintText("SQLAG :: CollectData :: Updating DB List for - " + agName, 2);
-                                ConnectAndDiscoverSQLAGChild(sqlAGApp[i].instanceName, agName, sqlUtil[i], "Database", sqlCon);
+                                ConnectAndDiscoverSQLAGChild(agElement[i], agName, sqlUtil[i], "Database", sqlCon);
                             }
 
 
@@ -1125,13 +1125,13 @@ namespace GalreTix.Apps
         /// Opens its own connection only when none is passed in, and closes only that one. A
         /// passed-in connection is left open for the caller.
         /// </summary>
-        private static void ConnectAndDiscoverSQLAGChild(string instanceName, string agName, SQLUtil sqlUtilObj, string childName = null, SqlConnection sqlCon = null)
+        private static void ConnectAndDiscoverSQLAGChild(string elementName, string agName, SQLUtil sqlUtilObj, string childName = null, SqlConnection sqlCon = null)
         {
             try
             {
                 Global.log.PrintText("inside ConnectAndDiscoverSQLAGChild.....", 2);
 
-                if (string.IsNullOrEmpty(instanceName) || string.IsNullOrEmpty(agName))
+                if (string.IsNullOrEmpty(elementName) || string.IsNullOrEmpty(agName))
                 {
                     Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: instance name || ag name is null", 2);
                     return;
@@ -1159,7 +1159,7 @@ namespace GalreTix.Apps
                 }
 
                 //reset IsChildDiscovery to FALSE in the current config json
-                DataCollection.SetJSONElementKey("SQLAG", instanceName + "@" + agName, "IsChildDiscover", "FALSE");
+                DataCollection.SetJSONElementKey("SQLAG", elementName, "IsChildDiscover", "FALSE");
             }
             catch (Exception e)
             {

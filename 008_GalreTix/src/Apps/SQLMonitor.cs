@@ -914,6 +914,7 @@ namespace GalreTix.Apps
                         else
                             Global.log.PrintText("CollectCustomQueryData :: skipping query as status is not 0", 2);
                     }
+                    SQLUtilObj.SQLCloseConnection(sqlCon);
                 }
                 else
                 {

@@ -9,7 +9,7 @@ namespace GalreTix.Apps
     /// <summary>
     /// Turns raw availability-group counter samples into reported values, grouped per instance.
     /// rawDataMap keeps the previous sample for rate and average counters, so one object must live
-    /// across collection cycles.
+    /// across collection cycles. SQLRemote does the same for a whole instance with its own two files.
     /// </summary>
     class SQLRemoteAG
     {
@@ -17,6 +17,8 @@ namespace GalreTix.Apps
         private const string SQLAGREMOTEMETRICSCONFIGXML = "SQLAGRemoteMetricsConfig.xml";
         private const string SQLAGMETRICSCONFIGXML = "SQLAGMetricsConfig.xml";
         private string instanceName;
+        private string remoteMetricsConfigXml = SQLAGREMOTEMETRICSCONFIGXML;
+        private string metricsConfigXml = SQLAGMETRICSCONFIGXML;
         private XmlDocument xdoc;
         private Dictionary<String, object> sqlMetricsConfig;
         private Dictionary<String, String> replacePatterns;
@@ -66,6 +68,12 @@ namespace GalreTix.Apps
                 Global.log.PrintText("SQLRemoteAG :: Init :: Exception - " + ex.Message, 2);
             }
         }
+
+        protected SQLRemoteAG(String instanceName, String remoteMetricsConfigXml, String metricsConfigXml) : this(instanceName)
+        {
+            this.remoteMetricsConfigXml = remoteMetricsConfigXml;
+            this.metricsConfigXml = metricsConfigXml;
+        }
         /// <summary>
         /// Returns 1 when the collector gave back a dictionary, 0 when it gave back null, and -1
         /// for a null connection or an exception before the status is set. A 1 does not mean perf
@@ -92,7 +100,7 @@ namespace GalreTix.Apps
                 overallData = new Dictionary<string, object>();
                 overallExceptions = new List<string>();
                 Dictionary<String, Object> remoteDataDic = new Dictionary<string, object>();
-                SQLUtil sqlutil = new SQLUtil(instanceName, SQLAGREMOTEMETRICSCONFIGXML, null);
+                SQLUtil sqlutil = new SQLUtil(instanceName, remoteMetricsConfigXml, null);
                
                     sqlutil.ConnectAndCollectData(ref remoteDataDic, ref overallExceptions, false, null,sqlCon);
                 
@@ -164,7 +172,7 @@ namespace GalreTix.Apps
                 if(sqlMetricsConfig==null||sqlMetricsConfig.Count<=0)
                 {
                     Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: loading sqlMetricsConfig....", 2);
-                    Util.LoadXmlFile(ref xdoc, SQLAGMETRICSCONFIGXML);
+                    Util.LoadXmlFile(ref xdoc, metricsConfigXml);
                     if(xdoc!=null)
                     {
                         Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: perf xml file loaded .....", 2);

@@ -1,0 +1,61 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace GalreTix.Apps
+{
+    /// <summary>
+    /// Per-database data of one SQL Server instance: the queries of SQLDBQueries.xml run in each
+    /// database that the instance's DATABASES data names, several databases per thread.
+    /// </summary>
+    class SQLDB
+    {
+        private const string SQLDBQUERIESXML = "SQLDBQueries.xml";
+
+        /// <summary>
+        /// Returns { DATABASES: { name: { cid, ConST, query results } }, DCError }, or null when
+        /// there is no instance or no database. The cid of each database is its id in the
+        /// instance's ID info file, when it has one.
+        /// </summary>
+        public Dictionary<string, object> CollectData(string instanceName, Dictionary<string, object> databases)
+        {
+            Dictionary<string, object> dbData = null;
+            try
+            {
+                if (string.IsNullOrEmpty(instanceName) || databases == null || databases.Count == 0)
+                {
+                    Global.log.PrintText("SQLDB :: CollectData :: instanceName or databases is null", 2);
+                    return null;
+                }
+
+                Hashtable configDBHash = null;
+                int index = Array.IndexOf(SQLMonitor.instances, instanceName);
+                if (index >= 0 && SQLMonitor.sqlConfigInfoHash[index] != null)
+                {
+                    configDBHash = SQLMonitor.sqlConfigInfoHash[index]["DATABASES"] as Hashtable;
+                }
+
+                Hashtable dbIds = new Hashtable();
+                foreach (string dbName in databases.Keys)
+                {
+                    dbIds[dbName] = (configDBHash != null && configDBHash.ContainsKey(dbName)) ? configDBHash[dbName].ToString() : null;
+                }
+
+                Dictionary<string, object> threadData = new Dictionary<string, object>();
+                List<string> exceptions = new List<string>();
+                SQLUtil sqlUtil = new SQLUtil(instanceName, SQLDBQUERIESXML, null);
+                sqlUtil.ConnectAndCollectInThreads(ref threadData, ref exceptions, false, dbIds);
+                Global.log.PrintText("SQLDB :: CollectData :: instance - " + instanceName + " :: databases collected - " + threadData.Count, 2);
+
+                dbData = new Dictionary<string, object>();
+                dbData.Add("DATABASES", threadData);
+                dbData.Add("DCError", new Dictionary<string, object>() { { "Exceptions", exceptions } });
+            }
+            catch (Exception e)
+            {
+                Global.log.PrintText("SQLDB :: CollectData :: Exception - " + e.Message, 2);
+            }
+            return dbData;
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+
+namespace GalreTix.Apps
+{
+    /// <summary>
+    /// Performance data of a SQL Server instance that is not local, read by SQL from
+    /// sys.dm_os_performance_counters (SQLRemoteMetricsConfig.xml) instead of from performance
+    /// counters, and returned in the groups of SQLMetricsConfig.xml. One object lives per instance
+    /// across cycles, as SQLRemoteAG does for availability groups.
+    /// </summary>
+    class SQLRemote : SQLRemoteAG
+    {
+        private const string SQLREMOTEMETRICSCONFIGXML = "SQLRemoteMetricsConfig.xml";
+        private const string SQLMETRICSCONFIGXML = "SQLMetricsConfig.xml";
+        private string instanceName;
+
+        public SQLRemote(String instanceName) : base(instanceName, SQLREMOTEMETRICSCONFIGXML, SQLMETRICSCONFIGXML)
+        {
+            this.instanceName = instanceName;
+        }
+
+        /// <summary>
+        /// Opens its own connection. Returns 1 when the instance answered, 0 when no connection
+        /// could be opened, and -1 for a missing instance name or an exception.
+        /// </summary>
+        public int CollectData(ref Dictionary<String, Object> overallData, ref List<String> overallExceptions)
+        {
+            //return 1 - SUCCESS.
+            //return 0 - FAILED.
+            //return -1 - CONF ERROR
+            int ret = -1;
+            try
+            {
+                if (String.IsNullOrEmpty(instanceName))
+                {
+                    Global.log.PrintText("SQLRemote :: CollectData :: instanceName is null. Hence returning", 2);
+                    return ret;
+                }
+                SQLUtil sqlutil = new SQLUtil(instanceName);
+                SqlConnection sqlCon = sqlutil.GetSQLConnection();
+                if (sqlCon == null)
+                {
+                    Global.log.PrintText("SQLRemote :: CollectData :: sqlCon is null for instance - " + instanceName, 2);
+                    overallExceptions = new List<string>();
+                    overallExceptions.Add("SQLRemote :: unable to connect to the instance - " + instanceName);
+                    return 0;
+                }
+                ret = CollectData(sqlCon, ref overallData, ref overallExceptions);
+                sqlutil.SQLCloseConnection(sqlCon);
+            }
+            catch (Exception ex)
+            {
+                Global.log.PrintText("SQLRemote :: CollectData :: Exception - " + ex.ToString(), 2);
+            }
+            return ret;
+        }
+    }
+}
