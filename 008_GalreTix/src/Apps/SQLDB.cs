@@ -14,8 +14,8 @@ namespace GalreTix.Apps
 
         /// <summary>
         /// Returns { DATABASES: { name: { cid, ConST, query results } }, DCError }, or null when
-        /// there is no instance or no database. The cid of each database is its id in the
-        /// instance's ID info file, when it has one.
+        /// there is no instance or no database. The cid of each database is the id that
+        /// SQLMonitor.UpdateDatabases gave it from the instance's ID info file, when it has one.
         /// </summary>
         public Dictionary<string, object> CollectData(string instanceName, Dictionary<string, object> databases)
         {
@@ -28,17 +28,11 @@ namespace GalreTix.Apps
                     return null;
                 }
 
-                Hashtable configDBHash = null;
-                int index = Array.IndexOf(SQLMonitor.instances, instanceName);
-                if (index >= 0 && SQLMonitor.sqlConfigInfoHash[index] != null)
-                {
-                    configDBHash = SQLMonitor.sqlConfigInfoHash[index]["DATABASES"] as Hashtable;
-                }
-
                 Hashtable dbIds = new Hashtable();
-                foreach (string dbName in databases.Keys)
+                foreach (KeyValuePair<string, object> db in databases)
                 {
-                    dbIds[dbName] = (configDBHash != null && configDBHash.ContainsKey(dbName)) ? configDBHash[dbName].ToString() : null;
+                    Dictionary<string, object> dbValues = db.Value as Dictionary<string, object>;
+                    dbIds[db.Key] = (dbValues != null && dbValues.ContainsKey("id")) ? dbValues["id"].ToString() : null;
                 }
 
                 Dictionary<string, object> threadData = new Dictionary<string, object>();
