@@ -33,6 +33,8 @@ namespace GalreTix
             {
                 case "WINBACKUP":
                     return new Apps.WinBackup();
+                case "ORACLE":
+                    return new Apps.OracleMonitor();
                 default:
                     return null;
             }
