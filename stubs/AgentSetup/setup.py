@@ -1,7 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the outside agent's install step, which normally creates what the agent's
-services read at start: the install folder, the agent's registry values and the one-time
-plugin key file (monitoring/conf/script-output/conf.txt).
+services read at start: the install folder, the agent's registry values, the one-time
+plugin key file (monitoring/conf/script-output/conf.txt), and for the app-monitoring service the
+app lists (monitoring/Apps/, from Apps/ here: APPDetails.txt lists WINBACKUP and ORACLE,
+AppConfDetails.txt the Oracle instance's connection) and stubs/WindowsBackup's script.
 
 The registry values go to the private Mono registry named by MONO_REGISTRY_PATH (Mono keeps
 HKEY_LOCAL_MACHINE in <MONO_REGISTRY_PATH>/LocalMachine/<lower-case key path>/values.xml).
@@ -31,6 +33,7 @@ REGISTRY = {
         "PluginPowershell7": "FALSE",   # TRUE runs .ps1 plugins with pwsh.exe, else powershell.exe
         "PluginOutputRedirect": "FALSE",
         "PreviousTimeDiff": "0",
+        "AppDCInterval": "300",         # seconds between app polls (app-monitoring service)
     },
 }
 
@@ -38,7 +41,8 @@ REGISTRY = {
 INFO = {"maxplugins": 50, "scripttimeout": 30, "dlltimeout": 30, "DisablePlugin": "NO"}
 
 FOLDERS = ["Plugins", "bin/PluginRegister", "bin/PluginData", "bin/Pluginbin/x64", "bin/Pluginbin/x86",
-           "bin/WinCommunicationExtBin", "conf/script-output", "conf/pluginconf", "logs/Details"]
+           "bin/WinCommunicationExtBin", "conf/script-output", "conf/pluginconf", "logs/Details",
+           "Apps", "bin/AppData", "bin/DBData", "bin/AppBin", "conf/scripts"]
 
 
 def write_values(regroot, key, values):
@@ -83,6 +87,16 @@ def main(argv):
     helper = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "AgentHelper")
     for name in os.listdir(helper):
         shutil.copy(os.path.join(helper, name), os.path.join(monitoring, "bin/WinCommunicationExtBin", name))
+
+    # The app-monitoring service: the app lists the agent writes (UTF-16) and its scripts.
+    stubs = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..")
+    for name in os.listdir(os.path.join(stubs, "AgentSetup", "Apps")):
+        with open(os.path.join(stubs, "AgentSetup", "Apps", name)) as f:
+            text = f.read()
+        with open(os.path.join(monitoring, "Apps", name), "w", encoding="utf-16-le") as f:
+            f.write(text)
+    for name in os.listdir(os.path.join(stubs, "WindowsBackup")):
+        shutil.copy(os.path.join(stubs, "WindowsBackup", name), os.path.join(monitoring, "conf/scripts", name))
 
     fill = {"install": install, "agentkey": secrets.token_hex(8)}
     for key, values in REGISTRY.items():
