@@ -6,6 +6,10 @@ plugin key file (monitoring/conf/script-output/conf.txt).
 The registry values go to the private Mono registry named by MONO_REGISTRY_PATH (Mono keeps
 HKEY_LOCAL_MACHINE in <MONO_REGISTRY_PATH>/LocalMachine/<lower-case key path>/values.xml).
 
+The plugin service consumes the key file at each start, so run this again before each start: it
+keeps the registry and info.config values already there (the same agent key gives the same plugin key, so
+configs encrypted before stay readable) and writes the key file again.
+
 Usage: MONO_REGISTRY_PATH=<dir> python3 stubs/AgentSetup/setup.py <installDir> [options]
   --reg  Key\\Name=value   add or change a registry value; Key is relative to the agent key
                           ("" for the agent key itself, e.g. \\AgentLogLevel=3)
@@ -41,6 +45,11 @@ FOLDERS = ["Plugins", "bin/PluginRegister", "bin/PluginData", "bin/Pluginbin/x64
            "bin/WinCommunicationExtBin", "conf/script-output", "conf/pluginconf", "logs/Details"]
 
 
+def read_values(regroot, key):
+    path = os.path.join(regroot, "LocalMachine", *key.lower().split("\\"), "values.xml")
+    return {v.get("name"): v.text for v in ET.parse(path).getroot()} if os.path.exists(path) else {}
+
+
 def write_values(regroot, key, values):
     folder = os.path.join(regroot, "LocalMachine", *key.lower().split("\\"))
     os.makedirs(folder, exist_ok=True)
@@ -60,14 +69,15 @@ def main(argv):
         sys.exit(__doc__)
     install = os.path.abspath(argv[0]) + "/"
     args = argv[1:]
+    overrides, info = {}, {}
     while args:
         option, setting = args[0], args[1]
         name, value = setting.split("=", 1)
         if option == "--reg":
             key, name = name.rsplit("\\", 1)
-            REGISTRY.setdefault(key, {})[name] = value
+            overrides.setdefault(key, {})[name] = value
         else:
-            INFO[name] = int(value) if value.isdigit() else value
+            info[name] = int(value) if value.isdigit() else value
         args = args[2:]
 
     monitoring = os.path.join(install, "monitoring")
@@ -76,18 +86,27 @@ def main(argv):
     # Windows paths are not case sensitive; the code writes both Monitoring\ and monitoring\.
     if not os.path.lexists(os.path.join(install, "Monitoring")):
         os.symlink("monitoring", os.path.join(install, "Monitoring"))
-    with open(os.path.join(monitoring, "bin/Pluginbin/info.config"), "w", encoding="utf-16") as f:
-        f.write(json.dumps(INFO))
-    with open(os.path.join(monitoring, "conf/script-output/conf.txt"), "w") as f:
-        f.write(secrets.token_hex(16))
+    info_path = os.path.join(monitoring, "bin/Pluginbin/info.config")
+    if os.path.exists(info_path):
+        with open(info_path, encoding="utf-16") as f:
+            info = dict(json.load(f), **info)
+    with open(info_path, "w", encoding="utf-16") as f:
+        f.write(json.dumps(dict(INFO, **info)))
     helper = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "AgentHelper")
     for name in os.listdir(helper):
         shutil.copy(os.path.join(helper, name), os.path.join(monitoring, "bin/WinCommunicationExtBin", name))
 
-    fill = {"install": install, "agentkey": secrets.token_hex(8)}
-    for key, values in REGISTRY.items():
+    fill = {"install": install, "agentkey": secrets.token_hex(16)}
+    for key in set(REGISTRY) | set(overrides):
         full = AGENT_KEY + ("\\" + key if key else "")
-        write_values(regroot, full, {n: v.format(**fill) if isinstance(v, str) else v for n, v in values.items()})
+        present = read_values(regroot, full)
+        values = {n: v.format(**fill) if isinstance(v, str) else v for n, v in REGISTRY.get(key, {}).items()}
+        values = {n: v for n, v in values.items() if n not in present}
+        values.update(overrides.get(key, {}))
+        write_values(regroot, full, values)
+    # the one-time plugin key (the service reads it and deletes it)
+    with open(os.path.join(monitoring, "conf/script-output/conf.txt"), "w") as f:
+        f.write(read_values(regroot, AGENT_KEY + "\\Monitoring")["MonitoringAgentKey"])
     print("agent set up in " + install + ", registry in " + regroot)
 
 
