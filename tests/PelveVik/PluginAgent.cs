@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using PelveVik;
+using PelveVik.Utils;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace Tests.PelveVik
+{
+    /// <summary>
+    /// Sets up what the outside agent gives the plugin service: an install folder, the registry
+    /// values Global.Init reads and the plugin key, then runs Global.Init.
+    /// </summary>
+    static class PluginAgent
+    {
+        /// <summary>
+        /// Mono reads MONO_REGISTRY_PATH once, at the first registry use of the process: every
+        /// test run gets a registry of its own, unless one is given.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void PrivateRegistry()
+        {
+            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+            {
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder("registry"));
+            }
+        }
+
+        internal static string RepoDir
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(dir, "stubs", "Commands")))
+                {
+                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                }
+                return dir;
+            }
+        }
+
+        internal static string NewFolder(string name)
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelvevik-" + name + "-" + Guid.NewGuid().ToString("N"))).FullName + "/";
+        }
+
+        /// <summary>
+        /// Returns the install dir; the python.exe/powershell.exe stand-ins go on PATH.
+        /// </summary>
+        internal static string Setup(bool init = true)
+        {
+            string commands = Path.Combine(RepoDir, "stubs", "Commands");
+            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(commands))
+            {
+                Environment.SetEnvironmentVariable("PATH", commands + ":" + Environment.GetEnvironmentVariable("PATH"));
+            }
+            string install = NewFolder("agent");
+            foreach (string folder in new[] { "Plugins", "bin/PluginRegister", "bin/PluginData", "bin/Pluginbin/x64", "conf/script-output", "logs/Details" })
+            {
+                Directory.CreateDirectory(install + "monitoring/" + folder);
+            }
+            File.WriteAllText(install + "monitoring/conf/script-output/conf.txt", "plugin-key");
+            using (RegistryKey agent = Registry.LocalMachine.CreateSubKey(RegistryUtil.GetRegKey()))
+            using (RegistryKey monitoring = agent.CreateSubKey("Monitoring"))
+            {
+                agent.SetValue("AgentInstallDir", install);
+                agent.SetValue("AgentLogLevel", "1");
+                monitoring.SetValue("PluginDCInterval", "20");
+                monitoring.SetValue("MonitoringAgentKey", "agent-key");
+            }
+            if (init)
+            {
+                new Global().Init();
+                Global.seckey = "plugin-key";
+            }
+            return install;
+        }
+
+        /// <summary>
+        /// Writes monitoring\Plugins\name\name.ext, executable, and the config beside it when given.
+        /// </summary>
+        internal static void AddPlugin(string name, string extension, string script, string cfg = null)
+        {
+            string dir = Global.agentInstallDir + "monitoring/Plugins/" + name + "/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + name + extension, script);
+            Process.Start("chmod", "+x " + dir + name + extension).WaitForExit();
+            if (cfg != null)
+            {
+                File.WriteAllText(dir + name + ".cfg", cfg);
+            }
+        }
+
+        internal static string ReadUnicode(string path)
+        {
+            return File.ReadAllText(path, System.Text.Encoding.Unicode);
+        }
+    }
+}

@@ -1,0 +1,97 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections;
+using System.IO;
+using System.Threading;
+using Microsoft.CSharp;
+using PelveVik;
+using PelveVik.Utils;
+using Xunit;
+
+namespace Tests.PelveVik
+{
+    /// <summary>
+    /// Jobs P2-P4 through DataCollection and Util, as the service's loop and its request thread
+    /// run them.
+    /// </summary>
+    public class PluginJobTests
+    {
+        const string PythonPlugin = "import argparse, json\np = argparse.ArgumentParser()\np.add_argument('--host')\n" +
+            "print(json.dumps({'plugin_version': '3', 'host_seen': p.parse_args().host, 'load': 1.23456}))\n";
+        const string ShellPlugin = "#!/bin/sh\necho \"{\\\"plugin_version\\\":\\\"4\\\",\\\"args\\\":\\\"$*\\\",\\\"load\\\":2.34567,\\\"units\\\":{}}\"\n";
+        const string DllPlugin = "using System.Collections.Generic;\npublic class Disk {\n public string Version { get { return \"2\"; } }\n" +
+            " public Dictionary<string, object> DataCollect() { return new Dictionary<string, object> { { \"free\", 42 } }; }\n}\n";
+
+        [Fact]
+        public void RegistersPythonShellAndDllPlugins()
+        {
+            PluginAgent.Setup();
+            PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n");
+            PluginAgent.AddPlugin("shplug", ".bat", ShellPlugin, "[shplug]\nmode=fast\n");
+            Directory.CreateDirectory(Global.pluginfileDir + "dllplug");
+            CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters { OutputAssembly = Global.pluginfileDir + "dllplug/dllplug.dll" }, DllPlugin);
+            Assert.Empty(built.Errors);
+
+            new DataCollection().RegisterPlugins();
+
+            Assert.Contains("\"host_seen\": \"alpha\"", PluginAgent.ReadUnicode(Global.pluginRegDir + "pyplug-db1.txt"));
+            Assert.Contains("\"host_seen\": \"beta\"", PluginAgent.ReadUnicode(Global.pluginRegDir + "pyplug-db2.txt"));
+            Assert.Contains("\"args\":\"mode=fast\"", PluginAgent.ReadUnicode(Global.pluginRegDir + "shplug.txt"));
+            Assert.Contains("\"version\":\"2\"", PluginAgent.ReadUnicode(Global.pluginRegDir + "dllplug.txt"));
+            Hashtable details = JSONAdaptor.JSONFormatter.Instance.ToObject(PluginAgent.ReadUnicode(Global.pluginDetailsPath)) as Hashtable;
+            string[] names = new ArrayList(details.Keys).ToArray(typeof(string)) as string[];
+            Array.Sort(names, StringComparer.Ordinal);
+            Assert.Equal(new[] { "dllplug", "pyplug-db1", "pyplug-db2", "shplug" }, names);
+            Assert.Equal("db2", (details["pyplug-db2"] as Hashtable)["instance_name"]);
+            Assert.Equal("2", (details["shplug"] as Hashtable)["status"]);
+        }
+
+        [Fact]
+        public void CollectsDataOfRegisteredPluginsIntoPluginDataFiles()
+        {
+            PluginAgent.Setup();
+            PluginAgent.AddPlugin("shplug", ".bat", ShellPlugin);
+            DataCollection collection = new DataCollection();
+            collection.RegisterPlugins();
+            // what the agent does once the server knows the plugin
+            Util.SetPlugiDetailsElement("shplug", "pluginkey", "key42");
+            Util.SetPlugiDetailsElement("shplug", "status", "0");
+            Util.ReschedulePlugin();
+
+            collection.CollectData(Global.pluginScheduler.timeSleep);
+
+            string[] files = Directory.GetFiles(Global.pluginDataDir, "Plugin_key42_*_0.txt");
+            Assert.Single(files);
+            Hashtable data = JSONAdaptor.JSONFormatter.Instance.ToObject(PluginAgent.ReadUnicode(files[0])) as Hashtable;
+            Assert.Equal(new[] { "args", "load" }, new SortedList(data).Keys);
+            Assert.Equal(2.35, data["load"]);
+            Assert.Equal("4", Util.GetPlugiDetailsElement("shplug", "version"));
+        }
+
+        [Fact]
+        public void DeleteRequestRemovesThePluginInstance()
+        {
+            PluginAgent.Setup();
+            PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n");
+            Util.ReadConfFile("pyplug", Global.pluginfileDir + "pyplug\\pyplug");
+            string request = Global.agentInstallDir + "monitoring/conf/pluginconf/delete.json";
+            Directory.CreateDirectory(Path.GetDirectoryName(request));
+            File.WriteAllText(request, "{\"REQUEST_TYPE\":\"DELETE_PLUGIN\",\"PLUGIN_NAME\":\"pyplug\",\"INSTANCE_NAME\":\"db2\"}");
+
+            Global.isagentstop = false;
+            new Thread(Util.ReadPluginAction) { IsBackground = true }.Start();
+            for (int i = 0; i < 100 && File.Exists(request); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Global.isagentstop = true;
+
+            Assert.False(File.Exists(request));
+            Assert.Equal(new[] { "db1" }, new ArrayList((Global.pluginConfig["pyplug"] as Hashtable).Keys).ToArray(typeof(string)));
+            string cfg = File.ReadAllText(Global.pluginfileDir + "pyplug/pyplug.cfg");
+            Assert.Contains("[db1]", cfg);
+            Assert.DoesNotContain("[db2]", cfg);
+        }
+    }
+}
