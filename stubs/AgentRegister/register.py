@@ -46,10 +46,14 @@ def register_once():
         os.replace(details_path + ".new", details_path)
 
 
-register_once()
-while "--watch" in sys.argv:
-    time.sleep(5)
+watch = "--watch" in sys.argv
+while True:
     try:
         register_once()
-    except (OSError, ValueError) as e:  # the service is writing the file
+    except (OSError, ValueError) as e:  # no details file yet, or the service is writing it
+        if not watch:
+            raise
         print(e, flush=True)
+    if not watch:
+        break
+    time.sleep(5)
