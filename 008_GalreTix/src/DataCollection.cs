@@ -20,6 +20,7 @@ namespace GalreTix
         private static readonly object configLock = new object();
 
         private readonly Dictionary<string, IAPPMonitor> apps = new Dictionary<string, IAPPMonitor>();
+        private readonly List<string> failedApps = new List<string>();
         private readonly Dictionary<string, DateTime> lastPollTime = new Dictionary<string, DateTime>();
         private readonly Dictionary<string, DateTime> fileTimes = new Dictionary<string, DateTime>();
         private readonly ManualResetEvent stopEvent = new ManualResetEvent(false);
@@ -77,6 +78,7 @@ namespace GalreTix
             if (IsChanged(Global.appDetailsFilePath))
             {
                 configJSONObj = ReadJSONFile(Global.appDetailsFilePath) as ArrayList;
+                failedApps.Clear();
                 Global.log.PrintText("DataCollection :: app details loaded - " + (configJSONObj == null ? 0 : configJSONObj.Count) + " apps", Global.NORMAL_LEVEL);
             }
             if (Global.AppConfiguration == null || IsChanged(Global.appConfigFilePath))
@@ -115,7 +117,8 @@ namespace GalreTix
         }
 
         /// <summary>
-        /// Creates and inits the apps newly listed; one whose Init fails is tried again next cycle.
+        /// Creates and inits the apps newly listed; one whose Init fails is tried again when the app
+        /// details file changes.
         /// </summary>
         private void CreateApps()
         {
@@ -128,13 +131,14 @@ namespace GalreTix
             {
                 Hashtable appHash = entry as Hashtable;
                 string appName = (appHash != null) ? appHash["NAME"] as string : null;
-                if (string.IsNullOrEmpty(appName) || apps.ContainsKey(appName))
+                if (string.IsNullOrEmpty(appName) || apps.ContainsKey(appName) || failedApps.Contains(appName))
                 {
                     continue;
                 }
                 IAPPMonitor app = CreateApp(appName);
                 if (app == null)
                 {
+                    failedApps.Add(appName);
                     Global.log.PrintText("DataCollection :: no monitor for " + appName, Global.NORMAL_LEVEL);
                     continue;
                 }
@@ -146,6 +150,7 @@ namespace GalreTix
                 }
                 else
                 {
+                    failedApps.Add(appName);
                     Global.log.PrintText("DataCollection :: " + appName + " Init failed", Global.NORMAL_LEVEL);
                 }
             }
