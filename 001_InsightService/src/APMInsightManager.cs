@@ -160,7 +160,7 @@ namespace InsightService
                     manager.LoadSites();
                     List<WebServerManager.Model.ApplicationModel> apps = manager.GetApplications();
 
-                    x86Apps.AddRange(apps);
+                    if (apps != null) x86Apps.AddRange(apps);
                 }
             }
         }

@@ -8,7 +8,7 @@ namespace InsightService
     /// Service facade over APMInsightManager; Record and Export do nothing until Start has created
     /// the manager.
     /// </summary>
-    public class APMInsightService
+    public class APMInsightService : IAPMInsightService
     {
             
 
