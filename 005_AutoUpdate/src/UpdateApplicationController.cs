@@ -49,9 +49,9 @@ namespace AutoUpdate
 
                 var wc = new WebClient();
 
-                wc.DownloadFileAsync(new Uri(view.Config.Uri), view.Config.FileName);
                 wc.DownloadProgressChanged += wc_DownloadProgressChanged;
                 wc.DownloadFileCompleted += wc_DownloadFileCompleted;
+                wc.DownloadFileAsync(new Uri(view.Config.Uri), view.Config.FileName);
             }
             catch (Exception e)
             {

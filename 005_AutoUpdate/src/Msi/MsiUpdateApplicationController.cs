@@ -194,7 +194,8 @@ namespace AutoUpdate.Msi
             try
             {
                 ret = ExecuteMsiCommand(UpdateConstants.MSIEXEC_INSTALL, view.Config.FileName, view.Config.CommandLineParameters);
-                RaiseUpdateSuccessEvent(new UpdateApplicationEventArgs($"Update successful on {view.Config.Version}"));
+                if (ret == Constants.ERROR_SUCCESS)
+                    RaiseUpdateSuccessEvent(new UpdateApplicationEventArgs($"Update successful on {view.Config.Version}"));
             }
             catch (Exception e)
             {

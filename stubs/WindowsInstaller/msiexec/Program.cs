@@ -1,7 +1,7 @@
 // Stand-in for msiexec.exe, the command of Windows Installer, which only Windows has. It installs
 // nothing: it appends what it was asked (its arguments, one call a line) to the file that the setting
-// MSIEXEC_LOG names and exits with the code that MSIEXEC_EXITCODE gives (0 when unset), or with 1619
-// (package could not be opened) when the package to install with /i does not exist.
+// MSIEXEC_LOG names and exits with the code that MSIEXEC_EXITCODE gives (0 when unset; on Linux only
+// its low 8 bits reach the caller).
 using System;
 using System.IO;
 
@@ -14,10 +14,6 @@ namespace MsiExec
             string log = Environment.GetEnvironmentVariable("MSIEXEC_LOG");
             if (!string.IsNullOrEmpty(log))
                 File.AppendAllText(log, string.Join(" ", args) + Environment.NewLine);
-
-            int i = Array.IndexOf(args, "/i");
-            if (i >= 0 && (i + 1 >= args.Length || !File.Exists(args[i + 1])))
-                return 1619;
 
             int code;
             int.TryParse(Environment.GetEnvironmentVariable("MSIEXEC_EXITCODE"), out code);
