@@ -184,34 +184,34 @@ namespace TorvoMex.Utils
                                 }
                             }
                         }
-                        if (!instanceExist)
+                    }
+                }
+                if (!instanceExist)
+                {
+                    if (instances == null)
+                    {
+                        instances = new ArrayList();
+                    }
+                    Hashtable instanceHash = new Hashtable();
+                    instanceHash["InstanceName"] = instance;
+                    if (isencrypt)
+                    {
+                        if (!string.IsNullOrEmpty(Global._secValue))
                         {
-                            if (instances == null)
-                            {
-                                instances = new ArrayList();
-                            }
-                            Hashtable instanceHash = new Hashtable();
-                            instanceHash["InstanceName"] = instance;
-                            if (isencrypt)
-                            {
-                                if (!string.IsNullOrEmpty(Global._secValue))
-                                {
-                                    instanceHash["encrypted."+key] = AES.Encrypt(value, Global._secValue,"SHA256");
-                                }
-                            }
-                            else
-                            {
-                                instanceHash[key] = value;
-                            }
-                            instances.Add(instanceHash);
-                            if (!typeExist)
-                            {
-                                Hashtable confHash = new Hashtable();
-                                confHash.Add("NAME", type);
-                                confHash.Add("Elements", instances);
-                                _confData.Add(confHash);
-                            }
+                            instanceHash["encrypted."+key] = AES.Encrypt(value, Global._secValue,"SHA256");
                         }
+                    }
+                    else
+                    {
+                        instanceHash[key] = value;
+                    }
+                    instances.Add(instanceHash);
+                    if (!typeExist)
+                    {
+                        Hashtable confHash = new Hashtable();
+                        confHash.Add("NAME", type);
+                        confHash.Add("Elements", instances);
+                        _confData.Add(confHash);
                     }
                 }
             }
@@ -260,34 +260,34 @@ namespace TorvoMex.Utils
                                     }
                                 }
                             }
-                            if (!instanceExist)
+                        }
+                    }
+                    if (!instanceExist)
+                    {
+                        if (instances == null)
+                        {
+                            instances = new ArrayList();
+                        }
+                        Hashtable instanceHash = new Hashtable();
+                        instanceHash["InstanceName"] = instance;
+                        if (isencrypt)
+                        {
+                            if (!string.IsNullOrEmpty(Global._secValue))
                             {
-                                if (instances == null)
-                                {
-                                    instances = new ArrayList();
-                                }
-                                Hashtable instanceHash = new Hashtable();
-                                instanceHash["InstanceName"] = instance;
-                                if (isencrypt)
-                                {
-                                    if (!string.IsNullOrEmpty(Global._secValue))
-                                    {
-                                        instanceHash["encrypted."+key] = AES.Encrypt(value, Global._secValue,"SHA256");
-                                    }
-                                }
-                                else
-                                {
-                                    instanceHash[key] = value;
-                                }
-                                instances.Add(instanceHash);
-                                if (!typeExist)
-                                {
-                                    Hashtable confHash = new Hashtable();
-                                    confHash.Add("NAME", type);
-                                    confHash.Add("Elements", instances);
-                                    _confData.Add(confHash);
-                                }
+                                instanceHash["encrypted."+key] = AES.Encrypt(value, Global._secValue,"SHA256");
                             }
+                        }
+                        else
+                        {
+                            instanceHash[key] = value;
+                        }
+                        instances.Add(instanceHash);
+                        if (!typeExist)
+                        {
+                            Hashtable confHash = new Hashtable();
+                            confHash.Add("NAME", type);
+                            confHash.Add("Elements", instances);
+                            _confData.Add(confHash);
                         }
                     }
                 }

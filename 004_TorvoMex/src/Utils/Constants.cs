@@ -12,10 +12,6 @@ namespace TorvoMex.Utils
 
         }
 
-        /// <summary>
-        /// defaultinstanceName must match the NAME written into the default config file in
-        /// Global.Init.
-        /// </summary>
         public class MSSQL
         {
             public const string defaultinstanceName = "SQLSERVER";

@@ -30,11 +30,11 @@ namespace TorvoMex.Utils
                 _appsDir = _installDir + @"monitoring\Apps\";
                 _conffilePath = _installDir + @"monitoring\Apps\AppConfDetails.txt";
                 scriptOutputDir = _installDir + @"monitoring\conf\script-output\";
-                // Seeds one empty SQLSERVER entry only when the file is missing, so existing
+                // Seeds one empty SQLINSIGHT entry only when the file is missing, so existing
                 // monitor settings are never overwritten.
                 if (!System.IO.File.Exists(_conffilePath))
                 {
-                    File.WriteAllText(_conffilePath, "[ { \"NAME\": \"SQLSERVER\", \"Elements\": { } } ]", Encoding.Unicode);
+                    File.WriteAllText(_conffilePath, "[ { \"NAME\": \"SQLINSIGHT\", \"Elements\": [ ] } ]", Encoding.Unicode);
                 }
                 // Created after the file check so the config file already exists when ConfigData
                 // is built.

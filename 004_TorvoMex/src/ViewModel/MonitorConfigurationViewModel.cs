@@ -163,7 +163,7 @@ namespace TorvoMex.ViewModel
             set
             {
                 _isMSSQLView = value;
-                OnPropertyChanged("_isMSSQLView");
+                OnPropertyChanged("IsMSSQLView");
                 OnPropertyChanged("IsMSSQLViewVisibility");
             }
         }
@@ -177,7 +177,7 @@ namespace TorvoMex.ViewModel
             set
             {
                 _isMySQLView = value;
-                OnPropertyChanged("_isMySQLView");
+                OnPropertyChanged("IsMySQLView");
                 OnPropertyChanged("IsMySQLViewVisibility");
             }
         }
@@ -225,7 +225,7 @@ namespace TorvoMex.ViewModel
 
         /// <summary>
         /// "ALL" points FilterdInstances at Instances itself rather than a copy. Any other value
-        /// builds a new list from the matching instances.
+        /// fills a list of its own from the matching instances.
         /// </summary>
         public string TypeFilterValue
         {
@@ -242,7 +242,8 @@ namespace TorvoMex.ViewModel
                 }
                 else
                 {
-                    if (FilterdInstances != null)
+                    // Instances itself is never cleared: a list of its own is made in its place.
+                    if (FilterdInstances == null || FilterdInstances == Instances)
                     {
                         FilterdInstances = new ObservableCollection<IMonitorInstance>();
                     }
@@ -264,11 +265,16 @@ namespace TorvoMex.ViewModel
                             FilterdInstances.Add(item);
                         }
                     }
-                    // The SQLINSIGHT filter also switches to the MSSQL form.
+                    // The SQLINSIGHT filter also switches to the MSSQL form, MYSQL to the MySQL form.
                     if(_typeFilterValue == "SQLINSIGHT")
                     {
                         IsMSSQLView = true;
                         IsMySQLView = false;
+                    }
+                    else if (_typeFilterValue == "MYSQL")
+                    {
+                        IsMSSQLView = false;
+                        IsMySQLView = true;
                     }
 
                 }

@@ -172,7 +172,8 @@ namespace TorvoMex.Views
         }
 
         /// <summary>
-        /// Reads the form again so Clear_Click can save the blanked fields.
+        /// Reads the form again so Clear_Click can save the blanked fields, then writes
+        /// AppConfDetails.txt back as the MySQL view does.
         /// </summary>
         private void SaveConfiguration()
         {
@@ -180,6 +181,7 @@ namespace TorvoMex.Views
             {
                 GetInputData();
                 newInstanceData.SaveConfiguration();
+                Utils.Global._cfgData.WriteConfigFile();
             }
             catch (Exception ex)
             {
