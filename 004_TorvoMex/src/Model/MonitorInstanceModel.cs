@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text;
+using MySqlConnector;
 using TorvoMex.Interfaces;
 using TorvoMex.Utils;
 
@@ -233,6 +234,10 @@ namespace TorvoMex.Model
             {
                 return MSSQLConnectionTest();
             }
+            else if (Type == "MYSQL")
+            {
+                return MySQLConnectionTest();
+            }
             return false;
         }
 
@@ -406,6 +411,39 @@ namespace TorvoMex.Model
             catch (Exception e)
             {
                 MainWindow.PrintText("ErrorOn -> MSSQLConnectionTest :: Error Message -> " + e.Message);
+            }
+            return connectionStatus;
+        }
+
+        /// <summary>
+        /// Opens a connection to Host and Port (the server's default port when empty) with the
+        /// user name and password, and tells the result in a message box.
+        /// </summary>
+        bool MySQLConnectionTest()
+        {
+            bool connectionStatus = false;
+            try
+            {
+                MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
+                builder.Server = Host ?? String.Empty;
+                if (!string.IsNullOrEmpty(Port))
+                {
+                    builder.Port = uint.Parse(Port);
+                }
+                builder.UserID = UserName ?? String.Empty;
+                builder.Password = Password ?? String.Empty;
+                using (MySqlConnection connection = new MySqlConnection(builder.ConnectionString))
+                {
+                    connection.Open();
+                    connectionStatus = true;
+                    System.Windows.MessageBox.Show("Successfully Connected to MySQL Instance!", "MySQL Connection Successful", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+                    MainWindow.PrintText("MySQLConnectionTest :: Connection Successful. version - " + connection.ServerVersion);
+                }
+            }
+            catch (Exception e)
+            {
+                System.Windows.MessageBox.Show(e.Message, "MySQL Connection Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                MainWindow.PrintText("ErrorOn -> MySQLConnectionTest :: Error Message -> " + e.Message);
             }
             return connectionStatus;
         }

@@ -32,8 +32,21 @@ namespace TorvoMex.Views
             }
         }
 
+        /// <summary>
+        /// Save stays disabled until a test of the entered values passes.
+        /// </summary>
         private void Test_Connection_Click(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                GetInputData();
+                newInstanceData.IsConnectionTest = newInstanceData.ConnectionTest();
+                Save.IsEnabled = newInstanceData.IsConnectionTest;
+            }
+            catch (Exception ex)
+            {
+                MainWindow.PrintText("MySQLConfigurationView :: Test_Connection_Click :: Exception -> " + ex.Message);
+            }
         }
 
         /// <summary>
