@@ -149,10 +149,7 @@ namespace PerfMonitor
 
         public void LogException(int errCode, string message)
         {
-            lock (this.exceptions)
-            {
-                this.exceptions.Add(new ExceptionModel(errCode, message ?? string.Empty));
-            }
+            this.exceptions.Add(new ExceptionModel(errCode, message ?? string.Empty));
         }
 
         public CounterSample GetPreviousSample(string counterPath)
@@ -188,10 +185,7 @@ namespace PerfMonitor
         public void ClearMetrics()
         {
             this.metricGroups.Clear();
-            lock (this.exceptions)
-            {
-                this.exceptions.Clear();
-            }
+            this.exceptions.Clear();
         }
 
         public virtual void ClearAll()
@@ -327,19 +321,16 @@ namespace PerfMonitor
                 json[this.nodeName] = data;
             }
 
-            lock (this.exceptions)
+            if (this.exceptions.Count > 0)
             {
-                if (this.exceptions.Count > 0)
+                List<object> errors = new List<object>();
+                foreach (ExceptionModel exception in this.exceptions)
                 {
-                    List<object> errors = new List<object>();
-                    foreach (ExceptionModel exception in this.exceptions)
-                    {
-                        errors.Add(new Dictionary<string, object> {
-                            { Constants.ERROR_CODES, exception.ExceptionCode },
-                            { Constants.ERROR_MESSAGE, exception.ExceptionMessage } });
-                    }
-                    json[Constants.ERROR_INFO] = errors;
+                    errors.Add(new Dictionary<string, object> {
+                        { Constants.ERROR_CODES, exception.ExceptionCode },
+                        { Constants.ERROR_MESSAGE, exception.ExceptionMessage } });
                 }
+                json[Constants.ERROR_INFO] = errors;
             }
 
             return json;
