@@ -13,15 +13,15 @@ namespace Tests.GalreTix
     /// </summary>
     public class WinBackupTests
     {
-        static string SetupWinBackup(string version)
+        static string SetupWinBackup(string version, params string[] settings)
         {
-            return AppAgent.Setup("[" + AppAgent.App("WINBACKUP", "WINBACKUP", ",\"VERSION\":\"" + version + "\"") + "]", "{}") + "Monitoring/";
+            return AppAgent.Setup("[" + AppAgent.App("WINBACKUP", "WINBACKUP", ",\"VERSION\":\"" + version + "\"") + "]", "{}", settings) + "Monitoring/";
         }
 
         [Fact]
         public void BackupScriptDataAndServiceStatesAreWritten()
         {
-            string mon = SetupWinBackup("windowsBackup");
+            string mon = SetupWinBackup("windowsBackup", "QAEnabled=TRUE");
             File.WriteAllText(mon + "bin/AppBin/WINBACKUP_ID.info", "{\"mid\":\"server-id\"}", Encoding.Unicode);
             WinBackup winBackup = new WinBackup();
             Assert.True(winBackup.Init());
@@ -32,12 +32,13 @@ namespace Tests.GalreTix
             Assert.True(data.ContainsKey("VERSIONS"));
             Assert.True(data.ContainsKey("ST") && data.ContainsKey("VSSSt"));
             Assert.Equal("server-id", data["mid"]);
+            Assert.True(File.Exists(mon + "bin/QA_Automation/AppData/WINBACKUP_1.txt"));
         }
 
         [Fact]
         public void FullDataOnlyWhenTheScriptOutputChanged()
         {
-            string mon = SetupWinBackup("windowsServerBackup");
+            string mon = SetupWinBackup("windowsServerBackup", "QAEnabled");
             string script = mon + "conf/scripts/GetWindowsBackup.ps1";
             File.WriteAllText(script, "'{\"DISKS\":{\"C:\":{\"FS\":1}},\"VERSIONS\":[{\"BaT\":\"1\"}]}'");
             WinBackup winBackup = new WinBackup();
