@@ -1,7 +1,6 @@
 using System;
 using GalreTix.APPInterfaces;
 using PerfMonitor.Interfaces;
-using PerfMonitor.Windows;
 using System.Collections;
 using System.Xml;   
 using System.IO;   
@@ -64,7 +63,7 @@ namespace GalreTix.Model {
 					apps.Initialise("OFFICE365", lastCreatedJSONNum,null, null, null);
 					apps.AppName = "OFFICE365";
 					Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", 2);
-                    if (Util.ReadReg(Global.regKeyName, "IsOffice365added", false).Equals("TRUE"))
+                    if (Util.ReadReg(Global.regKeyName, "IsOffice365added", false).Equals("ADD"))
                     {
                         isDiscovered = true;
                     }
@@ -151,6 +150,7 @@ namespace GalreTix.Model {
 			metaDataDetails.Clear();
 			groupDetails.Clear();
 			domainDetails.Clear();
+			licensePlanDetails.Clear();
 		}
 
 		#endregion
