@@ -33,6 +33,9 @@ namespace GalreTix
             {
                 case "WINBACKUP":
                     return new Apps.WinBackup();
+                case "OFFICE365":
+                    // the REST version watches the tenant of TENANTID; without one, the PowerShell version signs in
+                    return string.IsNullOrEmpty(GetJSONElementKey("OFFICE365", "OFFICE365", "TENANTID")) ? (IAPPMonitor)new Model.Office365() : new Model.Office365Rest();
                 default:
                     return null;
             }

@@ -119,6 +119,8 @@ namespace GalreTix {
 				// CodeBase is a URI, so GetDirectoryName yields a form like "file:\C:\dir"; the
 				// prefix is cut to leave a plain path, and any other form is kept as is.
 				appExecutableDirectory=(appExecutableDirectory.StartsWith(@"file:\")?appExecutableDirectory.Substring(@"file:\".Length):appExecutableDirectory);
+				// Mono gives "file:/dir" for the same URI.
+				appExecutableDirectory=(appExecutableDirectory.StartsWith("file:/")?appExecutableDirectory.Substring("file:".Length):appExecutableDirectory);
 				appMonitorDetailsPath = appExecutableDirectory + @"AppMonitorDetails.txt";
 				scriptDir = agentInstallDir + @"Monitoring\conf\scripts\";
 				adSamInfoFilePath = agentInstallDir +  @"\Monitoring\bin\AppBin\ADSamInfo.txt";
