@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 
 namespace GalreTix.Apps
@@ -23,7 +24,8 @@ namespace GalreTix.Apps
 
         /// <summary>
         /// Opens its own connection. Returns 1 when the instance answered, 0 when no connection
-        /// could be opened, and -1 for a missing instance name or an exception.
+        /// could be opened, and -1 for a missing instance name or an exception. overallData holds
+        /// group -&gt; instance ("Total" without one) -&gt; counter display name -&gt; value.
         /// </summary>
         public int CollectData(ref Dictionary<String, Object> overallData, ref List<String> overallExceptions)
         {
@@ -48,7 +50,20 @@ namespace GalreTix.Apps
                     return 0;
                 }
                 ret = CollectData(sqlCon, ref overallData, ref overallExceptions);
+                // A connection from the pool whose server has gone is closed by the first query
+                // that fails on it, so the instance did not answer.
+                if (sqlCon.State != ConnectionState.Open)
+                {
+                    Global.log.PrintText("SQLRemote :: CollectData :: connection lost for instance - " + instanceName, 2);
+                    ret = 0;
+                }
                 sqlutil.SQLCloseConnection(sqlCon);
+                // SQLMonitor adds its own keys to the groups it is handed, so it gets a copy
+                // rather than the dictionary that the next call refills.
+                if (overallData != null)
+                {
+                    overallData = new Dictionary<String, Object>(overallData);
+                }
             }
             catch (Exception ex)
             {
