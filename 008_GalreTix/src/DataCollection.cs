@@ -35,6 +35,12 @@ namespace GalreTix
                     return new Apps.WinBackup();
                 case "ORACLE":
                     return new Apps.OracleMonitor();
+                case "SQLSERVER":
+                    return new Apps.SQLMonitor();
+                case "SQLINSIGHT":
+                    return new Apps.SQLInsight();
+                case "SQLAG":
+                    return new Apps.SQLAG();
                 default:
                     return null;
             }

@@ -115,9 +115,9 @@ namespace GalreTix {
 				sqlConfigFilePath = agentInstallDir + @"\Monitoring\Apps\SQLConfig.txt";
 				appConfigFilePath = agentInstallDir +  @"\Monitoring\Apps\AppConfDetails.txt";
 				scheduleTaskConfigFilePath = agentInstallDir + @"\Monitoring\Apps\ScheduledTaskConfig.txt";
-				appExecutableDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase) + @"\";
-				// CodeBase is a URI, so GetDirectoryName yields a form like "file:\C:\dir"; the
-				// prefix is cut to leave a plain path, and any other form is kept as is.
+				// CodeBase is a URI ("file:///C:/dir/x.exe", under Mono "file:///dir/x.exe"); its local
+				// path gives the folder, and the prefix cut below no longer applies.
+				appExecutableDirectory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + @"\";
 				appExecutableDirectory=(appExecutableDirectory.StartsWith(@"file:\")?appExecutableDirectory.Substring(@"file:\".Length):appExecutableDirectory);
 				appMonitorDetailsPath = appExecutableDirectory + @"AppMonitorDetails.txt";
 				scriptDir = agentInstallDir + @"Monitoring\conf\scripts\";
