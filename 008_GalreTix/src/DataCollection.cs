@@ -39,6 +39,12 @@ namespace GalreTix
                 case "OFFICE365":
                     // the REST version watches the tenant of TENANTID; without one, the PowerShell version signs in
                     return string.IsNullOrEmpty(GetJSONElementKey("OFFICE365", "OFFICE365", "TENANTID")) ? (IAPPMonitor)new Model.Office365() : new Model.Office365Rest();
+                case "SQLSERVER":
+                    return new Apps.SQLMonitor();
+                case "SQLINSIGHT":
+                    return new Apps.SQLInsight();
+                case "SQLAG":
+                    return new Apps.SQLAG();
                 default:
                     return null;
             }
