@@ -16,34 +16,11 @@ namespace Tests.GalreTix
     static class AppAgent
     {
         /// <summary>
-        /// Mono reads MONO_REGISTRY_PATH at the first registry use of the process; the
-        /// powershell.exe stand-in goes on PATH.
+        /// The powershell.exe stand-in goes on PATH.
         /// </summary>
         static AppAgent()
         {
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-            {
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder("registry"));
-            }
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoDir, "stubs", "Commands") + ":" + Environment.GetEnvironmentVariable("PATH"));
-        }
-
-        internal static string RepoDir
-        {
-            get
-            {
-                string dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(dir, "stubs", "AgentHelper")))
-                {
-                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-                }
-                return dir;
-            }
-        }
-
-        static string NewFolder(string name)
-        {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "galretix-" + name + "-" + Guid.NewGuid().ToString("N"))).FullName + "/";
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(TestEnvironment.RepoDir, "stubs", "Commands") + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
         /// <summary>
@@ -52,14 +29,14 @@ namespace Tests.GalreTix
         /// </summary>
         internal static string Setup(string appDetails, string appConf, params string[] settings)
         {
-            string install = NewFolder("agent");
+            string install = TestEnvironment.NewFolder("agent");
             string mon = install + "Monitoring/";
             foreach (string folder in new[] { "Apps", "bin/AppData", "bin/DBData", "bin/AppBin", "bin/WinCommunicationExtBin", "conf/scripts", "logs/Details" })
             {
                 Directory.CreateDirectory(mon + folder);
             }
-            File.Copy(Path.Combine(RepoDir, "stubs/AgentHelper/S247WinCommunincationExt.exe"), mon + "bin/WinCommunicationExtBin/S247WinCommunincationExt.exe");
-            File.Copy(Path.Combine(RepoDir, "stubs/WindowsBackup/GetWindowsBackup.ps1"), mon + "conf/scripts/GetWindowsBackup.ps1");
+            File.Copy(Path.Combine(TestEnvironment.RepoDir, "stubs/AgentHelper/S247WinCommunincationExt.exe"), mon + "bin/WinCommunicationExtBin/S247WinCommunincationExt.exe");
+            File.Copy(Path.Combine(TestEnvironment.RepoDir, "stubs/WindowsBackup/GetWindowsBackup.ps1"), mon + "conf/scripts/GetWindowsBackup.ps1");
             File.WriteAllText(mon + "Apps/APPDetails.txt", appDetails, Encoding.Unicode);
             File.WriteAllText(mon + "Apps/AppConfDetails.txt", appConf, Encoding.Unicode);
             using (RegistryKey agent = Registry.LocalMachine.CreateSubKey(Global.regKeyName_64))

@@ -25,7 +25,7 @@ namespace Tests.GalreTix
         /// </summary>
         static string WriteTenant()
         {
-            string sample = Path.Combine(AppAgent.RepoDir, "stubs/Office365/tenant.json");
+            string sample = Path.Combine(TestEnvironment.RepoDir, "stubs/Office365/tenant.json");
             Hashtable tenant = JSONFormatter.Instance.ToObject("{\"tenant\":\"t-1\",\"admin\":\"admin@t1.onmicrosoft.com\"," +
                 "\"services\":[{\"Id\":\"Exchange\",\"FeatureStatus\":[{\"FeatureName\":\"Mail\",\"FeatureDisplayName\":\"Mail flow\",\"FeatureServiceStatus\":\"Investigating\"}," +
                 "{\"FeatureName\":\"Cal\",\"FeatureDisplayName\":\"Calendar\",\"FeatureServiceStatus\":\"ServiceOperational\"}]}]," +
@@ -46,7 +46,7 @@ namespace Tests.GalreTix
         static string Setup(string keys)
         {
             string install = AppAgent.Setup("[" + AppAgent.App("OFFICE365", "OFFICE365", keys) + "]", "{}");
-            foreach (string script in Directory.GetFiles(Path.Combine(AppAgent.RepoDir, "stubs/Office365/scripts")))
+            foreach (string script in Directory.GetFiles(Path.Combine(TestEnvironment.RepoDir, "stubs/Office365/scripts")))
             {
                 File.Copy(script, install + "Monitoring/conf/scripts/" + Path.GetFileName(script));
             }
@@ -60,7 +60,7 @@ namespace Tests.GalreTix
         /// </summary>
         static Process StartServer(string tenantFile)
         {
-            Process server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppAgent.RepoDir, "stubs/Office365/server.py") + "\" \"" + tenantFile + "\"")
+            Process server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestEnvironment.RepoDir, "stubs/Office365/server.py") + "\" \"" + tenantFile + "\"")
             {
                 UseShellExecute = false, RedirectStandardOutput = true
             });

@@ -24,7 +24,7 @@ namespace Tests.GalreTix
         internal SqlStandIn(params string[] results)
         {
             Write(results);
-            ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(AppAgent.RepoDir, "stubs/SqlServer/tds_server.py") + "\" \"" + dataFile + "\"");
+            ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(TestEnvironment.RepoDir, "stubs/SqlServer/tds_server.py") + "\" \"" + dataFile + "\"");
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             process = Process.Start(start);

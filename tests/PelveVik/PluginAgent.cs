@@ -5,12 +5,6 @@ using Microsoft.Win32;
 using PelveVik;
 using PelveVik.Utils;
 
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method)]
-    sealed class ModuleInitializerAttribute : Attribute { }
-}
-
 namespace Tests.PelveVik
 {
     /// <summary>
@@ -20,47 +14,16 @@ namespace Tests.PelveVik
     static class PluginAgent
     {
         /// <summary>
-        /// Mono reads MONO_REGISTRY_PATH once, at the first registry use of the process: every
-        /// test run gets a registry of its own, unless one is given.
-        /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void PrivateRegistry()
-        {
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-            {
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder("registry"));
-            }
-        }
-
-        internal static string RepoDir
-        {
-            get
-            {
-                string dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(dir, "stubs", "Commands")))
-                {
-                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-                }
-                return dir;
-            }
-        }
-
-        internal static string NewFolder(string name)
-        {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelvevik-" + name + "-" + Guid.NewGuid().ToString("N"))).FullName + "/";
-        }
-
-        /// <summary>
         /// Returns the install dir; the python.exe/powershell.exe stand-ins go on PATH.
         /// </summary>
         internal static string Setup(bool init = true)
         {
-            string commands = Path.Combine(RepoDir, "stubs", "Commands");
+            string commands = Path.Combine(TestEnvironment.RepoDir, "stubs", "Commands");
             if (!Environment.GetEnvironmentVariable("PATH").StartsWith(commands))
             {
                 Environment.SetEnvironmentVariable("PATH", commands + ":" + Environment.GetEnvironmentVariable("PATH"));
             }
-            string install = NewFolder("agent");
+            string install = TestEnvironment.NewFolder("agent");
             foreach (string folder in new[] { "Plugins", "bin/PluginRegister", "bin/PluginData", "bin/Pluginbin/x64", "conf/script-output", "logs/Details" })
             {
                 Directory.CreateDirectory(install + "monitoring/" + folder);

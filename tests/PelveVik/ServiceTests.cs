@@ -15,7 +15,7 @@ namespace Tests.PelveVik
         {
             string install = PluginAgent.Setup(false);
             string values = System.Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") + "/LocalMachine/software/wow6432node/welrerel/evsavowindowsagent/values.xml";
-            string exe = Path.Combine(PluginAgent.RepoDir, "006_PelveVik", "bin", "Debug", "net48", "PelveVik.exe");
+            string exe = Path.Combine(TestEnvironment.RepoDir, "006_PelveVik", "bin", "Debug", "net48", "PelveVik.exe");
             Process service = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + install + "PelveVik.lock " + exe) { UseShellExecute = false });
             try
             {
