@@ -92,8 +92,18 @@ namespace PelveVik
             {
                 string dirName = Path.GetFileName(dir);
                 string pluginFile = GetPluginFile(dirName);
-                if (dirName.Equals("PluginDetails") || dirName.Equals("PluginsReference") || pluginFile == null)
+                if (dirName.Equals("PluginDetails") || dirName.Equals("PluginsReference"))
                 {
+                    continue;
+                }
+                if (pluginFile == null)
+                {
+                    // Recorded with its error, so the folder counts as known and the agent sees why.
+                    lock (Util.detailsLock)
+                    {
+                        Util.AddPluginDetails(dirName, dirName, "No plugin script found in " + dirName, true);
+                        Util.WriteToPluginDetails(true);
+                    }
                     continue;
                 }
                 Util.ReadConfFile(dirName, Global.pluginfileDir + dirName + "\\" + dirName);
@@ -194,6 +204,11 @@ namespace PelveVik
                 }
                 Hashtable instances = Global.pluginConfig[dirName] as Hashtable;
                 Hashtable instanceData = instances == null ? null : instances[instance] as Hashtable;
+                if (instanceData == null && !instance.Equals(dirName))
+                {
+                    Global.log.PrintText("DataCollection CollectPlugin :: " + displayName + " is no longer in its config");
+                    return;
+                }
                 string output = PluginUtil.RunPlugin(task.pluginPath, instanceData, instance, GetTimeout(displayName), IsAgentPython(dirName));
                 Hashtable result = JSONFormatter.Instance.ToObject(output) as Hashtable;
                 if (result != null)

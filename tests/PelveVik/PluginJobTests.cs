@@ -74,7 +74,14 @@ namespace Tests.PelveVik
         {
             PluginAgent.Setup();
             PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n");
-            Util.ReadConfFile("pyplug", Global.pluginfileDir + "pyplug\\pyplug");
+            DataCollection collection = new DataCollection();
+            collection.RegisterPlugins();
+            foreach (string instance in new[] { "db1", "db2" })
+            {
+                Util.SetPlugiDetailsElement("pyplug-" + instance, "pluginkey", "key" + instance);
+                Util.SetPlugiDetailsElement("pyplug-" + instance, "status", "0");
+            }
+            Util.ReschedulePlugin();
             string request = Global.agentInstallDir + "monitoring/conf/pluginconf/delete.json";
             Directory.CreateDirectory(Path.GetDirectoryName(request));
             File.WriteAllText(request, "{\"REQUEST_TYPE\":\"DELETE_PLUGIN\",\"PLUGIN_NAME\":\"pyplug\",\"INSTANCE_NAME\":\"db2\"}");
@@ -92,6 +99,31 @@ namespace Tests.PelveVik
             string cfg = File.ReadAllText(Global.pluginfileDir + "pyplug/pyplug.cfg");
             Assert.Contains("[db1]", cfg);
             Assert.DoesNotContain("[db2]", cfg);
+            // the deleted instance is no longer run, the other one goes on
+            collection.CollectData(Global.pluginScheduler.timeSleep);
+            Assert.Single(Directory.GetFiles(Global.pluginDataDir, "Plugin_keydb1_*"));
+            Assert.Empty(Directory.GetFiles(Global.pluginDataDir, "Plugin_keydb2_*"));
+        }
+
+        [Fact]
+        public void FolderWithoutScriptIsRecordedWithItsErrorAndNoLongerAsksForRegistration()
+        {
+            PluginAgent.Setup();
+            PluginAgent.AddPlugin("shplug", ".bat", ShellPlugin);
+            Directory.CreateDirectory(Global.pluginfileDir + "empty");
+            File.WriteAllText(Global.pluginfileDir + "empty/notes.txt", "no script yet");
+
+            new DataCollection().RegisterPlugins();
+
+            Hashtable details = JSONAdaptor.JSONFormatter.Instance.ToObject(PluginAgent.ReadUnicode(Global.pluginDetailsPath)) as Hashtable;
+            Assert.Contains("empty", (details["empty"] as Hashtable)["error_msg"] as string);
+            // the first checks after a start see the changed folders; then no round is asked for
+            bool asks = true;
+            for (int i = 0; i < 3 && asks; i++)
+            {
+                asks = Util.CheckPluginForRegister();
+            }
+            Assert.False(asks);
         }
     }
 }
