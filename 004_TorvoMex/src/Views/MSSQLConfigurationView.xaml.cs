@@ -13,9 +13,8 @@ namespace TorvoMex.Views
     public partial class MSSQLConfigurationView : UserControl
     {
         /// <summary>
-        /// Built on the first GetInputData call and reused afterwards. Later calls overwrite only
-        /// auth, credentials, name and network name, so host, port and IsDiscovered keep their
-        /// first values.
+        /// Built on the first GetInputData call and reused afterwards. Later calls overwrite its
+        /// fields from the form and the selected instance.
         /// </summary>
         private MonitorInstanceModel newInstanceData;
         public MSSQLConfigurationView()
@@ -257,9 +256,11 @@ namespace TorvoMex.Views
                     newInstanceData.Password = password;
                     newInstanceData.Name = instanceName;
                     newInstanceData.NetworkName = networkName;
-                    
+                    newInstanceData.Host = dataContext.SelectedInstance.Host;
+                    newInstanceData.Port = dataContext.SelectedInstance.Port;
+                    newInstanceData.IsDiscovered = dataContext.SelectedInstance.IsDiscovered;
                 }
-                // Refreshed on every call, unlike host and port.
+                // Refreshed on every call.
                 newInstanceData.IsPassiveNode = dataContext.SelectedInstance.IsPassiveNode;
                 MainWindow.PrintText("MSSQLConfigurationView :: GetInputData :: Instance Name - " + instanceName + " : Network Name - " + networkName);
             }
