@@ -17,7 +17,11 @@ namespace Examples
             var config = new PerfMonServiceConfig(metricsFile, null);
             IPerformanceMonitorService service = PerfMonServiceFactory.GetService("PerfMon");
             Console.WriteLine("Start: " + service.Start(config));
-            service.RecordData();
+            if (!service.RecordData())
+            {
+                Console.WriteLine("Nothing recorded: the metrics file could not be read (see Errors.log beside the program)");
+                return;
+            }
             Console.WriteLine(service.Export());
             Console.WriteLine("CPU: " + service.QueryData("Total", "Processor", "Processor", "CPU"));
             service.Stop();

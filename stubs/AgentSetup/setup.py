@@ -28,7 +28,7 @@ AGENT_KEY = r"SOFTWARE\Wow6432Node\WelreRel\EvsavoWindowsAgent"
 REGISTRY = {
     "": {
         "AgentInstallDir": "{install}",
-        "AgentLogLevel": "1",           # 3 or more writes the debug lines
+        "AgentLogLevel": "1",           # 3 or more writes the plugin service's debug lines, 4 008's
     },
     "Monitoring": {
         "MonitoringAgentKey": "{agentkey}",
