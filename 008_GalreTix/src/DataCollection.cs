@@ -22,7 +22,7 @@ namespace GalreTix
         private readonly Dictionary<string, IAPPMonitor> apps = new Dictionary<string, IAPPMonitor>();
         private readonly List<string> failedApps = new List<string>();
         private readonly Dictionary<string, DateTime> lastPollTime = new Dictionary<string, DateTime>();
-        private readonly Dictionary<string, DateTime> fileTimes = new Dictionary<string, DateTime>();
+        private static readonly Dictionary<string, DateTime> fileTimes = new Dictionary<string, DateTime>();
         private readonly ManualResetEvent stopEvent = new ManualResetEvent(false);
 
         /// <summary>
@@ -80,11 +80,13 @@ namespace GalreTix
         }
 
         /// <summary>
-        /// (Re)reads each of the three files when it is new or was written since the last read.
+        /// (Re)reads each of the three files when it is new or was written since the last read; a
+        /// changed app details file inits the running apps again, so they take its elements.
         /// </summary>
         private void LoadConfiguration()
         {
-            if (IsChanged(Global.appDetailsFilePath))
+            bool appsChanged = IsChanged(Global.appDetailsFilePath);
+            if (appsChanged)
             {
                 configJSONObj = ReadJSONFile(Global.appDetailsFilePath) as ArrayList;
                 failedApps.Clear();
@@ -98,15 +100,30 @@ namespace GalreTix
             {
                 Global.DatabaseKeys = ReadJSONFile(Global.databasesFilePath) as Hashtable;
             }
+            if (appsChanged)
+            {
+                foreach (string appName in new List<string>(apps.Keys))
+                {
+                    if (!apps[appName].Init())
+                    {
+                        apps.Remove(appName);
+                        failedApps.Add(appName);
+                        Global.log.PrintText("DataCollection :: " + appName + " Init failed", Global.NORMAL_LEVEL);
+                    }
+                }
+            }
         }
 
-        private bool IsChanged(string path)
+        private static bool IsChanged(string path)
         {
-            DateTime lastRead;
-            DateTime writeTime = File.Exists(path) ? File.GetLastWriteTime(path) : DateTime.MinValue;
-            bool changed = writeTime != DateTime.MinValue && (!fileTimes.TryGetValue(path, out lastRead) || lastRead != writeTime);
-            fileTimes[path] = writeTime;
-            return changed;
+            lock (configLock)
+            {
+                DateTime lastRead;
+                DateTime writeTime = File.Exists(path) ? File.GetLastWriteTime(path) : DateTime.MinValue;
+                bool changed = writeTime != DateTime.MinValue && (!fileTimes.TryGetValue(path, out lastRead) || lastRead != writeTime);
+                fileTimes[path] = writeTime;
+                return changed;
+            }
         }
 
         private static object ReadJSONFile(string path)
@@ -229,6 +246,7 @@ namespace GalreTix
                 try
                 {
                     File.WriteAllText(Global.appDetailsFilePath, JSONAdaptor.JSONFormatter.Instance.ToJSON(configJSONObj), Encoding.Unicode);
+                    IsChanged(Global.appDetailsFilePath); // the service's own write is no change
                 }
                 catch (Exception e)
                 {
