@@ -134,11 +134,12 @@ namespace Tests.GalreTix
             string appData = Setup(",\"USERNAME\":\"admin@t1.onmicrosoft.com\",\"PASS\":\"\"");
             IAPPMonitor app = new Office365();
             Assert.True(app.Init());
+            // the driver polls a new app right after Init, while the start-up report runs
+            app.CollectData();
             for (int i = 0; i < 120 && AppAgent.DataFiles(appData, "OFFICE365_ONETIME_").Length == 0; i++)
             {
                 Thread.Sleep(500);
             }
-            app.CollectData();
 
             Hashtable[] files = AppAgent.DataFiles(appData, "OFFICE365_");
             Assert.Equal(true, files[0]["discovery"]);

@@ -1105,8 +1105,7 @@ namespace GalreTix.Model
                 if (ret)
                 {
                     spourl = GetSharepointUrl();
-                    // This thread uses the same scriptProcess object as the collection cycle. If a
-                    // cycle runs while the report is still going, the two share one Process.
+                    // The report runs its scripts in a Process of its own, beside the collection cycle.
                     Thread t2 = new Thread(new ThreadStart(RunAndWriteReport));
                     t2.Start();
                 }
@@ -1291,6 +1290,7 @@ namespace GalreTix.Model
                     // argument, so the Out-File target survives install paths that contain spaces.
                     String cmdArgs = reportScript + " -startDate " + startDate + " -endDate " + endDate + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password)+" | out-file \"\""+ Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"+"\"\"";
 
+                    Process scriptProcess = new Process();
                     scriptProcess.StartInfo.FileName = "Powershell.exe";
                     scriptProcess.StartInfo.Arguments = "-NoLogo \"" + cmdArgs + "\"";
                     scriptProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1345,7 +1345,7 @@ namespace GalreTix.Model
                         }
 
                         scriptProcess.StandardError.Close();
-                        this.scriptProcess.StandardError.Dispose();
+                        scriptProcess.StandardError.Dispose();
                         scriptProcess.Close();
 
                         if(errData.Length==0 && l>0)
