@@ -88,17 +88,17 @@ namespace GalreTix
             bool appsChanged = IsChanged(Global.appDetailsFilePath);
             if (appsChanged)
             {
-                configJSONObj = ReadJSONFile(Global.appDetailsFilePath) as ArrayList;
+                configJSONObj = Util.ReadJSONFile(Global.appDetailsFilePath) as ArrayList;
                 failedApps.Clear();
                 Global.log.PrintText("DataCollection :: app details loaded - " + (configJSONObj == null ? 0 : configJSONObj.Count) + " apps", Global.NORMAL_LEVEL);
             }
             if (Global.AppConfiguration == null || IsChanged(Global.appConfigFilePath))
             {
-                Global.AppConfiguration = ReadJSONFile(Global.appConfigFilePath) as Hashtable;
+                Global.AppConfiguration = Util.ReadJSONFile(Global.appConfigFilePath) as Hashtable;
             }
             if (Global.DatabaseKeys == null || IsChanged(Global.databasesFilePath))
             {
-                Global.DatabaseKeys = ReadJSONFile(Global.databasesFilePath) as Hashtable;
+                Global.DatabaseKeys = Util.ReadJSONFile(Global.databasesFilePath) as Hashtable;
             }
             if (appsChanged)
             {
@@ -124,22 +124,6 @@ namespace GalreTix
                 fileTimes[path] = writeTime;
                 return changed;
             }
-        }
-
-        private static object ReadJSONFile(string path)
-        {
-            try
-            {
-                if (File.Exists(path))
-                {
-                    return JSONAdaptor.JSONFormatter.Instance.ToObject(File.ReadAllText(path, Encoding.Unicode));
-                }
-            }
-            catch (Exception e)
-            {
-                Global.log.PrintText("DataCollection :: ReadJSONFile :: " + path + " :: Exception - " + e.Message, Global.NORMAL_LEVEL);
-            }
-            return null;
         }
 
         /// <summary>

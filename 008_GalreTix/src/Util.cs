@@ -188,17 +188,24 @@ namespace GalreTix
         /// </summary>
         internal static Hashtable ReadConfigFile(string fileName)
         {
+            return ReadJSONFile(Global.binAppDir + fileName) as Hashtable;
+        }
+
+        /// <summary>
+        /// A UTF-16 JSON file as JSONFormatter gives it, or null when missing or invalid.
+        /// </summary>
+        internal static object ReadJSONFile(string path)
+        {
             try
             {
-                string path = Global.binAppDir + fileName;
                 if (File.Exists(path))
                 {
-                    return JSONFormatter.Instance.ToObject(File.ReadAllText(path, Encoding.Unicode)) as Hashtable;
+                    return JSONFormatter.Instance.ToObject(File.ReadAllText(path, Encoding.Unicode));
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Util :: ReadConfigFile :: " + fileName + " :: Exception - " + e.Message, Global.NORMAL_LEVEL);
+                Global.log.PrintText("Util :: ReadJSONFile :: " + path + " :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
