@@ -116,9 +116,8 @@ namespace GalreTix {
 				appConfigFilePath = agentInstallDir +  @"\Monitoring\Apps\AppConfDetails.txt";
 				scheduleTaskConfigFilePath = agentInstallDir + @"\Monitoring\Apps\ScheduledTaskConfig.txt";
 				// CodeBase is a URI ("file:///C:/dir/x.exe", under Mono "file:///dir/x.exe"); its local
-				// path gives the folder, and the prefix cut below no longer applies.
+				// path gives the folder.
 				appExecutableDirectory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + @"\";
-				appExecutableDirectory=(appExecutableDirectory.StartsWith(@"file:\")?appExecutableDirectory.Substring(@"file:\".Length):appExecutableDirectory);
 				appMonitorDetailsPath = appExecutableDirectory + @"AppMonitorDetails.txt";
 				scriptDir = agentInstallDir + @"Monitoring\conf\scripts\";
 				adSamInfoFilePath = agentInstallDir +  @"\Monitoring\bin\AppBin\ADSamInfo.txt";
