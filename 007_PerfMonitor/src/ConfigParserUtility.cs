@@ -209,10 +209,12 @@ namespace PerfMonitor
                         continue;
                     }
                     string categoryDisplayName = GetAttributeValue(monAppCatNode, "DisplayName");
-                    // Convert.ToBoolean throws on anything other than "true" or "false" in any
-                    // case, including a missing attribute's empty string. This aborts the whole
-                    // parse.
-                    bool hasInstances = Convert.ToBoolean(GetAttributeValue(monAppCatNode, "HasInstances"));
+                    // A missing HasInstances, or any value but "true" or "false", means no instances.
+                    bool hasInstances;
+                    if (!bool.TryParse(GetAttributeValue(monAppCatNode, "HasInstances"), out hasInstances))
+                    {
+                        hasInstances = false;
+                    }
                     string linkCategory = GetAttributeValue(monAppCatNode, "LinkCategory");
 
                     PerformanceGroupCategory category = new PerformanceGroupCategory(groupName, categoryName, categoryDisplayName, 

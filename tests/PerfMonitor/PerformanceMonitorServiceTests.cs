@@ -87,7 +87,7 @@ namespace Tests.PerfMonitor
             var json = Collect(Metrics("ShowNode='false'", Cpu + @"<Group Name='Self'>
   <Category Name='Process' DisplayName='Proc' HasInstances='true'><Instances><Instance Pattern='^" + pid + @"/' /></Instances>
     <Counter Name='Working Set' DisplayName='WS' Factor='1048576' Type='float' /><Counter Name='Thread Count' DisplayName='Threads' /></Category>
-  <Category Name='Mono Memory' HasInstances='false'><Counter Name='Total Physical Memory' DisplayName='Phys' Type='long' /></Category></Group>"));
+  <Category Name='Mono Memory'><Counter Name='Total Physical Memory' DisplayName='Phys' Type='long' /></Category></Group>"));
 
             double cpu = (double)At(json, "Processor", "Total", "Processor", "CPU");
             Assert.InRange(cpu, 0, 100);
