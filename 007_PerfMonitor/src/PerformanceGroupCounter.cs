@@ -20,6 +20,8 @@ namespace PerfMonitor
         private PerformanceCounterCategory category;
         private PerformanceCounter globalCounter;
         private Dictionary<string, PerformanceCounter> instanceMetrics;
+        // counters read at least once: a later read covers the time since the previous one
+        private HashSet<PerformanceCounter> sampledCounters = new HashSet<PerformanceCounter>();
 
         // aggregation masking for global and instance counter, it can be regex
         protected string globalInstancePattern;
@@ -275,6 +277,7 @@ namespace PerfMonitor
         {
             if (this.globalCounter != null)
             {
+                this.sampledCounters.Remove(this.globalCounter);
                 this.globalCounter.Close();
                 this.globalCounter = null;
             }
@@ -288,6 +291,7 @@ namespace PerfMonitor
                 {
                     if (instanceCounter.Value != null)
                     {
+                        this.sampledCounters.Remove(instanceCounter.Value);
                         instanceCounter.Value.Close();
                     }
                 }
@@ -316,23 +320,26 @@ namespace PerfMonitor
                     else
                     {
                         // The first NextValue on a new counter is usually 0 for rate counters,
-                        // which is why some types read again.
+                        // which is why a counter's first read reads again.
                         value = counter.NextValue();
-                        switch (counter.CounterType)
+                        if (sampledCounters.Add(counter))
                         {
-                            case PerformanceCounterType.Timer100Ns:
-                            case PerformanceCounterType.Timer100NsInverse:
-                                // The call to NextSample() shouldn't be made within 50 milliseconds of a prior call. 
-                                // This adds a 50-millisecond delay after calling NextSample() the first time
-                                Thread.Sleep(50);
-                                value = counter.NextValue();
-                                break;
-                            case PerformanceCounterType.ElapsedTime:
-                                value = counter.NextValue();
-                                break;
-                            default:
-                                value = counter.NextValue();
-                                break;
+                            switch (counter.CounterType)
+                            {
+                                case PerformanceCounterType.Timer100Ns:
+                                case PerformanceCounterType.Timer100NsInverse:
+                                    // The call to NextSample() shouldn't be made within 50 milliseconds of a prior call. 
+                                    // This adds a 50-millisecond delay after calling NextSample() the first time
+                                    Thread.Sleep(50);
+                                    value = counter.NextValue();
+                                    break;
+                                case PerformanceCounterType.ElapsedTime:
+                                    value = counter.NextValue();
+                                    break;
+                                default:
+                                    value = counter.NextValue();
+                                    break;
+                            }
                         }
                     }
 

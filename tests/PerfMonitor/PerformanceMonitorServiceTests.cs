@@ -87,6 +87,8 @@ namespace Tests.PerfMonitor
             var json = Collect(Metrics("ShowNode='false'", Cpu + @"<Group Name='Self'>
   <Category Name='Process' DisplayName='Proc' HasInstances='true'><Instances><Instance Pattern='^" + pid + @"/' /></Instances>
     <Counter Name='Working Set' DisplayName='WS' Factor='1048576' Type='float' /><Counter Name='Thread Count' DisplayName='Threads' /></Category>
+  <Category Name='.NET CLR Exceptions' DisplayName='Exc' HasInstances='true'><Instances><Instance Pattern='^" + pid + @"/' /></Instances>
+    <Counter Name='# of Exceps Thrown/Sec' DisplayName='Thrown' /></Category>
   <Category Name='Mono Memory'><Counter Name='Total Physical Memory' DisplayName='Phys' Type='long' /></Category></Group>"));
 
             double cpu = (double)At(json, "Processor", "Total", "Processor", "CPU");
@@ -97,6 +99,12 @@ namespace Tests.PerfMonitor
             Assert.True((double)At(self, instance, "Proc", "Threads") >= 1);
             Assert.True((double)At(self, "Total", "Mono Memory", "Phys") > 0);
             Assert.Null(json["Err"]);
+
+            // the next poll's rate covers the time since this one
+            service.ResetData();
+            for (int i = 0; i < 20; i++) try { throw new InvalidOperationException(); } catch (InvalidOperationException) { }
+            Assert.True(service.RecordData());
+            Assert.True((double)At(Json(service.Export()), "Self", instance, "Exc", "Thrown") > 0);
         }
 
         [Fact]
