@@ -228,8 +228,8 @@ namespace PerfMonitor
                     List<string> categoryInstanceNames = GetCategoryInstanceNames(categoryName);
                     List<string> counterInstancesNames = new List<string>();
 
-                    // Only the last Instance element's Pattern and MaxCount carry over to the
-                    // counters below. Earlier ones only affect their own Set calls.
+                    // Only the last pattern Instance element's Pattern and MaxCount carry over to
+                    // the counters below. Earlier ones only affect their own Set calls.
                     if (hasInstances)
                     {
                         XmlNode xmlInstances = monAppCatNode.SelectSingleNode("Instances");
@@ -248,19 +248,18 @@ namespace PerfMonitor
                                 // A missing Enabled attribute means enabled. Any value other than
                                 // "true" in any casing disables it.
                                 if (string.IsNullOrEmpty(strUseCounter)) strUseCounter = true.ToString();
-                                if (!int.TryParse(strMaxCounter, out maxInstance)) maxInstance = metricManager.MaxInstances;
 
                                 // Each Instance is either a named global counter or a
                                 // pattern-based instance set, chosen by Type == "Global".
                                 bool bUseCounter = string.Equals(strUseCounter, true.ToString(), StringComparison.OrdinalIgnoreCase); 
-
-                                counterInstancesNames = FilterInstances(categoryInstanceNames, strCounterFilter);
 
                                 if(instanceType == "Global")
                                 {
                                     category.SetGlobalCounter(instanceName, bUseCounter);
                                 } else
                                 {
+                                    if (!int.TryParse(strMaxCounter, out maxInstance)) maxInstance = metricManager.MaxInstances;
+                                    counterInstancesNames = FilterInstances(categoryInstanceNames, strCounterFilter);
                                     category.SetInstanceCounters(strCounterFilter, bUseCounter, maxInstance);
                                 }
                             }

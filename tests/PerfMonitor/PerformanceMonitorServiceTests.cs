@@ -85,7 +85,7 @@ namespace Tests.PerfMonitor
         {
             int pid = Process.GetCurrentProcess().Id;
             var json = Collect(Metrics("ShowNode='false'", Cpu + @"<Group Name='Self'>
-  <Category Name='Process' DisplayName='Proc' HasInstances='true'><Instances><Instance Pattern='^" + pid + @"/' /></Instances>
+  <Category Name='Process' DisplayName='Proc' HasInstances='true'><Instances><Instance Pattern='^" + pid + @"/' /><Instance Type='Global' Name='_Total' Enabled='false' /></Instances>
     <Counter Name='Working Set' DisplayName='WS' Factor='1048576' Type='float' /><Counter Name='Thread Count' DisplayName='Threads' /></Category>
   <Category Name='.NET CLR Exceptions' DisplayName='Exc' HasInstances='true'><Instances><Instance Pattern='^" + pid + @"/' /></Instances>
     <Counter Name='# of Exceps Thrown/Sec' DisplayName='Thrown' /></Category>
@@ -98,6 +98,7 @@ namespace Tests.PerfMonitor
             Assert.InRange((double)At(self, instance, "Proc", "WS"), 1, 100000);
             Assert.True((double)At(self, instance, "Proc", "Threads") >= 1);
             Assert.True((double)At(self, "Total", "Mono Memory", "Phys") > 0);
+            Assert.Equal(2, self.Count);
             Assert.Null(json["Err"]);
 
             // the next poll's rate covers the time since this one
