@@ -552,6 +552,10 @@ namespace PerfMonitor
                             IEnumerable newKeyValue = keyValue as IEnumerable;
                             resultDictionary[key] = MergeEnumerables(origKeyValue, newKeyValue);
                         }
+                        else
+                        {
+                            resultDictionary[key] = keyValue;
+                        }
                     }
                     else
                     {
