@@ -210,11 +210,7 @@ namespace PerfMonitor
                     }
                     string categoryDisplayName = GetAttributeValue(monAppCatNode, "DisplayName");
                     // A missing HasInstances, or any value but "true" or "false", means no instances.
-                    bool hasInstances;
-                    if (!bool.TryParse(GetAttributeValue(monAppCatNode, "HasInstances"), out hasInstances))
-                    {
-                        hasInstances = false;
-                    }
+                    bool.TryParse(GetAttributeValue(monAppCatNode, "HasInstances"), out bool hasInstances);
                     string linkCategory = GetAttributeValue(monAppCatNode, "LinkCategory");
 
                     PerformanceGroupCategory category = new PerformanceGroupCategory(groupName, categoryName, categoryDisplayName, 
