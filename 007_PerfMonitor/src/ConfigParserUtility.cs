@@ -209,10 +209,8 @@ namespace PerfMonitor
                         continue;
                     }
                     string categoryDisplayName = GetAttributeValue(monAppCatNode, "DisplayName");
-                    // Convert.ToBoolean throws on anything other than "true" or "false" in any
-                    // case, including a missing attribute's empty string. This aborts the whole
-                    // parse.
-                    bool hasInstances = Convert.ToBoolean(GetAttributeValue(monAppCatNode, "HasInstances"));
+                    // A missing HasInstances, or any value but "true" or "false", means no instances.
+                    bool.TryParse(GetAttributeValue(monAppCatNode, "HasInstances"), out bool hasInstances);
                     string linkCategory = GetAttributeValue(monAppCatNode, "LinkCategory");
 
                     PerformanceGroupCategory category = new PerformanceGroupCategory(groupName, categoryName, categoryDisplayName, 
@@ -226,8 +224,8 @@ namespace PerfMonitor
                     List<string> categoryInstanceNames = GetCategoryInstanceNames(categoryName);
                     List<string> counterInstancesNames = new List<string>();
 
-                    // Only the last Instance element's Pattern and MaxCount carry over to the
-                    // counters below. Earlier ones only affect their own Set calls.
+                    // Only the last pattern Instance element's Pattern and MaxCount carry over to
+                    // the counters below. Earlier ones only affect their own Set calls.
                     if (hasInstances)
                     {
                         XmlNode xmlInstances = monAppCatNode.SelectSingleNode("Instances");
@@ -246,19 +244,18 @@ namespace PerfMonitor
                                 // A missing Enabled attribute means enabled. Any value other than
                                 // "true" in any casing disables it.
                                 if (string.IsNullOrEmpty(strUseCounter)) strUseCounter = true.ToString();
-                                if (!int.TryParse(strMaxCounter, out maxInstance)) maxInstance = metricManager.MaxInstances;
 
                                 // Each Instance is either a named global counter or a
                                 // pattern-based instance set, chosen by Type == "Global".
                                 bool bUseCounter = string.Equals(strUseCounter, true.ToString(), StringComparison.OrdinalIgnoreCase); 
-
-                                counterInstancesNames = FilterInstances(categoryInstanceNames, strCounterFilter);
 
                                 if(instanceType == "Global")
                                 {
                                     category.SetGlobalCounter(instanceName, bUseCounter);
                                 } else
                                 {
+                                    if (!int.TryParse(strMaxCounter, out maxInstance)) maxInstance = metricManager.MaxInstances;
+                                    counterInstancesNames = FilterInstances(categoryInstanceNames, strCounterFilter);
                                     category.SetInstanceCounters(strCounterFilter, bUseCounter, maxInstance);
                                 }
                             }
@@ -550,6 +547,10 @@ namespace PerfMonitor
                             IEnumerable origKeyValue = resultDictionary[key] as IEnumerable;
                             IEnumerable newKeyValue = keyValue as IEnumerable;
                             resultDictionary[key] = MergeEnumerables(origKeyValue, newKeyValue);
+                        }
+                        else
+                        {
+                            resultDictionary[key] = keyValue;
                         }
                     }
                     else
