@@ -14,6 +14,7 @@ namespace AutoUpdate
     {
         protected readonly IAutoUpdateView view;
         protected string installFolder = string.Empty;
+        protected RemoteCertificateValidationCallback certificateValidation;
 
         public UpdateApplicationController(IAutoUpdateView view)
         {
@@ -47,7 +48,7 @@ namespace AutoUpdate
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                var wc = new WebClient();
+                var wc = new UpdateWebClient { CertificateValidation = certificateValidation };
 
                 wc.DownloadProgressChanged += wc_DownloadProgressChanged;
                 wc.DownloadFileCompleted += wc_DownloadFileCompleted;
@@ -133,6 +134,23 @@ namespace AutoUpdate
             if (RollbackFailed != null)
             {
                 this.RollbackFailed(this, e);
+            }
+        }
+
+        /// <summary>
+        /// Checks the server certificate of its own requests only, with the controller's check.
+        /// </summary>
+        private class UpdateWebClient : WebClient
+        {
+            public RemoteCertificateValidationCallback CertificateValidation;
+
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                var request = base.GetWebRequest(address);
+                var httpRequest = request as HttpWebRequest;
+                if (httpRequest != null)
+                    httpRequest.ServerCertificateValidationCallback = CertificateValidation;
+                return request;
             }
         }
     }

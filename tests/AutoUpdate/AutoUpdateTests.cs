@@ -43,10 +43,12 @@ namespace Tests.AutoUpdate
             using (var server = new LocalServer())
             {
                 string file = Path.Combine(folder, "agent.zip");
-                Start(new AutoUpdateConfig(server.Url + "agent.zip", "2.0", file)).DownloadNewVersion();
+                Start(new AutoUpdateConfig(server.Url + "agent.zip", "2.0", file) { IsDebugEnvironment = true }).DownloadNewVersion();
                 Assert.True(downloaded.WaitOne(30000));
                 Assert.Equal("DownloadSuccess", events.Last());
                 Assert.Equal(LocalServer.Package, File.ReadAllBytes(file));
+                // the debug environment's certificate check stays with the update's own requests
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
 
                 events.Clear();
                 downloaded.Reset();
@@ -66,9 +68,11 @@ namespace Tests.AutoUpdate
                 var config = new MsiAutoUpdateConfig(server.Url + "missing.msi", "2.0", file, "", "", server.Url + "agent.msi");
                 config.Method = "POST";
                 config.Data = "{\"version\":\"2.0\"}";
+                config.IsDebugEnvironment = true;
                 Start(config).DownloadNewVersion();
 
                 Assert.Equal(new[] { "DownloadSuccess" }, events);
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
                 Assert.Equal(LocalServer.Package, File.ReadAllBytes(file));
                 Assert.Equal(new[] { "POST /missing.msi application/json {\"version\":\"2.0\"}", "POST /agent.msi application/json {\"version\":\"2.0\"}" }, server.Requests);
             }

@@ -84,6 +84,10 @@ namespace AutoUpdate.Msi
             var request = (HttpWebRequest)HttpWebRequest.Create(uri);
             request.ContentType = "application/octet-stream";
             request.Method = view.Config.Method;
+            request.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) =>
+            {
+                return view.Config.IsDebugEnvironment || sslPolicyErrors == SslPolicyErrors.None;
+            };
 
             if (!string.IsNullOrEmpty(view.Config.Data))
             {
@@ -95,11 +99,6 @@ namespace AutoUpdate.Msi
                 requestStream.Write(bytes, 0, bytes.Length);
                 requestStream.Close();
             }
-
-            ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) =>
-            {
-                return view.Config.IsDebugEnvironment || sslPolicyErrors == SslPolicyErrors.None;
-            };
 
             var response = (HttpWebResponse)request.GetResponse();
 

@@ -11,7 +11,7 @@ namespace AutoUpdate.Zip
 
         public override void DownloadNewVersion()
         {
-            ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) =>
+            certificateValidation = (s, certificate, chain, sslPolicyErrors) =>
             {
                 return view.Config.IsDebugEnvironment || sslPolicyErrors == SslPolicyErrors.None;
             };
