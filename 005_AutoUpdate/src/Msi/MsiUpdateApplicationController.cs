@@ -134,7 +134,7 @@ namespace AutoUpdate.Msi
                             productStatePath = winInstObj.ProductInfo[config.ProductCode, UpdateConstants.PRODUCTINFO_LOCALPACKAGE]; // This will give local msi path from where product has been installed
 
                             // eg: if the Msi file name is Moon_2.0.1.246.msi then the backup msi should be Moon_2.0.1.246.backup.msi.
-                            backupMsi = view.Config.FileName.Replace("msi", UpdateConstants.BACKUP);
+                            backupMsi = Path.ChangeExtension(view.Config.FileName, UpdateConstants.BACKUP);
 
                             File.Copy(productStatePath, backupMsi, true); //Copy the previous version msi to backupMsi
                             ret = ExecuteMsiCommand(UpdateConstants.MSIEXEC_UNINSTALL, config.ProductCode, config.CommandLineParameters);
