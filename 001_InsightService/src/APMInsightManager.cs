@@ -400,7 +400,7 @@ namespace InsightService
 
                     foreach (string key in appObj.Keys)
                     {
-                        this.appFilterDict[key] = Convert.ToString(appObj[key]);
+                        this.appFilterDict[key.ToLower()] = Convert.ToString(appObj[key]);
                     }
                 }
             }

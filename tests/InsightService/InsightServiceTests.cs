@@ -58,7 +58,7 @@ namespace Tests.InsightService
         }
 
         [Theory]
-        [InlineData(true, "{\"default web site/shop\":\"Shop\"}", "Default Web Site|/shop|Shop|C")]
+        [InlineData(true, "{\"Default Web Site/shop\":\"Shop\"}", "Default Web Site|/shop|Shop|C")]
         [InlineData(false, null, "Default Web Site|/|Agent|R,Default Web Site|/shop|Agent|R")]
         [InlineData(false, "{\"default web site/\":\"Shop\"}", "Default Web Site|/|Agent|R")]
         public void AppFilterAndMonitorModeChooseTheMonitor(bool multiMonitor, string appFilter, string expected)
