@@ -60,11 +60,11 @@ namespace InsightService
         }
 
         /// <summary>
-        /// Clear is not called here, so calling this twice without Clear adds the same apps and
-        /// monitors again.
+        /// Clears what an earlier call gathered, so each call holds the apps and monitors once.
         /// </summary>
         public void Initialize()
         {
+            Clear();
             UpdateAPMStatus();
             if (IsAPMInsightInstalled)
             {

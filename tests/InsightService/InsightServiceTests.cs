@@ -49,6 +49,7 @@ namespace Tests.InsightService
             IAPMInsightService service = new APMInsightService();
             service.Start();
             service.Record();
+            service.Record();   // records again, in place of the first
             string json = service.Export();
             service.Stop();
 
