@@ -264,9 +264,8 @@ namespace WebServerManager
                 // Drops entries with no pending change first, so the count returned after commit
                 // covers only real changes.
                 changes.RemoveAll(p=>p == null || p.Change == Enumerations.ChangeType.None);
-                // Changes are always saved through a connection to the local server, whatever host
-                // name this instance was built with.
-                using (var iisManager = ServerManager.OpenRemote(LOCALHOST))
+                // Changes are saved through a connection to the host this instance was built with.
+                using (var iisManager = ServerManager.OpenRemote(hostName))
                 {
                     lock (sites)
                     {
@@ -283,8 +282,7 @@ namespace WebServerManager
                             }
                         }
                         // A single commit writes every site's edits together. If any step before
-                        // it throws, the catch below clears the pending list, so those changes are
-                        // lost and -1 is returned.
+                        // it throws, the pending list is kept, so a later Save can write it.
                         iisManager.CommitChanges();
                     }
 
@@ -296,7 +294,6 @@ namespace WebServerManager
             }
             catch (Exception e)
             {
-                changes.Clear();
                 LogException(e);
                 result = -1;
             }

@@ -102,6 +102,7 @@ namespace Tests.WebServerManager
         public void WithoutIISNothingLoadsAndRemoteHostsAreRefused()
         {
             Assert.Throws<InvalidOperationException>(() => new IISManager("otherhost").LoadIIS());
+            Assert.Throws<InvalidOperationException>(() => new IISManager("otherhost").Save());
             Environment.SetEnvironmentVariable(ServerManager.CONFIG_VARIABLE, null);
             Assert.False(IISManager.IsIISCompatible());
             Assert.False(new IISManager().LoadSites());
@@ -151,6 +152,10 @@ namespace Tests.WebServerManager
                 manager.ResetConfigurationValue("theme", IISManager.APPSETTINGS, app, site);
                 manager.RemoveConfiguration("currency", IISManager.APPSETTINGS, app, site);
                 Assert.Null(manager.QueryConfigurationValue("currency", IISManager.APPSETTINGS, app, site));
+                // a Save that cannot reach the configuration keeps the edits for the next one
+                Environment.SetEnvironmentVariable(ServerManager.CONFIG_VARIABLE, file + ".missing");
+                Assert.Throws<FileNotFoundException>(() => manager.Save());
+                Environment.SetEnvironmentVariable(ServerManager.CONFIG_VARIABLE, file);
                 Assert.Equal(1, manager.Save());
             }
             var left = XDocument.Load(file).Descendants("appSettings").Single().Elements().Single();
