@@ -774,8 +774,7 @@ namespace WebServerManager
         #region Loader Methods
 
         /// <summary>
-        /// GetApplications returns null when no site matched, so the ConvertAll below throws. That
-        /// goes to LogException and is rethrown.
+        /// When no site matched, GetApplications returns null and no pool is loaded.
         /// </summary>
         private void LoadIIS7(List<string> appFilters)
         {
@@ -783,7 +782,7 @@ namespace WebServerManager
             {
                 ClearData();
                 LoadSites(appFilters);
-                var appModels = GetApplications();
+                var appModels = GetApplications() ?? new List<ApplicationModel>();
                 var appPools = appModels.ConvertAll(p => p.ApplicationPool.ToLower());
                 LoadApplicationPools(appPools);
                 LoadWorkerProcesses();

@@ -95,6 +95,9 @@ namespace Tests.WebServerManager
                 manager.LoadIIS(new List<string> { "default web site/shop" });
                 Assert.Equal("Default Web Site/shop", manager.GetApplications().Single().FullPath);
                 Assert.Equal("ShopPool", manager.ApplicationPools.Single().Name);
+                manager.LoadIIS(new List<string> { "no such site/" });
+                Assert.Empty(manager.Sites);
+                Assert.Empty(manager.ApplicationPools);
             }
         }
 
