@@ -962,11 +962,10 @@ namespace WebServerManager
                 {
                 }
 
-                // IdleTimeout.Minutes is only the minutes part of the TimeSpan, not the total. A
-                // 1h30m timeout gives 30.
+                // IdleTimeout in whole minutes: a 1h30m timeout gives 90.
                 retVal = new ApplicationPoolModel(appPool.Name, appPool.AutoStart, appPool.Enable32BitAppOnWin64,
                     appPool.ManagedRuntimeVersion,
-                    appPool.ProcessModel.IdleTimeout.Minutes, appPool.ProcessModel.LoadUserProfile,
+                    (long)appPool.ProcessModel.IdleTimeout.TotalMinutes, appPool.ProcessModel.LoadUserProfile,
                     appPool.ProcessModel.MaxProcesses,
                     appPool.ProcessModel.PingingEnabled, state);
             }

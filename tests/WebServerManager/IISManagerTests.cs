@@ -78,7 +78,7 @@ namespace Tests.WebServerManager
                 Assert.Equal(new[] { "Default Web Site/shop" }, manager.GetApplications("ShopPool"));
                 Assert.Equal("Default Web Site/shop", manager.GetApplications(true).Single().FullPath);
                 var pool = manager.GetAppPool("defaultapppool");
-                Assert.Equal(30, pool.IdleTimeout);
+                Assert.Equal(90, pool.IdleTimeout);
                 Assert.Equal(2, pool.MaxProcesses);
                 var binding = manager.GetSite("Default Web Site").Bindings.Single();
                 Assert.Equal(new object[] { "127.0.0.1", 8080, "shop" }, new object[] { binding.IP, binding.Port, binding.Host });
