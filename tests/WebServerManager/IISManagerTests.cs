@@ -107,6 +107,8 @@ namespace Tests.WebServerManager
             Assert.Throws<InvalidOperationException>(() => new IISManager("otherhost").LoadIIS());
             Assert.Throws<InvalidOperationException>(() => new IISManager("otherhost").Save());
             Environment.SetEnvironmentVariable(ServerManager.CONFIG_VARIABLE, null);
+            Assert.Throws<InvalidOperationException>(() => RecycleUtility.RecycleAllAppPools());
+            Assert.Throws<InvalidOperationException>(() => RecycleUtility.RecycleAppPools(new List<string> { "default web site/shop" }, true));
             Assert.False(IISManager.IsIISCompatible());
             Assert.False(new IISManager().LoadSites());
             Assert.Equal(0, IISManager.GetSitesCount());
@@ -124,6 +126,8 @@ namespace Tests.WebServerManager
         [Fact]
         public void RecycleUtilityRecyclesTheListedAppsPoolsOrAllOthers()
         {
+            // ShopPool also serves Intranet/, which is not listed: except mode still spares it
+            File.WriteAllText(file, Config.Replace("applicationPool='OldPool'", "applicationPool='ShopPool'"));
             var listed = new List<string> { "default web site/SHOP" };
             Assert.Equal(1, RecycleUtility.RecycleAppPools(listed, false));
             Assert.Equal(new[] { 0, 1 }, new[] { Recycles("DefaultAppPool"), Recycles("ShopPool") });

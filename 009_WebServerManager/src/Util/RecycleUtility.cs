@@ -51,8 +51,7 @@ namespace WebServerManager.Util
             var appPoolNames = new List<string>();
             var activeAppPools = new List<IApplicationPool>();
 
-            // Any failure while reading pools is swallowed, so the result is an empty or partial
-            // list and nothing is recycled for it.
+            // A failure while reading pools reaches the caller; nothing is recycled then.
             try
             {
                 using (IISManager manager = new IISManager())
@@ -64,7 +63,7 @@ namespace WebServerManager.Util
             }
             catch
             {
-
+                throw;
             }
             return appPoolNames;
         }
@@ -89,8 +88,8 @@ namespace WebServerManager.Util
                     manager.LoadIIS();
 
                     // Only active applications are matched, so pools with no running application
-                    // are never returned.
-                    var appsList = manager.GetActiveApps();
+                    // are never returned; none active gives an empty list.
+                    var appsList = manager.GetActiveApps() ?? new List<ApplicationModel>();
                     foreach (var app in appsList)
                     {
                         // Matching is case-insensitive and compares the whole full path, e.g.
@@ -106,7 +105,7 @@ namespace WebServerManager.Util
                         else
                         {
                             // A pool serving both a listed and an unlisted application lands in
-                            // both lists, so it is recycled in either mode.
+                            // both lists; except mode then spares it.
                             if (!exceptAppPools.Contains(app.ApplicationPool))
                                 exceptAppPools.Add(app.ApplicationPool);
                         }
@@ -114,10 +113,11 @@ namespace WebServerManager.Util
 
                 }
             }
-            catch { }
+            catch { throw; }
 
             if (except)
             {
+                exceptAppPools.RemoveAll(appPool => appPools.Contains(appPool));
                 appPools.Clear();
                 return exceptAppPools;
             }
