@@ -167,6 +167,15 @@ namespace Tests.WebServerManager
             }
             var left = XDocument.Load(file).Descendants("appSettings").Single().Elements().Single();
             Assert.Equal(new[] { "theme", "dark" }, new[] { (string)left.Attribute("key"), (string)left.Attribute("value") });
+
+            // of two settings without a key, the one asked for is removed
+            File.WriteAllText(file, Config.Replace("<add key='currency' value='EUR' />", "<add name='a' value='1' /><add name='b' value='2' />"));
+            using (var manager = new IISManager())
+            {
+                manager.LoadIIS();
+                manager.RemoveConfiguration("b", IISManager.APPSETTINGS, app, site);
+                Assert.Equal(new[] { "1", null }, new[] { manager.QueryConfigurationValue("a", IISManager.APPSETTINGS, app, site), manager.QueryConfigurationValue("b", IISManager.APPSETTINGS, app, site) });
+            }
         }
     }
 }

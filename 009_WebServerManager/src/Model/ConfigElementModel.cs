@@ -99,7 +99,7 @@ namespace WebServerManager.Model
         public override bool Equals(object obj)
         {
             ConfigElementModel elementModel = obj as ConfigElementModel;
-            if (elementModel != null)
+            if (elementModel != null && this.KeyAttribute != null)
                 return this.KeyAttribute == elementModel.KeyAttribute;
 
             return base.Equals(obj);
