@@ -264,9 +264,8 @@ namespace WebServerManager
                 // Drops entries with no pending change first, so the count returned after commit
                 // covers only real changes.
                 changes.RemoveAll(p=>p == null || p.Change == Enumerations.ChangeType.None);
-                // Changes are always saved through a connection to the local server, whatever host
-                // name this instance was built with.
-                using (var iisManager = ServerManager.OpenRemote(LOCALHOST))
+                // Changes are saved through a connection to the host this instance was built with.
+                using (var iisManager = ServerManager.OpenRemote(hostName))
                 {
                     lock (sites)
                     {
@@ -283,8 +282,7 @@ namespace WebServerManager
                             }
                         }
                         // A single commit writes every site's edits together. If any step before
-                        // it throws, the catch below clears the pending list, so those changes are
-                        // lost and -1 is returned.
+                        // it throws, the pending list is kept, so a later Save can write it.
                         iisManager.CommitChanges();
                     }
 
@@ -296,7 +294,6 @@ namespace WebServerManager
             }
             catch (Exception e)
             {
-                changes.Clear();
                 LogException(e);
                 result = -1;
             }
@@ -777,8 +774,7 @@ namespace WebServerManager
         #region Loader Methods
 
         /// <summary>
-        /// GetApplications returns null when no site matched, so the ConvertAll below throws. That
-        /// goes to LogException and is rethrown.
+        /// When no site matched, GetApplications returns null and no pool is loaded.
         /// </summary>
         private void LoadIIS7(List<string> appFilters)
         {
@@ -786,7 +782,7 @@ namespace WebServerManager
             {
                 ClearData();
                 LoadSites(appFilters);
-                var appModels = GetApplications();
+                var appModels = GetApplications() ?? new List<ApplicationModel>();
                 var appPools = appModels.ConvertAll(p => p.ApplicationPool.ToLower());
                 LoadApplicationPools(appPools);
                 LoadWorkerProcesses();
@@ -966,11 +962,10 @@ namespace WebServerManager
                 {
                 }
 
-                // IdleTimeout.Minutes is only the minutes part of the TimeSpan, not the total. A
-                // 1h30m timeout gives 30.
+                // IdleTimeout in whole minutes: a 1h30m timeout gives 90.
                 retVal = new ApplicationPoolModel(appPool.Name, appPool.AutoStart, appPool.Enable32BitAppOnWin64,
                     appPool.ManagedRuntimeVersion,
-                    appPool.ProcessModel.IdleTimeout.Minutes, appPool.ProcessModel.LoadUserProfile,
+                    (long)appPool.ProcessModel.IdleTimeout.TotalMinutes, appPool.ProcessModel.LoadUserProfile,
                     appPool.ProcessModel.MaxProcesses,
                     appPool.ProcessModel.PingingEnabled, state);
             }

@@ -78,7 +78,7 @@ namespace Tests.WebServerManager
                 Assert.Equal(new[] { "Default Web Site/shop" }, manager.GetApplications("ShopPool"));
                 Assert.Equal("Default Web Site/shop", manager.GetApplications(true).Single().FullPath);
                 var pool = manager.GetAppPool("defaultapppool");
-                Assert.Equal(30, pool.IdleTimeout);
+                Assert.Equal(90, pool.IdleTimeout);
                 Assert.Equal(2, pool.MaxProcesses);
                 var binding = manager.GetSite("Default Web Site").Bindings.Single();
                 Assert.Equal(new object[] { "127.0.0.1", 8080, "shop" }, new object[] { binding.IP, binding.Port, binding.Host });
@@ -95,6 +95,9 @@ namespace Tests.WebServerManager
                 manager.LoadIIS(new List<string> { "default web site/shop" });
                 Assert.Equal("Default Web Site/shop", manager.GetApplications().Single().FullPath);
                 Assert.Equal("ShopPool", manager.ApplicationPools.Single().Name);
+                manager.LoadIIS(new List<string> { "no such site/" });
+                Assert.Empty(manager.Sites);
+                Assert.Empty(manager.ApplicationPools);
             }
         }
 
@@ -102,7 +105,10 @@ namespace Tests.WebServerManager
         public void WithoutIISNothingLoadsAndRemoteHostsAreRefused()
         {
             Assert.Throws<InvalidOperationException>(() => new IISManager("otherhost").LoadIIS());
+            Assert.Throws<InvalidOperationException>(() => new IISManager("otherhost").Save());
             Environment.SetEnvironmentVariable(ServerManager.CONFIG_VARIABLE, null);
+            Assert.Throws<InvalidOperationException>(() => RecycleUtility.RecycleAllAppPools());
+            Assert.Throws<InvalidOperationException>(() => RecycleUtility.RecycleAppPools(new List<string> { "default web site/shop" }, true));
             Assert.False(IISManager.IsIISCompatible());
             Assert.False(new IISManager().LoadSites());
             Assert.Equal(0, IISManager.GetSitesCount());
@@ -120,6 +126,8 @@ namespace Tests.WebServerManager
         [Fact]
         public void RecycleUtilityRecyclesTheListedAppsPoolsOrAllOthers()
         {
+            // ShopPool also serves Intranet/, which is not listed: except mode still spares it
+            File.WriteAllText(file, Config.Replace("applicationPool='OldPool'", "applicationPool='ShopPool'"));
             var listed = new List<string> { "default web site/SHOP" };
             Assert.Equal(1, RecycleUtility.RecycleAppPools(listed, false));
             Assert.Equal(new[] { 0, 1 }, new[] { Recycles("DefaultAppPool"), Recycles("ShopPool") });
@@ -151,10 +159,23 @@ namespace Tests.WebServerManager
                 manager.ResetConfigurationValue("theme", IISManager.APPSETTINGS, app, site);
                 manager.RemoveConfiguration("currency", IISManager.APPSETTINGS, app, site);
                 Assert.Null(manager.QueryConfigurationValue("currency", IISManager.APPSETTINGS, app, site));
+                // a Save that cannot reach the configuration keeps the edits for the next one
+                Environment.SetEnvironmentVariable(ServerManager.CONFIG_VARIABLE, file + ".missing");
+                Assert.Throws<FileNotFoundException>(() => manager.Save());
+                Environment.SetEnvironmentVariable(ServerManager.CONFIG_VARIABLE, file);
                 Assert.Equal(1, manager.Save());
             }
             var left = XDocument.Load(file).Descendants("appSettings").Single().Elements().Single();
             Assert.Equal(new[] { "theme", "dark" }, new[] { (string)left.Attribute("key"), (string)left.Attribute("value") });
+
+            // of two settings without a key, the one asked for is removed
+            File.WriteAllText(file, Config.Replace("<add key='currency' value='EUR' />", "<add name='a' value='1' /><add name='b' value='2' />"));
+            using (var manager = new IISManager())
+            {
+                manager.LoadIIS();
+                manager.RemoveConfiguration("b", IISManager.APPSETTINGS, app, site);
+                Assert.Equal(new[] { "1", null }, new[] { manager.QueryConfigurationValue("a", IISManager.APPSETTINGS, app, site), manager.QueryConfigurationValue("b", IISManager.APPSETTINGS, app, site) });
+            }
         }
     }
 }

@@ -84,6 +84,10 @@ namespace AutoUpdate.Msi
             var request = (HttpWebRequest)HttpWebRequest.Create(uri);
             request.ContentType = "application/octet-stream";
             request.Method = view.Config.Method;
+            request.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) =>
+            {
+                return view.Config.IsDebugEnvironment || sslPolicyErrors == SslPolicyErrors.None;
+            };
 
             if (!string.IsNullOrEmpty(view.Config.Data))
             {
@@ -95,11 +99,6 @@ namespace AutoUpdate.Msi
                 requestStream.Write(bytes, 0, bytes.Length);
                 requestStream.Close();
             }
-
-            ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) =>
-            {
-                return view.Config.IsDebugEnvironment || sslPolicyErrors == SslPolicyErrors.None;
-            };
 
             var response = (HttpWebResponse)request.GetResponse();
 
@@ -135,7 +134,7 @@ namespace AutoUpdate.Msi
                             productStatePath = winInstObj.ProductInfo[config.ProductCode, UpdateConstants.PRODUCTINFO_LOCALPACKAGE]; // This will give local msi path from where product has been installed
 
                             // eg: if the Msi file name is Moon_2.0.1.246.msi then the backup msi should be Moon_2.0.1.246.backup.msi.
-                            backupMsi = view.Config.FileName.Replace("msi", UpdateConstants.BACKUP);
+                            backupMsi = Path.ChangeExtension(view.Config.FileName, UpdateConstants.BACKUP);
 
                             File.Copy(productStatePath, backupMsi, true); //Copy the previous version msi to backupMsi
                             ret = ExecuteMsiCommand(UpdateConstants.MSIEXEC_UNINSTALL, config.ProductCode, config.CommandLineParameters);
