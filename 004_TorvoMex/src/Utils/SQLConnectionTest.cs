@@ -210,8 +210,6 @@ namespace TorvoMex.Utils
 
                         using (SqlCommand command = new SqlCommand(hostquery, connection))
                         {
-                            data = new Hashtable();
-
                             using (SqlDataReader reader = command.ExecuteReader())
                             {
                                 if (reader.Read())
