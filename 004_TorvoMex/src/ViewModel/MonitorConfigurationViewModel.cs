@@ -43,8 +43,7 @@ namespace TorvoMex.ViewModel
 
         /// <summary>
         /// Order matters: the collections must exist before PopulateTypesAndInstances fills them.
-        /// With no instances, indexing FilterdInstances[0] throws. The catch logs it, and the view
-        /// flags and saved configuration are then left unloaded.
+        /// With no instances nothing is selected.
         /// </summary>
         public MonitorConfigurationViewModel()
         {
@@ -61,7 +60,7 @@ namespace TorvoMex.ViewModel
                 Instances = new ObservableCollection<IMonitorInstance>();
                 MonitorConfiguration = new ObservableCollection<IMonitorConfiguration>();
                 PopulateTypesAndInstances();
-                SelectedInstance = FilterdInstances[0];
+                SelectedInstance = FilterdInstances.Count > 0 ? FilterdInstances[0] : null;
 
                 IsInstanceView = true;
                 PopulateMonitorConfig();
@@ -77,7 +76,7 @@ namespace TorvoMex.ViewModel
 
         /// <summary>
         /// Clears first because PopulateTypesAndInstances only appends. Without the clears, each
-        /// reload would duplicate every type and instance.
+        /// reload would duplicate every type and instance. An active type filter is applied again.
         /// </summary>
         public void RePopulateTypesAndInstances()
         {
@@ -86,6 +85,10 @@ namespace TorvoMex.ViewModel
                 Types.Clear();
                 Instances.Clear();
                 PopulateTypesAndInstances();
+                if (_typeFilterValue != null)
+                {
+                    TypeFilterValue = _typeFilterValue;
+                }
             }
             catch (Exception ex)
             {
