@@ -13,8 +13,8 @@ namespace TorvoMex.Views
     public partial class MSSQLConfigurationView : UserControl
     {
         /// <summary>
-        /// Built on the first GetInputData call and reused afterwards. Later calls overwrite its
-        /// fields from the form and the selected instance.
+        /// Built on the first GetInputData call for an instance and reused while that instance is
+        /// saved again; later calls overwrite its fields from the form and the selected instance.
         /// </summary>
         private MonitorInstanceModel newInstanceData;
         public MSSQLConfigurationView()
@@ -218,7 +218,7 @@ namespace TorvoMex.Views
                 }
 
 
-                if (newInstanceData == null)
+                if (newInstanceData == null || newInstanceData.Name != instanceName)
                 {
                     Hashtable data = new Hashtable();
                     data.Add("InstanceName",instanceName);

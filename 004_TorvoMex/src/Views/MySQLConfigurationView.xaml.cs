@@ -15,8 +15,8 @@ namespace TorvoMex.Views
     public partial class MySQLConfigurationView : UserControl
     {
         /// <summary>
-        /// Built on the first GetInputData call and reused afterwards. Host and IsDiscovered stay
-        /// as first captured, while port is updated on each call.
+        /// Built on the first GetInputData call and reused afterwards. Later calls overwrite its
+        /// fields from the form and the selected instance.
         /// </summary>
         private MonitorInstanceModel newInstanceData;
         public MySQLConfigurationView()
@@ -141,7 +141,8 @@ namespace TorvoMex.Views
                     newInstanceData.Password = password;
                     newInstanceData.Name = instanceName;
                     newInstanceData.Port = port;                    
-                    
+                    newInstanceData.Host = dataContext.SelectedInstance.Host;
+                    newInstanceData.IsDiscovered = dataContext.SelectedInstance.IsDiscovered;
                 }
             }
             catch (Exception ex)
