@@ -31,7 +31,7 @@ namespace TorvoMex.Utils
         /// <summary>
         /// Reads each setting from a Hashtable, and the "encrypted." key wins over the plain key.
         /// If dataObj is null, every field stays null, including name. If dataObj is not a
-        /// Hashtable, or a decryption throws, the exception is swallowed. Every field after the
+        /// Hashtable, or a decryption throws, the exception is logged. Every field after the
         /// failing one then stays null, so the IsDiscovered and authType defaults are not applied
         /// either.
         /// </summary>
@@ -111,8 +111,9 @@ namespace TorvoMex.Utils
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                MainWindow.PrintText("SQLInstance :: Constructor :: Error Message -> " + e.Message);
             }
         }
         /// <summary>
@@ -186,8 +187,9 @@ namespace TorvoMex.Utils
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                MainWindow.PrintText("SQLInstance :: Constructor with type :: Error Message -> " + e.Message);
             }
         }
     }
