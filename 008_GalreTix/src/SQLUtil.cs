@@ -701,12 +701,15 @@ namespace GalreTix
                     }
                 }
 
-                // WaitHandle.WaitAll takes at most 64 handles and throws NotSupportedException on
-                // an STA thread, so the number of groups has to stay at 64 or fewer.
+                // The events are waited for one by one, as WaitHandle.WaitAll takes at most 64
+                // handles and there may be more groups.
                 Global.log.PrintText("ScheduleAndCollect :: All threads scheduled, waiting for completion...", 2);
 
                 // Wait for all jobs to complete
-                WaitHandle.WaitAll(doneEvents);
+                foreach (ManualResetEvent doneEvent in doneEvents)
+                {
+                    doneEvent.WaitOne();
+                }
 
                 Global.log.PrintText("ScheduleAndCollect :: All threads completed.", 2);
 
@@ -778,11 +781,14 @@ namespace GalreTix
                     // executionLock taken in ConnectAndCollectData keeps their writes apart.
                     ThreadPool.QueueUserWorkItem(SingleThreadDC, new object[] { finalThreadData, exceptions, temdbsHashtable[i], doneEvents[i] });
                 }
-                // The same 64-handle limit of WaitAll applies to the group count here.
+                // Waited for one by one too, so more than 64 groups are fine.
                 Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, 2);
 
                 //Wait for all threads to be completed
-                WaitHandle.WaitAll(doneEvents);
+                foreach (ManualResetEvent doneEvent in doneEvents)
+                {
+                    doneEvent.WaitOne();
+                }
                 Global.log.PrintText("Threads are closed and DC is completed for individual databases :: instance - " + instanceName, 2);
 
                 // Final diagnostic
@@ -1564,16 +1570,17 @@ namespace GalreTix
                     // Number literal check
                     if (char.IsDigit(ch) || (ch == '.' && i < len - 1 && char.IsDigit(sql[i + 1])))
                     {
-                        // Digits and dots are consumed as one literal, so 3.14 and 1.2.3 each give
-                        // a single '?'. A leading dot counts only when a digit follows it, so
-                        // "t.col" keeps its dot. A sign is not part of the literal: -5 becomes -?.
+                        // Digits, letters and dots are consumed as one literal, so 3.14, 0x1F and
+                        // 1.5E-3 (with its exponent's sign) each give a single '?'. A leading dot
+                        // counts only when a digit follows it, so "t.col" keeps its dot. A sign
+                        // before the literal is not part of it: -5 becomes -?.
                         result.Append('?');
 
                         // consume numeric literal
                         while (i < len)
                         {
                             ch = sql[i];
-                            if (!char.IsDigit(ch) && ch != '.')
+                            if (!char.IsLetterOrDigit(ch) && ch != '.' && !((ch == '+' || ch == '-') && (sql[i - 1] == 'e' || sql[i - 1] == 'E')))
                                 break;
                             i++;
                         }
@@ -1593,7 +1600,7 @@ namespace GalreTix
                     {
                         // Digits inside a name are copied with it because this branch consumes
                         // them before the number check sees them. So "t1" stays "t1", while "1t"
-                        // becomes "?t".
+                        // becomes "?".
                         while (i < len)
                         {
                             ch = sql[i];
@@ -1925,6 +1932,10 @@ namespace GalreTix
                             Global.log.PrintText("TestConnection :: " + e.ToString(), 2);
                             result["message"] = e.Message;
                         }
+                        finally
+                        {
+                            SQLCloseConnection(sqlCon);
+                        }
                     }
                     else
                     {
@@ -2053,7 +2064,7 @@ namespace GalreTix
                     }
 
                     // For error 1385 a network logon is tried instead, only to prove the user name
-                    // and password.
+                    // and password. Any other error ends the test here.
                     if (error == 1385)
                     {
                         // 2. Attempt Network Logon Retry (Fallback)
@@ -2078,6 +2089,10 @@ namespace GalreTix
                             // Zeroing it keeps finally from closing the same handle twice.
                             primaryToken = IntPtr.Zero;
                         }
+                    }
+                    else
+                    {
+                        return;
                     }
                 }
 

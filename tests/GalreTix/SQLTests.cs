@@ -85,8 +85,11 @@ namespace Tests.GalreTix
             {
                 SQLMonitor monitor = StartMonitor(sql);
                 monitor.CollectData();
-                sql.Write(Counters(5600, 700, 30));
+                // No General Statistics this time: the later categories are still reported.
+                sql.Write(Counters(5600, 700, 30).Replace("[`:General Statistics`,`User Connections`,``,12,65792],", ""));
                 System.Threading.Thread.Sleep(1000);
+                monitor.CollectData();
+                // No latch wait in the interval: the average is 0.
                 monitor.CollectData();
 
                 Hashtable[] files = sql.Files("bin/AppData/", "SQLSERVER_@127.0.0.1@_");
@@ -96,6 +99,8 @@ namespace Tests.GalreTix
                 Assert.Equal("0", first["ALWT"]);
                 Assert.Equal("3000", second["PLE"]);
                 Assert.Equal("30", second["ALWT"]);
+                Assert.False(second.ContainsKey("UC"));
+                Assert.Equal("0", ((files[2]["SQL"] as Hashtable)["Total"] as Hashtable)["ALWT"]);
                 double rate = double.Parse(second["BRPS"] as string);
                 Assert.InRange(rate, 600 / 30.0, 600.0);
             }
@@ -115,7 +120,7 @@ namespace Tests.GalreTix
                 SqlStandIn.Result("msdb.dbo.sysjobs", "[[`JobName`,`nvarchar`],[`Status`,`nvarchar`],[`LastRun`,`nvarchar`],[`Duration`,`int`]]",
                     "[[`Backup`,`Succeeded`,`2026-12-13 10:00:00`,30],[`Cleanup`,`Failed`,null,5],[`Index`,`Running`,null,null],[`Old`,`Canceled`,null,1]]"),
                 SqlStandIn.Result("sys.dm_exec_query_stats", "[[`QueryText`,`nvarchar`],[`ExecCount`,`bigint`],[`TotalTime`,`bigint`]]",
-                    "[[`SELECT name FROM t1 WHERE id = 42 AND code = 'x7'`,3,120],[`UPDATE t SET v = 3.14 WHERE k = -5 AND s = 'it''s'`,1,2],[`SELECT 'open`,1,1]]"),
+                    "[[`SELECT name FROM t1 WHERE id = 42 AND code = 'x7'`,3,120],[`UPDATE t SET v = 3.14, b = 0x1F, e = 1.5E-3 WHERE k = -5 AND s = 'it''s'`,1,2],[`SELECT 'open`,1,1]]"),
                 SqlStandIn.Result("sys.dm_exec_connections", "[[`SessionId`,`int`],[`LoginName`,`nvarchar`],[`ClientAddress`,`nvarchar`]]",
                     "[[53,`sa`,`<local machine>`],[54,`app`,`10.0.0.5`]]")))
             {
@@ -130,7 +135,7 @@ namespace Tests.GalreTix
                 Assert.Equal(2, (data["JOBS"] as ArrayList).Count);
                 ArrayList queries = data["QUERIES"] as ArrayList;
                 Assert.Equal("SELECT name FROM t1 WHERE id = ? AND code = ?", (queries[0] as Hashtable)["query"]);
-                Assert.Equal("UPDATE t SET v = ? WHERE k = -? AND s = ??", (queries[1] as Hashtable)["query"]);
+                Assert.Equal("UPDATE t SET v = ?, b = ?, e = ? WHERE k = -? AND s = ??", (queries[1] as Hashtable)["query"]);
                 Assert.Equal("SELECT ?", (queries[2] as Hashtable)["query"]);
                 Assert.Equal("3", (queries[2] as Hashtable)["id"]);
                 ArrayList sessions = data["SESSIONS"] as ArrayList;
@@ -231,7 +236,12 @@ namespace Tests.GalreTix
             {
                 string mon = sql.Setup();
                 Hashtable good = JSONFormatter.Instance.ToObject(sql.Conf("pw").Replace('`', '"')) as Hashtable;
-                Hashtable result = JSONFormatter.Instance.ToObject(new SQLUtil(SqlStandIn.Instance).RemoteSQLConnectionTest(good)) as Hashtable;
+                Hashtable result = null;
+                // More tests than the pool has connections: each gives its connection back.
+                for (int i = 0; i < 6; i++)
+                {
+                    result = JSONFormatter.Instance.ToObject(new SQLUtil(SqlStandIn.Instance).RemoteSQLConnectionTest(good)) as Hashtable;
+                }
                 Assert.Equal("15.00.2000", result["Version"]);
                 Assert.Contains("\"isAG\":\"TRUE\"", File.ReadAllText(mon + "conf/script-output/127.0.0.1_AG_Discovery.txt", Encoding.Unicode));
 
@@ -259,6 +269,26 @@ namespace Tests.GalreTix
                     Assert.Equal("Invalid Query", result["reason"]);
                 }
                 util.SQLCloseConnection(con);
+            }
+        }
+
+        [Fact]
+        public void DatabasesAreCollectedInMoreThan64ThreadGroups()
+        {
+            using (SqlStandIn sql = new SqlStandIn())
+            {
+                sql.Setup();
+                Hashtable databases = new Hashtable();
+                for (int i = 0; i < 65; i++)
+                {
+                    databases["db" + i] = null;
+                }
+                Dictionary<string, object> data = new Dictionary<string, object>();
+                List<string> exceptions = new List<string>();
+                Global.dbPerThread = 1;
+                new SQLUtil(SqlStandIn.Instance, "SQLDBQueries.xml").ConnectAndCollectInThreads(ref data, ref exceptions, false, databases);
+                Global.dbPerThread = 5;
+                Assert.Equal(65, data.Count);
             }
         }
 

@@ -290,7 +290,6 @@ namespace GalreTix.Apps
                 }
 
                 Global.log.PrintText("Oracle :: Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, (int)OutputLevel.Error);
-                Interlocked.Decrement(ref inProgressThreads);
             }
             catch (Exception e)
             {
@@ -298,6 +297,7 @@ namespace GalreTix.Apps
             }
             finally
             {
+                Interlocked.Decrement(ref inProgressThreads);
                 //Signal for the thread completion
                 if (doneEvent != null)
                     doneEvent.Set();

@@ -208,7 +208,6 @@ namespace GalreTix.Apps
                         }
 
                         Global.log.PrintText("SQLInsight :: Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, (int)PrintLog.Debug);
-                        Interlocked.Decrement(ref inProgressThreads);
                     }
                 }
             }
@@ -218,6 +217,7 @@ namespace GalreTix.Apps
             }
             finally
             {
+                Interlocked.Decrement(ref inProgressThreads);
                 if (doneEvent != null) doneEvent.Set();
             }
         }

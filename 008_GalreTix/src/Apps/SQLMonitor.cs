@@ -45,8 +45,7 @@ namespace GalreTix.Apps
         internal static string sqlConfigStr = null;
         /// <summary>
         /// Counters shared across worker threads and changed only through Interlocked.
-        /// inProgressThreads is incremented on entry but decremented only on the normal path, so an
-        /// early return or an exception leaves it raised.
+        /// inProgressThreads is incremented on entry and decremented in finally.
         /// </summary>
         internal static int inProgressThreads = 0;
         internal static int totalUsedThreads = 0;
@@ -226,16 +225,16 @@ namespace GalreTix.Apps
       
             try
             {
+                Global.log.PrintText(string.Format("SQLMonitor :: Thread started :: inProgressThreads - {0} :: totalUsedThreads - {1}", inProgressThreads, totalUsedThreads), 2);
+                Interlocked.Increment(ref inProgressThreads);
+                Interlocked.Increment(ref totalUsedThreads);
+
                 object[] input = sqlMonitor as object[];
                 // This runs before the null and length check below. A null or one-element input
                 // throws here and is handled by the outer catch.
                 doneEvent = input[1] as ManualResetEvent;
                 Dictionary<string, object> FinalSQLDC = new Dictionary<string, object>();
                 
-                Global.log.PrintText(string.Format("SQLMonitor :: Thread started :: inProgressThreads - {0} :: totalUsedThreads - {1}", inProgressThreads, totalUsedThreads), 2);
-                Interlocked.Increment(ref inProgressThreads);
-                Interlocked.Increment(ref totalUsedThreads);
-
                 // input cannot be null at this point, because the line above would already have
                 // thrown.
                 if (input  == null || input.Length < 2)
@@ -277,8 +276,8 @@ namespace GalreTix.Apps
                     string monitorActivated = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "MONITORACTIVATED");
                     currentInstanceMonkey = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "MONKEY");
                    
-                    // A missing MONITORACTIVATED value gives null here, which throws and ends
-                    // collection for every remaining instance in this thread's group.
+                    // A missing MONITORACTIVATED value reads as an empty string and skips the
+                    // instance.
                     if (monitorActivated.Equals("TRUE"))
                     {
                         Dictionary<string, object> mssqlGroupMetrics = null;
@@ -286,6 +285,9 @@ namespace GalreTix.Apps
                         // with other worker threads.
                         Global.jsonOuter.Clear();
                         FinalSQLDC.Clear();
+                        // The JSON starts afresh for each instance, so a failure below never
+                        // writes the previous instance's JSON.
+                        strjson = "";
                         string isRemote = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "isRemote");
                         // Remote instances are collected through SQLRemote. Local instances use
                         // service checks plus perfmon counters.
@@ -505,9 +507,8 @@ namespace GalreTix.Apps
                                     mssqlGroupMetrics["Applist"] = instanceKey;
                                     
 
-                                    // If an exception occurs above, strjson keeps its earlier
-                                    // value. That is empty on the first instance, or the previous
-                                    // instance's JSON in this loop.
+                                    // If an exception occurs above, strjson stays empty and no
+                                    // file is written for this instance.
                                     strjson = JSONFormatter.Instance.ToJSON(mssqlGroupMetrics);
                                     Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: strjson - " + strjson, 4);
                                 }
@@ -601,7 +602,6 @@ namespace GalreTix.Apps
                 }
 
                 Global.log.PrintText("SQLMonitor :: Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId,2);
-                Interlocked.Decrement(ref inProgressThreads);
             }
             catch (Exception e)
             {
@@ -609,6 +609,7 @@ namespace GalreTix.Apps
             }
             finally
             {
+                Interlocked.Decrement(ref inProgressThreads);
                 if (doneEvent != null)
                     doneEvent.Set();
             }

@@ -300,8 +300,8 @@ namespace GalreTix.Apps
                 {
                     foreach(XmlNode instanceNode in instanceNodes)
                     {
-                        // A missing Name attribute makes the next line throw. That aborts the rest
-                        // of the Instances list, even when a Pattern is given.
+                        // A missing Name attribute reads as an empty string, not null, so an
+                        // Instance with only a Pattern does not throw.
                         String instanceName = XMLUtil.GetAttributeValue(instanceNode, "Name", null);
                         Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: instanceName - "+instanceName, 4);
                         String pattern = XMLUtil.GetAttributeValue(instanceNode, "Pattern", null);
@@ -408,13 +408,12 @@ namespace GalreTix.Apps
                         foreach (String catName in categoriesDic.Keys)
                         {
                             Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: category - ["+catName+"]", 2);
-                            // Leaves the whole group's category loop at the first missing
-                            // category, not just this one. Categories after it in the group are
-                            // not processed this cycle.
+                            // A category without data is skipped; the categories after it in the
+                            // group are still processed.
                             if(!perfData.ContainsKey(catName))
                             {
                                 Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: No data for ["+catName+"] skipping processing. Available keys: "+String.Join(",",new List<String>(perfData.Keys).ToArray()), 2);
-                                break;
+                                continue;
                             }
                            
                             Dictionary<string, object> categoryDic = categoriesDic[catName] as Dictionary<string, object>;
@@ -616,9 +615,12 @@ namespace GalreTix.Apps
                                     String oldBaseValueStr = baseRawDataDic["Value"].ToString();
                                     double oldBaseValue = Double.Parse(oldBaseValueStr);
                                     // Average per operation over the interval, e.g.
-                                    // (5000-4000)/(250-200) gives 20. An unchanged base divides by
-                                    // zero, giving Infinity or NaN for double.
-                                    updatedVal = ((currentVal - oldValue) / (baseval - oldBaseValue));
+                                    // (5000-4000)/(250-200) gives 20. An unchanged base (no
+                                    // operation in the interval) gives 0.
+                                    if (baseval != oldBaseValue)
+                                    {
+                                        updatedVal = ((currentVal - oldValue) / (baseval - oldBaseValue));
+                                    }
                                 }
                                 // Stored after the computation so that the delta above uses the
                                 // previous cycle's values. Both stores are skipped when the base

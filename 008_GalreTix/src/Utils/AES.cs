@@ -8,7 +8,7 @@ namespace GalreTix.Utils
 {
     public static class DES
     {
-        public static string EncryptECB(string orginalstr, string key = "CHANGEME")
+        public static string EncryptECB(string orginalstr, string key)
         {
             if (String.IsNullOrEmpty(key))
             {
@@ -43,7 +43,7 @@ namespace GalreTix.Utils
             return str;
         }
 
-        public static string DecryptECB(string encryptStr, string key = "CHANGEME")
+        public static string DecryptECB(string encryptStr, string key)
         {
 
             byte[] bKey = Encoding.ASCII.GetBytes(key);
