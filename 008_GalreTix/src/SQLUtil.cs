@@ -1247,6 +1247,7 @@ namespace GalreTix
                 List<object> tempDataList;
                 Dictionary<string, object> metric, metricRoot;
                 Dictionary<string, object> rootDictionary = new Dictionary<string, object>();
+                SqlConnection reopenedCon = null;
 
                 if (orgMetricName.Count != newMetricName.Count)
                 {
@@ -1260,8 +1261,8 @@ namespace GalreTix
                         if (sqlCon != null && query != null)
                         {
                             // A closed or broken connection is replaced by a fresh one built from
-                            // the cached instance string. The replacement lives only in this local
-                            // parameter, and the caller keeps its own reference. It starts in the
+                            // the cached instance string for this query only: it is closed below,
+                            // and the caller keeps its own reference. It starts in the
                             // string's Initial Catalog, not in any database chosen earlier with
                             // ChangeDatabase.
                             if (sqlCon.State == System.Data.ConnectionState.Broken || sqlCon.State == System.Data.ConnectionState.Closed)
@@ -1269,7 +1270,7 @@ namespace GalreTix
                                 try
                                 {
                                     SQLCloseConnection(sqlCon);
-                                    sqlCon = SqlOpenConnection();
+                                    sqlCon = reopenedCon = SqlOpenConnection();
                                     Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName, 2);
                                 }
                                 catch (Exception e)
@@ -1308,8 +1309,9 @@ namespace GalreTix
                                                 // other type, DBNull included, throws
                                                 // InvalidCastException. The whole query then ends in
                                                 // the catch below, with nothing written to
-                                                // finalData.
-                                                metric.Add(newMetricName[tempPat], UpdateRawDataMap(newMetricName[tempPat], (double)sqlReader[orgMetricName[tempPat]]).ToString());
+                                                // finalData. Each query's row keeps its own slot, by
+                                                // its position in the result.
+                                                metric.Add(newMetricName[tempPat], UpdateRawDataMap(JSONKeyName + "_" + rowsCount + "_" + newMetricName[tempPat], (double)sqlReader[orgMetricName[tempPat]]).ToString());
                                             }
                                             else
                                             {
@@ -1425,6 +1427,13 @@ namespace GalreTix
                         Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + JSONKeyName + "...... " + e.ToString(), 2);
                         exceptions.Add(e.ToString());
                     }
+                    finally
+                    {
+                        if (reopenedCon != null)
+                        {
+                            SQLCloseConnection(reopenedCon);
+                        }
+                    }
                 }
             }
             catch (Exception e)
@@ -1480,10 +1489,9 @@ namespace GalreTix
         {
             // Turns an ever-growing counter into the change since the last call. The first call
             // for a name returns 0 and only stores the value. Later calls return the value minus
-            // the stored one, e.g. 1500 then 1800 gives 300. The map is keyed by display name
-            // alone and lives on this SQLUtil. So every row and every query using that name reads
-            // and overwrites the same slot, and the history lasts only while the same object is
-            // reused.
+            // the stored one, e.g. 1500 then 1800 gives 300. The map is keyed by the name the
+            // caller gives (query, row and display name) and lives on this SQLUtil, so the
+            // history lasts only while the same object is reused.
             double result = 0;
             try
             {
@@ -1672,8 +1680,12 @@ namespace GalreTix
                             if (!string.IsNullOrEmpty(dbName))
                             {
                                 // The caller's connection is left in this database afterwards;
-                                // nothing here switches it back.
-                                ChangeDatabaseConnection(sqlCon, dbName);
+                                // nothing here switches it back. A database that cannot be used
+                                // fails the query, which then does not run in another one.
+                                if (!ChangeDatabaseConnection(sqlCon, dbName).Key)
+                                {
+                                    throw new Exception("Cannot use database - " + dbName);
+                                }
 
                                 Global.log.PrintText("ExecuteAndGetQueryResult :: connection set to dbName - " + dbName + " :: instanceName - " + instanceName, 2);
                             }

@@ -262,6 +262,7 @@ namespace Tests.GalreTix
                 SQLUtil util = new SQLUtil(SqlStandIn.Instance);
                 SqlConnection con = util.GetSQLConnection();
                 Assert.Equal(1, util.ExecuteAndGetQueryResult(con, "  select a FROM t  ", "SQLSERVER", null)["availability"]);
+                Assert.Equal(0, util.ExecuteAndGetQueryResult(con, "select a FROM t", "SQLSERVER", "nodb")["availability"]);
                 foreach (string query in new[] { "SELECT a FROM t;", "SELECT name, create_date FROM t", "WITH x AS (SELECT 1 AS a) SELECT a FROM t" })
                 {
                     Dictionary<string, object> result = util.ExecuteAndGetQueryResult(con, query, "SQLSERVER", null);
@@ -269,6 +270,38 @@ namespace Tests.GalreTix
                     Assert.Equal("Invalid Query", result["reason"]);
                 }
                 util.SQLCloseConnection(con);
+            }
+        }
+
+        static string Stats(int first, int second)
+        {
+            return SqlStandIn.Result("FROM stats", "[[`Name`,`nvarchar`],[`Time`,`float`]]", "[[`q1`," + first + "],[`q2`," + second + "]]");
+        }
+
+        [Fact]
+        public void RawDataIsTheChangeOfEachRowOverAReopenedConnection()
+        {
+            using (SqlStandIn sql = new SqlStandIn(Stats(100, 500)))
+            {
+                sql.Setup();
+                SQLUtil util = new SQLUtil(SqlStandIn.Instance);
+                SqlConnection con = util.GetSQLConnection();
+                util.SQLCloseConnection(con);
+                List<string> columns = new List<string> { "Name", "Time" };
+                Dictionary<string, object> data = null;
+                // More cycles than the pool has connections, each reopening the closed one.
+                for (int i = 0; i < 6; i++)
+                {
+                    if (i == 5)
+                    {
+                        sql.Write(Stats(150, 600));
+                    }
+                    data = new Dictionary<string, object>();
+                    util.ExecuteAndUpdateJSONString(con, "SELECT Name, Time FROM stats", columns, columns, new List<string> { "false", "true" }, "STATS", ref data);
+                }
+                List<object> rows = data["STATS"] as List<object>;
+                Assert.Equal("50", (rows[0] as Dictionary<string, object>)["Time"]);
+                Assert.Equal("100", (rows[1] as Dictionary<string, object>)["Time"]);
             }
         }
 

@@ -285,8 +285,9 @@ namespace GalreTix.Apps
                         // with other worker threads.
                         Global.jsonOuter.Clear();
                         FinalSQLDC.Clear();
-                        // The JSON starts afresh for each instance, so a failure below never
-                        // writes the previous instance's JSON.
+                        // Status and JSON start afresh for each instance, so a failure below
+                        // never reports the previous instance's status or JSON.
+                        sqlStatus = 0;
                         strjson = "";
                         string isRemote = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "isRemote");
                         // Remote instances are collected through SQLRemote. Local instances use
