@@ -701,12 +701,15 @@ namespace GalreTix
                     }
                 }
 
-                // WaitHandle.WaitAll takes at most 64 handles and throws NotSupportedException on
-                // an STA thread, so the number of groups has to stay at 64 or fewer.
+                // The events are waited for one by one, as WaitHandle.WaitAll takes at most 64
+                // handles and there may be more groups.
                 Global.log.PrintText("ScheduleAndCollect :: All threads scheduled, waiting for completion...", 2);
 
                 // Wait for all jobs to complete
-                WaitHandle.WaitAll(doneEvents);
+                foreach (ManualResetEvent doneEvent in doneEvents)
+                {
+                    doneEvent.WaitOne();
+                }
 
                 Global.log.PrintText("ScheduleAndCollect :: All threads completed.", 2);
 
@@ -778,11 +781,14 @@ namespace GalreTix
                     // executionLock taken in ConnectAndCollectData keeps their writes apart.
                     ThreadPool.QueueUserWorkItem(SingleThreadDC, new object[] { finalThreadData, exceptions, temdbsHashtable[i], doneEvents[i] });
                 }
-                // The same 64-handle limit of WaitAll applies to the group count here.
+                // Waited for one by one too, so more than 64 groups are fine.
                 Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, 2);
 
                 //Wait for all threads to be completed
-                WaitHandle.WaitAll(doneEvents);
+                foreach (ManualResetEvent doneEvent in doneEvents)
+                {
+                    doneEvent.WaitOne();
+                }
                 Global.log.PrintText("Threads are closed and DC is completed for individual databases :: instance - " + instanceName, 2);
 
                 // Final diagnostic
@@ -1241,6 +1247,7 @@ namespace GalreTix
                 List<object> tempDataList;
                 Dictionary<string, object> metric, metricRoot;
                 Dictionary<string, object> rootDictionary = new Dictionary<string, object>();
+                SqlConnection reopenedCon = null;
 
                 if (orgMetricName.Count != newMetricName.Count)
                 {
@@ -1254,8 +1261,8 @@ namespace GalreTix
                         if (sqlCon != null && query != null)
                         {
                             // A closed or broken connection is replaced by a fresh one built from
-                            // the cached instance string. The replacement lives only in this local
-                            // parameter, and the caller keeps its own reference. It starts in the
+                            // the cached instance string for this query only: it is closed below,
+                            // and the caller keeps its own reference. It starts in the
                             // string's Initial Catalog, not in any database chosen earlier with
                             // ChangeDatabase.
                             if (sqlCon.State == System.Data.ConnectionState.Broken || sqlCon.State == System.Data.ConnectionState.Closed)
@@ -1263,7 +1270,7 @@ namespace GalreTix
                                 try
                                 {
                                     SQLCloseConnection(sqlCon);
-                                    sqlCon = SqlOpenConnection();
+                                    sqlCon = reopenedCon = SqlOpenConnection();
                                     Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName, 2);
                                 }
                                 catch (Exception e)
@@ -1302,8 +1309,9 @@ namespace GalreTix
                                                 // other type, DBNull included, throws
                                                 // InvalidCastException. The whole query then ends in
                                                 // the catch below, with nothing written to
-                                                // finalData.
-                                                metric.Add(newMetricName[tempPat], UpdateRawDataMap(newMetricName[tempPat], (double)sqlReader[orgMetricName[tempPat]]).ToString());
+                                                // finalData. Each query's row keeps its own slot, by
+                                                // its position in the result.
+                                                metric.Add(newMetricName[tempPat], UpdateRawDataMap(JSONKeyName + "_" + rowsCount + "_" + newMetricName[tempPat], (double)sqlReader[orgMetricName[tempPat]]).ToString());
                                             }
                                             else
                                             {
@@ -1419,6 +1427,13 @@ namespace GalreTix
                         Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + JSONKeyName + "...... " + e.ToString(), 2);
                         exceptions.Add(e.ToString());
                     }
+                    finally
+                    {
+                        if (reopenedCon != null)
+                        {
+                            SQLCloseConnection(reopenedCon);
+                        }
+                    }
                 }
             }
             catch (Exception e)
@@ -1474,10 +1489,9 @@ namespace GalreTix
         {
             // Turns an ever-growing counter into the change since the last call. The first call
             // for a name returns 0 and only stores the value. Later calls return the value minus
-            // the stored one, e.g. 1500 then 1800 gives 300. The map is keyed by display name
-            // alone and lives on this SQLUtil. So every row and every query using that name reads
-            // and overwrites the same slot, and the history lasts only while the same object is
-            // reused.
+            // the stored one, e.g. 1500 then 1800 gives 300. The map is keyed by the name the
+            // caller gives (query, row and display name) and lives on this SQLUtil, so the
+            // history lasts only while the same object is reused.
             double result = 0;
             try
             {
@@ -1564,16 +1578,17 @@ namespace GalreTix
                     // Number literal check
                     if (char.IsDigit(ch) || (ch == '.' && i < len - 1 && char.IsDigit(sql[i + 1])))
                     {
-                        // Digits and dots are consumed as one literal, so 3.14 and 1.2.3 each give
-                        // a single '?'. A leading dot counts only when a digit follows it, so
-                        // "t.col" keeps its dot. A sign is not part of the literal: -5 becomes -?.
+                        // Digits, letters and dots are consumed as one literal, so 3.14, 0x1F and
+                        // 1.5E-3 (with its exponent's sign) each give a single '?'. A leading dot
+                        // counts only when a digit follows it, so "t.col" keeps its dot. A sign
+                        // before the literal is not part of it: -5 becomes -?.
                         result.Append('?');
 
                         // consume numeric literal
                         while (i < len)
                         {
                             ch = sql[i];
-                            if (!char.IsDigit(ch) && ch != '.')
+                            if (!char.IsLetterOrDigit(ch) && ch != '.' && !((ch == '+' || ch == '-') && (sql[i - 1] == 'e' || sql[i - 1] == 'E')))
                                 break;
                             i++;
                         }
@@ -1593,7 +1608,7 @@ namespace GalreTix
                     {
                         // Digits inside a name are copied with it because this branch consumes
                         // them before the number check sees them. So "t1" stays "t1", while "1t"
-                        // becomes "?t".
+                        // becomes "?".
                         while (i < len)
                         {
                             ch = sql[i];
@@ -1665,8 +1680,12 @@ namespace GalreTix
                             if (!string.IsNullOrEmpty(dbName))
                             {
                                 // The caller's connection is left in this database afterwards;
-                                // nothing here switches it back.
-                                ChangeDatabaseConnection(sqlCon, dbName);
+                                // nothing here switches it back. A database that cannot be used
+                                // fails the query, which then does not run in another one.
+                                if (!ChangeDatabaseConnection(sqlCon, dbName).Key)
+                                {
+                                    throw new Exception("Cannot use database - " + dbName);
+                                }
 
                                 Global.log.PrintText("ExecuteAndGetQueryResult :: connection set to dbName - " + dbName + " :: instanceName - " + instanceName, 2);
                             }
@@ -1925,6 +1944,10 @@ namespace GalreTix
                             Global.log.PrintText("TestConnection :: " + e.ToString(), 2);
                             result["message"] = e.Message;
                         }
+                        finally
+                        {
+                            SQLCloseConnection(sqlCon);
+                        }
                     }
                     else
                     {
@@ -2053,7 +2076,7 @@ namespace GalreTix
                     }
 
                     // For error 1385 a network logon is tried instead, only to prove the user name
-                    // and password.
+                    // and password. Any other error ends the test here.
                     if (error == 1385)
                     {
                         // 2. Attempt Network Logon Retry (Fallback)
@@ -2078,6 +2101,10 @@ namespace GalreTix
                             // Zeroing it keeps finally from closing the same handle twice.
                             primaryToken = IntPtr.Zero;
                         }
+                    }
+                    else
+                    {
+                        return;
                     }
                 }
 
