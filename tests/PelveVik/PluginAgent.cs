@@ -28,6 +28,8 @@ namespace Tests.PelveVik
             {
                 Directory.CreateDirectory(install + "monitoring/" + folder);
             }
+            // as setup.py: the code also names the folder Monitoring (python.exe starts in bin\Pluginbin\x64)
+            Directory.CreateDirectory(install + "Monitoring/bin/Pluginbin/x64");
             File.WriteAllText(install + "monitoring/conf/script-output/conf.txt", "plugin-key");
             using (RegistryKey agent = Registry.LocalMachine.CreateSubKey(RegistryUtil.GetRegKey()))
             using (RegistryKey monitoring = agent.CreateSubKey("Monitoring"))

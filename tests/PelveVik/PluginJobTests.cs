@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Microsoft.CSharp;
@@ -45,6 +46,26 @@ namespace Tests.PelveVik
             Assert.Equal(new[] { "dllplug", "pyplug-db1", "pyplug-db2", "shplug" }, names);
             Assert.Equal("db2", (details["pyplug-db2"] as Hashtable)["instance_name"]);
             Assert.Equal("2", (details["shplug"] as Hashtable)["status"]);
+        }
+
+        [Fact]
+        public void PluginsPrintingMoreThanAPipeHoldsAreReadWholeBeforeTheirTimeout()
+        {
+            PluginAgent.Setup();
+            Global.scripttimeout = 20;
+            PluginAgent.AddPlugin("bigpy", ".py", "print('{\"pad\": \"' + 'a' * 100000 + '\", \"end\": 1}')\n");
+            PluginAgent.AddPlugin("bigsh", ".bat", "#!/bin/sh\nhead -c 100000 /dev/zero | tr '\\0' a | sed 's/.*/{\"pad\":\"&\",\"end\":1}/'\n");
+            PluginAgent.AddPlugin("bigps", ".ps1", "Write-Output ('{\"pad\":\"' + ('a' * 100000) + '\",\"end\":1}')\n");
+            Stopwatch watch = Stopwatch.StartNew();
+
+            new DataCollection().RegisterPlugins();
+
+            Assert.True(watch.Elapsed.TotalSeconds < Global.scripttimeout, watch.Elapsed + " for the three plugins");
+            foreach (string name in new[] { "bigpy", "bigsh", "bigps" })
+            {
+                Hashtable output = JSONAdaptor.JSONFormatter.Instance.ToObject(PluginAgent.ReadUnicode(Global.pluginRegDir + name + ".txt")) as Hashtable;
+                Assert.Equal(100000, (output["pad"] as string).Length);
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace PelveVik.Utils.ScriptUtils
 {
@@ -102,6 +103,10 @@ namespace PelveVik.Utils.ScriptUtils
                 scriptProcess.StartInfo.RedirectStandardOutput = true;
 
                 scriptProcess.Start();
+                // Both streams are read while the helper runs, so a full pipe cannot stall it;
+                // its standard error is not used.
+                Task<string> outputTask = scriptProcess.StandardOutput.ReadToEndAsync();
+                scriptProcess.StandardError.ReadToEndAsync();
                 // PriorityClass can only be set once the process has started.
                 scriptProcess.PriorityClass = ProcessPriorityClass.High;
                 if (!scriptProcess.WaitForExit(scripttimeout))
@@ -112,7 +117,7 @@ namespace PelveVik.Utils.ScriptUtils
 
                 // The helper's standard output is treated as error text. Any printed text turns
                 // the result into an Execution Error unless the result file replaces it.
-                error = scriptProcess.StandardOutput.ReadToEnd().ToString();
+                error = outputTask.Result;
 
                 if (File.Exists(outputfilepath + "\\" + outputname))
                 {

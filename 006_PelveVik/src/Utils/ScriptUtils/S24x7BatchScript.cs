@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 
 namespace PelveVik.Utils.ScriptUtils
@@ -64,6 +65,9 @@ namespace PelveVik.Utils.ScriptUtils
                 }
 
                 batProcess.Start();
+                // Both streams are read while the batch file runs, so a full pipe cannot stall it.
+                Task<string> outputTask = batProcess.StandardOutput.ReadToEndAsync();
+                Task<string> errorTask = batProcess.StandardError.ReadToEndAsync();
 
                 // On timeout the process tree is killed and the streams are still read. The
                 // timeout message appears only if both streams are empty.
@@ -73,8 +77,8 @@ namespace PelveVik.Utils.ScriptUtils
                     timedOut = true;
                 }
 
-                output= batProcess.StandardOutput.ReadToEnd().ToString();
-                string error = batProcess.StandardError.ReadToEnd().ToString();
+                output= outputTask.Result;
+                string error = errorTask.Result;
 
                 // Any text on standard error replaces the output, even when the script also
                 // printed data.

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace PelveVik.Utils.ScriptUtils
 {
@@ -67,6 +68,9 @@ namespace PelveVik.Utils.ScriptUtils
                 scriptProcess.StartInfo.RedirectStandardOutput = true;
 
                 scriptProcess.Start();
+                // Both streams are read while the script runs, so a full pipe cannot stall it.
+                Task<string> outputTask = scriptProcess.StandardOutput.ReadToEndAsync();
+                Task<string> errorTask = scriptProcess.StandardError.ReadToEndAsync();
                 // On timeout the process tree is killed, but the streams are still read. timedOut
                 // only matters when both streams are empty.
                 if (!scriptProcess.WaitForExit(scripttimeout))
@@ -75,8 +79,8 @@ namespace PelveVik.Utils.ScriptUtils
                     timedOut = true;
                 }
 
-                output = scriptProcess.StandardOutput.ReadToEnd().ToString();
-                string error = scriptProcess.StandardError.ReadToEnd().ToString();
+                output = outputTask.Result;
+                string error = errorTask.Result;
 
                 // Any text on standard error replaces the result, even if the script also wrote
                 // output.

@@ -7,6 +7,7 @@ using System.ServiceProcess;
 using System.Collections;
 using System.Management;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Linq;
 
 namespace PelveVik.Utils.ScriptUtils
@@ -89,15 +90,20 @@ namespace PelveVik.Utils.ScriptUtils
                 this.scriptProcess.StartInfo.RedirectStandardError = true;
                 this.scriptProcess.StartInfo.RedirectStandardOutput = true;
                 this.scriptProcess.Start();
+                // Both streams are read while the script runs, so a full pipe cannot stall it.
+                Task<string> outputTask = this.scriptProcess.StandardOutput.ReadToEndAsync();
+                Task<string> errorTask = this.scriptProcess.StandardError.ReadToEndAsync();
 
                 // Set after Start because PriorityClass needs a running process; it applies to the
                 // started process only, cmd.exe in redirect mode.
                 this.scriptProcess.PriorityClass = ProcessPriorityClass.High;
 
                 // WaitForExit with the millisecond value set in Init; a timeout of 0 returns at
-                // once, so an unfinished script is killed before any output is read.
+                // once, so an unfinished script is killed at once.
                 if (!this.scriptProcess.WaitForExit(scripttimeout))
                 {
+                    // The tree goes too, so no shell left behind holds the streams open.
+                    Util.KillProcessTree(this.scriptProcess, true);
                     Util.KillProcess(this.scriptProcess);
                     isTimeout = true;
                 }
@@ -120,9 +126,7 @@ namespace PelveVik.Utils.ScriptUtils
 
                 if (output.Length == 0)
                 {
-                    // Read only after the wait, so a script that fills the stdout pipe buffer
-                    // blocks until the timeout and is then killed.
-                    output = this.scriptProcess.StandardOutput.ReadToEnd();
+                    output = outputTask.Result;
                     Global.log.PrintText("Powershell :: output from file  instanceName :: " + instanceName + "  Plugin Path :: " + pluginPath, register);
                 }
 
@@ -144,7 +148,7 @@ namespace PelveVik.Utils.ScriptUtils
 
                 if (errorstr.Length == 0)
                 {
-                    errorstr = this.scriptProcess.StandardError.ReadToEnd();
+                    errorstr = errorTask.Result;
                 }
 
                 // return error
