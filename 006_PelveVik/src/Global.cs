@@ -90,7 +90,8 @@ namespace PelveVik {
                     Directory.CreateDirectory(pluginoutputDir);
                 }
                 String agentloglevel = RegistryUtil.ReadReg(regKeyName, "AgentLogLevel");
-                if (int.Parse(agentloglevel) >= 3)
+                int loglevel;
+                if (int.TryParse(agentloglevel, out loglevel) && loglevel >= 3)
                 {
                     isdebug = true;
                 }

@@ -18,6 +18,7 @@ namespace PelveVik
         public PluginsMonitor()
         {
             global = new Global();
+            dataCollection = new DataCollection();
         }
 
         internal void StartMonitoring()
@@ -29,7 +30,7 @@ namespace PelveVik
         public void StopMonitoring()
         {
             // IsValidPluginStop is set to TRUE before resources are freed. ServiceMethod sets it
-            // back to FALSE on each start.
+            // back to FALSE on each start that is not stopped meanwhile.
             RegistryUtil.WriteReg(Global.regKeyName, "IsValidPluginStop", "TRUE");
             dataCollection.FreeResources();            
         }
@@ -38,8 +39,10 @@ namespace PelveVik
         {
             // Global.Init runs on the worker thread before the registry write and the plugin run.
             global.Init();            
-            RegistryUtil.WriteReg(Global.regKeyName, "IsValidPluginStop", "FALSE");
-            dataCollection = new DataCollection();
+            if (!Global.isagentstop)
+            {
+                RegistryUtil.WriteReg(Global.regKeyName, "IsValidPluginStop", "FALSE");
+            }
             dataCollection.RunPlugins();
         }
     }

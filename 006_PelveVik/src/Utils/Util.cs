@@ -1435,12 +1435,12 @@ namespace PelveVik.Utils
         }
 
         /// <summary>
-        /// Blocks the calling thread until a key arrives, checking every 30 seconds. It sleeps even
-        /// after a successful read, so startup takes at least 30 s.
+        /// Blocks the calling thread until a key arrives or the service stops, checking every 30
+        /// seconds. It sleeps even after a successful read, so startup takes at least 30 s.
         /// </summary>
         public static void WaitForPluginKey()
         {
-            while (string.IsNullOrEmpty(Global.seckey))
+            while (string.IsNullOrEmpty(Global.seckey) && !Global.isagentstop)
             {
                 Global.log.PrintText("Waiting for Plugin Init");
                 Global.seckey = GetPluginKey();
