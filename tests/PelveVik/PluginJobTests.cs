@@ -27,7 +27,7 @@ namespace Tests.PelveVik
         public void RegistersPythonShellAndDllPlugins()
         {
             PluginAgent.Setup();
-            PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n");
+            PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n\n[db3]\nhost=delta\n\n[pyplug]\nhost=gamma\n");
             PluginAgent.AddPlugin("shplug", ".bat", ShellPlugin, "[shplug]\nmode=fast\n");
             Directory.CreateDirectory(Global.pluginfileDir + "dllplug");
             CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(
@@ -43,8 +43,11 @@ namespace Tests.PelveVik
             Hashtable details = JSONAdaptor.JSONFormatter.Instance.ToObject(PluginAgent.ReadUnicode(Global.pluginDetailsPath)) as Hashtable;
             string[] names = new ArrayList(details.Keys).ToArray(typeof(string)) as string[];
             Array.Sort(names, StringComparer.Ordinal);
-            Assert.Equal(new[] { "dllplug", "pyplug-db1", "pyplug-db2", "shplug" }, names);
+            Assert.Equal(new[] { "dllplug", "pyplug", "pyplug-db1", "pyplug-db2", "pyplug-db3", "shplug" }, names);
             Assert.Equal("db2", (details["pyplug-db2"] as Hashtable)["instance_name"]);
+            // each instance's host goes to its own entry, the one named like the plugin too
+            Assert.Equal("delta", (details["pyplug-db3"] as Hashtable)["host"]);
+            Assert.Equal("gamma", (details["pyplug"] as Hashtable)["host"]);
             Assert.Equal("2", (details["shplug"] as Hashtable)["status"]);
         }
 
@@ -145,6 +148,9 @@ namespace Tests.PelveVik
                 asks = Util.CheckPluginForRegister();
             }
             Assert.False(asks);
+            // an entry still without its key whose register file is gone asks for a round
+            File.Delete(Global.pluginRegDir + "shplug.txt");
+            Assert.True(Util.CheckPluginForRegister());
         }
     }
 }

@@ -32,6 +32,19 @@ namespace Tests.PelveVik
         }
 
         [Fact]
+        public void OldLayoutEntryNamedLikeItsPluginKeepsItsKey()
+        {
+            PluginAgent.Setup();
+            Directory.CreateDirectory(Path.GetDirectoryName(Global.pluginDetailsPath));
+            File.WriteAllText(Global.pluginDetailsPath, "{\"shplug\":{\"pluginName\":\"shplug\",\"pluginkey\":\"key7\",\"status\":\"0\"}}", System.Text.Encoding.Unicode);
+
+            Util.ReadPluginDetails();
+
+            Assert.Equal("key7", Util.GetPlugiDetailsElement("shplug", "pluginkey"));
+            Assert.Equal("shplug", Util.GetPlugiDetailsElement("shplug", "plugin_name"));
+        }
+
+        [Fact]
         public void ArgumentStringFollowsThePluginKind()
         {
             PluginAgent.Setup();

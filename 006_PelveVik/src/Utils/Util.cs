@@ -136,13 +136,16 @@ namespace PelveVik.Utils
                                     reConstructedHash.Add(hashKey, detailset[hashKey]);
                                 }
                             }
-                            // Here the new key equals the old key. The ContainsKey check below
-                            // therefore skips the add, and the removal loop then deletes this
-                            // entry altogether.
                             tempHash.Add(name, reConstructedHash);
                             removeKeys.Add(key);
                         }
                     }
+                }
+                // Removal runs before the adds, so an entry whose key stays the same is replaced
+                // by its migrated form.
+                foreach (string key in removeKeys)
+                {
+                    Global.pluginDetails.Remove(key);
                 }
                 // A migrated key that already exists in the table is not overwritten, so the
                 // existing entry wins.
@@ -154,12 +157,6 @@ namespace PelveVik.Utils
                         Global.log.PrintText("ReconstructPluginDetails :: " + key);
                         Global.pluginDetails.Add(key, tempHash[key]);
                     }
-                }
-                // Removal runs after the adds, so every old-layout key is dropped even when its
-                // migrated form was skipped as a duplicate.
-                foreach (string key in removeKeys)
-                {
-                    Global.pluginDetails.Remove(key);
                 }
                 }
                 Global.log.PrintText("ReconstructPluginDetails :: " + toWrite);
@@ -328,18 +325,15 @@ namespace PelveVik.Utils
                     foreach (var configKey in Global.pluginConfig.Keys)
                     {
                         monitorNmae = (string)configKey;
-                        displayName = monitorNmae;
                         Hashtable instanceTable = Global.pluginConfig[configKey] as Hashtable;
                         foreach (string instanceKey in instanceTable.Keys)
                         {
                             Hashtable finalHash = instanceTable[instanceKey] as Hashtable;
                             if (finalHash != null && finalHash.ContainsKey("host"))
                             {
+                                displayName = monitorNmae;
                                 if (monitorNmae != instanceKey)
                                 {
-                                    // displayName is not reset per instance. After one differing
-                                    // instance sets it, a later instance equal to the plugin name
-                                    // reuses the previous "plugin-instance" value.
                                     displayName = monitorNmae + "-" + instanceKey;
                                 }
                                 SetPlugiDetailsElement(displayName, "host", finalHash["host"] as string, false, false);
@@ -438,20 +432,6 @@ namespace PelveVik.Utils
                 if (!Global.pluginDetails.ContainsKey(pluginName))
                 {
                     string pluginDisplayName = dirName;
-                    // If the details file is missing or zero-length, every entry in memory is
-                    // discarded first. The table then holds only entries added since that point.
-                    if (!File.Exists(Global.pluginDetailsPath))
-                    {
-                        Global.pluginDetails = new Hashtable();
-                    }
-                    else
-                    {
-                        FileInfo fileinfo = new FileInfo(Global.pluginDetailsPath);
-                        if (fileinfo.Length <= 0)
-                        {
-                            Global.pluginDetails = new Hashtable();             
-                        }
-                    }
                     Hashtable detailHash = new Hashtable();
                     detailHash.Add("pluginkey", "NULL");
                     detailHash.Add("status","2");
@@ -486,8 +466,7 @@ namespace PelveVik.Utils
 
         /// <summary>
         /// Same as the overload above, but also records error_msg for an instance that failed
-        /// validation. Unlike the overload, it does not reset the table when the file exists but is
-        /// empty.
+        /// validation.
         /// </summary>
         internal static void AddPluginDetails(string dirName, string pluginName, string error, bool register = false)
         {
@@ -497,10 +476,6 @@ namespace PelveVik.Utils
                 {
                     string pluginDisplayName = dirName;
 
-                    if (!File.Exists(Global.pluginDetailsPath))
-                    {
-                        Global.pluginDetails = new Hashtable();
-                    }
                     Hashtable detailHash = new Hashtable();
                     detailHash.Add("pluginkey", "NULL");
                     detailHash.Add("status", "2");
@@ -1014,7 +989,7 @@ namespace PelveVik.Utils
                     Global.log.PrintText("Util CheckPluginForRegister......" + e.ToString(), true);
                 }
             }
-            Global.log.PrintText("CheckPluginForRegister :: pluginfolderCount :: " + folderCount + "  Global.pluginDetails.Count :: " + Global.pluginDetails.Count, true);
+            Global.log.PrintText("CheckPluginForRegister :: pluginfolderCount :: " + folderCount + "  Global.pluginDetails.Count :: " + (Global.pluginDetails == null ? 0 : Global.pluginDetails.Count), true);
             if (Global.pluginDetails != null && Global.pluginDetails.Count < folderCount)
             {
                 Global.log.PrintText("CheckPluginForRegister :: Plugin Folder Count is high", true);
@@ -1029,9 +1004,7 @@ namespace PelveVik.Utils
                     if (GetPlugiDetailsElement(displayName, "status").Equals("2") || GetPlugiDetailsElement(displayName, "pluginkey") == null || GetPlugiDetailsElement(displayName, "pluginkey").Equals("NULL"))
                     {
                         string error_msg = GetPlugiDetailsElement(displayName, "error_msg");
-                        // GetPlugiDetailsElement never returns null, so this branch is never
-                        // taken.
-                        if ( error_msg == null)
+                        if (string.IsNullOrEmpty(error_msg))
                         {
                             string regFileName = Global.pluginRegDir + displayName + ".txt";
                             if (!File.Exists(regFileName))
