@@ -98,6 +98,7 @@ namespace Tests.PelveVik
         {
             PluginAgent.Setup();
             PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n");
+            PluginAgent.AddPlugin("shplug", ".bat", ShellPlugin, "[shplug]\nmode=fast\n");
             DataCollection collection = new DataCollection();
             collection.RegisterPlugins();
             foreach (string instance in new[] { "db1", "db2" })
@@ -109,16 +110,21 @@ namespace Tests.PelveVik
             string request = Global.agentInstallDir + "monitoring/conf/pluginconf/delete.json";
             Directory.CreateDirectory(Path.GetDirectoryName(request));
             File.WriteAllText(request, "{\"REQUEST_TYPE\":\"DELETE_PLUGIN\",\"PLUGIN_NAME\":\"pyplug\",\"INSTANCE_NAME\":\"db2\"}");
+            // without an instance name a plugin of one instance goes as a whole
+            string whole = Path.GetDirectoryName(request) + "/delete-shplug.json";
+            File.WriteAllText(whole, "{\"REQUEST_TYPE\":\"DELETE_PLUGIN\",\"PLUGIN_NAME\":\"shplug\"}");
 
             Global.isagentstop = false;
             new Thread(Util.ReadPluginAction) { IsBackground = true }.Start();
-            for (int i = 0; i < 100 && File.Exists(request); i++)
+            for (int i = 0; i < 150 && (File.Exists(request) || File.Exists(whole)); i++)
             {
                 Thread.Sleep(100);
             }
             Global.isagentstop = true;
 
             Assert.False(File.Exists(request));
+            Assert.False(File.Exists(whole));
+            Assert.False(Directory.Exists(Global.pluginfileDir + "shplug"));
             Assert.Equal(new[] { "db1" }, new ArrayList((Global.pluginConfig["pyplug"] as Hashtable).Keys).ToArray(typeof(string)));
             string cfg = File.ReadAllText(Global.pluginfileDir + "pyplug/pyplug.cfg");
             Assert.Contains("[db1]", cfg);

@@ -1634,7 +1634,7 @@ namespace PelveVik.Utils
         /// <summary>
         /// Removes one instance from the cached config and from the plugin's .cfg/.json file. With
         /// no instance name, the folder is deleted only when the plugin has exactly one configured
-        /// instance. Directory.Delete without recursion throws if the folder still holds files.
+        /// instance, with all it holds.
         /// </summary>
         private static void DeletePluginWithInstance(String pluginName, String instanceName)
         {
@@ -1716,7 +1716,7 @@ namespace PelveVik.Utils
                 }
                     else if (pluginConfigHash.Count == 1)
                     {
-                        Directory.Delete(pluginDir);
+                        Directory.Delete(pluginDir, true);
                     }
                 }
             }
