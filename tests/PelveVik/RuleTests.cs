@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using Microsoft.Win32;
 using PelveVik;
 using PelveVik.Utils;
 using Xunit;
@@ -42,6 +43,18 @@ namespace Tests.PelveVik
 
             Assert.Equal("key7", Util.GetPlugiDetailsElement("shplug", "pluginkey"));
             Assert.Equal("shplug", Util.GetPlugiDetailsElement("shplug", "plugin_name"));
+        }
+
+        [Fact]
+        public void PythonInstallPathComesFromTheHighestVersionKeyAsNamed()
+        {
+            PluginAgent.Setup();
+            using (RegistryKey python = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Python\PythonCore\3.10\InstallPath"))
+            {
+                python.SetValue("", "/opt/python310/");
+            }
+
+            Assert.Equal("/opt/python310/", RegistryUtil.ReadRegwithDoubleCheck(@"SOFTWARE\Python\PythonCore", "InstallPath", ""));
         }
 
         [Fact]

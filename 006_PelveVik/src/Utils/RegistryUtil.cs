@@ -137,6 +137,7 @@ namespace PelveVik.Utils
         public static string ReadRegwithDoubleCheck(string key, string keyExtension, string valueName)
         {
             double maxValue = 0;
+            string maxName = "0";
             string value = null;
 
             RegistryKey rk = (RegistryKey)Registry.LocalMachine;
@@ -153,11 +154,12 @@ namespace PelveVik.Utils
                         if (maxValue < Double.Parse(scriptName))
                         {
                             maxValue = Double.Parse(scriptName);
+                            maxName = scriptName;
                         }
                     }
                     // For example, key K, highest subkey 3.5 and extension E give the path
                     // K\3.5\E\.
-                    string newKey = key + "\\" + maxValue + "\\" + keyExtension + "\\";
+                    string newKey = key + "\\" + maxName + "\\" + keyExtension + "\\";
                     value = ReadReg(newKey, valueName);
                     subKey.Close();
                     rk.Close();
