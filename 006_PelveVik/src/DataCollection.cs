@@ -143,7 +143,8 @@ namespace PelveVik
                 string instance = task.instance ?? dirName;
                 string displayName = GetDisplayName(dirName, instance);
                 string output = PluginUtil.RunPlugin(task.pluginPath, task.instanceData, instance, GetTimeout(displayName), IsAgentPython(dirName), true);
-                // Each entry is written as soon as it is added.
+                // While the details file is missing AddPluginDetails starts a new table, so each
+                // entry is written before the next one is added.
                 lock (Util.detailsLock)
                 {
                     Util.AddPluginDetails(dirName, instance, true);

@@ -432,6 +432,20 @@ namespace PelveVik.Utils
                 if (!Global.pluginDetails.ContainsKey(pluginName))
                 {
                     string pluginDisplayName = dirName;
+                    // If the details file is missing or zero-length, every entry in memory is
+                    // discarded first. The table then holds only entries added since that point.
+                    if (!File.Exists(Global.pluginDetailsPath))
+                    {
+                        Global.pluginDetails = new Hashtable();
+                    }
+                    else
+                    {
+                        FileInfo fileinfo = new FileInfo(Global.pluginDetailsPath);
+                        if (fileinfo.Length <= 0)
+                        {
+                            Global.pluginDetails = new Hashtable();             
+                        }
+                    }
                     Hashtable detailHash = new Hashtable();
                     detailHash.Add("pluginkey", "NULL");
                     detailHash.Add("status","2");
@@ -466,7 +480,8 @@ namespace PelveVik.Utils
 
         /// <summary>
         /// Same as the overload above, but also records error_msg for an instance that failed
-        /// validation.
+        /// validation. Unlike the overload, it does not reset the table when the file exists but is
+        /// empty.
         /// </summary>
         internal static void AddPluginDetails(string dirName, string pluginName, string error, bool register = false)
         {
@@ -476,6 +491,10 @@ namespace PelveVik.Utils
                 {
                     string pluginDisplayName = dirName;
 
+                    if (!File.Exists(Global.pluginDetailsPath))
+                    {
+                        Global.pluginDetails = new Hashtable();
+                    }
                     Hashtable detailHash = new Hashtable();
                     detailHash.Add("pluginkey", "NULL");
                     detailHash.Add("status", "2");
