@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Microsoft.CSharp;
@@ -26,7 +27,7 @@ namespace Tests.PelveVik
         public void RegistersPythonShellAndDllPlugins()
         {
             PluginAgent.Setup();
-            PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n");
+            PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n\n[db3]\nhost=delta\n\n[pyplug]\nhost=gamma\n");
             PluginAgent.AddPlugin("shplug", ".bat", ShellPlugin, "[shplug]\nmode=fast\n");
             Directory.CreateDirectory(Global.pluginfileDir + "dllplug");
             CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(
@@ -42,9 +43,32 @@ namespace Tests.PelveVik
             Hashtable details = JSONAdaptor.JSONFormatter.Instance.ToObject(PluginAgent.ReadUnicode(Global.pluginDetailsPath)) as Hashtable;
             string[] names = new ArrayList(details.Keys).ToArray(typeof(string)) as string[];
             Array.Sort(names, StringComparer.Ordinal);
-            Assert.Equal(new[] { "dllplug", "pyplug-db1", "pyplug-db2", "shplug" }, names);
+            Assert.Equal(new[] { "dllplug", "pyplug", "pyplug-db1", "pyplug-db2", "pyplug-db3", "shplug" }, names);
             Assert.Equal("db2", (details["pyplug-db2"] as Hashtable)["instance_name"]);
+            // each instance's host goes to its own entry, the one named like the plugin too
+            Assert.Equal("delta", (details["pyplug-db3"] as Hashtable)["host"]);
+            Assert.Equal("gamma", (details["pyplug"] as Hashtable)["host"]);
             Assert.Equal("2", (details["shplug"] as Hashtable)["status"]);
+        }
+
+        [Fact]
+        public void PluginsPrintingMoreThanAPipeHoldsAreReadWholeBeforeTheirTimeout()
+        {
+            PluginAgent.Setup();
+            Global.scripttimeout = 20;
+            PluginAgent.AddPlugin("bigpy", ".py", "print('{\"pad\": \"' + 'a' * 100000 + '\", \"end\": 1}')\n");
+            PluginAgent.AddPlugin("bigsh", ".bat", "#!/bin/sh\nhead -c 100000 /dev/zero | tr '\\0' a | sed 's/.*/{\"pad\":\"&\",\"end\":1}/'\n");
+            PluginAgent.AddPlugin("bigps", ".ps1", "Write-Output ('{\"pad\":\"' + ('a' * 100000) + '\",\"end\":1}')\n");
+            Stopwatch watch = Stopwatch.StartNew();
+
+            new DataCollection().RegisterPlugins();
+
+            Assert.True(watch.Elapsed.TotalSeconds < Global.scripttimeout, watch.Elapsed + " for the three plugins");
+            foreach (string name in new[] { "bigpy", "bigsh", "bigps" })
+            {
+                Hashtable output = JSONAdaptor.JSONFormatter.Instance.ToObject(PluginAgent.ReadUnicode(Global.pluginRegDir + name + ".txt")) as Hashtable;
+                Assert.Equal(100000, (output["pad"] as string).Length);
+            }
         }
 
         [Fact]
@@ -74,6 +98,7 @@ namespace Tests.PelveVik
         {
             PluginAgent.Setup();
             PluginAgent.AddPlugin("pyplug", ".py", PythonPlugin, "[db1]\nhost=alpha\n\n[db2]\nhost=beta\n");
+            PluginAgent.AddPlugin("shplug", ".bat", ShellPlugin, "[shplug]\nmode=fast\n");
             DataCollection collection = new DataCollection();
             collection.RegisterPlugins();
             foreach (string instance in new[] { "db1", "db2" })
@@ -85,16 +110,21 @@ namespace Tests.PelveVik
             string request = Global.agentInstallDir + "monitoring/conf/pluginconf/delete.json";
             Directory.CreateDirectory(Path.GetDirectoryName(request));
             File.WriteAllText(request, "{\"REQUEST_TYPE\":\"DELETE_PLUGIN\",\"PLUGIN_NAME\":\"pyplug\",\"INSTANCE_NAME\":\"db2\"}");
+            // without an instance name a plugin of one instance goes as a whole
+            string whole = Path.GetDirectoryName(request) + "/delete-shplug.json";
+            File.WriteAllText(whole, "{\"REQUEST_TYPE\":\"DELETE_PLUGIN\",\"PLUGIN_NAME\":\"shplug\"}");
 
             Global.isagentstop = false;
             new Thread(Util.ReadPluginAction) { IsBackground = true }.Start();
-            for (int i = 0; i < 100 && File.Exists(request); i++)
+            for (int i = 0; i < 150 && (File.Exists(request) || File.Exists(whole)); i++)
             {
                 Thread.Sleep(100);
             }
             Global.isagentstop = true;
 
             Assert.False(File.Exists(request));
+            Assert.False(File.Exists(whole));
+            Assert.False(Directory.Exists(Global.pluginfileDir + "shplug"));
             Assert.Equal(new[] { "db1" }, new ArrayList((Global.pluginConfig["pyplug"] as Hashtable).Keys).ToArray(typeof(string)));
             string cfg = File.ReadAllText(Global.pluginfileDir + "pyplug/pyplug.cfg");
             Assert.Contains("[db1]", cfg);
@@ -124,6 +154,9 @@ namespace Tests.PelveVik
                 asks = Util.CheckPluginForRegister();
             }
             Assert.False(asks);
+            // an entry still without its key whose register file is gone asks for a round
+            File.Delete(Global.pluginRegDir + "shplug.txt");
+            Assert.True(Util.CheckPluginForRegister());
         }
     }
 }

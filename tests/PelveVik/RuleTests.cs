@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using Microsoft.Win32;
 using PelveVik;
 using PelveVik.Utils;
 using Xunit;
@@ -29,6 +30,31 @@ namespace Tests.PelveVik
             Hashtable instance = (Global.pluginConfig["db"] as Hashtable)["main"] as Hashtable;
             Assert.Equal("s3cret", instance["password"]);
             Assert.Equal("sa", instance["user"]);
+        }
+
+        [Fact]
+        public void OldLayoutEntryNamedLikeItsPluginKeepsItsKey()
+        {
+            PluginAgent.Setup();
+            Directory.CreateDirectory(Path.GetDirectoryName(Global.pluginDetailsPath));
+            File.WriteAllText(Global.pluginDetailsPath, "{\"shplug\":{\"pluginName\":\"shplug\",\"pluginkey\":\"key7\",\"status\":\"0\"}}", System.Text.Encoding.Unicode);
+
+            Util.ReadPluginDetails();
+
+            Assert.Equal("key7", Util.GetPlugiDetailsElement("shplug", "pluginkey"));
+            Assert.Equal("shplug", Util.GetPlugiDetailsElement("shplug", "plugin_name"));
+        }
+
+        [Fact]
+        public void PythonInstallPathComesFromTheHighestVersionKeyAsNamed()
+        {
+            PluginAgent.Setup();
+            using (RegistryKey python = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Python\PythonCore\3.10\InstallPath"))
+            {
+                python.SetValue("", "/opt/python310/");
+            }
+
+            Assert.Equal("/opt/python310/", RegistryUtil.ReadRegwithDoubleCheck(@"SOFTWARE\Python\PythonCore", "InstallPath", ""));
         }
 
         [Fact]

@@ -136,13 +136,16 @@ namespace PelveVik.Utils
                                     reConstructedHash.Add(hashKey, detailset[hashKey]);
                                 }
                             }
-                            // Here the new key equals the old key. The ContainsKey check below
-                            // therefore skips the add, and the removal loop then deletes this
-                            // entry altogether.
                             tempHash.Add(name, reConstructedHash);
                             removeKeys.Add(key);
                         }
                     }
+                }
+                // Removal runs before the adds, so an entry whose key stays the same is replaced
+                // by its migrated form.
+                foreach (string key in removeKeys)
+                {
+                    Global.pluginDetails.Remove(key);
                 }
                 // A migrated key that already exists in the table is not overwritten, so the
                 // existing entry wins.
@@ -154,12 +157,6 @@ namespace PelveVik.Utils
                         Global.log.PrintText("ReconstructPluginDetails :: " + key);
                         Global.pluginDetails.Add(key, tempHash[key]);
                     }
-                }
-                // Removal runs after the adds, so every old-layout key is dropped even when its
-                // migrated form was skipped as a duplicate.
-                foreach (string key in removeKeys)
-                {
-                    Global.pluginDetails.Remove(key);
                 }
                 }
                 Global.log.PrintText("ReconstructPluginDetails :: " + toWrite);
@@ -328,18 +325,15 @@ namespace PelveVik.Utils
                     foreach (var configKey in Global.pluginConfig.Keys)
                     {
                         monitorNmae = (string)configKey;
-                        displayName = monitorNmae;
                         Hashtable instanceTable = Global.pluginConfig[configKey] as Hashtable;
                         foreach (string instanceKey in instanceTable.Keys)
                         {
                             Hashtable finalHash = instanceTable[instanceKey] as Hashtable;
                             if (finalHash != null && finalHash.ContainsKey("host"))
                             {
+                                displayName = monitorNmae;
                                 if (monitorNmae != instanceKey)
                                 {
-                                    // displayName is not reset per instance. After one differing
-                                    // instance sets it, a later instance equal to the plugin name
-                                    // reuses the previous "plugin-instance" value.
                                     displayName = monitorNmae + "-" + instanceKey;
                                 }
                                 SetPlugiDetailsElement(displayName, "host", finalHash["host"] as string, false, false);
@@ -1014,7 +1008,7 @@ namespace PelveVik.Utils
                     Global.log.PrintText("Util CheckPluginForRegister......" + e.ToString(), true);
                 }
             }
-            Global.log.PrintText("CheckPluginForRegister :: pluginfolderCount :: " + folderCount + "  Global.pluginDetails.Count :: " + Global.pluginDetails.Count, true);
+            Global.log.PrintText("CheckPluginForRegister :: pluginfolderCount :: " + folderCount + "  Global.pluginDetails.Count :: " + (Global.pluginDetails == null ? 0 : Global.pluginDetails.Count), true);
             if (Global.pluginDetails != null && Global.pluginDetails.Count < folderCount)
             {
                 Global.log.PrintText("CheckPluginForRegister :: Plugin Folder Count is high", true);
@@ -1029,9 +1023,7 @@ namespace PelveVik.Utils
                     if (GetPlugiDetailsElement(displayName, "status").Equals("2") || GetPlugiDetailsElement(displayName, "pluginkey") == null || GetPlugiDetailsElement(displayName, "pluginkey").Equals("NULL"))
                     {
                         string error_msg = GetPlugiDetailsElement(displayName, "error_msg");
-                        // GetPlugiDetailsElement never returns null, so this branch is never
-                        // taken.
-                        if ( error_msg == null)
+                        if (string.IsNullOrEmpty(error_msg))
                         {
                             string regFileName = Global.pluginRegDir + displayName + ".txt";
                             if (!File.Exists(regFileName))
@@ -1435,12 +1427,12 @@ namespace PelveVik.Utils
         }
 
         /// <summary>
-        /// Blocks the calling thread until a key arrives, checking every 30 seconds. It sleeps even
-        /// after a successful read, so startup takes at least 30 s.
+        /// Blocks the calling thread until a key arrives or the service stops, checking every 30
+        /// seconds. It sleeps even after a successful read, so startup takes at least 30 s.
         /// </summary>
         public static void WaitForPluginKey()
         {
-            while (string.IsNullOrEmpty(Global.seckey))
+            while (string.IsNullOrEmpty(Global.seckey) && !Global.isagentstop)
             {
                 Global.log.PrintText("Waiting for Plugin Init");
                 Global.seckey = GetPluginKey();
@@ -1661,7 +1653,7 @@ namespace PelveVik.Utils
         /// <summary>
         /// Removes one instance from the cached config and from the plugin's .cfg/.json file. With
         /// no instance name, the folder is deleted only when the plugin has exactly one configured
-        /// instance. Directory.Delete without recursion throws if the folder still holds files.
+        /// instance, with all it holds.
         /// </summary>
         private static void DeletePluginWithInstance(String pluginName, String instanceName)
         {
@@ -1743,7 +1735,7 @@ namespace PelveVik.Utils
                 }
                     else if (pluginConfigHash.Count == 1)
                     {
-                        Directory.Delete(pluginDir);
+                        Directory.Delete(pluginDir, true);
                     }
                 }
             }
