@@ -134,7 +134,7 @@ namespace Tests.GalreTix
             string appData = Setup(",\"USERNAME\":\"admin@t1.onmicrosoft.com\",\"PASS\":\"\"");
             IAPPMonitor app = new Office365();
             Assert.True(app.Init());
-            // the driver polls a new app right after Init, while the start-up report runs
+            // the driver polls a new app right after Init; the poll waits for the start-up report
             app.CollectData();
             for (int i = 0; i < 120 && AppAgent.DataFiles(appData, "OFFICE365_ONETIME_").Length == 0; i++)
             {

@@ -6,6 +6,7 @@ using System.Text;
 using System.IO;
 using System.Xml;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Collections;
 using System.Collections.Generic;
 using GalreTix.Utils;
@@ -30,6 +31,7 @@ namespace GalreTix.Model
         private static String licenceScript = "&'" + Global.scriptDir + "s247office365Licencereports.ps1'";
         private static String prevExeTime = null;
         private Process scriptProcess;
+        private Thread reportThread;
         private Hashtable convertHash;
         private String infofile;
         private Hashtable groupHash;
@@ -116,9 +118,8 @@ namespace GalreTix.Model
                       scriptProcess.StartInfo.RedirectStandardError = true;
                       scriptProcess.StartInfo.RedirectStandardOutput = true;
                       scriptProcess.Start();
+                      Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
                       Global.log.PrintText(connectScript + " -userName " + QuoteArgument(userName) + " -password ********", 2);
-                      // Standard output is read to the end before standard error. If the script
-                      // fills the error pipe first, both sides can block.
                       String opdata = scriptProcess.StandardOutput.ReadToEnd();
                       // The script signals a timeout by printing exactly "Timeout". Any extra
                       // output, such as a trailing newline, fails this exact match, and the output
@@ -137,7 +138,7 @@ namespace GalreTix.Model
                         Global.log.PrintText("office 365 connected ", 2);
                       }
                      
-                      String errData = scriptProcess.StandardError.ReadToEnd();
+                      String errData = errRead.Result;
                       if (errData.Length >0)
                       {
                           Global.log.PrintText("office 365 connection error " + errData, 2);
@@ -218,6 +219,7 @@ namespace GalreTix.Model
                         scriptProcess.StartInfo.RedirectStandardError = true;
                         scriptProcess.StartInfo.RedirectStandardOutput = true;
                         scriptProcess.Start();
+                        Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
                         sharepointUrl = scriptProcess.StandardOutput.ReadToEnd();
                         // On a timeout or empty output, the method returns that raw text,
                         // "Timeout" or "". The caller stores it in spourl as is.
@@ -230,7 +232,7 @@ namespace GalreTix.Model
                         }
                         else
                         {
-                            String errData = scriptProcess.StandardError.ReadToEnd();
+                            String errData = errRead.Result;
                             if (errData.Length > 0)
                             {
                                 Global.log.PrintText("office 365 GetSharepointUrl error " + errData, 2);
@@ -273,6 +275,10 @@ namespace GalreTix.Model
         {
             try
             {
+                if (reportThread != null)
+                {
+                    reportThread.Join();
+                }
                 String formattedTime = null;
 
                 DateTime currentTime = DateTime.Now;
@@ -308,8 +314,9 @@ namespace GalreTix.Model
                     scriptProcess.StartInfo.RedirectStandardError = true;
                     scriptProcess.StartInfo.RedirectStandardOutput = true;
                     scriptProcess.Start();
+                    Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
                     String reData = scriptProcess.StandardOutput.ReadToEnd();
-                    String errData = scriptProcess.StandardError.ReadToEnd();
+                    String errData = errRead.Result;
                     if (errData.Length > 0)
                     {
                         Global.log.PrintText("office 365 api error " + errData, 2);
@@ -1105,9 +1112,10 @@ namespace GalreTix.Model
                 if (ret)
                 {
                     spourl = GetSharepointUrl();
-                    // The report runs its scripts in a Process of its own, beside the collection cycle.
-                    Thread t2 = new Thread(new ThreadStart(RunAndWriteReport));
-                    t2.Start();
+                    // The report runs its scripts in a Process and thread of its own; as it writes the
+                    // app's files and errors too, the next collection cycle waits for it.
+                    reportThread = new Thread(new ThreadStart(RunAndWriteReport));
+                    reportThread.Start();
                 }
             }
             catch (Exception e)
@@ -1138,6 +1146,7 @@ namespace GalreTix.Model
                     scriptProcess.StartInfo.RedirectStandardError = true;
                     scriptProcess.StartInfo.RedirectStandardOutput = true;
                     scriptProcess.Start();
+                    Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
                     String opdata = scriptProcess.StandardOutput.ReadToEnd();
 
                     // The two-step error check here decides whether domainList is empty or null.
@@ -1152,7 +1161,7 @@ namespace GalreTix.Model
                     }
                     else
                     {
-                        String errData = scriptProcess.StandardError.ReadToEnd();
+                        String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
                             Global.log.PrintText("office 365 msol error " + errData, 2);
@@ -1191,6 +1200,7 @@ namespace GalreTix.Model
                     scriptProcess.StartInfo.RedirectStandardError = true;
                     scriptProcess.StartInfo.RedirectStandardOutput = true;
                     scriptProcess.Start();
+                    Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
                     String opdata = scriptProcess.StandardOutput.ReadToEnd();
                     if (opdata.Equals("Timeout"))
                     {
@@ -1203,7 +1213,7 @@ namespace GalreTix.Model
                     }
                     else
                     {
-                        String errData = scriptProcess.StandardError.ReadToEnd();
+                        String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
                             Global.log.PrintText("office 365 spo error " + errData, 2);
@@ -1281,14 +1291,13 @@ namespace GalreTix.Model
             {
                 try
                 {
-                    // The dates are passed without quotes. The space before AM/PM leaves "tt" as a
-                    // separate token, so the script sees it as another argument.
+                    // The dates hold spaces, so each is quoted as one argument.
                     startDate = prevDate.ToString("MM/dd/yyyy hh:mm:ss tt");
                     endDate = currDate.ToString("MM/dd/yyyy hh:mm:ss tt");
                     Global.log.PrintText("office 365 report collection started",2);
                     // Doubled quotes around the path keep it quoted inside the outer quoted
                     // argument, so the Out-File target survives install paths that contain spaces.
-                    String cmdArgs = reportScript + " -startDate " + startDate + " -endDate " + endDate + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password)+" | out-file \"\""+ Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"+"\"\"";
+                    String cmdArgs = reportScript + " -startDate " + QuoteArgument(startDate) + " -endDate " + QuoteArgument(endDate) + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password)+" | out-file \"\""+ Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"+"\"\"";
 
                     Process scriptProcess = new Process();
                     scriptProcess.StartInfo.FileName = "Powershell.exe";
@@ -1299,14 +1308,16 @@ namespace GalreTix.Model
                     scriptProcess.StartInfo.RedirectStandardError = true;
                     scriptProcess.StartInfo.RedirectStandardOutput = false;
                     scriptProcess.Start();
-                    // If the wait times out, the process is not killed. op is set to "Timeout",
-                    // but the file read below overwrites it if the file exists.
+                    Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
+                    // If the wait times out, the process is killed and op is "Timeout"; the file
+                    // below is then not read.
                     if (!scriptProcess.WaitForExit(480000))
                     {
+                        scriptProcess.Kill();
                         op = "Timeout";
                     }
                     Global.log.PrintText("office 365 report collection ::" + op,4);
-                    if (File.Exists(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"))
+                    if (!op.Equals("Timeout") && File.Exists(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"))
                     {
                         op = File.ReadAllText(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
                     }
@@ -1322,22 +1333,17 @@ namespace GalreTix.Model
                     }
                     else
                     {
-                        // The JSON starts at the first '['. Text before it is stripped, keeping
-                        // one character in front. For example, if "xy[..." has l=2, then
-                        // Remove(0,1) gives "y[...". An array at position 0 gives l=0, and it is
-                        // treated as no data.
+                        // The JSON starts at the first '['. Text before it is stripped.
                         int l = op.IndexOf('[');
-                        if (l > 0)
+                        if (l >= 0)
                         {
-                            op = op.Remove(0, l-1);
+                            op = op.Remove(0, l);
                         }
                         else
                         {
                             Global.log.PrintText("office 365 report Nodata " + op, 2);
                         }
-                        // Standard error is read only after exit. A script that writes more error
-                        // output than the pipe buffer holds blocks until the wait times out.
-                        String errData = scriptProcess.StandardError.ReadToEnd();
+                        String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
                             Global.log.PrintText("office 365 report error " + errData, 2);
@@ -1348,7 +1354,7 @@ namespace GalreTix.Model
                         scriptProcess.StandardError.Dispose();
                         scriptProcess.Close();
 
-                        if(errData.Length==0 && l>0)
+                        if(errData.Length==0 && l>=0)
                         {
                             String formattedReports = ParseAndConvertFormat(op);
                             Global.log.PrintText(formattedReports, 4);
@@ -1382,6 +1388,7 @@ namespace GalreTix.Model
                 scriptProcess.StartInfo.RedirectStandardError = true;
                 scriptProcess.StartInfo.RedirectStandardOutput = true;
                 scriptProcess.Start();
+                Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
                 String opdata = scriptProcess.StandardOutput.ReadToEnd();
 
                 // Here a timeout is matched with Contains, unlike the exact Equals used by the
@@ -1397,7 +1404,7 @@ namespace GalreTix.Model
                 }
                 else
                 {
-                    String errData = scriptProcess.StandardError.ReadToEnd();
+                    String errData = errRead.Result;
                     if (errData.Length > 0)
                     {
                         Global.log.PrintText("office 365 GetUserandGroupDetails error " + errData, 2);

@@ -1,8 +1,9 @@
-# Stand-in for s247office365reports.ps1, which Office365.cs (008_GalreTix) runs through Powershell.exe: the daily usage reports: a title line, then the
+# Stand-in for s247office365reports.ps1, which Office365.cs (008_GalreTix) runs through Powershell.exe: the daily usage reports: a title line on the console, then the
 # It reads the tenant data file named by the environment variable O365_TENANT_FILE
 # (sample: stubs/Office365/tenant.json).
 # report values of the data file (dailyReport) and the licence counts of its users' enabled plans
 # ({Licence: {UserLicence: [{Name: service, LCC: users}]}}) as one JSON array.
+[CmdletBinding()]
 param($startDate, $endDate, $userName, $password)
 $tenant = Get-Content -Raw $env:O365_TENANT_FILE | ConvertFrom-Json
 $plans = [ordered]@{}
@@ -13,5 +14,5 @@ foreach ($user in $tenant.users) {
 }
 $licences = @($plans.Keys | ForEach-Object { [ordered]@{ Name = $_; LCC = $plans[$_] } })
 $report = @($tenant.dailyReport) + @(@{ Licence = [ordered]@{ UserLicence = $licences; Licences = @() } })
-"Office 365 reports from $startDate to $endDate"
+Write-Host "Office 365 reports from $startDate to $endDate"
 ConvertTo-Json -InputObject $report -Compress -Depth 10
