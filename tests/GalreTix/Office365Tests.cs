@@ -117,6 +117,8 @@ namespace Tests.GalreTix
             Assert.Equal(2, daily.Length);
             Assert.Equal(new Hashtable { { "exchange", 2.0 }, { "SharePoint", 1.0 } }, Licences(daily[0]));
             Assert.Equal(Licences(daily[0]), Licences(daily[1]));
+            // the report rows: one Skype for Business active user
+            Assert.Equal(1.0, (daily[0]["LyncOnline"] as Hashtable)["ActiveUsers"]);
             Hashtable[] polls = Array.FindAll(files, f => f.ContainsKey("Service"));
             Assert.Equal(4, polls.Length);
             foreach (Hashtable poll in polls)
@@ -152,7 +154,7 @@ namespace Tests.GalreTix
         /// <summary>
         /// A wrong user: the sign-in script's refusal gives the code's credential error 10001.
         /// A wrong tenant: the stand-in's 404 for the service status is that provider's DC error,
-        /// the rest of the poll is still written.
+        /// the rest of the poll is still written; once the tenant answers, the next poll holds no error.
         /// </summary>
         [Fact]
         public void ErrorsGiveTheCodesErrorRecords()
@@ -172,6 +174,7 @@ namespace Tests.GalreTix
                 {
                     IAPPMonitor app = new Office365Rest();
                     app.Init();
+                    File.WriteAllText(tenantFile, File.ReadAllText(tenantFile).Replace("\"t-1\"", "\"other\""));
                     app.CollectData();
                 }
                 finally
@@ -183,6 +186,9 @@ namespace Tests.GalreTix
             Assert.Contains("(404)", (string)(poll["DCError"] as Hashtable)["FillStatusReport"]);
             Assert.Empty(poll["Service"] as Hashtable);
             Assert.Equal("Verified", ((poll["SitesandDomains"] as Hashtable)["t1.com"] as Hashtable)["Status"]);
+            Hashtable next = AppAgent.DataFiles(appData, "OFFICE365_")[2];
+            Assert.Empty(next["DCError"] as Hashtable);
+            Assert.NotEmpty(next["Service"] as Hashtable);
         }
 
         /// <summary>

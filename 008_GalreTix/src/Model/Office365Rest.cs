@@ -142,6 +142,7 @@ namespace GalreTix.Model {
 			mbeta_O365_UsageReport.Clear();
 			sharePointSiteList.Clear();
 			featureStatusTable.Clear();
+			apps.ClearDCErrors();
 		}
 
 		private void ClearDailyPollingData()
@@ -1162,6 +1163,7 @@ namespace GalreTix.Model {
 			{
 				this.LogDCError("Exception in DC : " + ex.ToString(), "ActiveUserReport");
 			}
+			mbeta_O365_UsageReport[SKYPE_ACTIVE_USERS] = lyncActiveUsers;
 		}
 
 		private void FillSFBActivityReport()
@@ -1186,27 +1188,33 @@ namespace GalreTix.Model {
 						string[,] sfbAppArray = sfbAppFormatter.GetFields(1, new string[] { "IM", "Audio/Video", "App Sharing", "Web", "Dial-in/out 3rd Party", "Dial-in/out Microsoft" });
 						for (int i = 0; i < sfbAppArray.GetLength(0); i++)
 						{
-							if (Int64.TryParse(sfbAppArray[i, 0], out totalIM))
+							long temp;
+							if (Int64.TryParse(sfbAppArray[i, 0], out temp))
 							{
-								totalConference += totalIM;
+								totalIM += temp;
+								totalConference += temp;
 							}
-							if (Int64.TryParse(sfbAppArray[i, 1], out totalAudioVideo))
+							if (Int64.TryParse(sfbAppArray[i, 1], out temp))
 							{
-								totalConference += totalAudioVideo;
+								totalAudioVideo += temp;
+								totalConference += temp;
 							}
-							if (Int64.TryParse(sfbAppArray[i, 2], out totalAppSharing))
+							if (Int64.TryParse(sfbAppArray[i, 2], out temp))
 							{
-								totalConference += totalAppSharing;
+								totalAppSharing += temp;
+								totalConference += temp;
 							}
 
-							if (Int64.TryParse(sfbAppArray[i, 3], out totalWeb))
+							if (Int64.TryParse(sfbAppArray[i, 3], out temp))
 							{
-								totalConference += totalWeb;
+								totalWeb += temp;
+								totalConference += temp;
 							}
 
-							if (Int64.TryParse(sfbAppArray[i, 4], out totalPhoneDial))
+							if (Int64.TryParse(sfbAppArray[i, 4], out temp))
 							{
-								totalConference += totalPhoneDial;
+								totalPhoneDial += temp;
+								totalConference += temp;
 							}
 
 
@@ -1262,27 +1270,33 @@ namespace GalreTix.Model {
 				string[,] sfbp2pAppArray = sfbp2pAppFormatter.GetFields(1, new string[] { "IM", "Audio", "Video", "App Sharing", "File Transfer" });
 				for (int i = 0; i < sfbp2pAppArray.GetLength(0); i++)
 				{
-					if (Int64.TryParse(sfbp2pAppArray[i, 0], out totalIM))
+					long temp;
+					if (Int64.TryParse(sfbp2pAppArray[i, 0], out temp))
 					{
-						totalCount += totalIM;
+						totalIM += temp;
+						totalCount += temp;
 					}
-					if (Int64.TryParse(sfbp2pAppArray[i, 1], out totalAudioVideo))
+					if (Int64.TryParse(sfbp2pAppArray[i, 1], out temp))
 					{
-						totalCount += totalAudioVideo;
+						totalAudioVideo += temp;
+						totalCount += temp;
 					}
-					if (Int64.TryParse(sfbp2pAppArray[i, 2], out totalVideo))
+					if (Int64.TryParse(sfbp2pAppArray[i, 2], out temp))
 					{
-						totalCount += totalVideo;
+						totalVideo += temp;
+						totalCount += temp;
 					}
 
-					if (Int64.TryParse(sfbp2pAppArray[i, 3], out totalAppShare))
+					if (Int64.TryParse(sfbp2pAppArray[i, 3], out temp))
 					{
-						totalCount += totalAppShare;
+						totalAppShare += temp;
+						totalCount += temp;
 					}
 
-					if (Int64.TryParse(sfbp2pAppArray[i, 4], out totalFileTransfer))
+					if (Int64.TryParse(sfbp2pAppArray[i, 4], out temp))
 					{
-						totalCount += totalFileTransfer;
+						totalFileTransfer += temp;
+						totalCount += temp;
 					}
 				}
 			}
