@@ -117,7 +117,8 @@ namespace Tests.GalreTix
             Assert.Equal(2, daily.Length);
             Assert.Equal(new Hashtable { { "exchange", 2.0 }, { "SharePoint", 1.0 } }, Licences(daily[0]));
             Assert.Equal(Licences(daily[0]), Licences(daily[1]));
-            // the report rows: one Skype for Business active user
+            // the report rows: a group deleted ("True"), one Skype for Business active user
+            Assert.Equal(1.0, (daily[0]["ExchangeOnline"] as Hashtable)["GroupDeleted"]);
             Assert.Equal(1.0, (daily[0]["LyncOnline"] as Hashtable)["ActiveUsers"]);
             Hashtable[] polls = Array.FindAll(files, f => f.ContainsKey("Service"));
             Assert.Equal(4, polls.Length);

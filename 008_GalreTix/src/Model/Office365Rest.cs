@@ -894,10 +894,9 @@ namespace GalreTix.Model {
 					groupDetailCount = rows;
 					for (int i = 0; i < rows; i++)
 					{
-						long isDeleted = 0;
-						if (long.TryParse(groupDetailArray[i, 1], out isDeleted))
+						if (string.Equals(groupDetailArray[i, 1], bool.TrueString, StringComparison.OrdinalIgnoreCase))
 						{
-							securedEnableGroups += isDeleted;
+							securedEnableGroups++;
 						}
 					}
 				}
