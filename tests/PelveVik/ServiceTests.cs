@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -12,6 +13,8 @@ namespace Tests.PelveVik
     /// </summary>
     public class ServiceTests
     {
+        private static string Values => System.Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") + "/LocalMachine/software/wow6432node/welrerel/evsavowindowsagent/values.xml";
+
         [Fact]
         public void StartsUnderMonoServiceAndStopsOnSigterm()
         {
@@ -21,51 +24,42 @@ namespace Tests.PelveVik
             {
                 agent.DeleteValue("AgentLogLevel");
             }
-            string values = System.Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") + "/LocalMachine/software/wow6432node/welrerel/evsavowindowsagent/values.xml";
-            string exe = Path.Combine(TestEnvironment.RepoDir, "006_PelveVik", "bin", "Debug", "net48", "PelveVik.exe");
-            Process service = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + install + "PelveVik.lock " + exe) { UseShellExecute = false });
-            try
+            StartAndStop(install, () => File.ReadAllText(Values).Contains(">FALSE<"), 100, () =>
             {
-                for (int i = 0; i < 300 && !File.ReadAllText(values).Contains(">FALSE<"); i++)
-                {
-                    Thread.Sleep(100);
-                }
                 Assert.Contains("PLUGIN LOGGING STARTED", File.ReadAllText(install + "monitoring/logs/Details/PluginLog.log"));
-                Assert.Contains(">FALSE<", File.ReadAllText(values));
-
-                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
-
-                Assert.True(service.WaitForExit(60000));
-                Assert.Contains(">TRUE<", File.ReadAllText(values));
-            }
-            finally
-            {
-                if (!service.HasExited)
-                {
-                    service.Kill();
-                }
-            }
+                Assert.Contains(">FALSE<", File.ReadAllText(Values));
+            });
         }
 
         [Fact]
         public void StopsWhileStartingBeforeThePluginKeyCame()
         {
             string install = PluginAgent.Setup(false);
-            string values = System.Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") + "/LocalMachine/software/wow6432node/welrerel/evsavowindowsagent/values.xml";
             File.Delete(install + "monitoring/conf/script-output/conf.txt");
+            // stopped as soon as the start has begun
+            StartAndStop(install, () => File.Exists(install + "monitoring/logs/Details/PluginLog.log"), 10, () => { });
+        }
+
+        /// <summary>
+        /// Starts the service, waits (30 s at most) until started holds, checks running, then stops
+        /// it with SIGTERM: it must end and write IsValidPluginStop=TRUE.
+        /// </summary>
+        private static void StartAndStop(string install, Func<bool> started, int pollMilliseconds, Action running)
+        {
             string exe = Path.Combine(TestEnvironment.RepoDir, "006_PelveVik", "bin", "Debug", "net48", "PelveVik.exe");
             Process service = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + install + "PelveVik.lock " + exe) { UseShellExecute = false });
             try
             {
-                // stopped as soon as the start has begun
-                for (int i = 0; i < 3000 && !File.Exists(install + "monitoring/logs/Details/PluginLog.log"); i++)
+                for (int i = 0; i < 30000 / pollMilliseconds && !started(); i++)
                 {
-                    Thread.Sleep(10);
+                    Thread.Sleep(pollMilliseconds);
                 }
+                running();
+
                 Process.Start("kill", "-TERM " + service.Id).WaitForExit();
 
                 Assert.True(service.WaitForExit(60000));
-                Assert.Contains(">TRUE<", File.ReadAllText(values));
+                Assert.Contains(">TRUE<", File.ReadAllText(Values));
             }
             finally
             {
