@@ -1191,29 +1191,24 @@ namespace GalreTix.Model {
 							if (Int64.TryParse(sfbAppArray[i, 0], out temp))
 							{
 								totalIM += temp;
-								totalConference += temp;
 							}
 							if (Int64.TryParse(sfbAppArray[i, 1], out temp))
 							{
 								totalAudioVideo += temp;
-								totalConference += temp;
 							}
 							if (Int64.TryParse(sfbAppArray[i, 2], out temp))
 							{
 								totalAppSharing += temp;
-								totalConference += temp;
 							}
 
 							if (Int64.TryParse(sfbAppArray[i, 3], out temp))
 							{
 								totalWeb += temp;
-								totalConference += temp;
 							}
 
 							if (Int64.TryParse(sfbAppArray[i, 4], out temp))
 							{
 								totalPhoneDial += temp;
-								totalConference += temp;
 							}
 
 
@@ -1236,6 +1231,7 @@ namespace GalreTix.Model {
 				this.LogDCError("Exception occured " + ex.ToString(), "SFBActivity");
 			}
 
+			totalConference = totalIM + totalAudioVideo + totalAppSharing + totalWeb + totalPhoneDial;
 			mbeta_O365_UsageReport[LYNC_ONLINE_CONFERENCE_TOTAL] = totalConference;
 			mbeta_O365_UsageReport[LYNC_ONLINE_CONFERENCE_TELEPHONE] = totalPhoneDial;
 			mbeta_O365_UsageReport[LYNC_ONLINE_CONFERENCE_WEB] = totalWeb;
@@ -1273,29 +1269,24 @@ namespace GalreTix.Model {
 					if (Int64.TryParse(sfbp2pAppArray[i, 0], out temp))
 					{
 						totalIM += temp;
-						totalCount += temp;
 					}
 					if (Int64.TryParse(sfbp2pAppArray[i, 1], out temp))
 					{
 						totalAudioVideo += temp;
-						totalCount += temp;
 					}
 					if (Int64.TryParse(sfbp2pAppArray[i, 2], out temp))
 					{
 						totalVideo += temp;
-						totalCount += temp;
 					}
 
 					if (Int64.TryParse(sfbp2pAppArray[i, 3], out temp))
 					{
 						totalAppShare += temp;
-						totalCount += temp;
 					}
 
 					if (Int64.TryParse(sfbp2pAppArray[i, 4], out temp))
 					{
 						totalFileTransfer += temp;
-						totalCount += temp;
 					}
 				}
 			}
@@ -1304,6 +1295,7 @@ namespace GalreTix.Model {
 				this.LogDCError("Exception in DC : " + ex.ToString(), "LYNC p2p");
 			}
 
+			totalCount = totalIM + totalAudioVideo + totalVideo + totalAppShare + totalFileTransfer;
 			mbeta_O365_UsageReport[LYNC_ONLINE_P2P_CONFERENCE_TOTAL] = totalCount;
 			mbeta_O365_UsageReport[LYNC_ONLINE_P2P_CONFERENCE_VIDEO] = totalVideo;
 			mbeta_O365_UsageReport[LYNC_ONLINE_P2P_CONFERENCE_IM] = totalIM;
