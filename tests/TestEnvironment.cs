@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using Xunit.Sdk;
 
 namespace System.Runtime.CompilerServices
 {
@@ -44,6 +47,25 @@ namespace Tests
         internal static string NewFolder(string name)
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "agent-test-" + name + "-" + Guid.NewGuid().ToString("N"))).FullName + "/";
+        }
+    }
+
+    /// <summary>
+    /// Puts the thread-pool limit back after each test: 008's SQL collection sets it for its own
+    /// process, and only this test host runs the other parts beside it.
+    /// </summary>
+    sealed class RestoresThreadPoolLimitAttribute : BeforeAfterTestAttribute
+    {
+        int workerThreads, completionPortThreads;
+
+        public override void Before(MethodInfo methodUnderTest)
+        {
+            ThreadPool.GetMaxThreads(out workerThreads, out completionPortThreads);
+        }
+
+        public override void After(MethodInfo methodUnderTest)
+        {
+            ThreadPool.SetMaxThreads(workerThreads, completionPortThreads);
         }
     }
 }

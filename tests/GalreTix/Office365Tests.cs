@@ -94,14 +94,23 @@ namespace Tests.GalreTix
         {
             string tenantFile = WriteTenant();
             string appData = Setup(",\"TENANTID\":\"t-1\"");
+            int dailyPollsAtLeast = 0, dailyPollsAtMost = 0;
             using (Process server = StartServer(tenantFile))
             {
                 try
                 {
                     IAPPMonitor app = new Office365Rest();
                     Assert.True(app.Init());
-                    app.CollectData();
-                    app.CollectData();
+                    // a poll also writes the daily report inside the code's own window (00:05 to 00:10)
+                    MethodInfo dailyWindow = typeof(Office365Rest).GetMethod("IsDailyPollingInterval", BindingFlags.NonPublic | BindingFlags.Static);
+                    for (int i = 0; i < 2; i++)
+                    {
+                        bool before = (bool)dailyWindow.Invoke(null, null);
+                        app.CollectData();
+                        bool after = (bool)dailyWindow.Invoke(null, null);
+                        dailyPollsAtLeast += before && after ? 1 : 0;
+                        dailyPollsAtMost += before || after ? 1 : 0;
+                    }
                     ((Office365Rest)app).RunAndWriteReport();
                     app.UpdateAppConfig();
                 }
@@ -114,7 +123,8 @@ namespace Tests.GalreTix
             Hashtable[] files = AppAgent.DataFiles(appData, "OFFICE365_");
             Assert.Equal(true, files[0]["discovery"]);
             Hashtable[] daily = AppAgent.DataFiles(appData, "OFFICE365_ONETIME_");
-            Assert.Equal(2, daily.Length);
+            // the start-up report and RunAndWriteReport's, and the polls' inside the window
+            Assert.InRange(daily.Length, 2 + dailyPollsAtLeast, 2 + dailyPollsAtMost);
             Assert.Equal(new Hashtable { { "exchange", 2.0 }, { "SharePoint", 1.0 } }, Licences(daily[0]));
             Assert.Equal(Licences(daily[0]), Licences(daily[1]));
             // the report rows: a group deleted ("True"), one Skype for Business active user
@@ -127,7 +137,7 @@ namespace Tests.GalreTix
                 AssertTenantData(poll);
                 Assert.Empty(poll["DCError"] as Hashtable);
             }
-            Assert.Equal("7", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum"));
+            Assert.Equal((5 + daily.Length).ToString(), DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum"));
         }
 
         [Fact]
