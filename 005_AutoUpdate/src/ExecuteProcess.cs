@@ -10,14 +10,14 @@ namespace AutoUpdate
             int exitCode = Constants.ERROR_INVALID_COMMAND;
             try
             {
-                var bat = Process.Start(new ProcessStartInfo(cmd, commandLineArgs)
+                var process = Process.Start(new ProcessStartInfo(cmd, commandLineArgs)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
-                bat.WaitForExit();
-                exitCode = bat.ExitCode;
+                process.WaitForExit();
+                exitCode = process.ExitCode;
             }
             catch (Exception)
             {
