@@ -54,15 +54,15 @@ namespace AutoUpdate.Msi
 
                 using (Stream localStream = File.Open(view.Config.FileName, FileMode.Create))
                 {
-                    var numBytesReadTotal = 0;
+                    var numBytesRead = 0;
                     do
                     {
-                        numBytesReadTotal = stream.Read(buffer, 0, bytesToRead);
-                        localStream.Write(buffer, 0, numBytesReadTotal);
+                        numBytesRead = stream.Read(buffer, 0, bytesToRead);
+                        localStream.Write(buffer, 0, numBytesRead);
                         localStream.Flush();
 
                     }
-                    while (numBytesReadTotal > 0);
+                    while (numBytesRead > 0);
                     localStream.Flush();
                 }
 
@@ -119,7 +119,7 @@ namespace AutoUpdate.Msi
                 if (config.FileName != null)
                 {
                     var ret = Constants.ERROR_SUCCESS;
-                    string productStatePath = string.Empty;
+                    string localPackagePath = string.Empty;
                     string backupMsi = string.Empty;
 
                     bool isUpdate = false;
@@ -131,12 +131,12 @@ namespace AutoUpdate.Msi
                         if (winInstObj.ProductState[config.ProductCode] >= MsiInstallState.msiInstallStateLocal)
                         {
                             isUpdate = true;
-                            productStatePath = winInstObj.ProductInfo[config.ProductCode, UpdateConstants.PRODUCTINFO_LOCALPACKAGE]; // This will give local msi path from where product has been installed
+                            localPackagePath = winInstObj.ProductInfo[config.ProductCode, UpdateConstants.PRODUCTINFO_LOCALPACKAGE]; // This will give local msi path from where product has been installed
 
                             // eg: if the Msi file name is Moon_2.0.1.246.msi then the backup msi should be Moon_2.0.1.246.backup.msi.
                             backupMsi = Path.ChangeExtension(view.Config.FileName, UpdateConstants.BACKUP);
 
-                            File.Copy(productStatePath, backupMsi, true); //Copy the previous version msi to backupMsi
+                            File.Copy(localPackagePath, backupMsi, true); //Copy the previous version msi to backupMsi
                             ret = ExecuteMsiCommand(UpdateConstants.MSIEXEC_UNINSTALL, config.ProductCode, config.CommandLineParameters);
                         }
                     }
