@@ -47,9 +47,7 @@ namespace TorvoMex.Utils
                     type = null;
                     if (data.ContainsKey("encrypted.host"))
                     {
-                        // The decrypted result is cast to String. A non-string result throws, and
-                        // parsing stops there.
-                        host = ((String)AES.Decrypt(data["encrypted.host"].ToString(), Global._secValue, "SHA256"));
+                        host = AES.Decrypt(data["encrypted.host"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("host"))
                     {
@@ -59,7 +57,7 @@ namespace TorvoMex.Utils
                     // they stay null.
                     if (data.ContainsKey("encrypted.port"))
                     {
-                        port = ((String)AES.Decrypt(data["encrypted.port"].ToString(), Global._secValue, "SHA256"));
+                        port = AES.Decrypt(data["encrypted.port"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("port"))
                     {
@@ -67,7 +65,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.username"))
                     {
-                        username = ((String)AES.Decrypt(data["encrypted.username"].ToString(), Global._secValue, "SHA256"));
+                        username = AES.Decrypt(data["encrypted.username"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("username"))
                     {
@@ -75,7 +73,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.password"))
                     {
-                        password = ((String)AES.Decrypt(data["encrypted.password"].ToString(), Global._secValue, "SHA256"));
+                        password = AES.Decrypt(data["encrypted.password"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("password"))
                     {
@@ -83,7 +81,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.IsDiscovered"))
                     {
-                        IsDiscovered = ((String)AES.Decrypt(data["encrypted.IsDiscovered"].ToString(), Global._secValue, "SHA256"));
+                        IsDiscovered = AES.Decrypt(data["encrypted.IsDiscovered"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("IsDiscovered"))
                     {
@@ -97,7 +95,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.authtype"))
                     {
-                        authType = ((String)AES.Decrypt(data["encrypted.authtype"].ToString(), Global._secValue, "SHA256"));
+                        authType = AES.Decrypt(data["encrypted.authtype"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("authtype"))
                     {
@@ -131,7 +129,7 @@ namespace TorvoMex.Utils
                     type = typeval;
                     if (data.ContainsKey("encrypted.host"))
                     {
-                        host = ((String)AES.Decrypt(data["encrypted.host"].ToString(), Global._secValue, "SHA256"));
+                        host = AES.Decrypt(data["encrypted.host"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("host"))
                     {
@@ -139,7 +137,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.port"))
                     {
-                        port = ((String)AES.Decrypt(data["encrypted.port"].ToString(), Global._secValue, "SHA256"));
+                        port = AES.Decrypt(data["encrypted.port"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("port"))
                     {
@@ -147,7 +145,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.username"))
                     {
-                        username = ((String)AES.Decrypt(data["encrypted.username"].ToString(), Global._secValue, "SHA256"));
+                        username = AES.Decrypt(data["encrypted.username"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("username"))
                     {
@@ -155,7 +153,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.password"))
                     {
-                        password = ((String)AES.Decrypt(data["encrypted.password"].ToString(), Global._secValue, "SHA256"));
+                        password = AES.Decrypt(data["encrypted.password"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("password"))
                     {
@@ -163,7 +161,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.IsDiscovered"))
                     {
-                        IsDiscovered = ((String)AES.Decrypt(data["encrypted.IsDiscovered"].ToString(), Global._secValue, "SHA256"));
+                        IsDiscovered = AES.Decrypt(data["encrypted.IsDiscovered"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("IsDiscovered"))
                     {
@@ -175,7 +173,7 @@ namespace TorvoMex.Utils
                     }
                     if (data.ContainsKey("encrypted.authtype"))
                     {
-                        authType = ((String)AES.Decrypt(data["encrypted.authtype"].ToString(), Global._secValue, "SHA256"));
+                        authType = AES.Decrypt(data["encrypted.authtype"].ToString(), Global._secValue, "SHA256");
                     }
                     else if (data.ContainsKey("authtype"))
                     {
