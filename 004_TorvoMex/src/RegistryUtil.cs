@@ -20,8 +20,7 @@ namespace TorvoMex
         /// </summary>
         internal static string GetRegKey()
         {
-            string regKeyString = ProcessUtility.Is64BitProcess ? regKeyName_64 : regKeyName_32;
-            return regKeyString;
+            return ProcessUtility.Is64BitProcess ? regKeyName_64 : regKeyName_32;
         }
 
         /// <summary>
@@ -74,15 +73,15 @@ namespace TorvoMex
         {
             if (string.IsNullOrEmpty(newVal) == false)
             {
-                RegistryKey AcctKey = Registry.LocalMachine;
+                RegistryKey rkey = Registry.LocalMachine;
                 try
                 {
-                    RegistryKey subKey = AcctKey.OpenSubKey(key, true);
+                    RegistryKey subKey = rkey.OpenSubKey(key, true);
                     if (subKey != null)
                     {
                         subKey.SetValue(valueName, newVal, RegistryValueKind.String);
                         subKey.Close();
-                        AcctKey.Close();
+                        rkey.Close();
                     }
                     else
                     {
@@ -108,7 +107,7 @@ namespace TorvoMex
         /// </summary>
         public static string ReadRegwithDoubleCheck(string key, string keyExtension, string valueName)
         {
-            double intVersionNo = 0.0;
+            double highestVersionNo = 0.0;
             string returnValue = null;
 
             RegistryKey rkey = Registry.LocalMachine;
@@ -120,12 +119,12 @@ namespace TorvoMex
                 {
                     foreach (string versionKey in rsubKey.GetSubKeyNames())
                     {
-                        if (intVersionNo < double.Parse(versionKey))
+                        if (highestVersionNo < double.Parse(versionKey))
                         {
-                            intVersionNo = double.Parse(versionKey);
+                            highestVersionNo = double.Parse(versionKey);
                         }
                     }
-                    string newKey = key + "\\" + intVersionNo + "\\" + keyExtension + "\\";
+                    string newKey = key + "\\" + highestVersionNo + "\\" + keyExtension + "\\";
                     returnValue = ReadReg(newKey, valueName);
 
                     rsubKey.Close();
