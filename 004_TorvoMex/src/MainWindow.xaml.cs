@@ -58,15 +58,15 @@ namespace TorvoMex
         {
             try
             {
-                ComboBox obj = (sender as ComboBox);
-                if (obj.SelectedItem != null)
+                ComboBox comboBox = (sender as ComboBox);
+                if (comboBox.SelectedItem != null)
                 {
-                    string TypeCheck = (obj.SelectedItem as MonitorTypeModel).TypeName;
-                    _monitorConfiguration.TypeFilterValue = TypeCheck;
+                    string typeName = (comboBox.SelectedItem as MonitorTypeModel).TypeName;
+                    _monitorConfiguration.TypeFilterValue = typeName;
                     // Resetting the index raises the list's SelectionChanged, which bubbles to
                     // Main_SelectionChanged and loads the first instance.
                     this.InstanceView.InstancesListView.SelectedIndex = 0;
-                    PrintText("Database Selected - " + TypeCheck);
+                    PrintText("Database Selected - " + typeName);
                 }
             }
             catch (Exception ex)
