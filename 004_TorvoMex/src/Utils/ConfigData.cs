@@ -301,7 +301,6 @@ namespace TorvoMex.Utils
         public bool CheckInstanceIsPresent(string type, string instanceName, string hostName)
         {
             ArrayList instances = null;
-            bool result;
 
             try
             {
@@ -318,8 +317,7 @@ namespace TorvoMex.Utils
                                 if (eachInstance.ContainsKey("InstanceName") && eachInstance["InstanceName"].ToString() == instanceName
                                     && eachInstance.ContainsKey("host") && eachInstance["host"].ToString() == hostName)
                                 {
-                                    result = true;
-                                    return result;
+                                    return true;
                                 }
                             }
                         }
@@ -353,12 +351,12 @@ namespace TorvoMex.Utils
                 }
 
                 ArrayList instances = null;
-                bool isNewType = false;
+                bool typeExist = false;
                 foreach (Hashtable node in _confData)
                 {
                     if (node["NAME"].ToString() == type)
                     {
-                        isNewType = true;
+                        typeExist = true;
                         instances = node["Elements"] as ArrayList;
                     }
                 }
@@ -369,7 +367,7 @@ namespace TorvoMex.Utils
                 }
                 instances.Add(instanceConfigData);
 
-                if (!isNewType)
+                if (!typeExist)
                 {
                     Hashtable conf_data = new Hashtable();
                     conf_data.Add("NAME", type);
