@@ -367,7 +367,7 @@ namespace TorvoMex.Model
                 if (!string.IsNullOrEmpty(result))
                 {
                     string filePath = Global._appsDir + "SQLINSIGHT_@" + nameVal + ".txt";
-                    System.IO.File.WriteAllText(@filePath, result, System.Text.Encoding.Unicode);
+                    System.IO.File.WriteAllText(filePath, result, System.Text.Encoding.Unicode);
                     MainWindow.PrintText("MSSQL :: Successfully persisted credentials for " + nameVal);
                 }
                 else
@@ -394,8 +394,8 @@ namespace TorvoMex.Model
                     {
                         isWindowsAuth = true;
                     }
-                    TorvoMex.Utils.SQLConnectionTest sqlConnection = new Utils.SQLConnectionTest(Name, Host, Port, UserName, Password, isWindowsAuth, NetworkName);
-                    _configHash = sqlConnection.ConnecttoMSSQLGetVersion();
+                    TorvoMex.Utils.SQLConnectionTest sqlConnectionTest = new Utils.SQLConnectionTest(Name, Host, Port, UserName, Password, isWindowsAuth, NetworkName);
+                    _configHash = sqlConnectionTest.ConnecttoMSSQLGetVersion();
                     if (_configHash != null && _configHash.ContainsKey("version"))
                     {
                         version = _configHash["version"].ToString();
