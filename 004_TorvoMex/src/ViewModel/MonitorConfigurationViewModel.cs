@@ -351,18 +351,18 @@ namespace TorvoMex.ViewModel
             {
                 if (Global._cfgData._confData != null)
                 {
-                    foreach (Hashtable val in Global._cfgData._confData)
+                    foreach (Hashtable node in Global._cfgData._confData)
                     {
-                        string type = val["NAME"].ToString();
-                        if (val.ContainsKey("Elements"))
+                        string type = node["NAME"].ToString();
+                        if (node.ContainsKey("Elements"))
                         {
 
-                            ArrayList elements = val["Elements"] as ArrayList;
+                            ArrayList elements = node["Elements"] as ArrayList;
                             if (elements != null)
                             {
-                                foreach (Hashtable val2 in elements)
+                                foreach (Hashtable element in elements)
                                 {
-                                    Instances.Add(new MonitorInstanceModel(type, val2));
+                                    Instances.Add(new MonitorInstanceModel(type, element));
                                 }
                             }
                         }
