@@ -64,9 +64,9 @@ namespace TorvoMex.Views
         {
             try
             {                
-                MessageBoxResult clearCredsButton = MessageBox.Show("Do you want to clear the credentials saved?", "Clear Credentials", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                MessageBoxResult clearCredsDialogResult = MessageBox.Show("Do you want to clear the credentials saved?", "Clear Credentials", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 
-                if (clearCredsButton == MessageBoxResult.Yes)
+                if (clearCredsDialogResult == MessageBoxResult.Yes)
                 {               
                     UserName_TextBox.Text = string.Empty;
                     // With no selection, GetInputData stores an empty auth type.
@@ -281,13 +281,13 @@ namespace TorvoMex.Views
                 ComboBox comboBox = sender as ComboBox;
                 if (comboBox.SelectedItem != null)
                 {
-                    string text = comboBox.SelectedValue.ToString();
-                    if (text == "Windows Authentication")
+                    string authType = comboBox.SelectedValue.ToString();
+                    if (authType == "Windows Authentication")
                     {
                         UserName_TextBox.IsEnabled = false;
                         Password_Box.IsEnabled = false;
                     }
-                    else if (text == "SQL Server Authentication")
+                    else if (authType == "SQL Server Authentication")
                     {
                         UserName_TextBox.IsEnabled = true;
                         Password_Box.IsEnabled = true;
