@@ -122,7 +122,7 @@ namespace InsightService
             {
                 if (IsAPMInsightInstalled)
                 {
-                    List<object> arr = new List<object>();
+                    List<object> mappings = new List<object>();
 
                     APMInsightMonitor monitor = null;
                     foreach (WebServerManager.Model.ApplicationModel app in x86Apps)
@@ -131,13 +131,13 @@ namespace InsightService
 
                         if (monitor != null)
                         {
-                            arr.Add(new Hashtable { { APMConstants.MONITOR_SITE, app.Site }, { APMConstants.MONITOR_PATH, app.Path }, { APMConstants.MONITOR_NAME, monitor.Name }, { APMConstants.MONITOR_ID, monitor.InstanceID } });
+                            mappings.Add(new Hashtable { { APMConstants.MONITOR_SITE, app.Site }, { APMConstants.MONITOR_PATH, app.Path }, { APMConstants.MONITOR_NAME, monitor.Name }, { APMConstants.MONITOR_ID, monitor.InstanceID } });
                         }
                     }
 
-                    if (arr.Count > 0)
+                    if (mappings.Count > 0)
                     {
-                        data.Add(APMConstants.MONITOR_MAPPINGS, arr);
+                        data.Add(APMConstants.MONITOR_MAPPINGS, mappings);
                     }
                 }
             }
@@ -279,10 +279,10 @@ namespace InsightService
                 PropertyFileReader apmInfoReader = PropertyFileReader.ReadFromFile(apmInfo);
 
                 string instanceId = apmInfoReader.GetStringProperty(APMConstants.INSTANCE_ID);
-                bool IsInstanceShutDown = apmInfoReader.GetBooleanProperty(APMConstants.INSTANCESHUTDOWN);
-                bool IsInstanceManaged = apmInfoReader.GetBooleanProperty(APMConstants.INSTANCE_MANAGED);
+                bool isInstanceShutDown = apmInfoReader.GetBooleanProperty(APMConstants.INSTANCESHUTDOWN);
+                bool isInstanceManaged = apmInfoReader.GetBooleanProperty(APMConstants.INSTANCE_MANAGED);
 
-                ret = new APMInsightMonitor(name, instanceId, IsInstanceManaged, IsInstanceShutDown);
+                ret = new APMInsightMonitor(name, instanceId, isInstanceManaged, isInstanceShutDown);
             }
             catch (Exception)
             {
@@ -362,8 +362,8 @@ namespace InsightService
             string apmName = string.Empty;
             try
             {
-                PropertyFileReader p = PropertyFileReader.ReadFromFile(apmConfigFile);
-                apmName = p.GetStringProperty(APMConstants.APPLICATION_NAME, string.Empty);
+                PropertyFileReader apmConfigReader = PropertyFileReader.ReadFromFile(apmConfigFile);
+                apmName = apmConfigReader.GetStringProperty(APMConstants.APPLICATION_NAME, string.Empty);
             }
             catch (Exception)
             {
