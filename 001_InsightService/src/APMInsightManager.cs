@@ -181,9 +181,7 @@ namespace InsightService
 
         private void UpdateAPMStatus()
         {
-            string productCode = APMConstants.PRODUCT_CODE;
-
-            isAPMx86Installed = IsProductInstalled(productCode);
+            isAPMx86Installed = IsProductInstalled(APMConstants.PRODUCT_CODE);
             apmInsightPath = GetAppPath();
         }
 
