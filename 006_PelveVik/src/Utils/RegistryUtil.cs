@@ -47,7 +47,7 @@ namespace PelveVik.Utils
             string value = null;
 
             // Every key path given to these helpers is relative to HKEY_LOCAL_MACHINE.
-            RegistryKey rk = (RegistryKey)Registry.LocalMachine;
+            RegistryKey rk = Registry.LocalMachine;
             try
             {
                 RegistryKey subKey = rk.OpenSubKey(key);
@@ -94,7 +94,7 @@ namespace PelveVik.Utils
             // Null or empty values are never written, so this cannot clear a value. It only logs.
             if (!string.IsNullOrEmpty(newVal))
             {
-                RegistryKey rk = (RegistryKey)Registry.LocalMachine;
+                RegistryKey rk = Registry.LocalMachine;
                 try
                 {
                     // The key is opened writable and must already exist, because it is not created
@@ -140,7 +140,7 @@ namespace PelveVik.Utils
             string maxName = "0";
             string value = null;
 
-            RegistryKey rk = (RegistryKey)Registry.LocalMachine;
+            RegistryKey rk = Registry.LocalMachine;
             try
             {
                 RegistryKey subKey = rk.OpenSubKey(key);
@@ -196,7 +196,7 @@ namespace PelveVik.Utils
                     return;
                 }
 
-                RegistryKey rk = (RegistryKey)Registry.LocalMachine;
+                RegistryKey rk = Registry.LocalMachine;
                 try
                 {
                     RegistryKey subKey = rk.OpenSubKey(key, true);
