@@ -204,7 +204,7 @@ namespace PelveVik.Utils
             {
                 Global.log.PrintText("Util GetPlugiDetailsElement " + e.ToString(), register);
             }
-            return (string)String.Empty;
+            return String.Empty;
         }
 
         /// <summary>
@@ -664,7 +664,7 @@ namespace PelveVik.Utils
         /// </summary>
         private static string GetFileName(string monitorName)
         {
-            string pluginFile = (string)String.Empty;
+            string pluginFile = String.Empty;
             try
             {
                 pluginFile = Global.pluginDataDir + "Plugin_" + GetPlugiDetailsElement(monitorName, "pluginkey") + "_" + GetCurrentTimeinMillis() + "_" + Global.pluginFiles[monitorName] + ".txt";
@@ -746,7 +746,7 @@ namespace PelveVik.Utils
         
         private static string GetFileNameReg(string monitorName)
         {
-            string pluginFile = (string)String.Empty;
+            string pluginFile = String.Empty;
             try
             {
                 pluginFile = Global.pluginRegDir + monitorName + ".txt";
@@ -1333,12 +1333,12 @@ namespace PelveVik.Utils
         /// </summary>
         internal static String CreateArgStr(Hashtable argHash, String extension, Boolean agentpython)
         {
-            String argString = (String)String.Empty;
-            String prefix = (String)String.Empty;
-            String separator = (String)String.Empty;
-            String newLine = (String)String.Empty;
-            String valqoute = (String)String.Empty;
-            String keyqoute = (String)String.Empty;
+            String argString = String.Empty;
+            String prefix = String.Empty;
+            String separator = String.Empty;
+            String newLine = String.Empty;
+            String valqoute = String.Empty;
+            String keyqoute = String.Empty;
             try
             {
                 if (argHash != null && !String.IsNullOrEmpty(extension))
@@ -1787,7 +1787,7 @@ namespace PelveVik.Utils
 
         public static string GeneratePluginOutputFileName(string pluginpath, string instanceName)
         {
-            string pluginfile = (string)String.Empty;
+            string pluginfile = String.Empty;
             try
             {
                 if (pluginpath != null)
