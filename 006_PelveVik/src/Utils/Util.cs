@@ -216,12 +216,10 @@ namespace PelveVik.Utils
         {
             try
             {
-                string returnString = null;
                 Hashtable pluginDetails = Global.pluginDetails[name] as Hashtable;
                 if (pluginDetails != null)
                 {
-                    returnString = pluginDetails[key].ToString();
-                    return returnString;
+                    return pluginDetails[key].ToString();
                 }
             }
             catch (Exception e)
@@ -321,20 +319,20 @@ namespace PelveVik.Utils
             {
                 if (Global.pluginConfig != null)
                 {
-                    string monitorNmae, displayName;
+                    string monitorName, displayName;
                     foreach (var configKey in Global.pluginConfig.Keys)
                     {
-                        monitorNmae = (string)configKey;
+                        monitorName = (string)configKey;
                         Hashtable instanceTable = Global.pluginConfig[configKey] as Hashtable;
                         foreach (string instanceKey in instanceTable.Keys)
                         {
                             Hashtable finalHash = instanceTable[instanceKey] as Hashtable;
                             if (finalHash != null && finalHash.ContainsKey("host"))
                             {
-                                displayName = monitorNmae;
-                                if (monitorNmae != instanceKey)
+                                displayName = monitorName;
+                                if (monitorName != instanceKey)
                                 {
-                                    displayName = monitorNmae + "-" + instanceKey;
+                                    displayName = monitorName + "-" + instanceKey;
                                 }
                                 SetPlugiDetailsElement(displayName, "host", finalHash["host"] as string, false, false);
                             }
@@ -695,8 +693,7 @@ namespace PelveVik.Utils
         {
             long epochMs = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds; 
             try { 
-                long adjustedMs = epochMs + Global.timeDiff; 
-                return adjustedMs; 
+                return epochMs + Global.timeDiff; 
             } 
             catch (Exception e) { 
                 Global.log.PrintText("GetCurrentTimeinMillis :: " + e.Message); 
@@ -728,10 +725,10 @@ namespace PelveVik.Utils
         {
             try
             {
-                string n = RegistryUtil.ReadReg(Global.monAgentKeyPath, "PluginMaxthread");
-                if (n != null)
+                string maxThread = RegistryUtil.ReadReg(Global.monAgentKeyPath, "PluginMaxthread");
+                if (maxThread != null)
                 {
-                    Global.maxthreads = Convert.ToInt32(n);
+                    Global.maxthreads = Convert.ToInt32(maxThread);
                 }
                 else
                 {
