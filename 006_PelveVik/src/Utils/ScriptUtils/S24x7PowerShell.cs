@@ -155,9 +155,9 @@ namespace PelveVik.Utils.ScriptUtils
                 if (errorstr.Length > 0)
                 {
                     Global.log.PrintText("Powershell RunPlugin error for " + pluginPath + " is " + errorstr, register);
-                    Hashtable plugin = new Hashtable();
-                    plugin.Add("msg", "Execution Error :: " + errorstr);
-                    this.output = JSONFormatter.Instance.ToJSON((object)plugin);
+                    Hashtable outputdict = new Hashtable();
+                    outputdict.Add("msg", "Execution Error :: " + errorstr);
+                    this.output = JSONFormatter.Instance.ToJSON(outputdict);
                 }
                 else if (output.Length == 0 && errorstr.Length == 0)
                 {
