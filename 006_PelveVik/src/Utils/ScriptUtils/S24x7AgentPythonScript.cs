@@ -33,11 +33,11 @@ namespace PelveVik.Utils.ScriptUtils
                 scriptProcess = new Process();
 
                 exepath = Global.agentInstallDir + "Monitoring\\bin\\WinCommunicationExtBin\\S247WinCommunincationExt.exe";
-                Hashtable hsht = GetAgentPythonVersion();
+                Hashtable version = GetAgentPythonVersion();
                 // A missing version.txt yields "1.0.0", so major 1 is below 2. In that case
                 // PluginStatus is set to UPGRADE_EXE if the helper exists, otherwise INSTALL_EXE,
                 // and Init continues either way.
-                if (int.Parse(hsht["major"].ToString()) < 2)
+                if (int.Parse(version["major"].ToString()) < 2)
                 {
                     if (File.Exists(exepath))
                     {
@@ -122,17 +122,17 @@ namespace PelveVik.Utils.ScriptUtils
                 if (File.Exists(outputfilepath + "\\" + outputname))
                 {
                     string tempoutput = File.ReadAllText(outputfilepath + "\\" + outputname);
-                    Hashtable hsht = JSONAdaptor.JSONFormatter.Instance.ToObject(tempoutput) as Hashtable;
+                    Hashtable result = JSONAdaptor.JSONFormatter.Instance.ToObject(tempoutput) as Hashtable;
 
                     // A true "result" serialises "output" back to JSON. A false one puts "error"
                     // in place of the standard output text.
-                    if (bool.Parse(hsht["result"].ToString()))
+                    if (bool.Parse(result["result"].ToString()))
                     {
-                        output = JSONAdaptor.JSONFormatter.Instance.ToJSON(hsht["output"]);
+                        output = JSONAdaptor.JSONFormatter.Instance.ToJSON(result["output"]);
                     }
-                    else if (!bool.Parse(hsht["result"].ToString()))
+                    else if (!bool.Parse(result["result"].ToString()))
                     {
-                        error = hsht["error"].ToString();
+                        error = result["error"].ToString();
                     }
                     else
                     {
@@ -205,11 +205,11 @@ namespace PelveVik.Utils.ScriptUtils
         {
             Hashtable version = new Hashtable();
             string strVersion = "1.0.0";
-            string getversion = Path.GetDirectoryName(exepath) + "\\version.txt";
-            Global.log.PrintText(getversion, false);
-            if (File.Exists(getversion))
+            string versionFile = Path.GetDirectoryName(exepath) + "\\version.txt";
+            Global.log.PrintText(versionFile, false);
+            if (File.Exists(versionFile))
             {
-                strVersion = File.ReadAllText(getversion);
+                strVersion = File.ReadAllText(versionFile);
                 Global.log.PrintText("Version :: " + strVersion, false);
             }
             string[] strVerArray = strVersion.Split('.');
