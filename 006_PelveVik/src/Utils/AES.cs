@@ -121,9 +121,9 @@ namespace PelveVik.Utils
                         {
                             using (var cs = new System.Security.Cryptography.CryptoStream(ms, decryptor, System.Security.Cryptography.CryptoStreamMode.Read))
                             {
-                                using (StreamReader sw = new StreamReader(cs))
+                                using (StreamReader sr = new StreamReader(cs))
                                 {
-                                    buf = sw.ReadToEnd();
+                                    buf = sr.ReadToEnd();
                                 }
                             }
                         }
@@ -142,27 +142,23 @@ namespace PelveVik.Utils
             {
                 System.Security.Cryptography.MD5 md5Hash = System.Security.Cryptography.MD5.Create();
                 byte[] bytes = Encoding.ASCII.GetBytes(key);
-                byte[] hash = md5Hash.ComputeHash(bytes);
-                return hash;
+                return md5Hash.ComputeHash(bytes);
             }
             else if (type.Equals("SHA256"))
             {
-                System.Security.Cryptography.SHA256 md5Hash = System.Security.Cryptography.SHA256.Create();
+                System.Security.Cryptography.SHA256 sha256Hash = System.Security.Cryptography.SHA256.Create();
                 byte[] bytes = Encoding.ASCII.GetBytes(key);
-                byte[] hash = md5Hash.ComputeHash(bytes);
-                return hash;
+                return sha256Hash.ComputeHash(bytes);
             }
             else if (type.Equals("SHA1"))
             {
-                System.Security.Cryptography.SHA1 md5Hash = System.Security.Cryptography.SHA1.Create();
+                System.Security.Cryptography.SHA1 sha1Hash = System.Security.Cryptography.SHA1.Create();
                 byte[] bytes = Encoding.ASCII.GetBytes(key);
-                byte[] hash = md5Hash.ComputeHash(bytes);
-                return hash;
+                return sha1Hash.ComputeHash(bytes);
             }
             else
             {
-                byte[] bytes = Encoding.ASCII.GetBytes(key);
-                return bytes;
+                return Encoding.ASCII.GetBytes(key);
             }
         }
     }
