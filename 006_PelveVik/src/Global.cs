@@ -91,7 +91,7 @@ namespace PelveVik {
                 }
                 String agentloglevel = RegistryUtil.ReadReg(regKeyName, "AgentLogLevel");
                 int loglevel;
-                if (int.TryParse(agentloglevel, out loglevel) && loglevel >= 3)
+                if (int.TryParse(agentloglevel, out loglevel) && loglevel >= Constants.debuglevel)
                 {
                     isdebug = true;
                 }
@@ -112,9 +112,9 @@ namespace PelveVik {
                     log.PrintText("Init :: PollValue is null..... Hence Default Value is Assigned ",false);
                 }
 
-                String success = RegistryUtil.ReadReg(monAgentKeyPath, "PluginPowershell7");
+                String powershell7 = RegistryUtil.ReadReg(monAgentKeyPath, "PluginPowershell7");
 
-                if (!string.IsNullOrEmpty(success) && success.Equals("TRUE"))
+                if (!string.IsNullOrEmpty(powershell7) && powershell7.Equals("TRUE"))
                 {
                     ps7Default = true;
                     log.PrintText("Init :: Setting ps7 Default to TRUE",false);
