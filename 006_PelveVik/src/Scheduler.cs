@@ -45,16 +45,16 @@ namespace PelveVik
         /// </summary>
         private int GetSleepTime(int current, int jobtime)
         {
-            int tmp = 0;
+            int step = 0;
             if (current == 0)
             {
-                tmp = jobtime;
+                step = jobtime;
             }
             else
             {
-                tmp = Utils.calculations.GCD(current, jobtime);
+                step = Utils.calculations.GCD(current, jobtime);
             }
-            return tmp;
+            return step;
         }
 
         /// <summary>
@@ -63,17 +63,17 @@ namespace PelveVik
         /// </summary>
         private int GetMaxTime(int current, int jobtime)
         {
-            int tmp = 0;
+            int cycle = 0;
             if (current == 0)
             {
-                tmp = jobtime;
+                cycle = jobtime;
             }
             else
             {
-                tmp = Utils.calculations.LCM(current, jobtime);
+                cycle = Utils.calculations.LCM(current, jobtime);
             }
 
-            return tmp;
+            return cycle;
         }
 
         /// <summary>
