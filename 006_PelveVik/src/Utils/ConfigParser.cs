@@ -35,12 +35,12 @@ namespace PelveVik.Utils
         {
             string line = null;
             string hashKey = null;
-            Dictionary<String, Object> onverallhash = null;
+            Dictionary<String, Object> overallHash = null;
             try
             {
                 using (StreamReader sr = new StreamReader(fileName))
                 {
-                    onverallhash = new Dictionary<string, object>();
+                    overallHash = new Dictionary<string, object>();
                     Dictionary<String, Object> innerHash = null;
 
                     int i = 0;
@@ -56,7 +56,7 @@ namespace PelveVik.Utils
                             // loop ends, so the last section needs the flush after the loop.
                             if (hashKey != null && innerHash != null)
                             {
-                                onverallhash.Add(hashKey, innerHash);
+                                overallHash.Add(hashKey, innerHash);
 
                             }
                             // Strips brackets and spaces from both ends. "[ main ]" gives the key
@@ -103,7 +103,7 @@ namespace PelveVik.Utils
 
                     if (hashKey != null && innerHash != null)
                     {
-                        onverallhash.Add(hashKey, innerHash);
+                        overallHash.Add(hashKey, innerHash);
 
                     }
                 }
@@ -112,7 +112,7 @@ namespace PelveVik.Utils
             {
                 Global.log.PrintText("ConfigParser - ConfigToHashTable....." + ex.Message, false);
             }
-            return onverallhash;
+            return overallHash;
         }
 
         public static void HashTableToconfig(Dictionary<String, Object> cfgHash, String fileName)
