@@ -169,7 +169,7 @@ namespace PelveVik.Utils
                         catch (Exception e)
                         {
                             Global.log.PrintText("No Data for plugins " + pluginPath + "\n   " + e.ToString(),register);
-                            string exception = string.Empty;;
+                            string exception = string.Empty;
                             // The inner exception message is preferred because InvokeMember wraps
                             // what the plugin threw. The outer message is used only when the inner
                             // one is absent or empty.
