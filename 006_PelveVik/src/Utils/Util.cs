@@ -418,16 +418,16 @@ namespace PelveVik.Utils
 
         /// <summary>
         /// Creates a fresh entry for a newly found plugin instance, with status "2" and pluginkey
-        /// "NULL", which mark it as unregistered. dirName is the plugin folder and pluginName is
+        /// "NULL", which mark it as unregistered. dirName is the plugin folder and instanceName is
         /// the instance name. The entry is added to the table but not written to disk.
         /// </summary>
-        internal static void AddPluginDetails(string dirName, string pluginName, bool register = false)
+        internal static void AddPluginDetails(string dirName, string instanceName, bool register = false)
         {
             try
             {
                 // This check uses the bare instance name. The check before insertion uses the
                 // display name, so an instance whose name matches an existing key is skipped.
-                if (!Global.pluginDetails.ContainsKey(pluginName))
+                if (!Global.pluginDetails.ContainsKey(instanceName))
                 {
                     string pluginDisplayName = dirName;
                     // If the details file is missing or zero-length, every entry in memory is
@@ -452,10 +452,10 @@ namespace PelveVik.Utils
                     detailHash.Add("displayname", "");
                     detailHash.Add("heartbeat", "True");
                     detailHash.Add("plugin_name", dirName);
-                    if (dirName != pluginName)
+                    if (dirName != instanceName)
                     {
-                        pluginDisplayName = dirName + "-" + pluginName;
-                        detailHash.Add("instance_name", pluginName);
+                        pluginDisplayName = dirName + "-" + instanceName;
+                        detailHash.Add("instance_name", instanceName);
                     }
                     // timeout stays as an int while the other fields are strings. Readers go
                     // through ToString, so both forms work.
@@ -481,11 +481,11 @@ namespace PelveVik.Utils
         /// validation. Unlike the overload, it does not reset the table when the file exists but is
         /// empty.
         /// </summary>
-        internal static void AddPluginDetails(string dirName, string pluginName, string error, bool register = false)
+        internal static void AddPluginDetails(string dirName, string instanceName, string error, bool register = false)
         {
             try
             {
-                if (!Global.pluginDetails.ContainsKey(pluginName))
+                if (!Global.pluginDetails.ContainsKey(instanceName))
                 {
                     string pluginDisplayName = dirName;
 
@@ -502,10 +502,10 @@ namespace PelveVik.Utils
                     detailHash.Add("heartbeat", "True");
                     detailHash.Add("error_msg", error);
                     detailHash.Add("plugin_name", dirName);
-                    if (dirName != pluginName)
+                    if (dirName != instanceName)
                     {
-                        pluginDisplayName = dirName + "-" + pluginName;
-                        detailHash.Add("instance_name", pluginName);
+                        pluginDisplayName = dirName + "-" + instanceName;
+                        detailHash.Add("instance_name", instanceName);
                     }
                     detailHash.Add("timeout", Global.scripttimeout);
                     detailHash.Add("dcinterval", Global.pollInterval.ToString());
