@@ -956,10 +956,10 @@ namespace PelveVik.Utils
                                 // file comparison below only fires for files newer than both.
                                 Global.pluginDirLastChange = Directory.GetLastWriteTime(dir);
                             }
-                            string[] fileName = Directory.GetFiles(dir, dirName + ".*");
-                            if (fileName.Length > 0)
+                            string[] files = Directory.GetFiles(dir, dirName + ".*");
+                            if (files.Length > 0)
                             {
-                                foreach (string file in fileName)
+                                foreach (string file in files)
                                 {
                                     if (Global.pluginDirLastChange < File.GetLastWriteTime(file))
                                     {
