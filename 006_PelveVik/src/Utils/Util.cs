@@ -204,7 +204,7 @@ namespace PelveVik.Utils
             {
                 Global.log.PrintText("Util GetPlugiDetailsElement " + e.ToString(), register);
             }
-            return (string)String.Empty;
+            return String.Empty;
         }
 
         /// <summary>
@@ -216,12 +216,10 @@ namespace PelveVik.Utils
         {
             try
             {
-                string returnString = null;
                 Hashtable pluginDetails = Global.pluginDetails[name] as Hashtable;
                 if (pluginDetails != null)
                 {
-                    returnString = pluginDetails[key].ToString();
-                    return returnString;
+                    return pluginDetails[key].ToString();
                 }
             }
             catch (Exception e)
@@ -321,20 +319,20 @@ namespace PelveVik.Utils
             {
                 if (Global.pluginConfig != null)
                 {
-                    string monitorNmae, displayName;
+                    string monitorName, displayName;
                     foreach (var configKey in Global.pluginConfig.Keys)
                     {
-                        monitorNmae = (string)configKey;
+                        monitorName = (string)configKey;
                         Hashtable instanceTable = Global.pluginConfig[configKey] as Hashtable;
                         foreach (string instanceKey in instanceTable.Keys)
                         {
                             Hashtable finalHash = instanceTable[instanceKey] as Hashtable;
                             if (finalHash != null && finalHash.ContainsKey("host"))
                             {
-                                displayName = monitorNmae;
-                                if (monitorNmae != instanceKey)
+                                displayName = monitorName;
+                                if (monitorName != instanceKey)
                                 {
-                                    displayName = monitorNmae + "-" + instanceKey;
+                                    displayName = monitorName + "-" + instanceKey;
                                 }
                                 SetPlugiDetailsElement(displayName, "host", finalHash["host"] as string, false, false);
                             }
@@ -420,16 +418,16 @@ namespace PelveVik.Utils
 
         /// <summary>
         /// Creates a fresh entry for a newly found plugin instance, with status "2" and pluginkey
-        /// "NULL", which mark it as unregistered. dirName is the plugin folder and pluginName is
+        /// "NULL", which mark it as unregistered. dirName is the plugin folder and instanceName is
         /// the instance name. The entry is added to the table but not written to disk.
         /// </summary>
-        internal static void AddPluginDetails(string dirName, string pluginName, bool register = false)
+        internal static void AddPluginDetails(string dirName, string instanceName, bool register = false)
         {
             try
             {
                 // This check uses the bare instance name. The check before insertion uses the
                 // display name, so an instance whose name matches an existing key is skipped.
-                if (!Global.pluginDetails.ContainsKey(pluginName))
+                if (!Global.pluginDetails.ContainsKey(instanceName))
                 {
                     string pluginDisplayName = dirName;
                     // If the details file is missing or zero-length, every entry in memory is
@@ -454,10 +452,10 @@ namespace PelveVik.Utils
                     detailHash.Add("displayname", "");
                     detailHash.Add("heartbeat", "True");
                     detailHash.Add("plugin_name", dirName);
-                    if (dirName != pluginName)
+                    if (dirName != instanceName)
                     {
-                        pluginDisplayName = dirName + "-" + pluginName;
-                        detailHash.Add("instance_name", pluginName);
+                        pluginDisplayName = dirName + "-" + instanceName;
+                        detailHash.Add("instance_name", instanceName);
                     }
                     // timeout stays as an int while the other fields are strings. Readers go
                     // through ToString, so both forms work.
@@ -483,11 +481,11 @@ namespace PelveVik.Utils
         /// validation. Unlike the overload, it does not reset the table when the file exists but is
         /// empty.
         /// </summary>
-        internal static void AddPluginDetails(string dirName, string pluginName, string error, bool register = false)
+        internal static void AddPluginDetails(string dirName, string instanceName, string error, bool register = false)
         {
             try
             {
-                if (!Global.pluginDetails.ContainsKey(pluginName))
+                if (!Global.pluginDetails.ContainsKey(instanceName))
                 {
                     string pluginDisplayName = dirName;
 
@@ -504,10 +502,10 @@ namespace PelveVik.Utils
                     detailHash.Add("heartbeat", "True");
                     detailHash.Add("error_msg", error);
                     detailHash.Add("plugin_name", dirName);
-                    if (dirName != pluginName)
+                    if (dirName != instanceName)
                     {
-                        pluginDisplayName = dirName + "-" + pluginName;
-                        detailHash.Add("instance_name", pluginName);
+                        pluginDisplayName = dirName + "-" + instanceName;
+                        detailHash.Add("instance_name", instanceName);
                     }
                     detailHash.Add("timeout", Global.scripttimeout);
                     detailHash.Add("dcinterval", Global.pollInterval.ToString());
@@ -664,7 +662,7 @@ namespace PelveVik.Utils
         /// </summary>
         private static string GetFileName(string monitorName)
         {
-            string pluginFile = (string)String.Empty;
+            string pluginFile = String.Empty;
             try
             {
                 pluginFile = Global.pluginDataDir + "Plugin_" + GetPlugiDetailsElement(monitorName, "pluginkey") + "_" + GetCurrentTimeinMillis() + "_" + Global.pluginFiles[monitorName] + ".txt";
@@ -695,8 +693,7 @@ namespace PelveVik.Utils
         {
             long epochMs = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds; 
             try { 
-                long adjustedMs = epochMs + Global.timeDiff; 
-                return adjustedMs; 
+                return epochMs + Global.timeDiff; 
             } 
             catch (Exception e) { 
                 Global.log.PrintText("GetCurrentTimeinMillis :: " + e.Message); 
@@ -728,10 +725,10 @@ namespace PelveVik.Utils
         {
             try
             {
-                string n = RegistryUtil.ReadReg(Global.monAgentKeyPath, "PluginMaxthread");
-                if (n != null)
+                string maxThread = RegistryUtil.ReadReg(Global.monAgentKeyPath, "PluginMaxthread");
+                if (maxThread != null)
                 {
-                    Global.maxthreads = Convert.ToInt32(n);
+                    Global.maxthreads = Convert.ToInt32(maxThread);
                 }
                 else
                 {
@@ -746,7 +743,7 @@ namespace PelveVik.Utils
         
         private static string GetFileNameReg(string monitorName)
         {
-            string pluginFile = (string)String.Empty;
+            string pluginFile = String.Empty;
             try
             {
                 pluginFile = Global.pluginRegDir + monitorName + ".txt";
@@ -959,10 +956,10 @@ namespace PelveVik.Utils
                                 // file comparison below only fires for files newer than both.
                                 Global.pluginDirLastChange = Directory.GetLastWriteTime(dir);
                             }
-                            string[] fileName = Directory.GetFiles(dir, dirName + ".*");
-                            if (fileName.Length > 0)
+                            string[] files = Directory.GetFiles(dir, dirName + ".*");
+                            if (files.Length > 0)
                             {
-                                foreach (string file in fileName)
+                                foreach (string file in files)
                                 {
                                     if (Global.pluginDirLastChange < File.GetLastWriteTime(file))
                                     {
@@ -1333,12 +1330,12 @@ namespace PelveVik.Utils
         /// </summary>
         internal static String CreateArgStr(Hashtable argHash, String extension, Boolean agentpython)
         {
-            String argString = (String)String.Empty;
-            String prefix = (String)String.Empty;
-            String separator = (String)String.Empty;
-            String newLine = (String)String.Empty;
-            String valqoute = (String)String.Empty;
-            String keyqoute = (String)String.Empty;
+            String argString = String.Empty;
+            String prefix = String.Empty;
+            String separator = String.Empty;
+            String newLine = String.Empty;
+            String valqoute = String.Empty;
+            String keyqoute = String.Empty;
             try
             {
                 if (argHash != null && !String.IsNullOrEmpty(extension))
@@ -1787,7 +1784,7 @@ namespace PelveVik.Utils
 
         public static string GeneratePluginOutputFileName(string pluginpath, string instanceName)
         {
-            string pluginfile = (string)String.Empty;
+            string pluginfile = String.Empty;
             try
             {
                 if (pluginpath != null)
