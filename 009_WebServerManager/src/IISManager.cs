@@ -948,7 +948,7 @@ namespace WebServerManager
         private IApplicationPool GetAppPool(ApplicationPool appPool)
         {
             IApplicationPool retVal = null;
-            // A pool without a ProcessModel gives null, and the caller at 833 still adds that null
+            // A pool without a ProcessModel gives null, and the caller LoadApplicationPools still adds that null
             // to the list.
             if (appPool != null && appPool.ProcessModel != null)
             {
@@ -1045,7 +1045,7 @@ namespace WebServerManager
 
                 //SaveSection
                 List<IElement> appSectionChanges = result.FindAll(p => p.Section == APPSETTINGS);
-                // The whole list is applied once per entry, as at 249. The passes repeat but write
+                // The whole list is applied once per entry, as in Save. The passes repeat but write
                 // the same result.
                 for (int index = 0; index < appSectionChanges.Count; index++)
                 {
