@@ -1126,8 +1126,7 @@ namespace WebServerManager
                 {
                     return null;
                 }
-                ConfigElementModel element = section.GetElement(key);
-                return element;
+                return section.GetElement(key);
             }
             catch (Exception ex)
             {
@@ -1153,8 +1152,7 @@ namespace WebServerManager
                 return null;
             }
             ApplicationModel appModel = siteModel.GetApplicationByPath(appPath);
-            ConfigSectionModel appSectionModel = QueryConfigSection(configSection, appModel);
-            return appSectionModel;
+            return QueryConfigSection(configSection, appModel);
         }
 
         private ConfigSectionModel QueryConfigSection(string configSection, ApplicationModel app)
@@ -1163,8 +1161,7 @@ namespace WebServerManager
             {
                 return null;
             }
-            ConfigSectionModel section = app.GetSection(configSection);
-            return section;
+            return app.GetSection(configSection);
         }
 
         #endregion
