@@ -617,8 +617,7 @@ namespace WebServerManager
             {
                 using (var iisManager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
                 {
-                    var sites = iisManager.Sites;
-                    foreach (var site in sites)
+                    foreach (var site in iisManager.Sites)
                     {
                         len++;
                     }
@@ -634,8 +633,7 @@ namespace WebServerManager
             {
                 using (var iisManager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
                 {
-                    var appPools = iisManager.ApplicationPools;
-                    foreach (var applicationPool in appPools)
+                    foreach (var applicationPool in iisManager.ApplicationPools)
                     {
                         len++;
                     }
@@ -651,11 +649,9 @@ namespace WebServerManager
             {
                 using (var iisManager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
                 {
-                    var sites = iisManager.Sites;
-                    foreach (var site in sites)
+                    foreach (var site in iisManager.Sites)
                     {
-                        var apps = site.Applications;
-                        foreach (var app in apps)
+                        foreach (var app in site.Applications)
                         {
                             len++;
                         }
