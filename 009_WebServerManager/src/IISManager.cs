@@ -42,15 +42,15 @@ namespace WebServerManager
         /// A missing key reads as the boxed integer 0, not null. An empty or null key is silently
         /// ignored on write.
         /// </summary>
-        public object this[string index]
+        public object this[string key]
         {
             // Binding loading reads these values through ToString, so a missing key gives "0".
             // That parses as false for BINDINGS_INFO and as 0 for BINDINGS_LIMIT.
-            get { return (configSettings.ContainsKey(index)) ? configSettings[index] : 0; }
+            get { return (configSettings.ContainsKey(key)) ? configSettings[key] : 0; }
             set
             {
-                if (!String.IsNullOrEmpty(index))
-                    configSettings[index] = value;
+                if (!String.IsNullOrEmpty(key))
+                    configSettings[key] = value;
             }
         }
 
@@ -419,12 +419,12 @@ namespace WebServerManager
             {
                 if (workerProcesses.ContainsKey(processId))
                 {
-                    IWorkerProcess p = workerProcesses[processId];
-                    if (p != null)
+                    IWorkerProcess workerProcess = workerProcesses[processId];
+                    if (workerProcess != null)
                     {
                         foreach (SiteModel site in sites)
                         {
-                            list.AddRange(site.GetApplicationsBasedOnAppPool(p.ApplicationPool));
+                            list.AddRange(site.GetApplicationsBasedOnAppPool(workerProcess.ApplicationPool));
                         }
                     }
                 }
@@ -449,9 +449,9 @@ namespace WebServerManager
                     if (p != null && p.ApplicationDomains != null)
                     {
                         ApplicationModel appModel = GetApplications().Find(app => app.FullPath == appPath);
-                        foreach (string value in p.ApplicationDomains)
+                        foreach (string appDomainId in p.ApplicationDomains)
                         {
-                            bRes = appModel != null && appModel.AppDomainId == value;
+                            bRes = appModel != null && appModel.AppDomainId == appDomainId;
                             if (bRes)
                             {
                                 break;
@@ -488,8 +488,8 @@ namespace WebServerManager
             ApplicationModel app = null;
             foreach (SiteModel site in sites)
             {
-                List<ApplicationModel> appModel = new List<ApplicationModel>(site.Applications);
-                app = appModel.Find(p => String.Equals(p.FullPath, appPath, StringComparison.OrdinalIgnoreCase));
+                List<ApplicationModel> appModels = new List<ApplicationModel>(site.Applications);
+                app = appModels.Find(p => String.Equals(p.FullPath, appPath, StringComparison.OrdinalIgnoreCase));
                 if (app != null)
                 {
                     break;
@@ -543,18 +543,18 @@ namespace WebServerManager
         {
             List<ApplicationModel> retVal = null;
             // get the active app pools
-            var activeApps = GetActiveAppPools();
-            if (activeApps != null && activeApps.Count > 0)
+            var activeAppPools = GetActiveAppPools();
+            if (activeAppPools != null && activeAppPools.Count > 0)
             {
                 // Pool names are lowered on both sides so the match ignores case.
-                var activeApppoolFilters = activeApps.ConvertAll(p => p.Name.ToLower());
-                var appModels = FilterAppsByAppPools(activeApppoolFilters);
-                if (appModels != null)
+                var activeApppoolFilters = activeAppPools.ConvertAll(p => p.Name.ToLower());
+                var siteModels = FilterAppsByAppPools(activeApppoolFilters);
+                if (siteModels != null)
                 {
                     retVal = new List<ApplicationModel>();
-                    foreach (var m in appModels)
+                    foreach (var siteModel in siteModels)
                     {
-                        retVal.AddRange(m.Applications);
+                        retVal.AddRange(siteModel.Applications);
                     }
                 }
             }
@@ -675,12 +675,12 @@ namespace WebServerManager
                 {
                     using (ServerManager sm = ServerManager.OpenRemote(hostName ?? LOCALHOST))
                     {
-                        ApplicationPool p = sm.ApplicationPools[appPoolName];
-                        if (p != null)
+                        ApplicationPool appPool = sm.ApplicationPools[appPoolName];
+                        if (appPool != null)
                         {
-                            if (p.State == ObjectState.Started || p.State == ObjectState.Starting)
+                            if (appPool.State == ObjectState.Started || appPool.State == ObjectState.Starting)
                             {
-                                p.Recycle();
+                                appPool.Recycle();
                                 bRes = true;
                             }
                         }
@@ -930,8 +930,8 @@ namespace WebServerManager
                 applicationPools.Clear();
                 foreach (ApplicationPool appPool in manager.ApplicationPools)
                 {
-                    IApplicationPool p = GetAppPool(appPool);
-                    applicationPools.Add(p);
+                    IApplicationPool poolModel = GetAppPool(appPool);
+                    applicationPools.Add(poolModel);
                 }
             }
             catch (Exception)
@@ -1197,18 +1197,18 @@ namespace WebServerManager
                 {
                     foreach (var site in iisManager.Sites)
                     {
-                        SiteModel m = GetSiteModel(site);
+                        SiteModel siteModel = GetSiteModel(site);
                         foreach (var application in site.Applications)
                         {
                             // Every site is returned, including sites with no matching
                             // application. Those sites carry an empty application list.
                             if (activeApppools.Contains(application.ApplicationPoolName.ToLower()))
                             {
-                                var appModel = LoadApplication(m, application);
-                                m.AddApplication(appModel);
+                                var appModel = LoadApplication(siteModel, application);
+                                siteModel.AddApplication(appModel);
                             }
                         }
-                        models.Add(m);
+                        models.Add(siteModel);
                     }
                 }
 
@@ -1237,10 +1237,10 @@ namespace WebServerManager
                         // lower-cased key.
                         if (appFilters.Exists(p => p.ToLower().Contains(sitePath.ToLower())))
                         {
-                            SiteModel m = GetSite(site, appFilters);
+                            SiteModel siteModel = GetSite(site, appFilters);
                             if (sites != null)
                             {
-                                models.Add(m);
+                                models.Add(siteModel);
                             }
                         }
                     }
