@@ -13,21 +13,21 @@ class AES
     {
         if (type.Equals("MD5"))
         {
-            MD5 serializer = MD5.Create();
+            MD5 md5 = MD5.Create();
             byte[] inputBytes = ASCIIEncoding.ASCII.GetBytes(key);
-            return serializer.ComputeHash(inputBytes);
+            return md5.ComputeHash(inputBytes);
         }
         else if (type.Equals("SHA256"))
         {
-            SHA256 serializer = SHA256.Create();
+            SHA256 sha256 = SHA256.Create();
             byte[] inputBytes = ASCIIEncoding.ASCII.GetBytes(key);
-            return serializer.ComputeHash(inputBytes);
+            return sha256.ComputeHash(inputBytes);
         }
         else if (type.Equals("SHA1"))
         {
-            SHA1 serializer = SHA1.Create();
+            SHA1 sha1 = SHA1.Create();
             byte[] inputBytes = ASCIIEncoding.ASCII.GetBytes(key);
-            return serializer.ComputeHash(inputBytes);
+            return sha1.ComputeHash(inputBytes);
         }
         else
         {
@@ -59,10 +59,10 @@ class AES
 
             ICryptoTransform decryptor = rijAlg.CreateDecryptor();
 
-            byte[] text = System.Convert.FromBase64String(cipherText);
-            byte[] encrypted = decryptor.TransformFinalBlock(text, 0, text.Length);
+            byte[] cipherBytes = System.Convert.FromBase64String(cipherText);
+            byte[] decrypted = decryptor.TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
 
-            plaintext = System.Text.Encoding.UTF8.GetString(encrypted);
+            plaintext = System.Text.Encoding.UTF8.GetString(decrypted);
 
         }
 
