@@ -50,8 +50,7 @@ namespace DalleRen
 
                     case HashingAlgorithm.SHA256:
                         var sha256 = SHA256.Create();
-                        var hashBytes = sha256.ComputeHash(keyBytes);
-                        finalKeyBytes = hashBytes;
+                        finalKeyBytes = sha256.ComputeHash(keyBytes);
                         break;
 
                     default:
