@@ -60,26 +60,26 @@ namespace PerfMonitor
         {
             // 20020 is the fallback for any category other than "w3svc", "ApplicationPools" or
             // "Sites"; the match is case sensitive.
-            int err_code = 20020;
+            int errorCode = ErrorCodeConstants.UNKNOWN_ERROR_CODE;
             switch (category)
             {
                 case "w3svc":
-                    err_code = this.GetServiceErrorCode(state);
+                    errorCode = this.GetServiceErrorCode(state);
                     break;
 
                 case "ApplicationPools":
-                    err_code = this.GetAppPoolErrorCode(state);
+                    errorCode = this.GetAppPoolErrorCode(state);
                     break;
 
                 case "Sites":
-                    err_code = this.GetSiteErrorCode(state);
+                    errorCode = this.GetSiteErrorCode(state);
                     break;
 
                 default:
                     break;
             }
 
-            return err_code;
+            return errorCode;
         }
 
         /// <summary>
@@ -93,34 +93,34 @@ namespace PerfMonitor
         /// <returns>Error Code matching the specified state codes</returns>
         public int GetApplicationErrorCode(int wasStatus, int w3svcStatus, int siteStatus, int appPoolStatus, int workerProcessStatus)
         {
-            int err_code = 20020;
+            int errorCode = ErrorCodeConstants.UNKNOWN_ERROR_CODE;
             if (wasStatus == 0)
             {
-                err_code = 21003;
+                errorCode = ErrorCodeConstants.WAS_STOPPED;
             }
             else if (w3svcStatus == 0)
             {
-                err_code = 20003;
+                errorCode = ErrorCodeConstants.W3SVC_STOPPED;
             }
             else if (appPoolStatus == 0)
             {
-                err_code = 20007;
+                errorCode = ErrorCodeConstants.APPPOOL_STOPPED;
             }
             else if (siteStatus == 0)
             {
-                err_code = 20011;
+                errorCode = ErrorCodeConstants.SITE_STOPPED;
             }
             else if (workerProcessStatus == 0)
             {
-                err_code = 20013;
+                errorCode = ErrorCodeConstants.APPLICATION_IDLE;
             }
             else
             {
                 // Reached only when all five statuses are nonzero.
-                err_code = 20012;
+                errorCode = ErrorCodeConstants.APPLICATION_RUNNING;
             }
             
-            return err_code;
+            return errorCode;
         }
 
         /// <summary>
@@ -130,35 +130,35 @@ namespace PerfMonitor
         /// <returns>Error code matching the specified state code and category</returns>
         private int GetServiceErrorCode(int serviceCode)
         {
-            int err_code = 20020;
+            int errorCode = ErrorCodeConstants.UNKNOWN_ERROR_CODE;
             // Service states are grouped in pairs onto four codes; any state outside 1 to 7 yields
             // 20020.
             switch (serviceCode)
             {
-                case 2:
-                case 5:
-                    err_code = 20000;
+                case ErrorCodeConstants.SERVICE_STARTING:
+                case ErrorCodeConstants.SERVICE_CONTINUING:
+                    errorCode = ErrorCodeConstants.W3SVC_STARTING;
                     break;
 
-                case 4:
-                    err_code = 20001;
+                case ErrorCodeConstants.SERVICE_STARTED:
+                    errorCode = ErrorCodeConstants.W3SVC_RUNNING;
                     break;
 
-                case 1:
-                case 7:
-                    err_code = 20003;
+                case ErrorCodeConstants.SERVICE_STOPPED:
+                case ErrorCodeConstants.SERVICE_PAUSED:
+                    errorCode = ErrorCodeConstants.W3SVC_STOPPED;
                     break;
 
-                case 3:
-                case 6:
-                    err_code = 20002;
+                case ErrorCodeConstants.SERVICE_STOPPING:
+                case ErrorCodeConstants.SERVICE_PAUSING:
+                    errorCode = ErrorCodeConstants.W3SVC_STOPPING;
                     break;
 
                 default:
                     break;
             }
 
-            return err_code;
+            return errorCode;
         }
 
         /// <summary>
@@ -173,12 +173,12 @@ namespace PerfMonitor
             // status of WAS troubleshoot else status of W3Svc trouble shoot else appPool status
             if (wasStatus == 0)
             {
-                return 21003;
+                return ErrorCodeConstants.WAS_STOPPED;
             }
 
             if (w3svcStatus == 0)
             {
-                return 20003;
+                return ErrorCodeConstants.W3SVC_STOPPED;
             }
 
             // Reached only when both WAS and W3svc statuses are nonzero, so the pool's own state
@@ -193,31 +193,31 @@ namespace PerfMonitor
         /// <returns>Error code matching the specified state code and category</returns>
         private int GetAppPoolErrorCode(int appPoolStatus)
         {
-            int err_code = 20020;
+            int errorCode = ErrorCodeConstants.UNKNOWN_ERROR_CODE;
             // Pool states 0 to 3 map in order onto 20004 to 20007; anything else yields 20020.
             switch (appPoolStatus)
             {
-                case 0:
-                    err_code = 20004;
+                case ErrorCodeConstants.STARTING:
+                    errorCode = ErrorCodeConstants.APPPOOL_STARTING;
                     break;
 
-                case 1:
-                    err_code = 20005;
+                case ErrorCodeConstants.STARTED:
+                    errorCode = ErrorCodeConstants.APPPOOL_RUNNING;
                     break;
 
-                case 2:
-                    err_code = 20006;
+                case ErrorCodeConstants.STOPPING:
+                    errorCode = ErrorCodeConstants.APPPOOL_STOPPING;
                     break;
 
-                case 3:
-                    err_code = 20007;
+                case ErrorCodeConstants.STOPPED:
+                    errorCode = ErrorCodeConstants.APPPOOL_STOPPED;
                     break;
 
                 default:
                     break;
             }
 
-            return err_code;
+            return errorCode;
         }
 
         public int GetHttpSiteErrorCode(int siteStatus, int w3svcStatus, int wasStatus)
@@ -225,12 +225,12 @@ namespace PerfMonitor
             // status of WAS troubleshoot else status of W3Svc trouble shoot else site status
             if (wasStatus == 0)
             {
-                return 21003;
+                return ErrorCodeConstants.WAS_STOPPED;
             }
 
             if (w3svcStatus == 0)
             {
-                return 20003;
+                return ErrorCodeConstants.W3SVC_STOPPED;
             }
 
             // Reached only when both WAS and W3svc statuses are nonzero, so the site's own state
@@ -245,31 +245,31 @@ namespace PerfMonitor
         /// <returns>Error code matching the specified state code and category</returns>
         private int GetSiteErrorCode(int siteStatus)
         {
-            int err_code = 20020;
+            int errorCode = ErrorCodeConstants.UNKNOWN_ERROR_CODE;
             // Site states 0 to 3 map in order onto 20008 to 20011; anything else yields 20020.
             switch (siteStatus)
             {
-                case 0:
-                    err_code = 20008;
+                case ErrorCodeConstants.STARTING:
+                    errorCode = ErrorCodeConstants.SITE_STARTING;
                     break;
 
-                case 1:
-                    err_code = 20009;
+                case ErrorCodeConstants.STARTED:
+                    errorCode = ErrorCodeConstants.SITE_RUNNING;
                     break;
 
-                case 2:
-                    err_code = 20010;
+                case ErrorCodeConstants.STOPPING:
+                    errorCode = ErrorCodeConstants.SITE_STOPPING;
                     break;
 
-                case 3:
-                    err_code = 20011;
+                case ErrorCodeConstants.STOPPED:
+                    errorCode = ErrorCodeConstants.SITE_STOPPED;
                     break;
 
                 default:
                     break;
             }
 
-            return err_code;
+            return errorCode;
         }
 
         /// <summary>
@@ -278,64 +278,64 @@ namespace PerfMonitor
         private void PopulateErrorCodes()
         {
             // W3svc states
-            if (!errorCodes.ContainsKey(20001))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.W3SVC_RUNNING))
             {
-                errorCodes.Add(20001, new ErrorCodeStatus(20001, string.Empty));
+                errorCodes.Add(ErrorCodeConstants.W3SVC_RUNNING, new ErrorCodeStatus(ErrorCodeConstants.W3SVC_RUNNING, string.Empty));
             }
 
             // Application pool states
-            if (!errorCodes.ContainsKey(20005))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.APPPOOL_RUNNING))
             {
-                errorCodes.Add(20005, new ErrorCodeStatus(20005, string.Empty));
+                errorCodes.Add(ErrorCodeConstants.APPPOOL_RUNNING, new ErrorCodeStatus(ErrorCodeConstants.APPPOOL_RUNNING, string.Empty));
             }
 
             // Site states
-            if (!errorCodes.ContainsKey(20009))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.SITE_RUNNING))
             {
-                errorCodes.Add(20009, new ErrorCodeStatus(20009, string.Empty));
+                errorCodes.Add(ErrorCodeConstants.SITE_RUNNING, new ErrorCodeStatus(ErrorCodeConstants.SITE_RUNNING, string.Empty));
             }
 
             // Worker Process
-            if (!errorCodes.ContainsKey(20012))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.APPLICATION_RUNNING))
             {
-                errorCodes.Add(20012, new ErrorCodeStatus(20012, string.Empty));
+                errorCodes.Add(ErrorCodeConstants.APPLICATION_RUNNING, new ErrorCodeStatus(ErrorCodeConstants.APPLICATION_RUNNING, string.Empty));
             }
 
             // Worker Process Idle
-            if (!errorCodes.ContainsKey(20013))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.APPLICATION_IDLE))
             {
-                errorCodes.Add(20013, new ErrorCodeStatus(20013, "Application Idle"));
+                errorCodes.Add(ErrorCodeConstants.APPLICATION_IDLE, new ErrorCodeStatus(ErrorCodeConstants.APPLICATION_IDLE, "Application Idle"));
             }
 
             // partial check - some service not running
-            if (!errorCodes.ContainsKey(20003))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.W3SVC_STOPPED))
             {
-                errorCodes.Add(20003, new ErrorCodeStatus(20003, "World Wide Web publishing service is stopped"));
+                errorCodes.Add(ErrorCodeConstants.W3SVC_STOPPED, new ErrorCodeStatus(ErrorCodeConstants.W3SVC_STOPPED, "World Wide Web publishing service is stopped"));
             }
 
-            if (!errorCodes.ContainsKey(20007))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.APPPOOL_STOPPED))
             {
-                errorCodes.Add(20007, new ErrorCodeStatus(20007, "Application pool is stopped"));
+                errorCodes.Add(ErrorCodeConstants.APPPOOL_STOPPED, new ErrorCodeStatus(ErrorCodeConstants.APPPOOL_STOPPED, "Application pool is stopped"));
             }
 
-            if (!errorCodes.ContainsKey(20011))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.SITE_STOPPED))
             {
-                errorCodes.Add(20011, new ErrorCodeStatus(20011, "Site is stopped"));
+                errorCodes.Add(ErrorCodeConstants.SITE_STOPPED, new ErrorCodeStatus(ErrorCodeConstants.SITE_STOPPED, "Site is stopped"));
             }
 
-            if (!errorCodes.ContainsKey(20015))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.APPLICATION_STOPPED))
             {
-                errorCodes.Add(20015, new ErrorCodeStatus(20015, "Worker process not running"));
+                errorCodes.Add(ErrorCodeConstants.APPLICATION_STOPPED, new ErrorCodeStatus(ErrorCodeConstants.APPLICATION_STOPPED, "Worker process not running"));
             }
 
-            if (!errorCodes.ContainsKey(20020))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.UNKNOWN_ERROR_CODE))
             {
-                errorCodes.Add(20020, new ErrorCodeStatus(20020, "Unknown error occured"));
+                errorCodes.Add(ErrorCodeConstants.UNKNOWN_ERROR_CODE, new ErrorCodeStatus(ErrorCodeConstants.UNKNOWN_ERROR_CODE, "Unknown error occured"));
             }
 
-            if (!errorCodes.ContainsKey(21003))
+            if (!errorCodes.ContainsKey(ErrorCodeConstants.WAS_STOPPED))
             {
-                errorCodes.Add(21003, new ErrorCodeStatus(21003, "Windows Process Activation service is stopped"));
+                errorCodes.Add(ErrorCodeConstants.WAS_STOPPED, new ErrorCodeStatus(ErrorCodeConstants.WAS_STOPPED, "Windows Process Activation service is stopped"));
             }          
         }
     }
