@@ -205,7 +205,7 @@ namespace PerfMonitor
                     // and Instances children are never parsed.
                     if (!IsExistingPerformanceCounterCategory(categoryName))
                     {
-                        metricManager.LogException(-201, string.Format("{0} not found", categoryName));
+                        metricManager.LogException(ErrorCodeConstants.METRIC_CATEGORY_NOT_FOUND, string.Format("{0} not found", categoryName));
                         continue;
                     }
                     string categoryDisplayName = GetAttributeValue(monAppCatNode, "DisplayName");

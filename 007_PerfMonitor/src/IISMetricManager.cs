@@ -43,14 +43,14 @@ namespace PerfMonitor
             this.sitesDictionary = new Dictionary<string, object>();
             // Filtering is off until InitializeAppFilters is called, so by default every site and
             // pool is eligible, subject to the count limits in InitializeWebServer.
-            this.appFilter = new AppFilter(false, null, false, 500);
+            this.appFilter = new AppFilter(false, null, false, Constants.MAX_INSTANCES_DV);
         }
 
         /// <summary>
         /// The maps are rebuilt empty on every call, so instance names resolve only against the
         /// server state read by this call.
         /// </summary>
-        public override void Initialize(int maxInstances = 500)
+        public override void Initialize(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
             base.Initialize(maxInstances);
 
@@ -70,11 +70,11 @@ namespace PerfMonitor
         {
             if (appFilters != null)
             {
-                this.appFilter = new AppFilter(true, appFilters, bUseSmartFilter, 500);
+                this.appFilter = new AppFilter(true, appFilters, bUseSmartFilter, Constants.MAX_INSTANCES_DV);
             }
             else
             {
-                this.appFilter = new AppFilter(false, null, false, 500);
+                this.appFilter = new AppFilter(false, null, false, Constants.MAX_INSTANCES_DV);
             }
         }
 
@@ -230,16 +230,16 @@ namespace PerfMonitor
             }
             catch (FileLoadException fle)
             {
-                LogException(-401, string.Format("{0}", fle.Message));
+                LogException(ErrorCodeConstants.IIS_NOT_FOUND, string.Format("{0}", fle.Message));
             }
             catch (Exception)
             {
-                LogException(-402, string.Format("Unable to read IIS"));
+                LogException(ErrorCodeConstants.IIS_READ_FAILED, string.Format("Unable to read IIS"));
             }
             return canReadIIS;
         }
 
-        internal int GetSiteCount(int maxInstances = 500)
+        internal int GetSiteCount(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
             int sites = 0;
             try
@@ -256,7 +256,7 @@ namespace PerfMonitor
             return sites;
         }
 
-        internal int GetAppPoolCount(int maxInstances = 500)
+        internal int GetAppPoolCount(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
             int pools = 0;
             try
@@ -294,7 +294,7 @@ namespace PerfMonitor
         /// EnableInstanceMetrics in every case. Any error drops the manager and turns instance
         /// metrics off.
         /// </summary>
-        private void InitializeWebServer(int maxInstances = 500)
+        private void InitializeWebServer(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
             var bEnableMetricsWrapper = false;
 
@@ -377,7 +377,7 @@ namespace PerfMonitor
             {
                 this.webserverManager = null;
                 bEnableMetricsWrapper = false;
-                LogException(-402, string.Format("Error reading IIS : {0}", e.Message));
+                LogException(ErrorCodeConstants.IIS_READ_FAILED, string.Format("Error reading IIS : {0}", e.Message));
             }
             finally
             {
@@ -408,7 +408,7 @@ namespace PerfMonitor
             }
             catch (Exception)
             {
-                LogException(-402, string.Format("Unable to read active apps"));
+                LogException(ErrorCodeConstants.IIS_READ_FAILED, string.Format("Unable to read active apps"));
             }
         }
 
@@ -478,8 +478,8 @@ namespace PerfMonitor
             var iMap = GetInstanceManager("ApplicationPools");
             // This is 0 when the status equals 1 (Stopped) and 1 for any other value, including 0
             // from a failed lookup. The same flag is computed in GetSites and GetApplications.
-            int w3svcStatus = this.GetW3SVCStatus() == 1 ? 0 : 1;
-            int wasStatus = this.GetWASStatus() == 1 ? 0 : 1;
+            int w3svcStatus = this.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
+            int wasStatus = this.GetWASStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
             foreach (IApplicationPool appPool in webserverManager.ApplicationPools)
             {
                 if (!string.IsNullOrEmpty(instanceName))
@@ -491,7 +491,7 @@ namespace PerfMonitor
                 }
 
                 var configDictionary = new Dictionary<string, object>();
-                configDictionary["ST"] = appPool.State == 1 ? 1 : 0;
+                configDictionary["ST"] = appPool.State == ErrorCodeConstants.STARTED ? 1 : 0;
                 var appPoolErrorCode = errCodeManager.GetAppPoolErrorCode(appPool.State, w3svcStatus, wasStatus);
                 configDictionary["EC"] = appPoolErrorCode;
                 configDictionary["Re"] = errCodeManager.GetErrorCodeReason(appPoolErrorCode);
@@ -539,8 +539,8 @@ namespace PerfMonitor
             if (webserverManager == null) return siteDictionary;
 
             var iMap = GetInstanceManager("Sites");
-            var w3svcStatus = this.GetW3SVCStatus() == 1 ? 0 : 1;
-            var wasStatus = this.GetWASStatus() == 1 ? 0 : 1;
+            var w3svcStatus = this.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
+            var wasStatus = this.GetWASStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
             foreach (SiteModel site in webserverManager.Sites)
             {
                 if (!string.IsNullOrEmpty(instanceName))
@@ -565,7 +565,7 @@ namespace PerfMonitor
                 int siteErrCode = errCodeManager.GetHttpSiteErrorCode(site.State, w3svcStatus, wasStatus);
                 // ST is 1 only for error code 20009, which GetApplications also treats as site
                 // started.
-                var iSiteStatus = siteErrCode == 20009 ? 1 : 0;
+                var iSiteStatus = siteErrCode == ErrorCodeConstants.SITE_RUNNING ? 1 : 0;
                 configDictionary["ST"] = iSiteStatus;
                 configDictionary["EC"] = siteErrCode;
                 configDictionary["Re"] = errCodeManager.GetErrorCodeReason(siteErrCode);
@@ -602,8 +602,8 @@ namespace PerfMonitor
             var appsList = webserverManager.GetApplications();
             if (appsList == null) return appDictionary;
 
-            int serviceStatus = this.GetW3SVCStatus() == 1 ? 0 : 1;
-            int wasStatus = this.GetWASStatus() == 1 ? 0 : 1;
+            int serviceStatus = this.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
+            int wasStatus = this.GetWASStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
 
             // If the path is unknown, nothing is returned. If it is known, every application is
             // returned, not only the requested one.
@@ -624,18 +624,18 @@ namespace PerfMonitor
 
                 var workerProcess = webserverManager.GetWorkerProcess(app.FullPath);
                 // 1 means a worker process serves the app, 3 means none does.
-                int iStatus = workerProcess != null ? 1 : 3;
+                int iStatus = workerProcess != null ? ErrorCodeConstants.STARTED : ErrorCodeConstants.STOPPED;
                 configDictionary["ST"] = iStatus;
                 
                 var appPool = webserverManager.GetAppPool(app.ApplicationPool);
                 // A missing pool is passed as state 0.
                 int poolErrCode = errCodeManager.GetErrorCode(appPool != null ? appPool.State : 0, "ApplicationPools");
-                var iPoolStatus = poolErrCode == 20005 ? 1 : 0;
+                var iPoolStatus = poolErrCode == ErrorCodeConstants.APPPOOL_RUNNING ? 1 : 0;
 
                 var siteConfig = webserverManager.GetSite(app.Site);
                 configDictionary["Sites"] = siteConfig.Name;
                 int siteErrCode = errCodeManager.GetErrorCode(siteConfig.State, "Sites");
-                var iSiteStatus = siteErrCode == 20009 ? 1 : 0;
+                var iSiteStatus = siteErrCode == ErrorCodeConstants.SITE_RUNNING ? 1 : 0;
 
                 int appErrCode = errCodeManager.GetApplicationErrorCode(wasStatus, serviceStatus, iSiteStatus, iPoolStatus, iStatus);
                 configDictionary["EC"] = appErrCode;

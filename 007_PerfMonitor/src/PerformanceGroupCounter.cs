@@ -97,7 +97,7 @@ namespace PerfMonitor
         /// <summary>
         /// A null or empty pattern leaves instanceMetrics null, so only the global value is read.
         /// </summary>
-        public void SetInstanceCounters(string pattern, bool enableInstanceMetrics = true, int maxCounter = 500)
+        public void SetInstanceCounters(string pattern, bool enableInstanceMetrics = true, int maxCounter = Constants.MAX_INSTANCES_DV)
         {
             if (string.IsNullOrEmpty(pattern))
             {

@@ -11,7 +11,7 @@ namespace PerfMonitor.Services.IIS
 		public bool UseSmartFilter { get; protected set; }
 
 		// maximum count of collecting IIS app 
-		private int maxAppCount = 500;
+		private int maxAppCount = Constants.MAX_INSTANCES_DV;
 		/// <summary>
 		/// Trim also writes the backing field directly, so a value set there skips this setter.
 		/// </summary>
@@ -25,7 +25,7 @@ namespace PerfMonitor.Services.IIS
 		// Names of IIS apps to monitor when filtering is enabled
 		public Dictionary<string, string> MonitoredAppNames { get; protected set; }
 
-		public AppFilter(bool useAppFilter = false, Dictionary<string, string> monitoredAppNames = null, bool bSmartFilter = false, int maxAppCount = 500)
+		public AppFilter(bool useAppFilter = false, Dictionary<string, string> monitoredAppNames = null, bool bSmartFilter = false, int maxAppCount = Constants.MAX_INSTANCES_DV)
 		{
 			this.UseAppFilter = useAppFilter;
 			this.MonitoredAppNames = monitoredAppNames;

@@ -107,7 +107,7 @@ namespace PerfMonitor.Services.IIS
             {
                 // -402 is the code logged for a failed config export. The method then returns an
                 // empty string.
-                manager.LogException(-402, ex.Message);
+                manager.LogException(ErrorCodeConstants.IIS_READ_FAILED, ex.Message);
             }
             finally
             {
@@ -181,7 +181,7 @@ namespace PerfMonitor.Services.IIS
                 // Only a W3SVC status of 4 maps to 1. Every other value, and a missing IIS
                 // manager, maps to 0.
                 int svcStatus = manager.GetW3SVCStatus();
-                iStatus = (svcStatus == 4) ? 1 : 0;
+                iStatus = (svcStatus == ErrorCodeConstants.SERVICE_STARTED) ? 1 : 0;
             }
             return iStatus;
         }
