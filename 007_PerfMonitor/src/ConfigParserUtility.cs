@@ -66,12 +66,12 @@ namespace PerfMonitor
                     throw new System.ComponentModel.WarningException(string.Format("{0} not found in {1}", configFile, directory));
                 }
 
-                XmlNode xmlProcesses = xdoc.SelectSingleNode("Metrics");
-                string computerNode = GetAttributeValue(xmlProcesses, "Name");
-                returnMetrics = new PerformanceMetrics(computerNode);
+                XmlNode metricsNode = xdoc.SelectSingleNode("Metrics");
+                string nodeName = GetAttributeValue(metricsNode, "Name");
+                returnMetrics = new PerformanceMetrics(nodeName);
                 returnMetrics.Initialize(metricManager);
 
-                string hostName = GetAttributeValue(xmlProcesses, "Host");
+                string hostName = GetAttributeValue(metricsNode, "Host");
                 // With no Host attribute, the local machine name is used.
                 hostName = string.IsNullOrEmpty(hostName) ? Environment.MachineName : hostName;
                 if (!string.IsNullOrEmpty(hostName))
@@ -82,7 +82,7 @@ namespace PerfMonitor
                 // not found in it.
                 InitializeCategories(metricManager.HostName);                                        //store all available categories in perfCategories
 
-                string maxInstanceString = GetAttributeValue(xmlProcesses, "MaxInstance");
+                string maxInstanceString = GetAttributeValue(metricsNode, "MaxInstance");
                 int maxInstance;
                 // A missing or non-numeric MaxInstance falls back to the manager's current
                 // MaxInstances.
@@ -92,20 +92,20 @@ namespace PerfMonitor
                 }
                 metricManager.Initialize(maxInstance);
 
-                List<PerformanceGroup> xmlProcessor = ParseGroups(xmlProcesses, metricManager);          // <Group > ...... </Group>
+                List<PerformanceGroup> performanceGroups = ParseGroups(metricsNode, metricManager);          // <Group > ...... </Group>
 
-                foreach (PerformanceGroup performanceGroup in xmlProcessor)
+                foreach (PerformanceGroup performanceGroup in performanceGroups)
                 {
                     returnMetrics.AddGroup(performanceGroup);
                 }
 
                 // The root InfoGroup is registered under the Name attribute, after all groups have
                 // registered their own.
-                string strInfoGroup = GetAttributeValue(xmlProcesses, "InfoGroup");
-                metricManager.Initialize(computerNode, strInfoGroup);
-                metricManager.AddInstanceManager(strInfoGroup, computerNode);
+                string strInfoGroup = GetAttributeValue(metricsNode, "InfoGroup");
+                metricManager.Initialize(nodeName, strInfoGroup);
+                metricManager.AddInstanceManager(strInfoGroup, nodeName);
 
-                string infoFile = GetAttributeValue(xmlProcesses, "InfoFile");
+                string infoFile = GetAttributeValue(metricsNode, "InfoFile");
                 if (!string.IsNullOrEmpty(infoFile))
                 {
                     // If the given path does not exist, only its file name is retried in the base
@@ -117,10 +117,10 @@ namespace PerfMonitor
                     metricManager.InitializeInfo(infoFile);
                 }
 
-                string strShowNode = GetAttributeValue(xmlProcesses, "ShowNode");
-                string strShowGroups = GetAttributeValue(xmlProcesses, "ShowGroups");
-                string strShowCategories = GetAttributeValue(xmlProcesses, "ShowCategories");
-                string strShowInstances = GetAttributeValue(xmlProcesses, "ShowInstances");
+                string strShowNode = GetAttributeValue(metricsNode, "ShowNode");
+                string strShowGroups = GetAttributeValue(metricsNode, "ShowGroups");
+                string strShowCategories = GetAttributeValue(metricsNode, "ShowCategories");
+                string strShowInstances = GetAttributeValue(metricsNode, "ShowInstances");
 
                 // Every Show* flag defaults to true when it is missing or not a valid boolean.
                 bool showNode;
@@ -171,36 +171,36 @@ namespace PerfMonitor
         /// PARSE Group Xml Node(S)
         /// FROM XML CONFIGURATION
         /// </summary>
-        /// <param name="xdoc">XML NODE</param>
+        /// <param name="parentNode">XML NODE</param>
         /// <param name="metricManager">METRIC MANAGER</param>
         /// <returns>LIST OF PERFORMANCE GROUPS</returns>
-        private static List<PerformanceGroup> ParseGroups(XmlNode xdoc, MetricManager metricManager)
+        private static List<PerformanceGroup> ParseGroups(XmlNode parentNode, MetricManager metricManager)
         {
             // Returns null rather than an empty list for a null node. The recursive caller checks
             // for this.
-            if (xdoc == null || metricManager == null)
+            if (parentNode == null || metricManager == null)
             {
                 return null;
             }
 
             List<PerformanceGroup> performanceGroups = new List<PerformanceGroup>();
 
-            XmlNodeList xmlGroups = xdoc.SelectNodes("Group");
-            foreach (XmlNode childGroupNodes in xmlGroups)
+            XmlNodeList xmlGroups = parentNode.SelectNodes("Group");
+            foreach (XmlNode groupNode in xmlGroups)
             {
-                string groupType = GetAttributeValue(childGroupNodes, "Type");
-                string groupName = GetAttributeValue(childGroupNodes, "Name");
+                string groupType = GetAttributeValue(groupNode, "Type");
+                string groupName = GetAttributeValue(groupNode, "Name");
 
                 PerformanceGroup performanceGroup = new PerformanceGroup(groupName);
                 performanceGroup.Initialize(metricManager);
                 
-                string strInfoGroup = GetAttributeValue(childGroupNodes, "InfoGroup");
+                string strInfoGroup = GetAttributeValue(groupNode, "InfoGroup");
                 metricManager.AddInstanceManager(strInfoGroup, groupName);
 
-                XmlNodeList xmlMonAppCatNodes = childGroupNodes.SelectNodes("Category");
-                foreach (XmlNode monAppCatNode in xmlMonAppCatNodes)
+                XmlNodeList xmlCategoryNodes = groupNode.SelectNodes("Category");
+                foreach (XmlNode categoryNode in xmlCategoryNodes)
                 {
-                    string categoryName = GetAttributeValue(monAppCatNode, "Name");
+                    string categoryName = GetAttributeValue(categoryNode, "Name");
                     // A category missing from the cache is logged as -201 and skipped. Its Counter
                     // and Instances children are never parsed.
                     if (!IsExistingPerformanceCounterCategory(categoryName))
@@ -208,10 +208,10 @@ namespace PerfMonitor
                         metricManager.LogException(ErrorCodeConstants.METRIC_CATEGORY_NOT_FOUND, string.Format("{0} not found", categoryName));
                         continue;
                     }
-                    string categoryDisplayName = GetAttributeValue(monAppCatNode, "DisplayName");
+                    string categoryDisplayName = GetAttributeValue(categoryNode, "DisplayName");
                     // A missing HasInstances, or any value but "true" or "false", means no instances.
-                    bool.TryParse(GetAttributeValue(monAppCatNode, "HasInstances"), out bool hasInstances);
-                    string linkCategory = GetAttributeValue(monAppCatNode, "LinkCategory");
+                    bool.TryParse(GetAttributeValue(categoryNode, "HasInstances"), out bool hasInstances);
+                    string linkCategory = GetAttributeValue(categoryNode, "LinkCategory");
 
                     PerformanceGroupCategory category = new PerformanceGroupCategory(groupName, categoryName, categoryDisplayName, 
                         hasInstances, linkCategory);
@@ -228,8 +228,8 @@ namespace PerfMonitor
                     // the counters below. Earlier ones only affect their own Set calls.
                     if (hasInstances)
                     {
-                        XmlNode xmlInstances = monAppCatNode.SelectSingleNode("Instances");
-                        XmlNodeList xmlInstanceNodes = monAppCatNode.SelectNodes("Instances/Instance");
+                        XmlNode xmlInstances = categoryNode.SelectSingleNode("Instances");
+                        XmlNodeList xmlInstanceNodes = categoryNode.SelectNodes("Instances/Instance");
 
                         if(xmlInstanceNodes != null)
                         {
@@ -262,7 +262,7 @@ namespace PerfMonitor
                         }
                     }
                     
-                    XmlNodeList xmlCounters = monAppCatNode.SelectNodes("Counter");
+                    XmlNodeList xmlCounters = categoryNode.SelectNodes("Counter");
                     foreach (XmlNode xmlCounter in xmlCounters)
                     {
                         string counterName = GetAttributeValue(xmlCounter, "Name");
@@ -307,7 +307,7 @@ namespace PerfMonitor
 
                 // Group elements nested inside a Group become subgroups, parsed by recursion with
                 // the same rules.
-                List<PerformanceGroup> childGroups = ParseGroups(childGroupNodes, metricManager);
+                List<PerformanceGroup> childGroups = ParseGroups(groupNode, metricManager);
                 if (childGroups != null && childGroups.Count > 0)
                 {
                     foreach (PerformanceGroup childGroup in childGroups)
