@@ -325,9 +325,7 @@ namespace PerfMonitor
         {
             PerformanceCounterCategory category = GetCategory(categoryName);
 
-            List<string> instanceNames = new List<string>(category.GetInstanceNames());
-
-            return instanceNames;
+            return new List<string>(category.GetInstanceNames());
         }
 
         public static List<string> FilterInstances(List<string> instanceNames, string pattern)
@@ -339,9 +337,7 @@ namespace PerfMonitor
                 pattern = ".*";      
             }
 
-            List<string> filteredNames = instanceNames.FindAll(p => Regex.IsMatch(p, pattern, RegexOptions.IgnoreCase));
-
-            return filteredNames;
+            return instanceNames.FindAll(p => Regex.IsMatch(p, pattern, RegexOptions.IgnoreCase));
         }
 
         #region Utility Methods
@@ -365,8 +361,7 @@ namespace PerfMonitor
             {
                 returnValue = string.Empty;
             }
-            returnValue = GetMaskedValue(returnValue);
-            return returnValue;
+            return GetMaskedValue(returnValue);
         }
 
         private static string GetMaskedValue(string value)
