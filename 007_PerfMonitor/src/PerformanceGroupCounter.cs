@@ -165,22 +165,15 @@ namespace PerfMonitor
             Dictionary<string, object> counterValueDict = new Dictionary<string, object>();
 
             // global counter
-            double globalCounterValue = GetCounterValue(globalCounter, GetCounterPath("Total"));
-            counterValueDict["Total"] = globalCounterValue;
+            counterValueDict["Total"] = GetCounterValue(globalCounter, GetCounterPath("Total"));
 
             // instance counter
             if (instanceMetrics != null)
             {
-                PerformanceCounter counter;
-                string instanceName;
-                double instanceValue;
                 foreach (KeyValuePair<string, PerformanceCounter> instanceCounter in instanceMetrics)
                 {
-                    counter = instanceCounter.Value;
-                    instanceName = instanceCounter.Key;
-                    string counterpath = this.GetCounterPath(instanceName);
-                    instanceValue = GetCounterValue(counter, counterpath);
-                    counterValueDict[instanceCounter.Key] = instanceValue;
+                    string counterpath = this.GetCounterPath(instanceCounter.Key);
+                    counterValueDict[instanceCounter.Key] = GetCounterValue(instanceCounter.Value, counterpath);
                 }
             }
 
@@ -193,13 +186,9 @@ namespace PerfMonitor
             // Instance values are recorded only if both this counter and the manager enable them.
             if (instanceMetrics != null && EnableInstanceMetrics && metricManager.EnableInstanceMetrics)
             {
-                PerformanceCounter counter;
-                string instanceName;
                 foreach (KeyValuePair<string,PerformanceCounter> instanceCounter in instanceMetrics)
                 {
-                    counter = instanceCounter.Value;
-                    instanceName = instanceCounter.Key;
-                    RecordInstanceValue(counter, instanceName);
+                    RecordInstanceValue(instanceCounter.Value, instanceCounter.Key);
                 }
             }
         }
@@ -220,8 +209,7 @@ namespace PerfMonitor
 
             if (instanceMetrics != null && EnableInstanceMetrics && instanceMetrics.ContainsKey(instanceName))
             {
-                PerformanceCounter counter = instanceMetrics[instanceName];
-                RecordInstanceValue(counter, instanceName);
+                RecordInstanceValue(instanceMetrics[instanceName], instanceName);
             }
         }
 
