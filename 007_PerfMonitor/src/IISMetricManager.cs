@@ -127,8 +127,8 @@ namespace PerfMonitor
                     }
                     else if (category == "APP_POOL_WAS")
                     {
-                        var appDomain = webserverManager.GetAppPool(instanceName);
-                        maskedInstance = appDomain != null ? appDomain.Name : string.Empty;
+                        var appPool = webserverManager.GetAppPool(instanceName);
+                        maskedInstance = appPool != null ? appPool.Name : string.Empty;
                     }
                 }
             }
@@ -296,7 +296,7 @@ namespace PerfMonitor
         /// </summary>
         private void InitializeWebServer(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
-            var bEnableMetricsWrapper = false;
+            var bEnableInstanceMetrics = false;
 
             try
             {
@@ -331,14 +331,14 @@ namespace PerfMonitor
                                 var monitoredAppPaths = new List<string>(appFilter.MonitoredAppNames.Keys);
                                 webserverManager.LoadIIS(monitoredAppPaths);
                             }
-                            bEnableMetricsWrapper = true;
+                            bEnableInstanceMetrics = true;
                         }
                     }
                     else if ((sitesCount <= maxInstances && sitesCount > 0) && (appPoolCount <= maxInstances && appPoolCount > 0))
                     {
                         // only if site counter is available and not too many application pools and sites are available
                         webserverManager.LoadIIS();
-                        bEnableMetricsWrapper = true;
+                        bEnableInstanceMetrics = true;
                     }
 
                     if (webserverManager.Sites != null)
@@ -376,13 +376,13 @@ namespace PerfMonitor
             catch (Exception e)
             {
                 this.webserverManager = null;
-                bEnableMetricsWrapper = false;
+                bEnableInstanceMetrics = false;
                 LogException(ErrorCodeConstants.IIS_READ_FAILED, string.Format("Error reading IIS : {0}", e.Message));
             }
             finally
             {
                 // update instance metric API state
-                this.EnableInstanceMetrics = bEnableMetricsWrapper;
+                this.EnableInstanceMetrics = bEnableInstanceMetrics;
             }
         }
 
@@ -670,8 +670,8 @@ namespace PerfMonitor
             if (instanceDictionary != null && instanceManager != null && instanceManager.InstanceMappings != null)
             {
                 var availableInstances = new List<string>(instanceDictionary.Keys);
-                var deletedInstances = new List<string>(instanceManager.InstanceMappings.Keys);
-                var missingInstances = deletedInstances.FindAll(p => !availableInstances.Contains(p));
+                var registeredInstances = new List<string>(instanceManager.InstanceMappings.Keys);
+                var missingInstances = registeredInstances.FindAll(p => !availableInstances.Contains(p));
                 if (missingInstances.Count > 0)
                 {
                     foreach (var instance in missingInstances)
