@@ -143,8 +143,7 @@ namespace PerfMonitor
         public override Dictionary<string, object> GetConfiguration(string instanceName)
         {
             var globalConfiguration = base.GetConfiguration(instanceName) ?? new Dictionary<string, object>();
-            var iisConfiguration = GetIISConfig(instanceName);
-            return ConfigParserUtility.MergeDictionaries(globalConfiguration, iisConfiguration);
+            return ConfigParserUtility.MergeDictionaries(globalConfiguration, GetIISConfig(instanceName));
         }
 
         public override void ClearAll()
@@ -209,8 +208,7 @@ namespace PerfMonitor
             try
             {
                 ServiceController sc = new ServiceController(serviceName);
-                var scStatus = sc.Status;
-                return (int)scStatus;
+                return (int)sc.Status;
             }
             catch (System.Exception)
             {
@@ -352,8 +350,7 @@ namespace PerfMonitor
                                 // "1_ROOT_a_b". This matches the counter instance names that
                                 // GetMaskedInstanceName strips.
                                 var appInstanceName = string.Format("{0}_ROOT{1}{2}", site.ID, app.IsSiteRoot ? "" : "_", app.IsSiteRoot ? "" : app.Path.TrimStart(new char[] { '/' }).Replace("/", "_"));
-                                var appDomain = app.FullPath;
-                                applicationsAppDomainMap[appInstanceName] = appDomain;
+                                applicationsAppDomainMap[appInstanceName] = app.FullPath;
                             }
                         }
                     }
@@ -366,8 +363,7 @@ namespace PerfMonitor
                             pidAppDomainMap[item.Key] = new List<string>();
                             foreach (string appDomain in item.Value.ApplicationDomains)
                             {
-                                string instanceName = appDomain.Replace("/", "_");
-                                pidAppDomainMap[item.Key].Add(instanceName);
+                                pidAppDomainMap[item.Key].Add(appDomain.Replace("/", "_"));
                             }
                         }
                     }
@@ -485,8 +481,7 @@ namespace PerfMonitor
                 if (!string.IsNullOrEmpty(instanceName))
                 {
                     var appList = webserverManager.GetApplications(appPool.Name);
-                    var bExist = appList.Exists(path => path == instanceName);
-                    if (!bExist)
+                    if (!appList.Exists(path => path == instanceName))
                         continue;
                 }
 
@@ -548,8 +543,7 @@ namespace PerfMonitor
                     var appPathList = new List<ApplicationModel>(site.Applications);
                     // Only sites that host the requested application full path are kept. The same
                     // filter applied to pools compares pool application paths.
-                    var bExist = appPathList.Exists(p => string.Equals(p.FullPath, instanceName));
-                    if (!bExist)
+                    if (!appPathList.Exists(p => string.Equals(p.FullPath, instanceName)))
                         continue;
                 }
 
@@ -565,8 +559,7 @@ namespace PerfMonitor
                 int siteErrCode = errCodeManager.GetHttpSiteErrorCode(site.State, w3svcStatus, wasStatus);
                 // ST is 1 only for error code 20009, which GetApplications also treats as site
                 // started.
-                var iSiteStatus = siteErrCode == ErrorCodeConstants.SITE_RUNNING ? 1 : 0;
-                configDictionary["ST"] = iSiteStatus;
+                configDictionary["ST"] = siteErrCode == ErrorCodeConstants.SITE_RUNNING ? 1 : 0;
                 configDictionary["EC"] = siteErrCode;
                 configDictionary["Re"] = errCodeManager.GetErrorCodeReason(siteErrCode);
                 if (site.HasFailedRequestTracing)
@@ -608,8 +601,7 @@ namespace PerfMonitor
             // If the path is unknown, nothing is returned. If it is known, every application is
             // returned, not only the requested one.
             if (!string.IsNullOrEmpty(instanceName)) {
-                var bExist = appsList.Exists(p => string.Equals(p.FullPath, instanceName));
-                if (!bExist)
+                if (!appsList.Exists(p => string.Equals(p.FullPath, instanceName)))
                     return appDictionary;
             }
 
