@@ -135,8 +135,7 @@ namespace PerfMonitor.Services.IIS
                 }
                 // The pool is found by the name stored on the application, so an application that
                 // is not found gives null rather than a default pool.
-                IApplicationPool appPool = serverMgr.GetAppPool(appModel.ApplicationPool);
-                return appPool;
+                return serverMgr.GetAppPool(appModel.ApplicationPool);
             }
 
             return null;
@@ -310,8 +309,7 @@ namespace PerfMonitor.Services.IIS
             // list is empty.
             if (appFilters != null && appFilters.Count > 0)
             {
-                string appNames = JSONAdaptor.JSONFormatter.Instance.ToJSON(appFilters);
-                configDict["include.app.names"] = appNames;
+                configDict["include.app.names"] = JSONAdaptor.JSONFormatter.Instance.ToJSON(appFilters);
 
                 SaveMonitorConfig(config.MonitorConfigFile, configDict);
             }
