@@ -48,8 +48,7 @@ namespace PerfMonitor.Services
 		/// <param name="configFile"></param>
 		public virtual bool Start(string configFile = "MetricsConfig.xml")
 		{
-			PerfMonServiceConfig config = new PerfMonServiceConfig(configFile, null, null);
-			return Start(config);
+			return Start(new PerfMonServiceConfig(configFile, null, null));
 		}
 
 		/// <summary>
@@ -336,10 +335,10 @@ namespace PerfMonitor.Services
 			try
 			{
 				DataCollectionEventArgs args = new DataCollectionEventArgs();
-				EventHandler<DataCollectionEventArgs> enventHandler = OnDataCollected;
-				if (enventHandler != null)
+				EventHandler<DataCollectionEventArgs> eventHandler = OnDataCollected;
+				if (eventHandler != null)
 				{
-					enventHandler(this, args);
+					eventHandler(this, args);
 				}
 
 				// Data is always cleared after the event, with a forced collection unless a
