@@ -1,5 +1,4 @@
 using JSONAdaptor;
-using System.Collections.Generic;
 using PerfMonitor.Interfaces;
 using System;
 
@@ -10,14 +9,13 @@ namespace PerfMonitor.Strategies
     /// </summary>
     public class JsonStrategy : IStrategy
     {
-        public string Export(IMetricManager metricManager, String instancename)
+        public string Export(IMetricManager metricManager, String instanceName)
         {
             // A null manager yields an empty string rather than throwing, so callers always get
             // text.
             if (metricManager == null) return string.Empty;
 
-            Dictionary<string, object> json = metricManager.ToJson(instancename);
-               return JSONFormatter.Instance.ToJSON(json);        
+            return JSONFormatter.Instance.ToJSON(metricManager.ToJson(instanceName));
         }
     }
 }
