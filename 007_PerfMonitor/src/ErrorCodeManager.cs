@@ -46,8 +46,7 @@ namespace PerfMonitor
         /// <returns>Error message(reason) for the specified error code</returns>
         public string GetErrorCodeReason(int errCode)
         {
-            IErrorCodeStatus errCodeStatus = this.GetErrorCodeStatus(errCode);
-            return errCodeStatus.Message;
+            return this.GetErrorCodeStatus(errCode).Message;
         }
 
         /// <summary>

@@ -86,8 +86,7 @@ namespace PerfMonitor
                 {
                     // Throws NullReferenceException if Initialize was never called or Clear has
                     // run, unless Groups is empty.
-                    string maskedName = metricManager.GetMaskedInstanceName(instanceName, group.Name);
-                    group.RecordData(maskedName);
+                    group.RecordData(metricManager.GetMaskedInstanceName(instanceName, group.Name));
                 }
             }
         }

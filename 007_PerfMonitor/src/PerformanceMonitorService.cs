@@ -125,8 +125,7 @@ namespace PerfMonitor
         {
             if (!this.InstanceMappings.ContainsKey(instanceName))
             {
-                var instanceInfo = new InstanceInfo { InstanceID = instanceID ?? "", InstanceName = instanceName };
-                this.InstanceMappings[instanceName] = instanceInfo;
+                this.InstanceMappings[instanceName] = new InstanceInfo { InstanceID = instanceID ?? "", InstanceName = instanceName };
             }
         }
 

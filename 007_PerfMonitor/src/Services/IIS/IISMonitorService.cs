@@ -179,8 +179,7 @@ namespace PerfMonitor.Services.IIS
             {
                 // Only a W3SVC status of 4 maps to 1. Every other value, and a missing IIS
                 // manager, maps to 0.
-                int svcStatus = manager.GetW3SVCStatus();
-                iStatus = (svcStatus == ErrorCodeConstants.SERVICE_STARTED) ? 1 : 0;
+                iStatus = (manager.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STARTED) ? 1 : 0;
             }
             return iStatus;
         }
