@@ -28,10 +28,10 @@ namespace PerfMonitor
             // Only types assignable to T are scanned; each is registered under its U attribute's name.
             instanceTypes = instanceTypes.FindAll(delegate(Type p) { return perfType.IsAssignableFrom(p); });
             instanceTypes.ForEach(delegate(Type p) {
-                var a = p.GetCustomAttributes(typeof(U), false);
-                if (a.Length > 0)
+                var attributes = p.GetCustomAttributes(typeof(U), false);
+                if (attributes.Length > 0)
                 {
-                    var attribute = a[0] as U;
+                    var attribute = attributes[0] as U;
                     if (attribute != null)
                     {
                         // If two types share a name, the one scanned last wins.
@@ -47,7 +47,7 @@ namespace PerfMonitor
 
         protected static T GetInstance(string identifier)
         {
-            var t = default(T);
+            var instance = default(T);
 
             try
             {
@@ -60,10 +60,10 @@ namespace PerfMonitor
             }
             catch (Exception)
             {
-                t = default(T);
+                instance = default(T);
             }
 
-            return t;
+            return instance;
         }
 
         #endregion
