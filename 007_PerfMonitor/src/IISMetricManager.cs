@@ -43,14 +43,14 @@ namespace PerfMonitor
             this.sitesDictionary = new Dictionary<string, object>();
             // Filtering is off until InitializeAppFilters is called, so by default every site and
             // pool is eligible, subject to the count limits in InitializeWebServer.
-            this.appFilter = new AppFilter(false, null, false, 500);
+            this.appFilter = new AppFilter(false, null, false, Constants.MAX_INSTANCES_DV);
         }
 
         /// <summary>
         /// The maps are rebuilt empty on every call, so instance names resolve only against the
         /// server state read by this call.
         /// </summary>
-        public override void Initialize(int maxInstances = 500)
+        public override void Initialize(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
             base.Initialize(maxInstances);
 
@@ -70,11 +70,11 @@ namespace PerfMonitor
         {
             if (appFilters != null)
             {
-                this.appFilter = new AppFilter(true, appFilters, bUseSmartFilter, 500);
+                this.appFilter = new AppFilter(true, appFilters, bUseSmartFilter, Constants.MAX_INSTANCES_DV);
             }
             else
             {
-                this.appFilter = new AppFilter(false, null, false, 500);
+                this.appFilter = new AppFilter(false, null, false, Constants.MAX_INSTANCES_DV);
             }
         }
 
@@ -127,8 +127,8 @@ namespace PerfMonitor
                     }
                     else if (category == "APP_POOL_WAS")
                     {
-                        var appDomain = webserverManager.GetAppPool(instanceName);
-                        maskedInstance = appDomain != null ? appDomain.Name : string.Empty;
+                        var appPool = webserverManager.GetAppPool(instanceName);
+                        maskedInstance = appPool != null ? appPool.Name : string.Empty;
                     }
                 }
             }
@@ -143,8 +143,7 @@ namespace PerfMonitor
         public override Dictionary<string, object> GetConfiguration(string instanceName)
         {
             var globalConfiguration = base.GetConfiguration(instanceName) ?? new Dictionary<string, object>();
-            var iisConfiguration = GetIISConfig(instanceName);
-            return ConfigParserUtility.MergeDictionaries(globalConfiguration, iisConfiguration);
+            return ConfigParserUtility.MergeDictionaries(globalConfiguration, GetIISConfig(instanceName));
         }
 
         public override void ClearAll()
@@ -209,8 +208,7 @@ namespace PerfMonitor
             try
             {
                 ServiceController sc = new ServiceController(serviceName);
-                var scStatus = sc.Status;
-                return (int)scStatus;
+                return (int)sc.Status;
             }
             catch (System.Exception)
             {
@@ -230,16 +228,16 @@ namespace PerfMonitor
             }
             catch (FileLoadException fle)
             {
-                LogException(-401, string.Format("{0}", fle.Message));
+                LogException(ErrorCodeConstants.IIS_NOT_FOUND, string.Format("{0}", fle.Message));
             }
             catch (Exception)
             {
-                LogException(-402, string.Format("Unable to read IIS"));
+                LogException(ErrorCodeConstants.IIS_READ_FAILED, string.Format("Unable to read IIS"));
             }
             return canReadIIS;
         }
 
-        internal int GetSiteCount(int maxInstances = 500)
+        internal int GetSiteCount(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
             int sites = 0;
             try
@@ -256,7 +254,7 @@ namespace PerfMonitor
             return sites;
         }
 
-        internal int GetAppPoolCount(int maxInstances = 500)
+        internal int GetAppPoolCount(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
             int pools = 0;
             try
@@ -294,9 +292,9 @@ namespace PerfMonitor
         /// EnableInstanceMetrics in every case. Any error drops the manager and turns instance
         /// metrics off.
         /// </summary>
-        private void InitializeWebServer(int maxInstances = 500)
+        private void InitializeWebServer(int maxInstances = Constants.MAX_INSTANCES_DV)
         {
-            var bEnableMetricsWrapper = false;
+            var bEnableInstanceMetrics = false;
 
             try
             {
@@ -331,14 +329,14 @@ namespace PerfMonitor
                                 var monitoredAppPaths = new List<string>(appFilter.MonitoredAppNames.Keys);
                                 webserverManager.LoadIIS(monitoredAppPaths);
                             }
-                            bEnableMetricsWrapper = true;
+                            bEnableInstanceMetrics = true;
                         }
                     }
                     else if ((sitesCount <= maxInstances && sitesCount > 0) && (appPoolCount <= maxInstances && appPoolCount > 0))
                     {
                         // only if site counter is available and not too many application pools and sites are available
                         webserverManager.LoadIIS();
-                        bEnableMetricsWrapper = true;
+                        bEnableInstanceMetrics = true;
                     }
 
                     if (webserverManager.Sites != null)
@@ -352,8 +350,7 @@ namespace PerfMonitor
                                 // "1_ROOT_a_b". This matches the counter instance names that
                                 // GetMaskedInstanceName strips.
                                 var appInstanceName = string.Format("{0}_ROOT{1}{2}", site.ID, app.IsSiteRoot ? "" : "_", app.IsSiteRoot ? "" : app.Path.TrimStart(new char[] { '/' }).Replace("/", "_"));
-                                var appDomain = app.FullPath;
-                                applicationsAppDomainMap[appInstanceName] = appDomain;
+                                applicationsAppDomainMap[appInstanceName] = app.FullPath;
                             }
                         }
                     }
@@ -366,8 +363,7 @@ namespace PerfMonitor
                             pidAppDomainMap[item.Key] = new List<string>();
                             foreach (string appDomain in item.Value.ApplicationDomains)
                             {
-                                string instanceName = appDomain.Replace("/", "_");
-                                pidAppDomainMap[item.Key].Add(instanceName);
+                                pidAppDomainMap[item.Key].Add(appDomain.Replace("/", "_"));
                             }
                         }
                     }
@@ -376,13 +372,13 @@ namespace PerfMonitor
             catch (Exception e)
             {
                 this.webserverManager = null;
-                bEnableMetricsWrapper = false;
-                LogException(-402, string.Format("Error reading IIS : {0}", e.Message));
+                bEnableInstanceMetrics = false;
+                LogException(ErrorCodeConstants.IIS_READ_FAILED, string.Format("Error reading IIS : {0}", e.Message));
             }
             finally
             {
                 // update instance metric API state
-                this.EnableInstanceMetrics = bEnableMetricsWrapper;
+                this.EnableInstanceMetrics = bEnableInstanceMetrics;
             }
         }
 
@@ -408,7 +404,7 @@ namespace PerfMonitor
             }
             catch (Exception)
             {
-                LogException(-402, string.Format("Unable to read active apps"));
+                LogException(ErrorCodeConstants.IIS_READ_FAILED, string.Format("Unable to read active apps"));
             }
         }
 
@@ -478,20 +474,19 @@ namespace PerfMonitor
             var iMap = GetInstanceManager("ApplicationPools");
             // This is 0 when the status equals 1 (Stopped) and 1 for any other value, including 0
             // from a failed lookup. The same flag is computed in GetSites and GetApplications.
-            int w3svcStatus = this.GetW3SVCStatus() == 1 ? 0 : 1;
-            int wasStatus = this.GetWASStatus() == 1 ? 0 : 1;
+            int w3svcStatus = this.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
+            int wasStatus = this.GetWASStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
             foreach (IApplicationPool appPool in webserverManager.ApplicationPools)
             {
                 if (!string.IsNullOrEmpty(instanceName))
                 {
                     var appList = webserverManager.GetApplications(appPool.Name);
-                    var bExist = appList.Exists(path => path == instanceName);
-                    if (!bExist)
+                    if (!appList.Exists(path => path == instanceName))
                         continue;
                 }
 
                 var configDictionary = new Dictionary<string, object>();
-                configDictionary["ST"] = appPool.State == 1 ? 1 : 0;
+                configDictionary["ST"] = appPool.State == ErrorCodeConstants.STARTED ? 1 : 0;
                 var appPoolErrorCode = errCodeManager.GetAppPoolErrorCode(appPool.State, w3svcStatus, wasStatus);
                 configDictionary["EC"] = appPoolErrorCode;
                 configDictionary["Re"] = errCodeManager.GetErrorCodeReason(appPoolErrorCode);
@@ -539,8 +534,8 @@ namespace PerfMonitor
             if (webserverManager == null) return siteDictionary;
 
             var iMap = GetInstanceManager("Sites");
-            var w3svcStatus = this.GetW3SVCStatus() == 1 ? 0 : 1;
-            var wasStatus = this.GetWASStatus() == 1 ? 0 : 1;
+            var w3svcStatus = this.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
+            var wasStatus = this.GetWASStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
             foreach (SiteModel site in webserverManager.Sites)
             {
                 if (!string.IsNullOrEmpty(instanceName))
@@ -548,8 +543,7 @@ namespace PerfMonitor
                     var appPathList = new List<ApplicationModel>(site.Applications);
                     // Only sites that host the requested application full path are kept. The same
                     // filter applied to pools compares pool application paths.
-                    var bExist = appPathList.Exists(p => string.Equals(p.FullPath, instanceName));
-                    if (!bExist)
+                    if (!appPathList.Exists(p => string.Equals(p.FullPath, instanceName)))
                         continue;
                 }
 
@@ -565,8 +559,7 @@ namespace PerfMonitor
                 int siteErrCode = errCodeManager.GetHttpSiteErrorCode(site.State, w3svcStatus, wasStatus);
                 // ST is 1 only for error code 20009, which GetApplications also treats as site
                 // started.
-                var iSiteStatus = siteErrCode == 20009 ? 1 : 0;
-                configDictionary["ST"] = iSiteStatus;
+                configDictionary["ST"] = siteErrCode == ErrorCodeConstants.SITE_RUNNING ? 1 : 0;
                 configDictionary["EC"] = siteErrCode;
                 configDictionary["Re"] = errCodeManager.GetErrorCodeReason(siteErrCode);
                 if (site.HasFailedRequestTracing)
@@ -602,14 +595,13 @@ namespace PerfMonitor
             var appsList = webserverManager.GetApplications();
             if (appsList == null) return appDictionary;
 
-            int serviceStatus = this.GetW3SVCStatus() == 1 ? 0 : 1;
-            int wasStatus = this.GetWASStatus() == 1 ? 0 : 1;
+            int serviceStatus = this.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
+            int wasStatus = this.GetWASStatus() == ErrorCodeConstants.SERVICE_STOPPED ? 0 : 1;
 
             // If the path is unknown, nothing is returned. If it is known, every application is
             // returned, not only the requested one.
             if (!string.IsNullOrEmpty(instanceName)) {
-                var bExist = appsList.Exists(p => string.Equals(p.FullPath, instanceName));
-                if (!bExist)
+                if (!appsList.Exists(p => string.Equals(p.FullPath, instanceName)))
                     return appDictionary;
             }
 
@@ -624,18 +616,18 @@ namespace PerfMonitor
 
                 var workerProcess = webserverManager.GetWorkerProcess(app.FullPath);
                 // 1 means a worker process serves the app, 3 means none does.
-                int iStatus = workerProcess != null ? 1 : 3;
+                int iStatus = workerProcess != null ? ErrorCodeConstants.STARTED : ErrorCodeConstants.STOPPED;
                 configDictionary["ST"] = iStatus;
                 
                 var appPool = webserverManager.GetAppPool(app.ApplicationPool);
                 // A missing pool is passed as state 0.
                 int poolErrCode = errCodeManager.GetErrorCode(appPool != null ? appPool.State : 0, "ApplicationPools");
-                var iPoolStatus = poolErrCode == 20005 ? 1 : 0;
+                var iPoolStatus = poolErrCode == ErrorCodeConstants.APPPOOL_RUNNING ? 1 : 0;
 
                 var siteConfig = webserverManager.GetSite(app.Site);
                 configDictionary["Sites"] = siteConfig.Name;
                 int siteErrCode = errCodeManager.GetErrorCode(siteConfig.State, "Sites");
-                var iSiteStatus = siteErrCode == 20009 ? 1 : 0;
+                var iSiteStatus = siteErrCode == ErrorCodeConstants.SITE_RUNNING ? 1 : 0;
 
                 int appErrCode = errCodeManager.GetApplicationErrorCode(wasStatus, serviceStatus, iSiteStatus, iPoolStatus, iStatus);
                 configDictionary["EC"] = appErrCode;
@@ -670,8 +662,8 @@ namespace PerfMonitor
             if (instanceDictionary != null && instanceManager != null && instanceManager.InstanceMappings != null)
             {
                 var availableInstances = new List<string>(instanceDictionary.Keys);
-                var deletedInstances = new List<string>(instanceManager.InstanceMappings.Keys);
-                var missingInstances = deletedInstances.FindAll(p => !availableInstances.Contains(p));
+                var registeredInstances = new List<string>(instanceManager.InstanceMappings.Keys);
+                var missingInstances = registeredInstances.FindAll(p => !availableInstances.Contains(p));
                 if (missingInstances.Count > 0)
                 {
                     foreach (var instance in missingInstances)

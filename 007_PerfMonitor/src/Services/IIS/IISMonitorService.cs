@@ -107,7 +107,7 @@ namespace PerfMonitor.Services.IIS
             {
                 // -402 is the code logged for a failed config export. The method then returns an
                 // empty string.
-                manager.LogException(-402, ex.Message);
+                manager.LogException(ErrorCodeConstants.IIS_READ_FAILED, ex.Message);
             }
             finally
             {
@@ -135,8 +135,7 @@ namespace PerfMonitor.Services.IIS
                 }
                 // The pool is found by the name stored on the application, so an application that
                 // is not found gives null rather than a default pool.
-                IApplicationPool appPool = serverMgr.GetAppPool(appModel.ApplicationPool);
-                return appPool;
+                return serverMgr.GetAppPool(appModel.ApplicationPool);
             }
 
             return null;
@@ -180,8 +179,7 @@ namespace PerfMonitor.Services.IIS
             {
                 // Only a W3SVC status of 4 maps to 1. Every other value, and a missing IIS
                 // manager, maps to 0.
-                int svcStatus = manager.GetW3SVCStatus();
-                iStatus = (svcStatus == 4) ? 1 : 0;
+                iStatus = (manager.GetW3SVCStatus() == ErrorCodeConstants.SERVICE_STARTED) ? 1 : 0;
             }
             return iStatus;
         }
@@ -310,8 +308,7 @@ namespace PerfMonitor.Services.IIS
             // list is empty.
             if (appFilters != null && appFilters.Count > 0)
             {
-                string appNames = JSONAdaptor.JSONFormatter.Instance.ToJSON(appFilters);
-                configDict["include.app.names"] = appNames;
+                configDict["include.app.names"] = JSONAdaptor.JSONFormatter.Instance.ToJSON(appFilters);
 
                 SaveMonitorConfig(config.MonitorConfigFile, configDict);
             }
