@@ -74,7 +74,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLUtil :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLUtil :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -86,7 +86,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLUtil :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLUtil :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -106,7 +106,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ChangeDatabaseConnection :: database name - " + dbName + " :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("ChangeDatabaseConnection :: database name - " + dbName + " :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
                 return new KeyValuePair<bool, string>(false, e.ToString());
             }
         }
@@ -124,21 +124,21 @@ namespace GalreTix
                         return;
                     }
 
-                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, 2);
+                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, Global.NORMAL_LEVEL);
 
                     // The arguments are the instance name in double quotes, the data folder in
                     // single quotes, then the script timeout.
                     string argument = "\"" + instance + "\" " + "'" + Global.monDir + "bin\\data' " + Global.scriptTimeout;
 
                     string result = Script.ScriptUtil.ExecuteScript(Global.scriptDir + "SQLCluster.ps1", argument, null, ref error);
-                    Global.log.PrintText("GetSQLClusterData :: script output - " + result, 2);
+                    Global.log.PrintText("GetSQLClusterData :: script output - " + result, Global.NORMAL_LEVEL);
 
                     string SQLClusterOutput = Global.scriptOutputDir + "SQLCluster_" + instance + ".txt";
 
                     if (File.Exists(SQLClusterOutput))
                     {
                         string clusterData = File.ReadAllText(SQLClusterOutput);
-                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + clusterData, 4);
+                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + clusterData, Global.DEBUG_LEVEL);
                         // Deleting the file after reading keeps a later call from picking up this
                         // run's output.
                         File.Delete(SQLClusterOutput);
@@ -146,17 +146,17 @@ namespace GalreTix
                     }
                     else
                     {
-                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......" + instance, 2);
+                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......" + instance, Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", 2);
+                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -170,18 +170,18 @@ namespace GalreTix
                 // Builds and caches the connection string for instanceName from the SQLINSIGHT
                 // section. The cache is static and keyed by instance name, so the first build
                 // serves every SQLUtil of that instance until ResetAllConnections clears it.
-                Global.log.PrintText("ConstructMSSQLConnectionString -> " + instanceName, 2);
+                Global.log.PrintText("ConstructMSSQLConnectionString -> " + instanceName, Global.NORMAL_LEVEL);
                 //Already connection string constructed, just return only.
                 if (connectionStrings.ContainsKey(instanceName))
                 {
-                    Global.log.PrintText("ConstructMSSQLConnectionString :: already connection string present. Hence returning.", 2);
+                    Global.log.PrintText("ConstructMSSQLConnectionString :: already connection string present. Hence returning.", Global.NORMAL_LEVEL);
                     return;
                 }
 
                 Hashtable sqlConfig = Global.AppConfiguration["SQLINSIGHT"] as Hashtable;
                 if (sqlConfig == null || !sqlConfig.ContainsKey(instanceName))
                 {
-                    Global.log.PrintText("ConstructMSSQLConnectionString :: SQLINSIGHT section or instanceName is not present in configuration!!!", 2);
+                    Global.log.PrintText("ConstructMSSQLConnectionString :: SQLINSIGHT section or instanceName is not present in configuration!!!", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -231,7 +231,7 @@ namespace GalreTix
 
                         if (!string.IsNullOrEmpty(conServName))
                         {
-                            Global.log.PrintText("ConstructMSSQLConnectionString :: connection server name :: conServName - " + conServName, 2);
+                            Global.log.PrintText("ConstructMSSQLConnectionString :: connection server name :: conServName - " + conServName, Global.NORMAL_LEVEL);
 
                             if (singleInstanceHash.ContainsKey("port") && singleInstanceHash["port"] != null)
                             {
@@ -251,7 +251,7 @@ namespace GalreTix
                             {
                                 if (singleInstanceHash["isRemote"].ToString().Equals("true", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is true", 2);
+                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is true", Global.NORMAL_LEVEL);
                                     isRemote = true;
 
                                     // Windows Auth + remote: Impersonation handles credentials in
@@ -259,21 +259,21 @@ namespace GalreTix
                                     // and using CurrentUser. No SqlCredential needed other than in test.
                                     if (authType == "Windows Authentication" && !string.IsNullOrEmpty(userName) && !string.IsNullOrEmpty(password))
                                     {
-                                        Global.log.PrintText("ConstructMSSQLConnectionString :: auth type is windows authentication but username and password is provided. Hence going with Service Account test", 2);
+                                        Global.log.PrintText("ConstructMSSQLConnectionString :: auth type is windows authentication but username and password is provided. Hence going with Service Account test", Global.NORMAL_LEVEL);
                                         winUserName = userName;
                                         winPassword = password;
                                     }
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is false", 2);
+                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is false", Global.NORMAL_LEVEL);
                                     isRemote = false;
                                 }
                             }
 
                             if (isRemote)
                             {
-                                Global.log.PrintText("ConstructMSSQLConnectionString :: constructing Remote Connnection string.....", 2);
+                                Global.log.PrintText("ConstructMSSQLConnectionString :: constructing Remote Connnection string.....", Global.NORMAL_LEVEL);
                                 // When the server name equals the instance name, the string uses
                                 // tcp:<name>,<port> and always SQL authentication, whatever
                                 // authType says. Example: instance srv1 with port 1433 gives the
@@ -302,7 +302,7 @@ namespace GalreTix
                                         {
                                             connectionString = GetConnectionString(conServName, userName, password, false);
                                         }
-                                        Global.log.PrintText("ConstructMSSQLConnectionString :: default instance :: InstanceName - SQLSERVER", 2);
+                                        Global.log.PrintText("ConstructMSSQLConnectionString :: default instance :: InstanceName - SQLSERVER", Global.NORMAL_LEVEL);
                                     }
                                     else
                                     {
@@ -314,12 +314,12 @@ namespace GalreTix
                                         {
                                             connectionString = GetConnectionString(conServName + "\\" + remoteInstanceName, userName, password, false);
                                         }
-                                        Global.log.PrintText("ConstructMSSQLConnectionString :: named instance :: InstanceName - " + remoteInstanceName, 2);
+                                        Global.log.PrintText("ConstructMSSQLConnectionString :: named instance :: InstanceName - " + remoteInstanceName, Global.NORMAL_LEVEL);
                                     }
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("ConstructMSSQLConnectionString :: InstanceName not present for remote sql!", 2);
+                                    Global.log.PrintText("ConstructMSSQLConnectionString :: InstanceName not present for remote sql!", Global.NORMAL_LEVEL);
                                 }
                             }
                             else
@@ -350,7 +350,7 @@ namespace GalreTix
                                 }
                             }
 
-                            Global.log.PrintText("ConstructMSSQLConnectionString :: connection string changed successfully ", 2);
+                            Global.log.PrintText("ConstructMSSQLConnectionString :: connection string changed successfully ", Global.NORMAL_LEVEL);
                         }
                     }
 
@@ -363,13 +363,13 @@ namespace GalreTix
                 }
                 else
                 {
-                    Global.log.PrintText("ConstructMSSQLConnectionString :: auth Type is empty!", 2);
+                    Global.log.PrintText("ConstructMSSQLConnectionString :: auth Type is empty!", Global.NORMAL_LEVEL);
                 }
 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConstructMSSQLConnectionString :: Exception - " + e, 2);
+                Global.log.PrintText("ConstructMSSQLConnectionString :: Exception - " + e, Global.NORMAL_LEVEL);
             }
         }
 
@@ -410,7 +410,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetConnectionString :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("GetConnectionString :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return connectionString;
         }
@@ -430,7 +430,7 @@ namespace GalreTix
 
                 if (!string.IsNullOrEmpty(dbName))
                 {
-                    Global.log.PrintText("SqlOpenConnection :: connecting to db - " + dbName, 2);
+                    Global.log.PrintText("SqlOpenConnection :: connecting to db - " + dbName, Global.NORMAL_LEVEL);
                     // dbName only swaps Initial Catalog in the cached string, which gives a
                     // distinct string and so a distinct pool.
                     System.Data.SqlClient.SqlConnectionStringBuilder dbBuilder = new System.Data.SqlClient.SqlConnectionStringBuilder(connectionString);
@@ -446,27 +446,27 @@ namespace GalreTix
                         try
                         {
                             sqlCon.Open();
-                            Global.log.PrintText("SqlOpenConnection :: SqlConnection Opened Successfully", 2);
+                            Global.log.PrintText("SqlOpenConnection :: SqlConnection Opened Successfully", Global.NORMAL_LEVEL);
                             return sqlCon;
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("SqlOpenConnection :: " + e.ToString(), 2);
+                            Global.log.PrintText("SqlOpenConnection :: " + e.ToString(), Global.NORMAL_LEVEL);
                         }
                     }
                     else
                     {
-                        Global.log.PrintText("SqlOpenConnection :: SQLcon is null!!!", 2);
+                        Global.log.PrintText("SqlOpenConnection :: SQLcon is null!!!", Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("SqlOpenConnection :: Connection String is null!!!", 2);
+                    Global.log.PrintText("SqlOpenConnection :: Connection String is null!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SqlOpenConnection :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SqlOpenConnection :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return null;
@@ -484,7 +484,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ResetAllConnections :: " + e.ToString(), 2);
+                Global.log.PrintText("ResetAllConnections :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -497,11 +497,11 @@ namespace GalreTix
                 // Only the local parameter is cleared; the caller's variable still references the
                 // disposed connection.
                 sqlCon = null;
-                Global.log.PrintText("SQLCloseConnection :: SqlConnection closed Successfully", 2);
+                Global.log.PrintText("SQLCloseConnection :: SqlConnection closed Successfully", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLCloseConnection :: " + e.ToString(), 2);
+                Global.log.PrintText("SQLCloseConnection :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -516,7 +516,7 @@ namespace GalreTix
                     lock (executionLock)
                     {
                         ConstructMSSQLConnectionString(false);
-                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, 2);
+                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, Global.NORMAL_LEVEL);
                         sqlCon = SqlOpenConnection();
                         if (sqlCon == null)
                         {
@@ -524,7 +524,7 @@ namespace GalreTix
                             // the configured host. conServName is cleared so such a build derives
                             // the name again instead of reusing the first one.
                             conServName = null;
-                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", 2);
+                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", Global.NORMAL_LEVEL);
                             ConstructMSSQLConnectionString(true);
                             sqlCon = SqlOpenConnection();
                         }
@@ -532,12 +532,12 @@ namespace GalreTix
                 }
                 else
                 {
-                    Global.log.PrintText("GetSQLConnection :: instanceName is null!!!", 2);
+                    Global.log.PrintText("GetSQLConnection :: instanceName is null!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLConnection :: " + e.ToString(), 2);
+                Global.log.PrintText("GetSQLConnection :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return sqlCon;
         }
@@ -561,24 +561,24 @@ namespace GalreTix
 
                     if (string.IsNullOrEmpty(instanceName))
                     {
-                        Global.log.PrintText("ConnectAndCollectData :: instanceName is null", 2);
+                        Global.log.PrintText("ConnectAndCollectData :: instanceName is null", Global.NORMAL_LEVEL);
                         return;
                     }
                     SqlConnection localSqlCon = null;
                     // If sqlCon is null create a new connection
                     if (sqlCon == null)
                     {
-                        Global.log.PrintText("ConnectAndCollectData :: creating new connection ...", 2);
+                        Global.log.PrintText("ConnectAndCollectData :: creating new connection ...", Global.NORMAL_LEVEL);
 
                         ConstructMSSQLConnectionString(false);
 
-                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, 2);
+                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, Global.NORMAL_LEVEL);
 
                         localSqlCon = SqlOpenConnection();
                         if (localSqlCon == null)
                         {
                             conServName = null;
-                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", 2);
+                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", Global.NORMAL_LEVEL);
                             ConstructMSSQLConnectionString(true);
                             localSqlCon = SqlOpenConnection();
                         }
@@ -588,7 +588,7 @@ namespace GalreTix
                     }
                     else
                     {
-                        Global.log.PrintText("ConnectAndCollectData :: using existing connection ...", 2);
+                        Global.log.PrintText("ConnectAndCollectData :: using existing connection ...", Global.NORMAL_LEVEL);
                         localSqlCon = sqlCon;
                     }
 
@@ -598,7 +598,7 @@ namespace GalreTix
                         //close locally open connection only
                         if (connectionlocallyOpen)
                         {   
-                            Global.log.PrintText("ConnectAndCollectData :: closing sql connection", 2);   
+                            Global.log.PrintText("ConnectAndCollectData :: closing sql connection", Global.NORMAL_LEVEL);   
                             SQLCloseConnection(localSqlCon);            
                         }
                     }
@@ -606,7 +606,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConnectAndCollectData :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ConnectAndCollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -623,7 +623,7 @@ namespace GalreTix
                 // instancesList is left unchanged.
                 int totalThreadsRequired = Convert.ToInt32(Math.Ceiling((instanceCount / (double)Global.unitsPerMTThread)));
 
-                Global.log.PrintText("SplitInstanceForMultiThreading :: instanceCount - " + instanceCount + " :: unitsPerMTThread - " + Global.unitsPerMTThread + " :: totalThreadsRequired - " + totalThreadsRequired, 2);
+                Global.log.PrintText("SplitInstanceForMultiThreading :: instanceCount - " + instanceCount + " :: unitsPerMTThread - " + Global.unitsPerMTThread + " :: totalThreadsRequired - " + totalThreadsRequired, Global.NORMAL_LEVEL);
 
                 Hashtable currentInstL = null;
                 instancesList = new Hashtable[totalThreadsRequired];
@@ -634,18 +634,18 @@ namespace GalreTix
                     {
                         currentInstL = new Hashtable();
                         instancesList[currentHastableIndex++] = currentInstL;
-                        Global.log.PrintText("SplitInstanceForMultiThreading :: Created new Hashtable - " + (currentHastableIndex - 1), 2);   
+                        Global.log.PrintText("SplitInstanceForMultiThreading :: Created new Hashtable - " + (currentHastableIndex - 1), Global.NORMAL_LEVEL);   
                     }
 
                     currentInstL.Add("appsList" + i, i);
                     currentInstancelimit++;
                 }
 
-                Global.log.PrintText("SplitInstanceForMultiThreading :: Splitting complete - Total thread groups created: " + currentHastableIndex, 2);
+                Global.log.PrintText("SplitInstanceForMultiThreading :: Splitting complete - Total thread groups created: " + currentHastableIndex, Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SplitInstanceForMultiThreading :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SplitInstanceForMultiThreading :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -655,14 +655,14 @@ namespace GalreTix
             {
                 if (inputLists == null || inputLists.Length == 0)
                 {
-                    Global.log.PrintText("ScheduleAndCollect :: inputLists is null or empty", 2);
+                    Global.log.PrintText("ScheduleAndCollect :: inputLists is null or empty", Global.NORMAL_LEVEL);
                     return;
                 }
 
                 // The thread pool limit set below applies to the whole process, not just this
                 // call. SetMaxThreads returns false and changes nothing when the value is below
                 // the processor count.
-                Global.log.PrintText("ScheduleAndCollect :: Starting scheduling for thread groups - " + inputLists.Length, 2);
+                Global.log.PrintText("ScheduleAndCollect :: Starting scheduling for thread groups - " + inputLists.Length, Global.NORMAL_LEVEL);
 
                 // Local variables for diagnostics (avoid shared state)
                 int workerThreadsFinal = 0;
@@ -681,7 +681,7 @@ namespace GalreTix
                 // nothing for its group.
                 for (int i = 0; i < inputLists.Length; i++)
                 {
-                    Global.log.PrintText("ScheduleAndCollect :: Scheduling thread -  " + (i + 1) + "/" + inputLists.Length, 2);
+                    Global.log.PrintText("ScheduleAndCollect :: Scheduling thread -  " + (i + 1) + "/" + inputLists.Length, Global.NORMAL_LEVEL);
                     doneEvents[i] = new ManualResetEvent(false);
 
                     if (sqlMonitorInstance is Apps.SQLMonitor)
@@ -703,7 +703,7 @@ namespace GalreTix
 
                 // The events are waited for one by one, as WaitHandle.WaitAll takes at most 64
                 // handles and there may be more groups.
-                Global.log.PrintText("ScheduleAndCollect :: All threads scheduled, waiting for completion...", 2);
+                Global.log.PrintText("ScheduleAndCollect :: All threads scheduled, waiting for completion...", Global.NORMAL_LEVEL);
 
                 // Wait for all jobs to complete
                 foreach (ManualResetEvent doneEvent in doneEvents)
@@ -711,15 +711,15 @@ namespace GalreTix
                     doneEvent.WaitOne();
                 }
 
-                Global.log.PrintText("ScheduleAndCollect :: All threads completed.", 2);
+                Global.log.PrintText("ScheduleAndCollect :: All threads completed.", Global.NORMAL_LEVEL);
 
                 // Optional diagnostics (once, not inside threads)
                 ThreadPool.GetAvailableThreads(out workerThreadsFinal, out completionPortThreadsFinal);
 
-                Global.log.PrintText($"After thread DC completed :: inputList - {inputLists.Length} :: inProgressThreads - {inProgressThreads} :: Total Opened Threads - {inputLists.Length} :: Used and Closed Threads - " + totalUsedThreads + " :: WorkerThreads - " + workerThreadsFinal + " :: CompletionPortThreads - " + completionPortThreadsFinal, 2);
+                Global.log.PrintText($"After thread DC completed :: inputList - {inputLists.Length} :: inProgressThreads - {inProgressThreads} :: Total Opened Threads - {inputLists.Length} :: Used and Closed Threads - " + totalUsedThreads + " :: WorkerThreads - " + workerThreadsFinal + " :: CompletionPortThreads - " + completionPortThreadsFinal, Global.NORMAL_LEVEL);
             }catch(Exception e)
             {
-                Global.log.PrintText("ScheduleAndCollect :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ScheduleAndCollect :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -732,7 +732,7 @@ namespace GalreTix
                 // name.
                 if (databases == null || databases.Count == 0)
                 {
-                    Global.log.PrintText("ConnectAndCollectInThreads :: databases is null for the instance - " + instanceName, 2);
+                    Global.log.PrintText("ConnectAndCollectInThreads :: databases is null for the instance - " + instanceName, Global.NORMAL_LEVEL);
                     return;
                 }
                 // Example: 10 databases with dbPerThread 4 give ceil(2.5) = 3 groups of 4, 4 and
@@ -771,7 +771,7 @@ namespace GalreTix
                 ThreadPool.SetMaxThreads(Global.maxThreads, Global.maxThreads);
                 // The SetMaxThreads call just before is process-wide and replaces whatever limit
                 // ScheduleAndCollect set.
-                Global.log.PrintText("Going to create threads for individual databases DC for instance - " + instanceName, 2);
+                Global.log.PrintText("Going to create threads for individual databases DC for instance - " + instanceName, Global.NORMAL_LEVEL);
 
                 //Create each thread for each Hashtable containing group of databases for DC
                 for (int i = 0; i < totalThreadsRequired; i++)
@@ -782,24 +782,24 @@ namespace GalreTix
                     ThreadPool.QueueUserWorkItem(SingleThreadDC, new object[] { finalThreadData, exceptions, temdbsHashtable[i], doneEvents[i] });
                 }
                 // Waited for one by one too, so more than 64 groups are fine.
-                Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, 2);
+                Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, Global.NORMAL_LEVEL);
 
                 //Wait for all threads to be completed
                 foreach (ManualResetEvent doneEvent in doneEvents)
                 {
                     doneEvent.WaitOne();
                 }
-                Global.log.PrintText("Threads are closed and DC is completed for individual databases :: instance - " + instanceName, 2);
+                Global.log.PrintText("Threads are closed and DC is completed for individual databases :: instance - " + instanceName, Global.NORMAL_LEVEL);
 
                 // Final diagnostic
                 ThreadPool.GetAvailableThreads(out workerThreadsFinal, out completionPortThreadsFinal);
 
-                Global.log.PrintText($"After thread DC completed :: Instance - {instanceName} :: inProgressThreads - {inProgressThreads} :: Total Opened Threads - {totalThreadsRequired} :: Used and Closed Threads - {totalUsedThreads} :: WorkerThreads - {workerThreadsFinal} :: CompletionPortThreads - {completionPortThreadsFinal}", 2);
+                Global.log.PrintText($"After thread DC completed :: Instance - {instanceName} :: inProgressThreads - {inProgressThreads} :: Total Opened Threads - {totalThreadsRequired} :: Used and Closed Threads - {totalUsedThreads} :: WorkerThreads - {workerThreadsFinal} :: CompletionPortThreads - {completionPortThreadsFinal}", Global.NORMAL_LEVEL);
 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConnectAndCollectInThreads :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ConnectAndCollectInThreads :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -808,7 +808,7 @@ namespace GalreTix
         {
             try
             {
-                Global.log.PrintText($" Thread started :: Instance - {instanceName} :: Thread ID - {Thread.CurrentThread.ManagedThreadId} :: inProgressThreads - {inProgressThreads} :: totalUsedThreads - {totalUsedThreads}", 2);
+                Global.log.PrintText($" Thread started :: Instance - {instanceName} :: Thread ID - {Thread.CurrentThread.ManagedThreadId} :: inProgressThreads - {inProgressThreads} :: totalUsedThreads - {totalUsedThreads}", Global.NORMAL_LEVEL);
                 // The counters change only through Interlocked because several pool threads update
                 // them.
                 Interlocked.Increment(ref inProgressThreads);
@@ -826,13 +826,13 @@ namespace GalreTix
                     databaseNames += dName + ",";
                 }
 
-                Global.log.PrintText("Thread ID - " + Thread.CurrentThread.ManagedThreadId + " :: instance name - " + instanceName + " :: databases - " + databaseNames, 2);
+                Global.log.PrintText("Thread ID - " + Thread.CurrentThread.ManagedThreadId + " :: instance name - " + instanceName + " :: databases - " + databaseNames, Global.NORMAL_LEVEL);
 
                 // Passing databases makes ConnectAndCollectData open its own connection and take
                 // the per-database path.
                 ConnectAndCollectData(ref singleThreadData, ref singleThreadExceptions, false, singleThreadDatabases);
 
-                Global.log.PrintText("Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, 2);
+                Global.log.PrintText("Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, Global.NORMAL_LEVEL);
                 Interlocked.Decrement(ref inProgressThreads);
                 // Set releases WaitAll in ConnectAndCollectInThreads. The decrement before it
                 // means the count is already back down when the final log runs.
@@ -840,7 +840,7 @@ namespace GalreTix
             }
             catch(Exception e)
             {
-                Global.log.PrintText("SingleThreadDC :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SingleThreadDC :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -857,14 +857,14 @@ namespace GalreTix
                     // "Connection String" entry containing the same text counts too.
                     if (conStr.Contains("tcp:"+instanceName+","))
                     {
-                        Global.log.PrintText("CheckIfCloudInstance :: cloud instance true - " + instanceName, 2);
+                        Global.log.PrintText("CheckIfCloudInstance :: cloud instance true - " + instanceName, Global.NORMAL_LEVEL);
                         isCloud = true;
                     }
                 }
             }
             catch(Exception e)
             {
-                Global.log.PrintText("CheckIfCloudInstance :: Exception - " + e.Message, 2);
+                Global.log.PrintText("CheckIfCloudInstance :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return isCloud;
         }
@@ -878,7 +878,7 @@ namespace GalreTix
                 // queries ran, 0 when no connection to it could be used. An entry for the same
                 // name is overwritten.
                 bool isCloud = CheckIfCloudInstance();
-                Global.log.PrintText("CollectIndividualDBDC :: instanceName - " + instanceName + " isCloud - " + isCloud, 2);
+                Global.log.PrintText("CollectIndividualDBDC :: instanceName - " + instanceName + " isCloud - " + isCloud, Global.NORMAL_LEVEL);
                 foreach (string dbName in databases.Keys)
                 {
                     KeyValuePair<bool, string> isChanged = ChangeDatabaseConnection(sqlCon, dbName);
@@ -894,7 +894,7 @@ namespace GalreTix
                     {
                         if (isCloud)
                         {
-                            Global.log.PrintText("CollectIndividualDBDC :: iscloud - True", 2);
+                            Global.log.PrintText("CollectIndividualDBDC :: iscloud - True", Global.NORMAL_LEVEL);
                             //Remaining amazon replica's specific to particular db can't change the connection from master instance to other database. So open newly and collect
                             try
                             {
@@ -904,20 +904,20 @@ namespace GalreTix
                                 SqlConnection newConn = SqlOpenConnection(dbName);
                                 if (newConn != null)
                                 {
-                                    Global.log.PrintText("CollectIndividualDBDC :: Connection made successfully for database with name - " + dbName + " :: instanceName - " + instanceName, 2);
+                                    Global.log.PrintText("CollectIndividualDBDC :: Connection made successfully for database with name - " + dbName + " :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                                     ParseQueries(newConn, queriesNode, ref dbInstData);
                                     dbInstData.Add("ConST", 1);
                                     newConn.Close();
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("CollectIndividualDBDC :: Connection failed for database with name - " + dbName + " :: instanceName - " + instanceName, 2);
+                                    Global.log.PrintText("CollectIndividualDBDC :: Connection failed for database with name - " + dbName + " :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                                     dbInstData.Add("ConST", 0);
                                 }
                             }
                             catch(Exception e)
                             {
-                                Global.log.PrintText("CollectIndividualDBDC :: New database connection :: instanceName - " + instanceName + " :: Exception - " + e.Message, 2);
+                                Global.log.PrintText("CollectIndividualDBDC :: New database connection :: instanceName - " + instanceName + " :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                                 // The indexer is used because ConST may already have been added
                                 // before the failure, and Add would throw on the duplicate.
                                 dbInstData["ConST"] = 0;
@@ -928,7 +928,7 @@ namespace GalreTix
                         {
                             dbInstData.Add("ConST", 0);
                             exceptions.Add(isChanged.Value);
-                            Global.log.PrintText("CollectIndividualDBDC :: Can't ChangeDatabaseConnection - " + isChanged.Value, 2);
+                            Global.log.PrintText("CollectIndividualDBDC :: Can't ChangeDatabaseConnection - " + isChanged.Value, Global.NORMAL_LEVEL);
                         }
                     }
                     finalData[dbName] = dbInstData;
@@ -939,7 +939,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConnectAndCollectThreads :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ConnectAndCollectThreads :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -949,13 +949,13 @@ namespace GalreTix
             {
                 if (string.IsNullOrEmpty(query))
                 {
-                    Global.log.PrintText("ConnectAndCollectData :: query is null", 2);
+                    Global.log.PrintText("ConnectAndCollectData :: query is null", Global.NORMAL_LEVEL);
                     return;
                 }
 
                 if (string.IsNullOrEmpty(instanceName))
                 {
-                    Global.log.PrintText("ConnectAndCollectData :: instanceName is null", 2);
+                    Global.log.PrintText("ConnectAndCollectData :: instanceName is null", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -971,13 +971,13 @@ namespace GalreTix
                     }
                     else
                     {
-                        Global.log.PrintText("ConnectAndExecuteQuery :: sqlCon is null", 2);
+                        Global.log.PrintText("ConnectAndExecuteQuery :: sqlCon is null", Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConnectAndExecuteQuery :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ConnectAndExecuteQuery :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -1005,12 +1005,12 @@ namespace GalreTix
                 }
                 else
                 {
-                    Global.log.PrintText("LoadQueriesXml :: xdoc is null .. ", 2);
+                    Global.log.PrintText("LoadQueriesXml :: xdoc is null .. ", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("LoadQueriesXml ::"+e.Message, 2);
+                Global.log.PrintText("LoadQueriesXml ::"+e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -1021,7 +1021,7 @@ namespace GalreTix
             {
                 if (queriesNode == null)
                 {
-                    Global.log.PrintText("ParseQueries :: Queries Node is NULL", 2);
+                    Global.log.PrintText("ParseQueries :: Queries Node is NULL", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -1029,7 +1029,7 @@ namespace GalreTix
                 List<string> newMetricNameList = new List<string>();
                 List<string> isRawDataList = new List<string>();
                 
-                Global.log.PrintText("ParseQueries :: collectConfig - " + collectConfig, 2);
+                Global.log.PrintText("ParseQueries :: collectConfig - " + collectConfig, Global.NORMAL_LEVEL);
                 foreach (XmlNode queryNode in queriesNode)
                 {
                     string rootVal = string.Empty;
@@ -1037,7 +1037,7 @@ namespace GalreTix
                     if (queryNode.NodeType != XmlNodeType.Comment)
                     {
                         string jsonName = XMLUtil.GetAttributeValue(queryNode, "Name", null);
-                        Global.log.PrintText("ParseQueries :: Name - " + jsonName, 2);
+                        Global.log.PrintText("ParseQueries :: Name - " + jsonName, Global.NORMAL_LEVEL);
 
                         string executeQuery = XMLUtil.GetAttributeValue(queryNode, "Value", Global.queryReplacePatterns);
 
@@ -1046,7 +1046,7 @@ namespace GalreTix
                         if (collectConfig)
                         {
                             string isConfig = XMLUtil.GetAttributeValue(queryNode, "IsConfig", null);
-                            Global.log.PrintText("ParseQueries :: isConfig - " + isConfig, 2);
+                            Global.log.PrintText("ParseQueries :: isConfig - " + isConfig, Global.NORMAL_LEVEL);
 
                             if (string.IsNullOrEmpty(isConfig) || !string.Equals(isConfig, "true", StringComparison.OrdinalIgnoreCase))
                             {
@@ -1054,7 +1054,7 @@ namespace GalreTix
                             }
                             else
                             {
-                                Global.log.PrintText("ParseQueries :: going to collect config - " + jsonName, 2);
+                                Global.log.PrintText("ParseQueries :: going to collect config - " + jsonName, Global.NORMAL_LEVEL);
                             }
                         }
 
@@ -1062,14 +1062,14 @@ namespace GalreTix
                         bool addNumbering = false;
                         if (!string.IsNullOrEmpty(addNum) && string.Equals(addNum, "true", StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("ParseQueries :: addNumbering - true", 4);
+                            Global.log.PrintText("ParseQueries :: addNumbering - true", Global.DEBUG_LEVEL);
                             addNumbering = true;
                         }
 
                         string isRootNode = XMLUtil.GetAttributeValue(queryNode, "IsRoot", null);
                         if (!string.IsNullOrEmpty(isRootNode) && string.Equals(isRootNode, "true", StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("ParseQueries :: isRoot - true , return as dict", 4);
+                            Global.log.PrintText("ParseQueries :: isRoot - true , return as dict", Global.DEBUG_LEVEL);
                             // Query-level IsRoot passes the query Name as rootName. Unless a
                             // column's display name equals it, each row is added straight under
                             // the Name instead of into a list. A second row then hits the
@@ -1087,7 +1087,7 @@ namespace GalreTix
                             {
                                 if (executeQuery.Contains(parameter))
                                 {
-                                    Global.log.PrintText("ParseQueries :: replacing - " + parameter + " with - " + replacePatterns[parameter], 2);
+                                    Global.log.PrintText("ParseQueries :: replacing - " + parameter + " with - " + replacePatterns[parameter], Global.NORMAL_LEVEL);
                                     executeQuery = executeQuery.Replace(parameter, replacePatterns[parameter]);
                                 }
                             }
@@ -1096,7 +1096,7 @@ namespace GalreTix
                         bool isOnStartQuery = false;
                         string onstart = XMLUtil.GetAttributeValue(queryNode, "onStart", null);
 
-                        Global.log.PrintText("Name - " + jsonName, 2);
+                        Global.log.PrintText("Name - " + jsonName, Global.NORMAL_LEVEL);
 
                         if (!string.IsNullOrEmpty(executeQuery))
                         {
@@ -1112,7 +1112,7 @@ namespace GalreTix
                                 // 1;SELECT 2" passes, but "SELECT 1; SELECT 2" does not.
                                 if (!stmt.StartsWith("select", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Global.log.PrintText("SECURITY ERROR ParseQueries :: query segment - " + stmt, 2);
+                                    Global.log.PrintText("SECURITY ERROR ParseQueries :: query segment - " + stmt, Global.NORMAL_LEVEL);
                                     failCount++;
                                     break;
                                 }
@@ -1120,7 +1120,7 @@ namespace GalreTix
 
                             if(failCount != 0)
                             {
-                                Global.log.PrintText("SECURITY ERROR ParseQueries :: skipping non SELECT query - " + executeQuery, 2);
+                                Global.log.PrintText("SECURITY ERROR ParseQueries :: skipping non SELECT query - " + executeQuery, Global.NORMAL_LEVEL);
                                 continue;
                             }
                         }
@@ -1175,7 +1175,7 @@ namespace GalreTix
                                     isRootNode = XMLUtil.GetAttributeValue(colNode, "IsRoot", null);
                                     if (!string.IsNullOrEmpty(isRootNode) && string.Equals(isRootNode, "true", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        Global.log.PrintText("ParseQueries :: isRoot true - " + newMetricName, 2);
+                                        Global.log.PrintText("ParseQueries :: isRoot true - " + newMetricName, Global.NORMAL_LEVEL);
                                         // A Col with IsRoot overrides the query-level value with
                                         // its DisplayName attribute. With several such columns the
                                         // last one wins.
@@ -1185,7 +1185,7 @@ namespace GalreTix
                                     string groupData = XMLUtil.GetAttributeValue(colNode, "Group", null);
                                     if (!string.IsNullOrEmpty(groupData) && string.Equals(groupData, "true", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        Global.log.PrintText("ParseQueries :: Group true - " + newMetricName, 2);
+                                        Global.log.PrintText("ParseQueries :: Group true - " + newMetricName, Global.NORMAL_LEVEL);
                                         // The last Col marked Group wins. Its values become the
                                         // keys rows are grouped under and are left out of each
                                         // row.
@@ -1204,12 +1204,12 @@ namespace GalreTix
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("Error ParseQueries :: Invalid cols specified.....", 2);
+                                    Global.log.PrintText("Error ParseQueries :: Invalid cols specified.....", Global.NORMAL_LEVEL);
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText("Error ParseQueries :: Invalid name and value attributes specified for query......", 2);
+                                Global.log.PrintText("Error ParseQueries :: Invalid name and value attributes specified for query......", Global.NORMAL_LEVEL);
                             }
                             // The lists are reused across queries. Every path that fills them
                             // reaches this clear, since the skips above continue before any Col is
@@ -1220,14 +1220,14 @@ namespace GalreTix
                         }
                         else
                         {
-                            Global.log.PrintText("ParseQueries :: name - " + jsonName + " onstart - " + isOnStartQuery + " Global.onStart - " + Global.onStart, 2);
+                            Global.log.PrintText("ParseQueries :: name - " + jsonName + " onstart - " + isOnStartQuery + " Global.onStart - " + Global.onStart, Global.NORMAL_LEVEL);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ParseQueries :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ParseQueries :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -1251,7 +1251,7 @@ namespace GalreTix
 
                 if (orgMetricName.Count != newMetricName.Count)
                 {
-                    Global.log.PrintText("ERROR  ExecuteAndUpdateJSONString :: orgMetricName and newMetricName count mismatch for " + JSONKeyName, 2);
+                    Global.log.PrintText("ERROR  ExecuteAndUpdateJSONString :: orgMetricName and newMetricName count mismatch for " + JSONKeyName, Global.NORMAL_LEVEL);
                     return;
                 }
                 else
@@ -1271,11 +1271,11 @@ namespace GalreTix
                                 {
                                     SQLCloseConnection(sqlCon);
                                     sqlCon = reopenedCon = SqlOpenConnection();
-                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName, 2);
+                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName, Global.NORMAL_LEVEL);
                                 }
                                 catch (Exception e)
                                 {
-                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName + "...... " + e.ToString(), 2);
+                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                                     exceptions.Add(e.ToString());
                                 }
                             }
@@ -1321,7 +1321,7 @@ namespace GalreTix
                                                 // below is case-sensitive.
                                                 if (newMetricName[tempPat].ToLower() == "query")
                                                 {
-                                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: masking sql query.....", 4);
+                                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: masking sql query.....", Global.DEBUG_LEVEL);
                                                     metric.Add(newMetricName[tempPat], GetMaskedSql(result));
                                                 }
                                                 else
@@ -1343,7 +1343,7 @@ namespace GalreTix
                                                     if (!string.IsNullOrEmpty(groupName) && newMetricName[tempPat].Equals(groupName))
                                                     {
                                                         groupMetricVal = result;
-                                                        Global.log.PrintText("ExecuteAndUpdateJSONString :: groupMetricVal - " + groupMetricVal, 4);
+                                                        Global.log.PrintText("ExecuteAndUpdateJSONString :: groupMetricVal - " + groupMetricVal, Global.DEBUG_LEVEL);
                                                     }
                                                     else
                                                     {
@@ -1405,7 +1405,7 @@ namespace GalreTix
                                     }
                                     else if (metricRoot.Count > 0)
                                     {
-                                        Global.log.PrintText("ExecuteAndUpdateJSONString :: adding groupDic - " + JSONKeyName, 2);
+                                        Global.log.PrintText("ExecuteAndUpdateJSONString :: adding groupDic - " + JSONKeyName, Global.NORMAL_LEVEL);
                                         finalData.Add(JSONKeyName, metricRoot);
                                     }
                                     else if (string.IsNullOrEmpty(rootName))
@@ -1413,18 +1413,18 @@ namespace GalreTix
                                         finalData.Add(JSONKeyName, tempDataList);
                                     }
 
-                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: " + JSONKeyName + " data collected Successfully", 4);
+                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: " + JSONKeyName + " data collected Successfully", Global.DEBUG_LEVEL);
                                 }
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("ExecuteAndUpdateJSONString :: sqlCon or query is null", 2);
+                            Global.log.PrintText("ExecuteAndUpdateJSONString :: sqlCon or query is null", Global.NORMAL_LEVEL);
                         }
                     }
                     catch (Exception e)
                     {
-                        Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + JSONKeyName + "...... " + e.ToString(), 2);
+                        Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + JSONKeyName + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                         exceptions.Add(e.ToString());
                     }
                     finally
@@ -1438,7 +1438,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -1450,7 +1450,7 @@ namespace GalreTix
             {
                 if (groupDic == null || metric == null)
                 {
-                    Global.log.PrintText("AddToGroupData :: input params null ... hence returning", 2);
+                    Global.log.PrintText("AddToGroupData :: input params null ... hence returning", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -1478,7 +1478,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddToGroupData:: Exception - " + e.Message, 2);
+                Global.log.PrintText("AddToGroupData:: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -1509,7 +1509,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("UpdateRawDataMap :: Exception - " + e.Message, 2);
+                Global.log.PrintText("UpdateRawDataMap :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return result;
@@ -1631,7 +1631,7 @@ namespace GalreTix
             }
             catch(Exception e)
             {
-                Global.log.PrintText("GetMaskedSql :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetMaskedSql :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return result.ToString();
@@ -1654,8 +1654,8 @@ namespace GalreTix
                 {
                     resultData = new Dictionary<string, object>();
                     resultData["availability"] = 1;
-                    Global.log.PrintText("ExecuteAndGetQueryResult - going to execute query for dbType - " + dbType + " :: dbName - " + dbName, 2);
-                    Global.log.PrintText("ExecuteAndGetQueryResult - query to be executed - " + query, 2);
+                    Global.log.PrintText("ExecuteAndGetQueryResult - going to execute query for dbType - " + dbType + " :: dbName - " + dbName, Global.NORMAL_LEVEL);
+                    Global.log.PrintText("ExecuteAndGetQueryResult - query to be executed - " + query, Global.NORMAL_LEVEL);
 
                     // validateQuery trims first, rejects any ';' and rejects forbidden words
                     // anywhere in the text, unlike the per-piece check in ParseQueries. A rejected
@@ -1663,13 +1663,13 @@ namespace GalreTix
                     bool isValid = validateQuery(query);
                     if (!isValid)
                     {
-                        Global.log.PrintText("ExecuteAndGetQueryResult - query is not valid to execute - " + query, 2);
+                        Global.log.PrintText("ExecuteAndGetQueryResult - query is not valid to execute - " + query, Global.NORMAL_LEVEL);
                         resultData.Add("reason", "Invalid Query");
                         resultData["availability"] = 0;
                     }
                     else
                     {
-                        Global.log.PrintText("ExecuteAndGetQueryResult - query is valid to execute - " + query, 4);
+                        Global.log.PrintText("ExecuteAndGetQueryResult - query is valid to execute - " + query, Global.DEBUG_LEVEL);
 
                         int rowsCount = 0;
                         Dictionary<string, string> colTypeMap = new Dictionary<string, string>();
@@ -1687,11 +1687,11 @@ namespace GalreTix
                                     throw new Exception("Cannot use database - " + dbName);
                                 }
 
-                                Global.log.PrintText("ExecuteAndGetQueryResult :: connection set to dbName - " + dbName + " :: instanceName - " + instanceName, 2);
+                                Global.log.PrintText("ExecuteAndGetQueryResult :: connection set to dbName - " + dbName + " :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                             }
                             else
                             {
-                                Global.log.PrintText("ExecuteAndGetQueryResult :: connection set to dbName - master :: instanceName - " + instanceName, 2);
+                                Global.log.PrintText("ExecuteAndGetQueryResult :: connection set to dbName - master :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                                 ChangeDatabaseConnection(sqlCon, "master");
                             }
 
@@ -1735,7 +1735,7 @@ namespace GalreTix
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("ExecuteAndGetQueryResult :: Exception while executing query :: Exception - " + e.Message, 2);
+                            Global.log.PrintText("ExecuteAndGetQueryResult :: Exception while executing query :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                             // Rows read before the failure stay in data, and nor still counts
                             // them.
                             resultData["reason"] = e.Message;
@@ -1748,18 +1748,18 @@ namespace GalreTix
                         resultData["ctypes"] = colTypeMap;
                         resultData["data"] = resultList;
 
-                        Global.log.PrintText("ExecuteAndGetQueryResult :: dbType - " + dbType + " :: dbName - " + dbName + " :: executedTime - " + executedTime + " :: rowsCount - " + rowsCount, 2);
-                        Global.log.PrintText("ExecuteAndGetQueryResult :: resultData - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(resultData), 4);
+                        Global.log.PrintText("ExecuteAndGetQueryResult :: dbType - " + dbType + " :: dbName - " + dbName + " :: executedTime - " + executedTime + " :: rowsCount - " + rowsCount, Global.NORMAL_LEVEL);
+                        Global.log.PrintText("ExecuteAndGetQueryResult :: resultData - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(resultData), Global.DEBUG_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("ExecuteAndGetQueryResult :: query or dbType or sqlCon is null. dbType - " + dbType + " :: sqlCon - " + sqlCon, 2);
+                    Global.log.PrintText("ExecuteAndGetQueryResult :: query or dbType or sqlCon is null. dbType - " + dbType + " :: sqlCon - " + sqlCon, Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ExecuteAndGetQueryResult :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ExecuteAndGetQueryResult :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return resultData;
@@ -1769,13 +1769,13 @@ namespace GalreTix
         {
             try
             {
-                Global.log.PrintText("validateQuery :: query - " + query, 4);
+                Global.log.PrintText("validateQuery :: query - " + query, Global.DEBUG_LEVEL);
                 // The prefix check and the keyword scan both use the trimmed text.
                 string queryToValidate = query.Trim();
 
                 if (string.IsNullOrEmpty(queryToValidate))
                 {
-                    Global.log.PrintText("validateQuery :: queryToValidate - " + queryToValidate, 2);
+                    Global.log.PrintText("validateQuery :: queryToValidate - " + queryToValidate, Global.NORMAL_LEVEL);
                     return false;
                 }
 
@@ -1783,7 +1783,7 @@ namespace GalreTix
                 // clause before SELECT is rejected.
                 if (!queryToValidate.ToLower().StartsWith("select"))
                 {
-                    Global.log.PrintText("validateQuery :: queryToValidate not starts with select ", 2);
+                    Global.log.PrintText("validateQuery :: queryToValidate not starts with select ", Global.NORMAL_LEVEL);
                     return false;
                 }
 
@@ -1791,7 +1791,7 @@ namespace GalreTix
                 // single trailing one.
                 if (queryToValidate.Contains(";"))
                 {
-                    Global.log.PrintText("validateQuery :: queryToValidate contains semicolon. Ignoring execution to prevent Multi-statements execution ", 2);
+                    Global.log.PrintText("validateQuery :: queryToValidate contains semicolon. Ignoring execution to prevent Multi-statements execution ", Global.NORMAL_LEVEL);
                     return false;
                 }
 
@@ -1807,17 +1807,17 @@ namespace GalreTix
                     // create_date contains CREATE.
                     if (queryToValidate.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        Global.log.PrintText("validateQuery :: dangerous keyword is found. Hence ignoring query execution :: keyword - " + keyword, 2);
+                        Global.log.PrintText("validateQuery :: dangerous keyword is found. Hence ignoring query execution :: keyword - " + keyword, Global.NORMAL_LEVEL);
                         return false;
                     }
                 }
 
-                Global.log.PrintText(" validateQuery :: successfully validated the query ", 2);
+                Global.log.PrintText(" validateQuery :: successfully validated the query ", Global.NORMAL_LEVEL);
                 return true;
             }
             catch(Exception e)
             {
-                Global.log.PrintText("validateQuery :: Exception - " + e.Message, 2);
+                Global.log.PrintText("validateQuery :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                 return false;
             }
         }
@@ -1841,7 +1841,7 @@ namespace GalreTix
                         try
                         {
                             sqlCon.Open();
-                            Global.log.PrintText("TestConnection :: SqlConnection Opened Successfully", 2);
+                            Global.log.PrintText("TestConnection :: SqlConnection Opened Successfully", Global.NORMAL_LEVEL);
                             string version = sqlCon.ServerVersion;
                             if (!string.IsNullOrEmpty(version))
                             {
@@ -1855,14 +1855,14 @@ namespace GalreTix
                                         // "Version", which tells the caller the test did not pass.
                                         if(!ValidateWinUser(ref result))
                                         {
-                                            Global.log.PrintText("TestConnection :: whoami query execution failed or SQLUSER not found in result", 2);
+                                            Global.log.PrintText("TestConnection :: whoami query execution failed or SQLUSER not found in result", Global.NORMAL_LEVEL);
                                             return;
                                         }
-                                        Global.log.PrintText("TestConnection :: whoami query executed successfully and SQLUSER ", 2);
+                                        Global.log.PrintText("TestConnection :: whoami query executed successfully and SQLUSER ", Global.NORMAL_LEVEL);
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("TestConnection :: whoami query execution failed or SQLUSER not found in result", 2);
+                                        Global.log.PrintText("TestConnection :: whoami query execution failed or SQLUSER not found in result", Global.NORMAL_LEVEL);
                                         return;
                                     }
                                 }
@@ -1880,7 +1880,7 @@ namespace GalreTix
                                 // instanceName.
                                 if (majorVersionNum < 11)
                                 {
-                                    Global.log.PrintText("TestConnection :: SQLInstance Version not compatible - " + instanceName, 2);
+                                    Global.log.PrintText("TestConnection :: SQLInstance Version not compatible - " + instanceName, Global.NORMAL_LEVEL);
                                 }
                                 else if (majorVersionNum >= 11 && majorVersionNum < 14)
                                 {
@@ -1900,7 +1900,7 @@ namespace GalreTix
                                 if (discDict != null && discDict.ContainsKey("AGDATA"))
                                 {
                                     string data = JSONAdaptor.JSONFormatter.Instance.ToJSON(discDict);
-                                    Global.log.PrintText("TestConnection :: New data - " + data, 4);
+                                    Global.log.PrintText("TestConnection :: New data - " + data, Global.DEBUG_LEVEL);
                                     //got the AGData
                                     List<object> agFinaList = discDict["AGDATA"] as List<object>;
                                     List<object> agNameData = new List<object>();
@@ -1913,14 +1913,14 @@ namespace GalreTix
                                         // always holds both keys.
                                         if (metricNew != null && metricNew.ContainsKey("AGN"))
                                         {
-                                            Global.log.PrintText("TestConnection :: going to add AGN - " + metricNew["AGN"], 2);
+                                            Global.log.PrintText("TestConnection :: going to add AGN - " + metricNew["AGN"], Global.NORMAL_LEVEL);
                                             agNameData.Add(metric);
                                         }
                                     }
 
                                     if (agNameData.Count > 0)
                                     {
-                                        Global.log.PrintText("TestConnection :: adding agFinalList to discDict", 2);
+                                        Global.log.PrintText("TestConnection :: adding agFinalList to discDict", Global.NORMAL_LEVEL);
                                         discDictNW.Add("isAG", "TRUE");
                                         discDictNW.Add("AGDATA", agNameData);
                                     }
@@ -1930,7 +1930,7 @@ namespace GalreTix
                                         discDictNW.Add("AGDATA", new List<string>());
                                     }
 
-                                    Global.log.PrintText("TestConnection :: going to write AGDiscovery.txt", 2);
+                                    Global.log.PrintText("TestConnection :: going to write AGDiscovery.txt", Global.NORMAL_LEVEL);
                                     // UnicodeEncoding(false, false) writes UTF-16 little-endian
                                     // without a byte-order mark, and whatever reads this file has
                                     // to expect that.
@@ -1941,7 +1941,7 @@ namespace GalreTix
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("TestConnection :: " + e.ToString(), 2);
+                            Global.log.PrintText("TestConnection :: " + e.ToString(), Global.NORMAL_LEVEL);
                             result["message"] = e.Message;
                         }
                         finally
@@ -1951,17 +1951,17 @@ namespace GalreTix
                     }
                     else
                     {
-                        Global.log.PrintText("TestConnection :: SQLcon is null!!!", 2);
+                        Global.log.PrintText("TestConnection :: SQLcon is null!!!", Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("TestConnection :: Connection String is null!!!", 2);
+                    Global.log.PrintText("TestConnection :: Connection String is null!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("TestConnection :: Exception - " + e.Message, 2);
+                Global.log.PrintText("TestConnection :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                 result["message"] = e.Message;
             }
         }
@@ -1970,7 +1970,7 @@ namespace GalreTix
         {
             try
             {
-                Global.log.PrintText("ValidateWinUser :: whoami query executed successfully under impersonated context and SQLUSER -> " + JSONAdaptor.JSONFormatter.Instance.ToJSON(result), 2);
+                Global.log.PrintText("ValidateWinUser :: whoami query executed successfully under impersonated context and SQLUSER -> " + JSONAdaptor.JSONFormatter.Instance.ToJSON(result), Global.NORMAL_LEVEL);
                 string svcAccPrefix;
 
                 //Validate Identity directly from SQL Server's own view.
@@ -1988,7 +1988,7 @@ namespace GalreTix
 
                     if (!string.IsNullOrEmpty(systemUser) && !string.IsNullOrEmpty(sqlLogin))
                     {
-                        Global.log.PrintText("ValidateWinUser :: SystemUser - " + systemUser + " :: SqlLogin - " + sqlLogin, 2);
+                        Global.log.PrintText("ValidateWinUser :: SystemUser - " + systemUser + " :: SqlLogin - " + sqlLogin, Global.NORMAL_LEVEL);
                         // Only the part before '@' is compared, case-insensitively and as a
                         // substring. So "svc_sql@domain" is confirmed by "DOMAIN\svc_sql" in
                         // either column. winUserName is non-empty and contains '@' here, because
@@ -2007,19 +2007,19 @@ namespace GalreTix
                         }
                         else
                         {
-                            Global.log.PrintText($"ValidateWinUser :: Identity CONFIRMED: {sqlLogin} matches {winUserName}", 2);
+                            Global.log.PrintText($"ValidateWinUser :: Identity CONFIRMED: {sqlLogin} matches {winUserName}", Global.NORMAL_LEVEL);
                             return true;
                         }
                     }
                     else
                     {
-                        Global.log.PrintText("ValidateWinUser :: SystemUser or SqlLogin not found in SQLUSER query result after impersonation", 2);
+                        Global.log.PrintText("ValidateWinUser :: SystemUser or SqlLogin not found in SQLUSER query result after impersonation", Global.NORMAL_LEVEL);
                         result["message"] = "SystemUser or SqlLogin not found in SQLUSER query result after impersonation";
                     }
                 }
             }catch(Exception e)
             {
-                Global.log.PrintText("ValidateWinUser :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ValidateWinUser :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return false;
         }
@@ -2035,13 +2035,13 @@ namespace GalreTix
             {
                 if (string.IsNullOrEmpty(winUserName))
                 {
-                    Global.log.PrintText("WindowsAccountConnectionTest :: UPN is null or empty.", 2);
+                    Global.log.PrintText("WindowsAccountConnectionTest :: UPN is null or empty.", Global.NORMAL_LEVEL);
                     result["message"] = "UPN is null or empty.";
                     return;
                 }
                 if (!winUserName.Contains("@"))
                 {
-                    Global.log.PrintText("WindowsAccountConnectionTest :: UPN format is invalid - " + winUserName, 2);
+                    Global.log.PrintText("WindowsAccountConnectionTest :: UPN format is invalid - " + winUserName, Global.NORMAL_LEVEL);
                     result["message"] = "Expected UPN format: username@domain.com. Received :" + winUserName;
                     return;
                 }
@@ -2051,27 +2051,27 @@ namespace GalreTix
                 if (!loginSuccess)
                 {
                     int error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                    Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser failed with error code - " + error + "and error message - " + new System.ComponentModel.Win32Exception(error).Message, 2);
+                    Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser failed with error code - " + error + "and error message - " + new System.ComponentModel.Win32Exception(error).Message, Global.NORMAL_LEVEL);
 
                     switch (error)
                     {
                         case 1326: // Logon failure: The user name or password is incorrect
-                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_LOGON_FAILURE: Bad username or password.", 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_LOGON_FAILURE: Bad username or password.", Global.NORMAL_LEVEL);
                             result["message"] = "Logon failure: Bad username or password."; break;
                         case 1327: // Account restrictions are preventing this user from signing in
-                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_ACCOUNT_RESTRICTION: Account policy restriction.", 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_ACCOUNT_RESTRICTION: Account policy restriction.", Global.NORMAL_LEVEL);
                             result["message"] = "Logon failure: Account policy restriction."; break;
                         case 1328: // Logon time restriction
-                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_INVALID_LOGON_HOURS: Logon time restriction.", 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_INVALID_LOGON_HOURS: Logon time restriction.", Global.NORMAL_LEVEL);
                             result["message"] = "Logon failure: Logon time restriction."; break;
                         case 1330: // Password has expired
-                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_PASSWORD_EXPIRED: Password has expired.", 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_PASSWORD_EXPIRED: Password has expired.", Global.NORMAL_LEVEL);
                             result["message"] = "Logon failure: Password has expired."; break;
                         case 1331: // Account is disabled
-                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_ACCOUNT_DISABLED: Account is disabled.", 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_ACCOUNT_DISABLED: Account is disabled.", Global.NORMAL_LEVEL);
                             result["message"] = "Logon failure: Account is disabled."; break;
                         case 1385: // The user has not been granted the requested logon type at this computer
-                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_LOGON_TYPE_NOT_GRANTED: 'Allow log on locally' right not granted.", 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: ERROR_LOGON_TYPE_NOT_GRANTED: 'Allow log on locally' right not granted.", Global.NORMAL_LEVEL);
                             result["message"] = "Logon failure: 'Allow log on locally' right not granted."; break;
                     }
 
@@ -2080,20 +2080,20 @@ namespace GalreTix
                     if (error == 1385)
                     {
                         // 2. Attempt Network Logon Retry (Fallback)
-                        Global.log.PrintText("WindowsAccountConnectionTest:: Retrying with LOGON_NETWORK...", 2);
+                        Global.log.PrintText("WindowsAccountConnectionTest:: Retrying with LOGON_NETWORK...", Global.NORMAL_LEVEL);
                         loginSuccess = LogonUser(winUserName, null, winPassword, LOGON32_LOGON_NETWORK, LOGON32_PROVIDER_DEFAULT, out primaryToken);
 
                         if (!loginSuccess)
                         {
                             error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
 
-                            Global.log.PrintText("WindowsAccountConnectionTest :: LOGON_NETWORK failed with error code - " + error + "and error message - " + new System.ComponentModel.Win32Exception(error).Message, 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: LOGON_NETWORK failed with error code - " + error + "and error message - " + new System.ComponentModel.Win32Exception(error).Message, Global.NORMAL_LEVEL);
                             result["message"] = ("LOGON_NETWORK failed" + new System.ComponentModel.Win32Exception(error).Message);
                             return;
                         }
                         else
                         {
-                            Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser succeeded with LOGON_NETWORK for account - " + winUserName, 2);
+                            Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser succeeded with LOGON_NETWORK for account - " + winUserName, Global.NORMAL_LEVEL);
 
                             // Close the token
                             CloseHandle(primaryToken);
@@ -2109,7 +2109,7 @@ namespace GalreTix
                 }
 
                 // At this point, LogonUser succeeded under one of the conditions.
-                Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser succeeded for account - " + winUserName, 2);
+                Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser succeeded for account - " + winUserName, Global.NORMAL_LEVEL);
 
                 //3. Create an impersonation token using LOGON32_LOGON_NEW_CREDENTIALS.
                 bool success = LogonUser(winUserName, null, winPassword, LOGON32_LOGON_NEW_CREDENTIALS, LOGON32_PROVIDER_DEFAULT, out impersonateToken);
@@ -2122,7 +2122,7 @@ namespace GalreTix
                 if (!success)
                 {
                     int error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                    Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser failed with error code - " + error + "and error message - " + new System.ComponentModel.Win32Exception(error).Message, 2);
+                    Global.log.PrintText("WindowsAccountConnectionTest :: LogonUser failed with error code - " + error + "and error message - " + new System.ComponentModel.Win32Exception(error).Message, Global.NORMAL_LEVEL);
                     result["message"] = "Logon failure with LOGON_NEW_CREDENTIALS: " + new System.ComponentModel.Win32Exception(error).Message;
                     return;
                 }
@@ -2134,7 +2134,7 @@ namespace GalreTix
                 using (var impersonatedUser = newIdentity.Impersonate())
                 {
                     // 4. Impersonation succeeded - credentials are valid.
-                    Global.log.PrintText("WindowsAccountConnectionTest :: Impersonation successful. " +"Current user context - " + System.Security.Principal.WindowsIdentity.GetCurrent().Name, 2);
+                    Global.log.PrintText("WindowsAccountConnectionTest :: Impersonation successful. " +"Current user context - " + System.Security.Principal.WindowsIdentity.GetCurrent().Name, Global.NORMAL_LEVEL);
 
                     // whoami true makes TestConnection compare the login SQL Server reports with
                     // winUserName. This happens before it records the version or runs discovery.
@@ -2142,14 +2142,14 @@ namespace GalreTix
 
                     // Revert impersonation after test
                     impersonatedUser.Undo();
-                    Global.log.PrintText("WindowsAccountConnectionTest :: Reverted impersonation. " +"Current user context - " + System.Security.Principal.WindowsIdentity.GetCurrent().Name, 2);
+                    Global.log.PrintText("WindowsAccountConnectionTest :: Reverted impersonation. " +"Current user context - " + System.Security.Principal.WindowsIdentity.GetCurrent().Name, Global.NORMAL_LEVEL);
 
                 }
             }
             catch (Exception ex)
             {
                 result["message"] = ex.Message;
-                Global.log.PrintText("WindowsAccountConnectionTest :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("WindowsAccountConnectionTest :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
             finally
             {
@@ -2200,7 +2200,7 @@ namespace GalreTix
                 // If service account credentials are present, use Impersonation via LogonUser
                 if (!string.IsNullOrEmpty(winUserName) && !string.IsNullOrEmpty(winPassword))
                 {
-                    Global.log.PrintText("RemoteSQLConnectionTest :: Using Service Account Windows Authentication for connection test", 2);
+                    Global.log.PrintText("RemoteSQLConnectionTest :: Using Service Account Windows Authentication for connection test", Global.NORMAL_LEVEL);
                     WindowsAccountConnectionTest(ref result);
                 }
                 else
@@ -2209,11 +2209,11 @@ namespace GalreTix
                     TestConnection(ref result);
                 }
 
-                Global.log.PrintText("RemoteSQLConnectionTest :: Connection test completed", 2);
+                Global.log.PrintText("RemoteSQLConnectionTest :: Connection test completed", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("RemoteSQLConnectionTest :: Exception - " + e.Message, 2);
+                Global.log.PrintText("RemoteSQLConnectionTest :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return JSONAdaptor.JSONFormatter.Instance.ToJSON(result);
