@@ -113,13 +113,13 @@ namespace GalreTix.Apps
                 clusterOnChangeDir = Global.monDir + "bin\\ClusterData\\";
                 if (!Directory.Exists(clusterOnChangeDir))
                 {
-                    Global.log.PrintText("GetSQLAG :: Going to create Cluster data directory.....", 2);
+                    Global.log.PrintText("GetSQLAG :: Going to create Cluster data directory.....", Global.NORMAL_LEVEL);
                     Directory.CreateDirectory(clusterOnChangeDir);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLAG :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetSQLAG :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -131,7 +131,7 @@ namespace GalreTix.Apps
             List<string> monkeyIDs = new List<string>();
             try
             {
-                Global.log.PrintText("GetSQLAG :: inside init()", 2);
+                Global.log.PrintText("GetSQLAG :: inside init()", Global.NORMAL_LEVEL);
                 // If GetSqlAGNames returns false, the arrays keep their previous values, yet Init
                 // still returns true and sets the poll interval.
                 if (GetSqlAGNames())
@@ -151,7 +151,7 @@ namespace GalreTix.Apps
 
                         //associate sql  instance name
                         sqlAGApp[i].instanceName = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "InstanceName");
-                        Global.log.PrintText("SQLAG :: Perfmon Services " + agElement[i], 2);
+                        Global.log.PrintText("SQLAG :: Perfmon Services " + agElement[i], Global.NORMAL_LEVEL);
 
                         string monkeyid = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "LastCreatedJSONNum");
                         sqlAGApp[i].repName = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "ReplicaName");
@@ -178,12 +178,12 @@ namespace GalreTix.Apps
                             // "MSSQL$X". These tokens are substituted into SQLAGMetricsConfig.xml.
                             if (instName.Equals("SQLSERVER", StringComparison.OrdinalIgnoreCase))
                             {
-                                Global.log.PrintText("SQLAG :: Init :: Current instance: " + sqlAGApp[i].instanceName + " - Default Instance", 2);
+                                Global.log.PrintText("SQLAG :: Init :: Current instance: " + sqlAGApp[i].instanceName + " - Default Instance", Global.NORMAL_LEVEL);
                                 replacements["[0]"] = "SQLServer"; //default Services
                             }
                             else
                             {
-                                Global.log.PrintText("SQLAG :: Init :: Current instance: " + sqlAGApp[i].instanceName + " - Named Instance", 2);
+                                Global.log.PrintText("SQLAG :: Init :: Current instance: " + sqlAGApp[i].instanceName + " - Named Instance", Global.NORMAL_LEVEL);
                                 if (instName.Equals("_SQLSERVER", StringComparison.OrdinalIgnoreCase))
                                 {
                                     replacements["[0]"] = "MSSQL$SQLSERVER";
@@ -204,7 +204,7 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText("SQLAG :: Init :: ERROR in " + agName + sqlAGApp[i].instanceName, 2);
+                            Global.log.PrintText("SQLAG :: Init :: ERROR in " + agName + sqlAGApp[i].instanceName, Global.NORMAL_LEVEL);
                             // Returning here leaves the later array slots null and skips setting
                             // AppPollInterval. The entries already built are not undone.
                             return false;
@@ -214,7 +214,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLAG :: Init :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetSQLAG :: Init :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                 return false;
             }
             // Global.pollInterval is in seconds, so 60 becomes 60000 ms.
@@ -241,7 +241,7 @@ namespace GalreTix.Apps
                     Dictionary<string, object> sqlDict = new Dictionary<string, object>();
                     List<string> ErrorList = new List<string>();
 
-                    Global.log.PrintHeader("SQLAG :: CollectData :: Current SQLAG :: " + agElement[i], 2);
+                    Global.log.PrintHeader("SQLAG :: CollectData :: Current SQLAG :: " + agElement[i], Global.NORMAL_LEVEL);
 
                     string ischildDiscover = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "IsChildDiscover");
 
@@ -249,14 +249,14 @@ namespace GalreTix.Apps
                     // used as the AG name.
                     string agName = agElement[i].Substring(agElement[i].LastIndexOf('@') + 1);
 
-                    Global.log.PrintText("SQLAG :: CollectData :: ischildDiscover - " + ischildDiscover, 2);
+                    Global.log.PrintText("SQLAG :: CollectData :: ischildDiscover - " + ischildDiscover, Global.NORMAL_LEVEL);
 
                     // Full child discovery runs only while IsChildDiscover is TRUE.
                     // ConnectAndDiscoverSQLAGChild then sets it to FALSE, so this normally happens
                     // once.
                     if (ischildDiscover.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) && !Global.skipDC)
                     {
-                        Global.log.PrintText("SQLAG :: CollectData :: going to start ConnectAndDiscoverSQLAGChild :: ischilddiscover - true", 2);
+                        Global.log.PrintText("SQLAG :: CollectData :: going to start ConnectAndDiscoverSQLAGChild :: ischilddiscover - true", Global.NORMAL_LEVEL);
                         ConnectAndDiscoverSQLAGChild(agElement[i], agName, sqlUtil[i]);
                     }
 
@@ -264,7 +264,7 @@ namespace GalreTix.Apps
 
                     if (monitorActivated.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        Global.log.PrintText("SQLAG :: CollectData :: getting sql connection", 2);
+                        Global.log.PrintText("SQLAG :: CollectData :: getting sql connection", Global.NORMAL_LEVEL);
 
                         // The connection may be null. Later steps receive it as it is and are
                         // still attempted, and it is closed near the end of the iteration only if
@@ -273,13 +273,13 @@ namespace GalreTix.Apps
 
                         if (sqlCon != null)
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: sqlCon opened successfully", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: sqlCon opened successfully", Global.NORMAL_LEVEL);
                         }
                         else
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: sqlCon is null", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: sqlCon is null", Global.NORMAL_LEVEL);
                         }
-                        Global.log.PrintText("SQLAG :: CollectData :: monitorActivated - TRUE", 2);
+                        Global.log.PrintText("SQLAG :: CollectData :: monitorActivated - TRUE", Global.NORMAL_LEVEL);
 
                         string sendAgConfig = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "SendAGConfig");
 
@@ -292,7 +292,7 @@ namespace GalreTix.Apps
 
                         if (!string.IsNullOrEmpty(isRemoteInst) && isRemoteInst.Equals("true", StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: isRemote true for instance - " + sqlAGApp[i].instanceName, 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: isRemote true for instance - " + sqlAGApp[i].instanceName, Global.NORMAL_LEVEL);
                             //initiate remote connector
                             try
                             {
@@ -302,23 +302,23 @@ namespace GalreTix.Apps
                                 //initialise SQLRemoteAG
                                 if (sqlRemoteAGObj[i] == null)
                                 {
-                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: initialising SQLRemoteAG for - " + sqlAGApp[i].instanceName, 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: initialising SQLRemoteAG for - " + sqlAGApp[i].instanceName, Global.NORMAL_LEVEL);
                                     sqlRemoteAGObj[i] = new SQLRemoteAG(sqlAGApp[i].instanceName);
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: sqlRemoteAGObj already initialised", 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: sqlRemoteAGObj already initialised", Global.NORMAL_LEVEL);
                                 }
                                 //execute query from remote server
                                 sqlStatus = sqlRemoteAGObj[i].CollectData(sqlCon, ref perfDataDict, ref overAllExceptionList);
 
                                 if (sqlStatus != -1)
                                 {
-                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: sqlStatus is " + sqlStatus.ToString(), 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: sqlStatus is " + sqlStatus.ToString(), Global.NORMAL_LEVEL);
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: sqlStatus is -1", 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: Remote :: sqlStatus is -1", Global.NORMAL_LEVEL);
                                 }
 
                                 // Remote perf data is stored under the instance name, so the local
@@ -326,12 +326,12 @@ namespace GalreTix.Apps
                                 if (perfDataDict != null && !perfDataCombo.ContainsKey(sqlAGApp[i].instanceName))
                                 {
                                     perfDataCombo.Add(sqlAGApp[i].instanceName, perfDataDict);
-                                    Global.log.PrintText("SQLAG :: CollectData :: remote perfDataDict done", 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: remote perfDataDict done", Global.NORMAL_LEVEL);
                                 }
                             }
                             catch (Exception e)
                             {
-                                Global.log.PrintText("SQLAG :: CollectData :: Remote :: Exception - " + e.Message, 2);
+                                Global.log.PrintText("SQLAG :: CollectData :: Remote :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                             }
                         }
                         else
@@ -342,7 +342,7 @@ namespace GalreTix.Apps
 
                         if (sqlStatus != 0 && sqlStatus != -1)
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: sql status active", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: sql status active", Global.NORMAL_LEVEL);
                             sqlActive = true;
 
                             //Update Database List and start child discoveries if server is active
@@ -350,20 +350,20 @@ namespace GalreTix.Apps
                             if (databaseDict.Count < 0 || !databaseDict.ContainsKey(sqlAGApp[i].instanceName) || !
                                     ((Dictionary<string, object>)databaseDict[sqlAGApp[i].instanceName]).ContainsKey(agName))
                             {
-                                Global.log.PrintText("SQLAG :: CollectData :: Updating DB List for - " + agName, 2);
+                                Global.log.PrintText("SQLAG :: CollectData :: Updating DB List for - " + agName, Global.NORMAL_LEVEL);
                                 ConnectAndDiscoverSQLAGChild(agElement[i], agName, sqlUtil[i], "Database", sqlCon);
                             }
 
 
                             if (sendAgConfig.Equals("TRUE"))
                             {
-                                Global.log.PrintText("SQLAG :: CollectData :: going to CheckAndStartConfigThread", 2);
+                                Global.log.PrintText("SQLAG :: CollectData :: going to CheckAndStartConfigThread", Global.NORMAL_LEVEL);
                                 // The config thread starts only while SendAGConfig is TRUE and the
                                 // instance is up.
                                 CheckAndStartConfigThread();
 
                                 //collect SQLInsight DC data
-                                Global.log.PrintText("SQLAG :: CollectData :: SendAgConfig is TRUE", 2);
+                                Global.log.PrintText("SQLAG :: CollectData :: SendAgConfig is TRUE", Global.NORMAL_LEVEL);
                                 // The false and null arguments mean this is the regular data
                                 // collection, not the config-only collection that ConfigOnChange
                                 // requests with true.
@@ -379,7 +379,7 @@ namespace GalreTix.Apps
                                 {
                                     if (sqlDict != null && sqlDict.ContainsKey("AG_Details"))
                                     {
-                                        Global.log.PrintText("SQLAG :: CollectData :: adding queryData - AG_Details", 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: adding queryData - AG_Details", Global.NORMAL_LEVEL);
                                         try
                                         {
                                             // Merging with a null second argument produces the
@@ -389,12 +389,12 @@ namespace GalreTix.Apps
 
                                             if (sqlDict.ContainsKey("AG_REP_COUNT") && (sqlDict["AG_REP_COUNT"] != null))
                                             {
-                                                Global.log.PrintText("SQLAG :: CollectData :: AG_REP_COUNT", 2);
+                                                Global.log.PrintText("SQLAG :: CollectData :: AG_REP_COUNT", Global.NORMAL_LEVEL);
                                                 mergedDict = Util.MergeDictionaries(mergedDict, sqlDict["AG_REP_COUNT"] as Dictionary<string, object>);
                                             }
                                             if (sqlDict.ContainsKey("AG_DB_COUNT") && (sqlDict["AG_DB_COUNT"] != null))
                                             {
-                                                Global.log.PrintText("SQLAG :: CollectData :: AG_DB_COUNT", 2);
+                                                Global.log.PrintText("SQLAG :: CollectData :: AG_DB_COUNT", Global.NORMAL_LEVEL);
                                                 mergedDict = Util.MergeDictionaries(mergedDict, sqlDict["AG_DB_COUNT"] as Dictionary<string, object>);
                                             }
                                             if (mergedDict != null)
@@ -403,22 +403,22 @@ namespace GalreTix.Apps
                                             }
                                             else
                                             {
-                                                Global.log.PrintText("SQLAG :: CollectData :: mergedDic is null", 2);
+                                                Global.log.PrintText("SQLAG :: CollectData :: mergedDic is null", Global.NORMAL_LEVEL);
                                             }
                                         }
                                         catch (Exception e)
                                         {
-                                            Global.log.PrintText("SQLAG :: CollectData :: Exception - AG_Details merging :: Message - " + e.Message, 2);
+                                            Global.log.PrintText("SQLAG :: CollectData :: Exception - AG_Details merging :: Message - " + e.Message, Global.NORMAL_LEVEL);
                                         }
                                     }
 
                                     if (sqlDict != null && sqlDict.ContainsKey("AG_Replica"))
                                     {
-                                        Global.log.PrintText("SQLAG :: CollectData :: processing AG_Replica", 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: processing AG_Replica", Global.NORMAL_LEVEL);
 
                                         Dictionary<string, object> replicaData = sqlDict["AG_Replica"] as Dictionary<string, object>;
 
-                                        Global.log.PrintText("SQLAG :: CollectData :: Replica - " + sqlAGApp[i].repName, 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: Replica - " + sqlAGApp[i].repName, Global.NORMAL_LEVEL);
 
                                         //check for replica data
                                         if (replicaData.ContainsKey(sqlAGApp[i].repName))
@@ -427,7 +427,7 @@ namespace GalreTix.Apps
                                             Dictionary<string, object> repDict = replicaData[sqlAGApp[i].repName] as Dictionary<string, object>;
                                             if (repDict.ContainsKey("Rd"))
                                             {
-                                                Global.log.PrintText("SQLAG :: CollectData :: Replica Role - " + replicaRole, 2);
+                                                Global.log.PrintText("SQLAG :: CollectData :: Replica Role - " + replicaRole, Global.NORMAL_LEVEL);
                                                 // The value of "Rd" decides the ID mapping near the
                                                 // end. Only exact "PRIMARY" or "SECONDARY" trigger
                                                 // Util.MapIds.
@@ -438,29 +438,29 @@ namespace GalreTix.Apps
 
                                             if (sqlDict != null && sqlDict.ContainsKey("AG_Databases"))
                                             {
-                                                Global.log.PrintText("SQLAG :: CollectData :: adding AG_Databases", 2);
+                                                Global.log.PrintText("SQLAG :: CollectData :: adding AG_Databases", Global.NORMAL_LEVEL);
                                                 finalDict.Add("AG_Databases", sqlDict["AG_Databases"]);
                                             }
                                             else
                                             {
-                                                Global.log.PrintText("SQLAG :: CollectData :: AG_Database is empty", 2);
+                                                Global.log.PrintText("SQLAG :: CollectData :: AG_Database is empty", Global.NORMAL_LEVEL);
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("SQLAG :: CollectData :: data for replica " + sqlAGApp[i].repName + " is empty", 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: data for replica " + sqlAGApp[i].repName + " is empty", Global.NORMAL_LEVEL);
                                     }
 
                                 }
                                 catch (Exception ex)
                                 {
-                                    Global.log.PrintText("SQLAG :: CollectData :: Exception - AG_Replica" + ex.ToString(), 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: Exception - AG_Replica" + ex.ToString(), Global.NORMAL_LEVEL);
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText("SQLAG :: CollectData :: SendAgConfig is False !!!", 2);
+                                Global.log.PrintText("SQLAG :: CollectData :: SendAgConfig is False !!!", Global.NORMAL_LEVEL);
                             }
 
 
@@ -469,7 +469,7 @@ namespace GalreTix.Apps
                                 //Collect perfmon data only for current instance and not for childs....
                                 if (string.IsNullOrEmpty(isRemoteInst) || !isRemoteInst.Equals("true", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Global.log.PrintText("SQLAG :: CollectData :: collecting perfmon data", 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: collecting perfmon data", Global.NORMAL_LEVEL);
                                     // Start, RecordData, Export and ResetData run in this order on
                                     // every cycle. ResetData comes after Export, so the exported
                                     // text holds only this cycle's samples.
@@ -477,19 +477,19 @@ namespace GalreTix.Apps
                                     SqlAGService[i].RecordData();
                                     string perfData = SqlAGService[i].Export();
 
-                                    Global.log.PrintText("SQLAG :: CollectData :: perfData - " + perfData, 2);
+                                    Global.log.PrintText("SQLAG :: CollectData :: perfData - " + perfData, Global.NORMAL_LEVEL);
 
                                     SqlAGService[i].ResetData();
 
                                     if (!string.IsNullOrEmpty(perfData))
                                     {
-                                        Global.log.PrintText("SQLAG :: CollectData :: perfData to Dict", 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: perfData to Dict", Global.NORMAL_LEVEL);
                                         Hashtable perfDict = JSONFormatter.Instance.ToObject(perfData) as Hashtable;
                                         if (perfDict != null)
                                         {
                                             Dictionary<string, object> PerfDict = Util.HashTableToDictionary(perfDict);
                                             perfDataCombo.Add(sqlAGApp[i].instanceName, PerfDict);
-                                            Global.log.PrintText("SQLAG :: CollectData :: perfDataDict done", 2);
+                                            Global.log.PrintText("SQLAG :: CollectData :: perfDataDict done", Global.NORMAL_LEVEL);
                                         }
                                     }
                                 }
@@ -505,7 +505,7 @@ namespace GalreTix.Apps
                                     // entry for the current AG is merged.
                                     if (perfDict.ContainsKey("SQLAG"))
                                     {
-                                        Global.log.PrintText("SQLAG :: CollectData :: perfmon - adding SQLAG", 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: perfmon - adding SQLAG", Global.NORMAL_LEVEL);
                                         //filter our current ag data
                                         Dictionary<string, object> agDict = perfDict["SQLAG"] as Dictionary<string, object>;
                                         if (agDict.ContainsKey(agName))
@@ -526,7 +526,7 @@ namespace GalreTix.Apps
                                                 }
                                                 else
                                                 {
-                                                    Global.log.PrintText("SQLAG :: CollectData :: merging AG_Details - mergedDict is null", 2);
+                                                    Global.log.PrintText("SQLAG :: CollectData :: merging AG_Details - mergedDict is null", Global.NORMAL_LEVEL);
                                                 }
                                             }
                                             else
@@ -537,7 +537,7 @@ namespace GalreTix.Apps
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("GetSQLAG :: SQLAG key not found", 2);
+                                        Global.log.PrintText("GetSQLAG :: SQLAG key not found", Global.NORMAL_LEVEL);
                                     }
 
                                     //Add AG_Database_Perf
@@ -548,7 +548,7 @@ namespace GalreTix.Apps
                                         {
                                             if (perfDict.ContainsKey("AG_Databases_Perf"))
                                             {
-                                                Global.log.PrintText("SQLAG :: CollectData :: perfmon - adding AG_Databases_Perf", 2);
+                                                Global.log.PrintText("SQLAG :: CollectData :: perfmon - adding AG_Databases_Perf", Global.NORMAL_LEVEL);
                                                 // Keeps only the counters whose key is one of this
                                                 // AG's database names. Databases of other AGs on the
                                                 // same instance are dropped.
@@ -557,17 +557,17 @@ namespace GalreTix.Apps
                                             }
                                             else
                                             {
-                                                Global.log.PrintText("GetSQLAG :: AGDatabases key not found", 2);
+                                                Global.log.PrintText("GetSQLAG :: AGDatabases key not found", Global.NORMAL_LEVEL);
                                             }
                                         }
                                         else
                                         {
-                                            Global.log.PrintText("GetSQLAG :: Databases List empty for :: " + agName, 2);
+                                            Global.log.PrintText("GetSQLAG :: Databases List empty for :: " + agName, Global.NORMAL_LEVEL);
                                         }
                                     }
                                     if (perfDict.ContainsKey("AG_Replica_Perf"))
                                     {
-                                        Global.log.PrintText("SQLAG :: CollectData :: perfmon - adding AG_Replica_Perf", 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: perfmon - adding AG_Replica_Perf", Global.NORMAL_LEVEL);
                                         // Replica perf keys have the form "AG:replica". A key is
                                         // kept when the text before the first ':' equals agName
                                         // exactly, so with agName "AG1", "AG1:NODE2" is kept and
@@ -577,7 +577,7 @@ namespace GalreTix.Apps
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("SQLAG :: CollectData :: AGReplicas key not found", 2);
+                                        Global.log.PrintText("SQLAG :: CollectData :: AGReplicas key not found", Global.NORMAL_LEVEL);
                                     }
 
                                     // ErrCode and Msg are always written whenever perf data
@@ -604,12 +604,12 @@ namespace GalreTix.Apps
                             }
                             catch (Exception e)
                             {
-                                Global.log.PrintText("SQLAG :: CollectData :: Exception - perfmon parse error ......" + e.ToString(), 2);
+                                Global.log.PrintText("SQLAG :: CollectData :: Exception - perfmon parse error ......" + e.ToString(), Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: " + sqlAGApp[i].instanceName + " :: status down ......", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: " + sqlAGApp[i].instanceName + " :: status down ......", Global.NORMAL_LEVEL);
                         }
 
                         finalDict.Add("mid", DataCollection.GetJSONElementKey("SQLAG", agElement[i], "MONKEY"));
@@ -639,12 +639,12 @@ namespace GalreTix.Apps
                             }
                             else
                             {
-                                Global.log.PrintText("SQLAG :: CollectData :: SQL Cluster Data is NULL !!!", 2);
+                                Global.log.PrintText("SQLAG :: CollectData :: SQL Cluster Data is NULL !!!", Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: skipping cluster data for remote instance", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: skipping cluster data for remote instance", Global.NORMAL_LEVEL);
                         }
 
                         finalDict.Add("ST", sqlStatus);
@@ -652,23 +652,23 @@ namespace GalreTix.Apps
                         finalDict.Add("ct", Util.GetCurrentMillis().ToString());
                         finalDict.Add("repname", sqlAGApp[i].repName);
 
-                        Global.log.PrintText("SQLAG :: CollectData :: going to map ids....", 2);
+                        Global.log.PrintText("SQLAG :: CollectData :: going to map ids....", Global.NORMAL_LEVEL);
 
                         //Mapping AG IDs [NEW]
                         if (!string.IsNullOrEmpty(replicaRole) && replicaRole.Equals("PRIMARY"))
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: replica role - PRIMARY", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: replica role - PRIMARY", Global.NORMAL_LEVEL);
                             Util.MapIds(agConfigInfoFile[i], finalDict, DataCollection.GetJSONElementKey("SQLAG", agElement[i], "MONKEY"), true);
                         }
                         else if (!string.IsNullOrEmpty(replicaRole) && replicaRole.Equals("SECONDARY"))
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: replica role - SECONDARY", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: replica role - SECONDARY", Global.NORMAL_LEVEL);
                             Util.MapIds(agConfigInfoFile[i], finalDict, DataCollection.GetJSONElementKey("SQLAG", agElement[i], "MONKEY"), false);
                         }
 
                         string jsonData = JSONAdaptor.JSONFormatter.Instance.ToJSON(finalDict);
 
-                        Global.log.PrintText("SQLAG :: CollectData :: DC Json:: " + jsonData, 4);
+                        Global.log.PrintText("SQLAG :: CollectData :: DC Json:: " + jsonData, Global.DEBUG_LEVEL);
 
                         // The file is written before ClearDCErrors so that the errors collected in
                         // this cycle are included in it.
@@ -676,21 +676,21 @@ namespace GalreTix.Apps
                         sqlAGApp[i].ClearDCErrors();
                         if (sqlCon != null)
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: closing sqlCon", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: closing sqlCon", Global.NORMAL_LEVEL);
                             sqlUtil[i].SQLCloseConnection(sqlCon);
                         }
                         else
                         {
-                            Global.log.PrintText("SQLAG :: CollectData :: sqlCon already closed", 2);
+                            Global.log.PrintText("SQLAG :: CollectData :: sqlCon already closed", Global.NORMAL_LEVEL);
                         }
                     }
                     else
                     {
-                        Global.log.PrintText("SQLAG :: CollectData :: " + agName + "Monitor Activated is " + monitorActivated, 2);
+                        Global.log.PrintText("SQLAG :: CollectData :: " + agName + "Monitor Activated is " + monitorActivated, Global.NORMAL_LEVEL);
                     }
                 }
 
-                Global.log.PrintText("SQLAG :: CollectData :: clearing perfmonData.....", 2);
+                Global.log.PrintText("SQLAG :: CollectData :: clearing perfmonData.....", Global.NORMAL_LEVEL);
                 perfDataCombo.Clear();
 
                 // Called when no AG was active or when none had monitoring enabled.
@@ -702,7 +702,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLAG :: CollectData :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLAG :: CollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -740,7 +740,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLAG :: returnFilteredDictKeys :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("GetSQLAG :: returnFilteredDictKeys :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return filteredDict;
         }
@@ -764,7 +764,7 @@ namespace GalreTix.Apps
                         {
                             string appName = app["NAME"] as string;
 
-                            Global.log.PrintText("GetSqlAGNames :: appName - ...." + appName, 4);
+                            Global.log.PrintText("GetSqlAGNames :: appName - ...." + appName, Global.DEBUG_LEVEL);
 
                             if (appName.Equals("SQLAG") && app.ContainsKey("Elements"))
                             {
@@ -773,26 +773,26 @@ namespace GalreTix.Apps
                                 // ends the loop and makes the method return false.
                                 foreach (Hashtable elm in elementSet)
                                 {
-                                    Global.log.PrintText("GetSqlAGNames :: elm[ELEMENTNAME].ToString() - ...." + elm["ELEMENTNAME"].ToString(), 4);
+                                    Global.log.PrintText("GetSqlAGNames :: elm[ELEMENTNAME].ToString() - ...." + elm["ELEMENTNAME"].ToString(), Global.DEBUG_LEVEL);
                                     agElement.Add(elm["ELEMENTNAME"].ToString());
                                 }
                                 break;
                             }
                             else
                             {
-                                Global.log.PrintText("GetSqlAGNames :: no AG present....", 2);
+                                Global.log.PrintText("GetSqlAGNames :: no AG present....", Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("GetSqlAGNames :: AppName is null....", 2);
+                            Global.log.PrintText("GetSqlAGNames :: AppName is null....", Global.NORMAL_LEVEL);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSqlAGNames :: Exception -  " + e.ToString(), 2);
+                Global.log.PrintText("GetSqlAGNames :: Exception -  " + e.ToString(), Global.NORMAL_LEVEL);
                 return false;
             }
             return true;
@@ -812,7 +812,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLAG :: UpdateAppConfig :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("GetSQLAG :: UpdateAppConfig :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -827,7 +827,7 @@ namespace GalreTix.Apps
                     (configOnChangeThread.ThreadState != System.Threading.ThreadState.Running && configOnChangeThread.ThreadState != System.Threading.ThreadState.WaitSleepJoin))
                 {
                     if (configOnChangeThread != null)
-                        Global.log.PrintText("CollectData :: Going to start config on change thread ..... current state - " + configOnChangeThread.ThreadState, 2);
+                        Global.log.PrintText("CollectData :: Going to start config on change thread ..... current state - " + configOnChangeThread.ThreadState, Global.NORMAL_LEVEL);
 
                     runConfigOnchange = true;
                     configOnChangeThread = new Thread(ConfigOnChange);
@@ -837,7 +837,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLAG :: CollectData() :: StartConfigThread - Exception - " + e.Message, 2);
+                Global.log.PrintText("GetSQLAG :: CollectData() :: StartConfigThread - Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -847,25 +847,25 @@ namespace GalreTix.Apps
             {
                 if (runConfigOnchange)
                 {
-                    Global.log.PrintText("StopConfigThread :: Going to stop onConfigChange thread!!!", 2);
+                    Global.log.PrintText("StopConfigThread :: Going to stop onConfigChange thread!!!", Global.NORMAL_LEVEL);
                     runConfigOnchange = false;
                     // The loop checks the flag only once per pass and can sleep for up to 120 s,
                     // so the 5 s Join often times out and the thread is aborted.
                     if (configOnChangeThread.Join(5000) == false)
                     {
-                        Global.log.PrintText("StopConfigThread :: Aborting onConfigChange thread!!!", 2);
+                        Global.log.PrintText("StopConfigThread :: Aborting onConfigChange thread!!!", Global.NORMAL_LEVEL);
                         configOnChangeThread.Abort();
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("StopConfigThread :: Already Stopped!!!", 2);
+                    Global.log.PrintText("StopConfigThread :: Already Stopped!!!", Global.NORMAL_LEVEL);
                 }
 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("StopConfigThread :: Exception - " + e.Message, 2);
+                Global.log.PrintText("StopConfigThread :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -893,15 +893,15 @@ namespace GalreTix.Apps
 
                         if (monitorActivated == "TRUE")
                         {
-                            Global.log.PrintText("SQLAG :: ConfigOnChange :: going to collect configOnChange data!!! " + agName, 2);
+                            Global.log.PrintText("SQLAG :: ConfigOnChange :: going to collect configOnChange data!!! " + agName, Global.NORMAL_LEVEL);
                             Dictionary<string, object> sqlDict = new Dictionary<string, object>();
                             List<string> exceptionsCheck = new List<string>();
 
                             //collect SQLInsight query data
                             sqlUtil[i].ConnectAndCollectData(ref sqlDict, ref exceptionsCheck, true);
 
-                            Global.log.PrintText("SQLAG :: ConfigOnChange :: exceptionsCheck.Count - " + exceptionsCheck.Count, 2);
-                            Global.log.PrintText("SQLAG :: ConfigOnChange :: exceptions - " + JSONFormatter.Instance.ToJSON(exceptionsCheck), 2);
+                            Global.log.PrintText("SQLAG :: ConfigOnChange :: exceptionsCheck.Count - " + exceptionsCheck.Count, Global.NORMAL_LEVEL);
+                            Global.log.PrintText("SQLAG :: ConfigOnChange :: exceptions - " + JSONFormatter.Instance.ToJSON(exceptionsCheck), Global.NORMAL_LEVEL);
 
                             // Any query exception skips the comparison, so a partial result never
                             // replaces the previous snapshot.
@@ -913,7 +913,7 @@ namespace GalreTix.Apps
                                 sqlDict.Add("mid", DataCollection.GetJSONElementKey("SQLAG", agElement[i], "MONKEY"));
 
                                 currentConfigData = JSONAdaptor.JSONFormatter.Instance.ToJSON(sqlDict);
-                                Global.log.PrintText("SQLAG :: ConfigOnChange :: currentConfigData - " + currentConfigData, 4);
+                                Global.log.PrintText("SQLAG :: ConfigOnChange :: currentConfigData - " + currentConfigData, Global.DEBUG_LEVEL);
 
                                 if (!string.IsNullOrEmpty(currentConfigData))
                                 {
@@ -921,12 +921,12 @@ namespace GalreTix.Apps
                                     // is not written.
                                     if (string.IsNullOrEmpty(oldConfigData[i]) || !string.Equals(currentConfigData, oldConfigData[i], StringComparison.OrdinalIgnoreCase))
                                     {
-                                        Global.log.PrintText("SQLAG :: ConfigOnChange ::  AGName :: " + agName + " :: Config change has occured!!! ", 2);
+                                        Global.log.PrintText("SQLAG :: ConfigOnChange ::  AGName :: " + agName + " :: Config change has occured!!! ", Global.NORMAL_LEVEL);
 
                                         //Config has changed
                                         fileName = clusterOnChangeDir + "SQLAG_ConfigOnChange_" + agName + ".txt";
-                                        Global.log.PrintText("SQLAG :: ConfigOnChange :: config file name - " + fileName, 2);
-                                        Global.log.PrintText("SQLAG :: ConfigOnChange :: writing config data - " + currentConfigData, 4);
+                                        Global.log.PrintText("SQLAG :: ConfigOnChange :: config file name - " + fileName, Global.NORMAL_LEVEL);
+                                        Global.log.PrintText("SQLAG :: ConfigOnChange :: writing config data - " + currentConfigData, Global.DEBUG_LEVEL);
 
                                         // UTF-16 little-endian without a byte order mark. The same
                                         // encoding is used for all output files in this class.
@@ -936,18 +936,18 @@ namespace GalreTix.Apps
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("SQLAG :: ConfigOnChange ::  AGName :: " + agName + " :: No Config change has occured ", 2);
+                                        Global.log.PrintText("SQLAG :: ConfigOnChange ::  AGName :: " + agName + " :: No Config change has occured ", Global.NORMAL_LEVEL);
                                     }
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText("SQLAG :: ConfigonChange :: AGName :: " + agName + " :: Config Data is NULL !!!", 2);
+                                Global.log.PrintText("SQLAG :: ConfigonChange :: AGName :: " + agName + " :: Config Data is NULL !!!", Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("SQLAG :: Config :: Monitored activated : " + monitorActivated, 2);
+                            Global.log.PrintText("SQLAG :: Config :: Monitored activated : " + monitorActivated, Global.NORMAL_LEVEL);
                         }
                     }
                     // If a pass took 30 s, the thread sleeps 90 s. If it took 120 s or more, there
@@ -960,20 +960,20 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText("SQLAG :: ConfigOnChange :: Error :: timdiff is negative!!!", 2);
+                        Global.log.PrintText("SQLAG :: ConfigOnChange :: Error :: timdiff is negative!!!", Global.NORMAL_LEVEL);
                     }
-                    Global.log.PrintHeader("SQLAG :: ConfigOnChange :: Next data Collection Started", 2);
+                    Global.log.PrintHeader("SQLAG :: ConfigOnChange :: Next data Collection Started", Global.NORMAL_LEVEL);
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("GetSQLAG :: ConfigOnChange :: Exception - " + e.Message, 2);
+                    Global.log.PrintText("GetSQLAG :: ConfigOnChange :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                     // Any exception in a pass ends the loop. It restarts only when CollectData
                     // next calls CheckAndStartConfigThread.
                     runConfigOnchange = false;
                 }
             }
 
-            Global.log.PrintText("GetSQLAG :: ConfigOnChange :: terminated peacefully!!!", 2);
+            Global.log.PrintText("GetSQLAG :: ConfigOnChange :: terminated peacefully!!!", Global.NORMAL_LEVEL);
         }
 
         /// <summary>
@@ -983,7 +983,7 @@ namespace GalreTix.Apps
         /// </summary>
         public static void DiscoverSQLAGWithChild()
         {
-            Global.log.PrintText("inside DiscoverSQLAGWithChild ....", 2);
+            Global.log.PrintText("inside DiscoverSQLAGWithChild ....", Global.NORMAL_LEVEL);
             try
             {
                 List<object> agFinalList = new List<object>();
@@ -998,10 +998,10 @@ namespace GalreTix.Apps
 
                     if (sqlDetails != null && sqlDetails.Count > 0)
                     {
-                        Global.log.PrintText("DiscoverSQLAGWithChild :: insight cred present....", 2);
+                        Global.log.PrintText("DiscoverSQLAGWithChild :: insight cred present....", Global.NORMAL_LEVEL);
                         foreach (string instance in sqlDetails.Keys)
                         {
-                            Global.log.PrintText("DiscoverSQLAGWithChild :: instance :: " + instance, 2);
+                            Global.log.PrintText("DiscoverSQLAGWithChild :: instance :: " + instance, Global.NORMAL_LEVEL);
                             SQLUtil sqlAgUtilObj = new SQLUtil(instance, null, null);
 
                             if (sqlAgUtilObj != null)
@@ -1015,7 +1015,7 @@ namespace GalreTix.Apps
                                 if (sqlInstance.ContainsKey("isRemote"))
                                 {
                                     isRemote = sqlInstance["isRemote"].ToString();
-                                    Global.log.PrintText("isRemote - " + isRemote, 2);
+                                    Global.log.PrintText("isRemote - " + isRemote, Global.NORMAL_LEVEL);
                                 }
 
                                 if (sqlInstance.ContainsKey("version"))
@@ -1026,11 +1026,11 @@ namespace GalreTix.Apps
                                 SqlConnection sqlConnection = sqlAgUtilObj.GetSQLConnection();
                                 if (sqlConnection != null)
                                 {
-                                    Global.log.PrintText("DiscoverSQLAGWithChild :: sql connection opened successfully", 2);
+                                    Global.log.PrintText("DiscoverSQLAGWithChild :: sql connection opened successfully", Global.NORMAL_LEVEL);
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("DiscoverSQLAGWithChild :: sqlCon is null", 2);
+                                    Global.log.PrintText("DiscoverSQLAGWithChild :: sqlCon is null", Global.NORMAL_LEVEL);
                                     // Instances with no connection are skipped entirely and add
                                     // nothing to the discovery result.
                                     continue;
@@ -1048,7 +1048,7 @@ namespace GalreTix.Apps
                                     //above 2012
                                     if (version < 11)
                                     {
-                                        Global.log.PrintText("DiscoverSQLAGWithChild :: SQLInstance Version not compatible - " + instance, 2);
+                                        Global.log.PrintText("DiscoverSQLAGWithChild :: SQLInstance Version not compatible - " + instance, Global.NORMAL_LEVEL);
                                     }
                                     else if ((version >= 11) && (version < 14))
                                     {
@@ -1065,14 +1065,14 @@ namespace GalreTix.Apps
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("DiscoverSQLAGWithChild :: ServerVerion is null !!!", 2);
+                                    Global.log.PrintText("DiscoverSQLAGWithChild :: ServerVerion is null !!!", Global.NORMAL_LEVEL);
                                 }
                                 if (newDict != null && newDict.ContainsKey("AGDATA"))
                                 {
                                     string jsonText = JSONAdaptor.JSONFormatter.Instance.ToJSON(newDict);
-                                    Global.log.PrintText("CollectData :: newDict - " + jsonText, 4);
+                                    Global.log.PrintText("CollectData :: newDict - " + jsonText, Global.DEBUG_LEVEL);
 
-                                    Global.log.PrintText("DiscoverSQLAGWithChild :: going to start child discovery", 2);
+                                    Global.log.PrintText("DiscoverSQLAGWithChild :: going to start child discovery", Global.NORMAL_LEVEL);
                                     //start child discoveries for AG'S
                                     List<object> agNames = newDict["AGDATA"] as List<object>;
 
@@ -1082,19 +1082,19 @@ namespace GalreTix.Apps
 
                                         if (agDict != null && agDict.ContainsKey("AGN"))
                                         {
-                                            Global.log.PrintText("DiscoverSQLAGWithChild :: going to add AGN - " + agDict["AGN"], 2);
+                                            Global.log.PrintText("DiscoverSQLAGWithChild :: going to add AGN - " + agDict["AGN"], Global.NORMAL_LEVEL);
 
                                             agFinalList.Add(agName);
 
                                             //start child discovery
-                                            Global.log.PrintText("DiscoverSQLAGWithChild :: going to discover AG child", 2);
+                                            Global.log.PrintText("DiscoverSQLAGWithChild :: going to discover AG child", Global.NORMAL_LEVEL);
                                             // Runs on the same open connection, which is closed
                                             // once all of this instance's AGs are handled.
                                             DiscoverSQLAGChild(sqlConnection, sqlAgUtilObj, agDict["AGN"].ToString());
                                         }
                                     }
                                 }
-                                Global.log.PrintText("DiscoverSQLAGWithChild :: closing sql connection.....", 2);
+                                Global.log.PrintText("DiscoverSQLAGWithChild :: closing sql connection.....", Global.NORMAL_LEVEL);
                                 sqlAgUtilObj.SQLCloseConnection(sqlConnection);
                             }
                         }
@@ -1102,7 +1102,7 @@ namespace GalreTix.Apps
                 }
                 if (agFinalList.Count > 0)
                 {
-                    Global.log.PrintText("DiscoverSQLAGWithChild :: adding agFinalList to discDict", 2);
+                    Global.log.PrintText("DiscoverSQLAGWithChild :: adding agFinalList to discDict", Global.NORMAL_LEVEL);
                     discDict.Add("isAG", "TRUE");
                     discDict.Add("AGDATA", agFinalList);
                 }
@@ -1112,12 +1112,12 @@ namespace GalreTix.Apps
                     discDict.Add("AGDATA", new List<string>());
                 }
 
-                Global.log.PrintText("DiscoverSQLAGWithChild :: going to write AGDiscovery.txt", 2);
+                Global.log.PrintText("DiscoverSQLAGWithChild :: going to write AGDiscovery.txt", Global.NORMAL_LEVEL);
                 File.WriteAllText(Global.scriptOutputDir + "AGDiscovery.txt",JSONAdaptor.JSONFormatter.Instance.ToJSON(discDict), new System.Text.UnicodeEncoding(false, false));
             }
             catch (Exception e)
             {
-                Global.log.PrintText("DiscoverSQLAGWithChild :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("DiscoverSQLAGWithChild :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -1129,32 +1129,32 @@ namespace GalreTix.Apps
         {
             try
             {
-                Global.log.PrintText("inside ConnectAndDiscoverSQLAGChild.....", 2);
+                Global.log.PrintText("inside ConnectAndDiscoverSQLAGChild.....", Global.NORMAL_LEVEL);
 
                 if (string.IsNullOrEmpty(elementName) || string.IsNullOrEmpty(agName))
                 {
-                    Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: instance name || ag name is null", 2);
+                    Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: instance name || ag name is null", Global.NORMAL_LEVEL);
                     return;
                 }
                 if (sqlCon == null)
                 {
-                    Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: opening new SQL connection .....", 2);
+                    Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: opening new SQL connection .....", Global.NORMAL_LEVEL);
                     SqlConnection sqlAGCon = sqlUtilObj.GetSQLConnection();
                     if (sqlAGCon != null)
                     {
-                        Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: sqlCon opened successfully", 2);
+                        Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: sqlCon opened successfully", Global.NORMAL_LEVEL);
                         DiscoverSQLAGChild(sqlAGCon, sqlUtilObj, agName, childName);
                         //close current sql connection.....
                         sqlUtilObj.SQLCloseConnection(sqlAGCon);
                     }
                     else
                     {
-                        Global.log.PrintText("SQLAG :: CollectData :: sqlCon is null", 2);
+                        Global.log.PrintText("SQLAG :: CollectData :: sqlCon is null", Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: Using existing SQL connection .....", 2);
+                    Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: Using existing SQL connection .....", Global.NORMAL_LEVEL);
                     DiscoverSQLAGChild(sqlCon, sqlUtilObj, agName, childName);
                 }
 
@@ -1163,7 +1163,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("ConnectAndDiscoverSQLAGChild :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -1178,7 +1178,7 @@ namespace GalreTix.Apps
             {
                 if (sqlUtilObj != null)
                 {
-                    Global.log.PrintText("DiscoverSQLAGChild :: starting", 2);
+                    Global.log.PrintText("DiscoverSQLAGChild :: starting", Global.NORMAL_LEVEL);
                     foreach (string currCompName in childDiscoveryQueries.Keys)
                     {
                         if (string.IsNullOrEmpty(childName) || (currCompName.Equals(childName)))
@@ -1187,7 +1187,7 @@ namespace GalreTix.Apps
                             // ChildDiscovery@SQLAG@ReplicaDiscovery@INST@AG1&.txt.
                             string outputFile = Global.scriptOutputDir + "ChildDiscovery@SQLAG@" + currCompName + "Discovery@" +
                                                 sqlUtilObj.instanceName + "@" + agName + "&.txt";
-                            Global.log.PrintText("DiscoverSQLAGChild :: outputFile - " + outputFile, 4);
+                            Global.log.PrintText("DiscoverSQLAGChild :: outputFile - " + outputFile, Global.DEBUG_LEVEL);
                             string ChildQuery = string.Empty;
                             Dictionary<string, object> newDictChild = new Dictionary<string, object>();
                             Dictionary<string, object> currCompMetrics = childDiscoveryQueries[currCompName];
@@ -1196,7 +1196,7 @@ namespace GalreTix.Apps
                             //check for file existence
                             if (!File.Exists(outputFile) || !string.IsNullOrEmpty(childName))
                             {
-                                Global.log.PrintText("DiscoverSQLAGChild :: Executing " + currCompName + " Discovery :: AGName :: " + agName, 2);
+                                Global.log.PrintText("DiscoverSQLAGChild :: Executing " + currCompName + " Discovery :: AGName :: " + agName, Global.NORMAL_LEVEL);
                                 ChildQuery = currCompMetrics["Query"] as string;
                                 // The AG name has its quotes doubled because it replaces AG_NAME
                                 // inside a quoted SQL literal.
@@ -1207,33 +1207,33 @@ namespace GalreTix.Apps
                                 {
                                     if (string.IsNullOrEmpty(childName))
                                     {
-                                        Global.log.PrintText("DiscoverSQLAGChild :: child discovery data - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(newDictChild["AGChild"]), 4);
+                                        Global.log.PrintText("DiscoverSQLAGChild :: child discovery data - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(newDictChild["AGChild"]), Global.DEBUG_LEVEL);
                                         File.WriteAllText(outputFile, JSONAdaptor.JSONFormatter.Instance.ToJSON(newDictChild["AGChild"]), new System.Text.UnicodeEncoding(false, false));
                                     }
 
                                     //save database list....
                                     if (currCompName.Equals("Database"))
                                     {
-                                        Global.log.PrintText("DiscoverSQLAGChild :: Saving Database Names", 2);
+                                        Global.log.PrintText("DiscoverSQLAGChild :: Saving Database Names", Global.NORMAL_LEVEL);
                                         UpdateSQLAGDatabaseDict(newDictChild["AGChild"] as List<object>, agName, sqlUtilObj.instanceName);
                                     }
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText("DiscoverSQLAGChild :: File already exists.... skipping replica child discovery ... :: " + outputFile, 2);
+                                Global.log.PrintText("DiscoverSQLAGChild :: File already exists.... skipping replica child discovery ... :: " + outputFile, Global.NORMAL_LEVEL);
                             }
                         }
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("DiscoverSQLAGChild :: sqlUtilObj is NULL", 2);
+                    Global.log.PrintText("DiscoverSQLAGChild :: sqlUtilObj is NULL", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("DiscoverSQLAGChild :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("DiscoverSQLAGChild :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -1268,12 +1268,12 @@ namespace GalreTix.Apps
                         finalInstanceDictionary.Add(agName, databaseList);
                         databaseDict.Add(instanceName, finalInstanceDictionary);
                     }
-                    Global.log.PrintText("UpdateSQLAGDatabaseDict :: final database dic :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(databaseDict), 4);
+                    Global.log.PrintText("UpdateSQLAGDatabaseDict :: final database dic :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(databaseDict), Global.DEBUG_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("UpdateSQLAGDatabaseDict :: Exception -  :: " + e.ToString(), 2);
+                Global.log.PrintText("UpdateSQLAGDatabaseDict :: Exception -  :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 

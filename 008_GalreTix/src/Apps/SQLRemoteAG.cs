@@ -37,7 +37,7 @@ namespace GalreTix.Apps
             {
                 if (!String.IsNullOrEmpty(instanceName))
                 {
-                    Global.log.PrintText("SQLRemoteAG :: instanceName - " + instanceName, 2);
+                    Global.log.PrintText("SQLRemoteAG :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                     this.instanceName = instanceName;
                     sqlMetricsConfig = new Dictionary<String, object>();
                     finalPerfData = new Dictionary<String, object>();
@@ -45,7 +45,7 @@ namespace GalreTix.Apps
                     // later calls on this same object.
                     if (rawDataMap==null)
                     {
-                        Global.log.PrintText("SQLRemoteAG :: Initialising rawDataMap", 2);
+                        Global.log.PrintText("SQLRemoteAG :: Initialising rawDataMap", Global.NORMAL_LEVEL);
                         rawDataMap = new Dictionary<String, object>();
                     }
                     // Handed to XMLUtil.GetAttributeValue for category names only, so category
@@ -60,12 +60,12 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("SQLRemoteAG :: Init :: instanceName is null", 2);
+                    Global.log.PrintText("SQLRemoteAG :: Init :: instanceName is null", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: Init :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: Init :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -87,10 +87,10 @@ namespace GalreTix.Apps
             int ret = -1;
             try
             {
-                Global.log.PrintText("SQLRemoteAG :: inside CollectData",2);
+                Global.log.PrintText("SQLRemoteAG :: inside CollectData",Global.NORMAL_LEVEL);
                 if(sqlCon==null)
                 {
-                    Global.log.PrintText("SQLRemoteAG :: CollectData :: sqlCon is null. Hence returning", 2);
+                    Global.log.PrintText("SQLRemoteAG :: CollectData :: sqlCon is null. Hence returning", Global.NORMAL_LEVEL);
                     // Returns before the ref arguments are replaced, so the caller's own
                     // dictionaries stay untouched.
                     return ret;
@@ -105,37 +105,37 @@ namespace GalreTix.Apps
                     sqlutil.ConnectAndCollectData(ref remoteDataDic, ref overallExceptions, false, null,sqlCon);
                 
 
-                Global.log.PrintText("SQLRemoteAG :: CollectData :: overallExceptions json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(overallExceptions), 2);
+                Global.log.PrintText("SQLRemoteAG :: CollectData :: overallExceptions json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(overallExceptions), Global.NORMAL_LEVEL);
                 if(remoteDataDic!=null)
                 {
-                    Global.log.PrintText("SQLRemoteAG :: CollectData :: status success", 2);
+                    Global.log.PrintText("SQLRemoteAG :: CollectData :: status success", Global.NORMAL_LEVEL);
                     ret = 1;
                 }
                 else
                 {
-                    Global.log.PrintText("SQLRemoteAG :: CollectData :: status failed", 2);
+                    Global.log.PrintText("SQLRemoteAG :: CollectData :: status failed", Global.NORMAL_LEVEL);
                     ret = 0;
                 }
                 if(remoteDataDic!=null&&remoteDataDic.ContainsKey("Perf"))
                 {
-                    Global.log.PrintText("SQLRemoteAG :: CollectData :: going to process perf data", 2);
+                    Global.log.PrintText("SQLRemoteAG :: CollectData :: going to process perf data", Global.NORMAL_LEVEL);
                     // The cast yields null when "Perf" holds a different type, and ProcessPerfData
                     // then just logs the empty case.
                     perfData = remoteDataDic["Perf"] as Dictionary<String,Object>;
                     ProcessPerfData();
-                    Global.log.PrintText("SQLRemoteAG :: CollectData :: finalPerfData json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(finalPerfData), 4);
+                    Global.log.PrintText("SQLRemoteAG :: CollectData :: finalPerfData json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(finalPerfData), Global.DEBUG_LEVEL);
                     // overallData and finalPerfData are the same object; the next call clears and
                     // refills it, so the caller sees that change.
                     overallData = finalPerfData;
                 }
                 else
                 {
-                    Global.log.PrintText("SQLRemoteAG :: CollectData :: PerfData is not present",2);
+                    Global.log.PrintText("SQLRemoteAG :: CollectData :: PerfData is not present",Global.NORMAL_LEVEL);
                 }
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: CollectData :: Exception - " + ex.ToString(), 2);
+                Global.log.PrintText("SQLRemoteAG :: CollectData :: Exception - " + ex.ToString(), Global.NORMAL_LEVEL);
             }
             return ret;
         }
@@ -148,19 +148,19 @@ namespace GalreTix.Apps
                     // Cleared before every run so that groups left out of this cycle are not
                     // reported with old values.
                     finalPerfData.Clear();
-                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: perf data - "+ JSONAdaptor.JSONFormatter.Instance.ToJSON(perfData),4);
-                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: calling LoadSQLAGMetricsConfig", 2);
+                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: perf data - "+ JSONAdaptor.JSONFormatter.Instance.ToJSON(perfData),Global.DEBUG_LEVEL);
+                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: calling LoadSQLAGMetricsConfig", Global.NORMAL_LEVEL);
                     LoadSQLAGMetricsConfig();
                     ProcessAndGetData();
                 }
                 else
                 {
-                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: perfData is null or empty", 2);
+                    Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: perfData is null or empty", Global.NORMAL_LEVEL);
                 }
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: ProcessPerfData :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
         private void LoadSQLAGMetricsConfig()
@@ -171,23 +171,23 @@ namespace GalreTix.Apps
                 // missing file, is retried on each call.
                 if(sqlMetricsConfig==null||sqlMetricsConfig.Count<=0)
                 {
-                    Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: loading sqlMetricsConfig....", 2);
+                    Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: loading sqlMetricsConfig....", Global.NORMAL_LEVEL);
                     Util.LoadXmlFile(ref xdoc, metricsConfigXml);
                     if(xdoc!=null)
                     {
-                        Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: perf xml file loaded .....", 2);
+                        Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: perf xml file loaded .....", Global.NORMAL_LEVEL);
                         XmlNode metricsNode = xdoc.SelectSingleNode("Metrics");
                         ProcessMetrics(metricsNode);
                     }
                     else
                     {
-                        Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: xdoc is null", 2);
+                        Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: xdoc is null", Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: Exception - "+ex.Message,2);
+                Global.log.PrintText("SQLRemoteAG :: LoadSQLAGMetricsConfig :: Exception - "+ex.Message,Global.NORMAL_LEVEL);
             }
         }
         private void ProcessMetrics(XmlNode metricsNode)
@@ -198,7 +198,7 @@ namespace GalreTix.Apps
                 {
                     Dictionary<String, Object> groupDic = new Dictionary<string, object>();
                     String metricsName = XMLUtil.GetAttributeValue(metricsNode, "Name", null);
-                    Global.log.PrintText("SQLRemoteAG :: ProcessMetrics :: Processing Metrics Node...." + metricsName, 4);
+                    Global.log.PrintText("SQLRemoteAG :: ProcessMetrics :: Processing Metrics Node...." + metricsName, Global.DEBUG_LEVEL);
                     XmlNodeList groupNodes = metricsNode.SelectNodes("Group");
                     ProcessGroups(groupNodes, ref groupDic);
                     // Add throws when the Metrics name is already a key, and the catch then logs
@@ -208,7 +208,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: ProcessMetrics :: Exception - "+ex.Message,2);
+                Global.log.PrintText("SQLRemoteAG :: ProcessMetrics :: Exception - "+ex.Message,Global.NORMAL_LEVEL);
             }
         }
         private void ProcessGroups(XmlNodeList groupsNodes,ref Dictionary<string, object> metricsDic)
@@ -221,7 +221,7 @@ namespace GalreTix.Apps
                     {
                         Dictionary<String, Object> categoryDic = new Dictionary<string, object>();
                         String groupName = XMLUtil.GetAttributeValue(groupNode, "Name", null);
-                        Global.log.PrintText("SQLRemoteAG :: ProcessGroup :: Group - " + groupName, 4);
+                        Global.log.PrintText("SQLRemoteAG :: ProcessGroup :: Group - " + groupName, Global.DEBUG_LEVEL);
                         XmlNodeList categoryNodes = groupNode.SelectNodes("Category");
                         ProcessCategories(categoryNodes, ref categoryDic);
                         // Duplicate group names throw here, and the catch drops every later group
@@ -232,7 +232,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: ProcessGroup :: Exception " + ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: ProcessGroup :: Exception " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
         private void ProcessCategories(XmlNodeList categoryNodes, ref Dictionary<string, object> groupDic)
@@ -252,14 +252,14 @@ namespace GalreTix.Apps
                         // patterns run it must match the category key that SQLUtil returns.
                         String categoryName = XMLUtil.GetAttributeValue(categoryNode, "Name", replacePatterns);
                         String catDispName = XMLUtil.GetAttributeValue(categoryNode, "DisplayName", null);
-                        Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: category name - " + categoryName, 4);
+                        Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: category name - " + categoryName, Global.DEBUG_LEVEL);
                         String hasinstancesStr = XMLUtil.GetAttributeValue(categoryNode, "HasInstances", null);
                         // Any value other than "true" (case-insensitive) is treated as false, and
                         // so is a missing attribute. Such a category then reports a single "Total"
                         // row only.
                         if (!String.IsNullOrEmpty(hasinstancesStr) && hasinstancesStr.Equals("true",StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: hasInstances - true", 4);
+                            Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: hasInstances - true", Global.DEBUG_LEVEL);
                             hasInstances = true;
                             XmlNode instancesNode = categoryNode.SelectSingleNode("Instances");
                             if(instancesNode!=null)
@@ -268,7 +268,7 @@ namespace GalreTix.Apps
                                 ProcessInstance(instanceNodes, hasInstances, ref allInstances, ref instances);
                             }
                         }
-                        Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: processing counters ...", 4);
+                        Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: processing counters ...", Global.DEBUG_LEVEL);
                         XmlNodeList counterNodes = categoryNode.SelectNodes("Counter");
                         ProcessCounters(counterNodes, ref countersDic);
                         categoryDic.Add("displayName", catDispName);
@@ -284,7 +284,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: Exception " + ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: ProcessCategory :: Exception " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -303,7 +303,7 @@ namespace GalreTix.Apps
                         // A missing Name attribute reads as an empty string, not null, so an
                         // Instance with only a Pattern does not throw.
                         String instanceName = XMLUtil.GetAttributeValue(instanceNode, "Name", null);
-                        Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: instanceName - "+instanceName, 4);
+                        Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: instanceName - "+instanceName, Global.DEBUG_LEVEL);
                         String pattern = XMLUtil.GetAttributeValue(instanceNode, "Pattern", null);
                         // "_Total" is stored as "Total" so that it matches the name
                         // ProcessAndGetData gives the sample.
@@ -313,12 +313,12 @@ namespace GalreTix.Apps
                         }
                         if(!String.IsNullOrEmpty(pattern) && pattern.Equals("*"))
                         {
-                            Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: instanceName is *. Setting all Instances to true", 4);
+                            Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: instanceName is *. Setting all Instances to true", Global.DEBUG_LEVEL);
                             allInstances = true;
                             instancesList.Clear();
                         } else if(!String.IsNullOrEmpty(instanceName))
                         {
-                            Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: adding instance - "+instanceName, 4);
+                            Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: adding instance - "+instanceName, Global.DEBUG_LEVEL);
                             // Duplicates are skipped, so repeating an instance in the XML does no
                             // harm.
                             if(!instancesList.Contains(instanceName))
@@ -331,7 +331,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: Exception " + ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: ProcessInstance :: Exception " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
         private void ProcessCounters(XmlNodeList counterNodes,ref Dictionary<string, Object> countersDic)
@@ -374,7 +374,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: ProcessCounter :: Exception " + ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: ProcessCounter :: Exception " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -387,32 +387,32 @@ namespace GalreTix.Apps
             {
                 if(sqlMetricsConfig==null||sqlMetricsConfig.Count<=0)
                 {
-                    Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: sqlMetricsConfig is null or empty. Hence returning.....",2);
+                    Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: sqlMetricsConfig is null or empty. Hence returning.....",Global.NORMAL_LEVEL);
                     return;
                 }
                 if(perfData==null||perfData.Count<=0)
                 {
-                    Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: perfData is null or empty. Hence returning.....", 2);
+                    Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: perfData is null or empty. Hence returning.....", Global.NORMAL_LEVEL);
                     return;
                 }
-                Global.log.PrintText("SQLRemoteAG :: inside ProcessAndGetData",2);
-                Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: perfData keys - "+String.Join(",",new List<String>(perfData.Keys).ToArray()), 2);
+                Global.log.PrintText("SQLRemoteAG :: inside ProcessAndGetData",Global.NORMAL_LEVEL);
+                Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: perfData keys - "+String.Join(",",new List<String>(perfData.Keys).ToArray()), Global.NORMAL_LEVEL);
                 foreach(String metricsName in sqlMetricsConfig.Keys)
                 {
                     Dictionary<string, Object> groupsDic = sqlMetricsConfig[metricsName] as Dictionary<string,Object>;
                     foreach(String groupName in groupsDic.Keys)
                     {
-                        Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: group - " + groupName, 2);
+                        Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: group - " + groupName, Global.NORMAL_LEVEL);
                         Dictionary<string, object> categoriesDic = groupsDic[groupName] as Dictionary<string, object>;
                         Dictionary<string, Object> finalGroupDic = new Dictionary<string, object>();
                         foreach (String catName in categoriesDic.Keys)
                         {
-                            Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: category - ["+catName+"]", 2);
+                            Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: category - ["+catName+"]", Global.NORMAL_LEVEL);
                             // A category without data is skipped; the categories after it in the
                             // group are still processed.
                             if(!perfData.ContainsKey(catName))
                             {
-                                Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: No data for ["+catName+"] skipping processing. Available keys: "+String.Join(",",new List<String>(perfData.Keys).ToArray()), 2);
+                                Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: No data for ["+catName+"] skipping processing. Available keys: "+String.Join(",",new List<String>(perfData.Keys).ToArray()), Global.NORMAL_LEVEL);
                                 continue;
                             }
                            
@@ -437,7 +437,7 @@ namespace GalreTix.Apps
                                     {
                                         instanceName = "Total";
                                     }
-                                    Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: counter - " + counterName + " instance - " + instanceName, 4);
+                                    Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: counter - " + counterName + " instance - " + instanceName, Global.DEBUG_LEVEL);
                                     if (countersDic.ContainsKey(counterName))
                                     {
                                         Boolean addInstance = false;
@@ -452,14 +452,14 @@ namespace GalreTix.Apps
                                         // always kept.
                                         if (!allInstances && instancesList.Count>0 && instancesList.Contains(instanceName))
                                         {
-                                            Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: updating values - addInstance true", 4);
+                                            Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: updating values - addInstance true", Global.DEBUG_LEVEL);
                                             addInstance = true;
                                         }
                                         String updatedVal = "";
                                         if(counterDicDup.ContainsKey("Factor"))
                                         {
                                             String factor = counterDicDup["Factor"].ToString();
-                                            Global.log.PrintText("print - factor - "+factor, 4);
+                                            Global.log.PrintText("print - factor - "+factor, Global.DEBUG_LEVEL);
                                             String type = counterDicDup["Type"].ToString();
                                             // The Type from the config decides between float and
                                             // integer division. For example, with Factor 1024,
@@ -505,7 +505,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: ProcessAndGetData :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -520,7 +520,7 @@ namespace GalreTix.Apps
                 // This returns early on an empty factor, so the else branch below never runs.
                 if(String.IsNullOrEmpty(factorStr)||String.IsNullOrEmpty(curValStr))
                 {
-                    Global.log.PrintText("SQLRemoteAG :: FactorizeValue :: input params null. Hence returning", 2);
+                    Global.log.PrintText("SQLRemoteAG :: FactorizeValue :: input params null. Hence returning", Global.NORMAL_LEVEL);
                     return "";
                 }
                 double updatedValDouble = 0;
@@ -554,7 +554,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: FactorizeValue :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: FactorizeValue :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
             return updatedVal;
         }
@@ -570,7 +570,7 @@ namespace GalreTix.Apps
             {
                 if(String.IsNullOrEmpty(category)||counterDic==null||counterDataDic==null)
                 {
-                    Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: input params are null. Hence returning", 2);
+                    Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: input params are null. Hence returning", Global.NORMAL_LEVEL);
                     return valueStr;
                 }
                 String counterName = counterDataDic["Counter"].ToString();
@@ -586,7 +586,7 @@ namespace GalreTix.Apps
                     {
                         case "537003264":/*PERF_LARGE_RAW_FRACTION*/
                             {
-                                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: PERF_LARGE_RAW_FRACTION", 4);
+                                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: PERF_LARGE_RAW_FRACTION", Global.DEBUG_LEVEL);
                                 String baseValue = GetBaseCounterValue(categoryDataList, counterName, instance);
                                 double baseval = Double.Parse(baseValue);
                                 // Percentage of the base, e.g. 30 of a base of 120 gives 25. With
@@ -600,7 +600,7 @@ namespace GalreTix.Apps
                             }
                         case "1073874176"://PERF_AVERAGE_BULK
                             {
-                                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: PERF_AVERAGE_BULK", 4);
+                                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: PERF_AVERAGE_BULK", Global.DEBUG_LEVEL);
                                 // The name under which the base's previous sample is stored; the
                                 // current base is found by GetBaseCounterValue's own naming rule.
                                 String counterBaseName = counterName + " Base";
@@ -631,7 +631,7 @@ namespace GalreTix.Apps
                             }
                         case "272696576":/*PERF_COUNTER_BULK_COUNT*/
                             {
-                                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: PERF_COUNTER_BULK_COUNT", 4);
+                                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: PERF_COUNTER_BULK_COUNT", Global.DEBUG_LEVEL);
                                 Dictionary<string, object> rawDataDic = GetFromRawDataMap(counterName, category, instance);
                                 if(rawDataDic!=null)
                                 {
@@ -677,7 +677,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: GetCounterValue :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
             return valueStr;
         }
@@ -691,7 +691,7 @@ namespace GalreTix.Apps
             {
                 if(rawDataMap==null||String.IsNullOrEmpty(counter)||String.IsNullOrEmpty(category))
                 {
-                    Global.log.PrintText("SQLRemoteAG :: GetFromRawDataMap :: input params are null. Hence returning", 2);
+                    Global.log.PrintText("SQLRemoteAG :: GetFromRawDataMap :: input params are null. Hence returning", Global.NORMAL_LEVEL);
                     return null;
                 }
 
@@ -720,12 +720,12 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText("SQLRemoteAG :: GetFromRawDataMap :: category -" + category + " not present in rawDataMap", 2);
+                        Global.log.PrintText("SQLRemoteAG :: GetFromRawDataMap :: category -" + category + " not present in rawDataMap", Global.NORMAL_LEVEL);
                     }
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: GetFromRawDataMap :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: GetFromRawDataMap :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
@@ -741,7 +741,7 @@ namespace GalreTix.Apps
                 // history.
                 if(String.IsNullOrEmpty(counterName)||String.IsNullOrEmpty(val)||String.IsNullOrEmpty(category))
                 {
-                    Global.log.PrintText("SQLRemoteAG :: UpdateRawDataMap :: input params are null.Hence returning", 2);
+                    Global.log.PrintText("SQLRemoteAG :: UpdateRawDataMap :: input params are null.Hence returning", Global.NORMAL_LEVEL);
                     return;
                 }
                 
@@ -795,7 +795,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: UpdateRawDataMap :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: UpdateRawDataMap :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -809,7 +809,7 @@ namespace GalreTix.Apps
             {
                 if(categoryDataList==null||String.IsNullOrEmpty(counter))
                 {
-                    Global.log.PrintText("SQLRemoteAG :: GetBaseCounter :: input params are null. Hence returning....", 2);
+                    Global.log.PrintText("SQLRemoteAG :: GetBaseCounter :: input params are null. Hence returning....", Global.NORMAL_LEVEL);
                     return null;
                 }
                 String baseCounter = "";
@@ -821,8 +821,8 @@ namespace GalreTix.Apps
                 {
                     baseCounter = counter + " Base";
                 }
-                Global.log.PrintText("SQLRemoteAG :: GetBaseCounterValue :: base counter name - " + baseCounter,4);
-                Global.log.PrintText("SQLRemoteAG :: GetBaseCounterValue :: instance name - "+instance,4);
+                Global.log.PrintText("SQLRemoteAG :: GetBaseCounterValue :: base counter name - " + baseCounter,Global.DEBUG_LEVEL);
+                Global.log.PrintText("SQLRemoteAG :: GetBaseCounterValue :: instance name - "+instance,Global.DEBUG_LEVEL);
                 foreach (Object data in categoryDataList)
                 {
                     Dictionary<string, Object> dataDic = data as Dictionary<string, object>;
@@ -867,7 +867,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("SQLRemoteAG :: GetBaseCounterValue :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("SQLRemoteAG :: GetBaseCounterValue :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
