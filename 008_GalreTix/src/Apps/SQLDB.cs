@@ -24,7 +24,7 @@ namespace GalreTix.Apps
             {
                 if (string.IsNullOrEmpty(instanceName) || databases == null || databases.Count == 0)
                 {
-                    Global.log.PrintText("SQLDB :: CollectData :: instanceName or databases is null", 2);
+                    Global.log.PrintText("SQLDB :: CollectData :: instanceName or databases is null", Global.NORMAL_LEVEL);
                     return null;
                 }
 
@@ -39,7 +39,7 @@ namespace GalreTix.Apps
                 List<string> exceptions = new List<string>();
                 SQLUtil sqlUtil = new SQLUtil(instanceName, SQLDBQUERIESXML, null);
                 sqlUtil.ConnectAndCollectInThreads(ref threadData, ref exceptions, false, dbIds);
-                Global.log.PrintText("SQLDB :: CollectData :: instance - " + instanceName + " :: databases collected - " + threadData.Count, 2);
+                Global.log.PrintText("SQLDB :: CollectData :: instance - " + instanceName + " :: databases collected - " + threadData.Count, Global.NORMAL_LEVEL);
 
                 dbData = new Dictionary<string, object>();
                 dbData.Add("DATABASES", threadData);
@@ -47,7 +47,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLDB :: CollectData :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLDB :: CollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return dbData;
         }

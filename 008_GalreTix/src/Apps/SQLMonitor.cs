@@ -91,7 +91,7 @@ namespace GalreTix.Apps
         {
             try
             {
-                Global.log.PrintText("Init SQL....", 2);
+                Global.log.PrintText("Init SQL....", Global.NORMAL_LEVEL);
 
                 if (GetSQLInstances())
                 {
@@ -109,16 +109,16 @@ namespace GalreTix.Apps
 
                     for (int i = 0; i < instanceCount; i++)
                     {
-                        Global.log.PrintText("Init instanceNumber = " + i, 2);
+                        Global.log.PrintText("Init instanceNumber = " + i, Global.NORMAL_LEVEL);
                         sqlApp[i] = new App();
                         sqlRemoteObj[i] = null;
                         sqlService[i] = new PerformanceMonitorService();
-                        Global.log.PrintText("Before regular Expression ...... " + instances[i], 2);
+                        Global.log.PrintText("Before regular Expression ...... " + instances[i], Global.NORMAL_LEVEL);
                         // Removes every character outside 0x21 to 0x7F, including spaces and
                         // control characters picked up from the registry value. All later name
                         // checks and file names use the cleaned name.
                         instances[i] = Regex.Replace(instances[i], @"[^\u0021-\u007F]", string.Empty);
-                        Global.log.PrintText("After regular Expression ...... " + instances[i], 2);
+                        Global.log.PrintText("After regular Expression ...... " + instances[i], Global.NORMAL_LEVEL);
 
                         // This key is read using the cleaned name, so the stored configuration
                         // must use that same name.
@@ -132,7 +132,7 @@ namespace GalreTix.Apps
                             // names have no "$" suffix.
                             if (instances[i].Equals("SQLSERVER"))
                             {
-                                Global.log.PrintText("Init :: Current instance: " + instances[i] + " - Default Instance", 2);
+                                Global.log.PrintText("Init :: Current instance: " + instances[i] + " - Default Instance", Global.NORMAL_LEVEL);
                                 allElementDic["[0]"] = "SQLServer";
                                 allElementDic["[1]"] = "SQLServer";
                                 allElementDic["[2]"] = "SQLAgent";
@@ -140,7 +140,7 @@ namespace GalreTix.Apps
                             }
                             else
                             {
-                                Global.log.PrintText("Init :: Current instance: " + instances[i] + " - Named Instance", 2);
+                                Global.log.PrintText("Init :: Current instance: " + instances[i] + " - Named Instance", Global.NORMAL_LEVEL);
                                 // "_SQLSERVER" is a named instance whose real name is SQLSERVER.
                                 // The leading underscore keeps it apart from the default instance,
                                 // but the service names drop it ("MSSQL$SQLSERVER"). Only element
@@ -170,7 +170,7 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText("Init :: ERROR in " + instances[i], 2);
+                            Global.log.PrintText("Init :: ERROR in " + instances[i], Global.NORMAL_LEVEL);
                             return false;
                         }
 
@@ -179,7 +179,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: Init :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQL :: Init :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                 return false;
             }
             // Global.pollInterval is in seconds and AppPollInterval is in milliseconds. For
@@ -198,8 +198,8 @@ namespace GalreTix.Apps
             {
                 if (instancesList == null)
                 {
-                    Global.log.PrintText("SQLCollectData :: instancesList is NULL", 2);
-                    Global.log.PrintText("SQLCollectData instanceCount :: Count - " + instanceCount, 2);
+                    Global.log.PrintText("SQLCollectData :: instancesList is NULL", Global.NORMAL_LEVEL);
+                    Global.log.PrintText("SQLCollectData instanceCount :: Count - " + instanceCount, Global.NORMAL_LEVEL);
 
                     SQLUtil.SplitInstanceForMultiThreading(ref instancesList, instanceCount);
                 }
@@ -209,7 +209,7 @@ namespace GalreTix.Apps
             }
             catch(Exception e)
             {
-                Global.log.PrintText("SQLCollectData :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLCollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -225,7 +225,7 @@ namespace GalreTix.Apps
       
             try
             {
-                Global.log.PrintText(string.Format("SQLMonitor :: Thread started :: inProgressThreads - {0} :: totalUsedThreads - {1}", inProgressThreads, totalUsedThreads), 2);
+                Global.log.PrintText(string.Format("SQLMonitor :: Thread started :: inProgressThreads - {0} :: totalUsedThreads - {1}", inProgressThreads, totalUsedThreads), Global.NORMAL_LEVEL);
                 Interlocked.Increment(ref inProgressThreads);
                 Interlocked.Increment(ref totalUsedThreads);
 
@@ -239,14 +239,14 @@ namespace GalreTix.Apps
                 // thrown.
                 if (input  == null || input.Length < 2)
                 {
-                    Global.log.PrintText("SQLMonitor :: CollectAppsDataForTheList :: Invalid thread arguments", 2);
+                    Global.log.PrintText("SQLMonitor :: CollectAppsDataForTheList :: Invalid thread arguments", Global.NORMAL_LEVEL);
                     return ;
                 }
                 //Getting inputs sent by main thread
                 Hashtable inputInstanceHash = input[0] as Hashtable;
                 if (inputInstanceHash == null || doneEvent == null)
                 {
-                    Global.log.PrintText("SQLMonitor :: CollectAppsDataForTheList :: inputAppsList or doneEvent is null", 2);
+                    Global.log.PrintText("SQLMonitor :: CollectAppsDataForTheList :: inputAppsList or doneEvent is null", Global.NORMAL_LEVEL);
                     return ;
                 }
 
@@ -255,7 +255,7 @@ namespace GalreTix.Apps
                 {
                     keys = keys + o + ",";
                 }
-                Global.log.PrintText("SQLMonitor :: appKeys - " + keys, 2);
+                Global.log.PrintText("SQLMonitor :: appKeys - " + keys, Global.NORMAL_LEVEL);
                 
 
                 //Start of SQL Poll               
@@ -263,15 +263,15 @@ namespace GalreTix.Apps
                 string currentInstance = "";
                 string currentInstanceMonkey = "";
                 string strjson = "";
-                Global.log.PrintText("SQLMonitor :: CollectDataSpecificInstance Count :: " + instanceCount, 2);
+                Global.log.PrintText("SQLMonitor :: CollectDataSpecificInstance Count :: " + instanceCount, Global.NORMAL_LEVEL);
                 foreach (Object instanceKey in inputInstanceHash.Keys)
                 {
                     // Each value must be an int index into the per-instance arrays.
                     int instanceNumber = (int)inputInstanceHash[instanceKey];
                     currentInstance = instances[instanceNumber];
-                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: CollectDataSpecificInstance :: instanceNumber - " + instanceNumber, 2);
+                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: CollectDataSpecificInstance :: instanceNumber - " + instanceNumber, Global.NORMAL_LEVEL);
                     
-                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: CollectDataSpecificInstance Current instance: " + currentInstance, 2);
+                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: CollectDataSpecificInstance Current instance: " + currentInstance, Global.NORMAL_LEVEL);
 
                     string monitorActivated = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "MONITORACTIVATED");
                     currentInstanceMonkey = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "MONKEY");
@@ -294,39 +294,39 @@ namespace GalreTix.Apps
                         // service checks plus perfmon counters.
                         if (!string.IsNullOrEmpty(isRemote) && isRemote.Equals("true", StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: isRemote true for instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: isRemote true for instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                             try
                             {
                                 Dictionary<string, object> sqlData = null;
                                 List<string> sqlPerfmonErrors = null;
-                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL 1", 2);
+                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL 1", Global.NORMAL_LEVEL);
                                 // The SQLRemote object is created lazily and reused on later polls
                                 // for the same index.
                                 if (sqlRemoteObj[instanceNumber] == null)
                                 {
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: initialising object for remote instance - " + currentInstance, 2);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: initialising object for remote instance - " + currentInstance, Global.NORMAL_LEVEL);
                                     sqlRemoteObj[instanceNumber] = new SQLRemote(currentInstance);
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: sqlRemoteObj already initialised", 2);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: sqlRemoteObj already initialised", Global.NORMAL_LEVEL);
                                 }
-                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL 2", 2);
+                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL 2", Global.NORMAL_LEVEL);
                                 sqlStatus = sqlRemoteObj[instanceNumber].CollectData(ref sqlData,ref sqlPerfmonErrors);
                                 // -1 means the collection failed. In that case no "ST" is
                                 // recorded, and the down-status branch below builds the output.
                                 if (sqlStatus != -1)
                                 {
                                     FinalSQLDC.Add("ST", sqlStatus);
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: sqlStatus is " + sqlStatus.ToString(), 2);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: sqlStatus is " + sqlStatus.ToString(), Global.NORMAL_LEVEL);
                                     
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: sqlStatus is -1", 2);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: sqlStatus is -1", Global.NORMAL_LEVEL);
                                 }
 
-                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL 3", 2);
+                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL 3", Global.NORMAL_LEVEL);
                                 if (sqlData != null)
                                 {
                                     mssqlGroupMetrics = sqlData;
@@ -341,7 +341,7 @@ namespace GalreTix.Apps
                             }
                             catch (Exception e)
                             {
-                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: Exception - " + e.Message, 2);
+                                Global.log.PrintText("SQLMonitor :: Instance - " + instances[instanceNumber] + " :: SQL :: CollectData :: Remote :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                             }
                         }
 
@@ -354,7 +354,7 @@ namespace GalreTix.Apps
                                 // when the service is stopped and -1 on error.
                                 sqlStatus = GetStatus(instances[instanceNumber], FinalSQLDC);
 
-                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: sqlStatus is " + sqlStatus, 2);
+                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: sqlStatus is " + sqlStatus, Global.NORMAL_LEVEL);
 
 
                                 // Perfmon is read only when the service status is neither 0 nor
@@ -395,7 +395,7 @@ namespace GalreTix.Apps
                                             }
                                             else
                                             {
-                                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: SQL Cluster Data is null!!!", 2);
+                                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: SQL Cluster Data is null!!!", Global.NORMAL_LEVEL);
                                             }
 
                                         }
@@ -405,7 +405,7 @@ namespace GalreTix.Apps
                             }
                             catch (Exception e)
                             {
-                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: Exception - " + e.Message, 2);
+                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                             }
                         }
 
@@ -419,7 +419,7 @@ namespace GalreTix.Apps
                             {
                                 try
                                 {
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: updating databases", 2);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: updating databases", Global.NORMAL_LEVEL);
 
                                     //Updating Databases
                                     if (mssqlGroupMetrics.ContainsKey("DATABASES"))
@@ -429,7 +429,7 @@ namespace GalreTix.Apps
                                         // its argument.
                                         if (sqlConfigInfoHash[instanceNumber] == null || Util.IsFileUpdated(Global.binAppDir + sqlConfigInfoFile[instanceNumber], 300))
                                         {
-                                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: ID config file updated - " + sqlConfigInfoFile[instanceNumber], 2);
+                                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: ID config file updated - " + sqlConfigInfoFile[instanceNumber], Global.NORMAL_LEVEL);
                                             sqlConfigInfoHash[instanceNumber] = Util.ReadConfigFile(sqlConfigInfoFile[instanceNumber]);
                                         }
                                         // A null result keeps the unfiltered DATABASES data.
@@ -438,27 +438,27 @@ namespace GalreTix.Apps
                                         {
                                             mssqlGroupMetrics["DATABASES"] = updatedDic;
                                         }
-                                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: databases updated", 2);
+                                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: databases updated", Global.NORMAL_LEVEL);
                                     }
 
                                     // DCErrors is added by reference. It is cleared only after
                                     // WriteFile has serialised the JSON.
                                     mssqlGroupMetrics.Add("DCError", sqlApp[instanceNumber].DCErrors);
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: dc errors added", 2);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: dc errors added", Global.NORMAL_LEVEL);
 
                                     Dictionary<string, object> sqlDic;
                                     if (mssqlGroupMetrics.ContainsKey("SQL"))
                                     {
-                                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQLCollectData :: Adding version and status .....",4);
+                                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQLCollectData :: Adding version and status .....",Global.DEBUG_LEVEL);
                                         sqlDic = mssqlGroupMetrics["SQL"] as Dictionary<string, object>;
 
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: new sql group", 4);
+                                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: new sql group", Global.DEBUG_LEVEL);
                                         sqlDic = new Dictionary<string, object>();
                                     }
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding version", 4);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding version", Global.DEBUG_LEVEL);
                                     string version = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "VERSION");
                                     if (version != null)
                                     {
@@ -468,7 +468,7 @@ namespace GalreTix.Apps
                                         // is not built.
                                         sqlDic.Add("Version", version);
                                     }
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding pn", 4);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding pn", Global.DEBUG_LEVEL);
                                     string productName = DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "PRODUCTNAME");
                                     if (productName != null)
                                     {
@@ -476,7 +476,7 @@ namespace GalreTix.Apps
 
                                     }
 
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding status", 4);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding status", Global.DEBUG_LEVEL);
                                     if (FinalSQLDC.ContainsKey("ST"))
                                     {
                                         sqlDic.Add("ST", FinalSQLDC["ST"]);
@@ -493,9 +493,9 @@ namespace GalreTix.Apps
                                     {
                                         sqlDic.Add("EC", FinalSQLDC["EC"]);
                                     }
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: status added", 4);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: status added", Global.DEBUG_LEVEL);
                                     mssqlGroupMetrics["SQL"] = sqlDic;
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding mid", 4);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL collect data :: adding mid", Global.DEBUG_LEVEL);
                                     // A "mid" value already present in the collected data wins.
                                     // The configured MONKEY value is used only when that one is
                                     // missing or null.
@@ -511,32 +511,32 @@ namespace GalreTix.Apps
                                     // If an exception occurs above, strjson stays empty and no
                                     // file is written for this instance.
                                     strjson = JSONFormatter.Instance.ToJSON(mssqlGroupMetrics);
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: strjson - " + strjson, 4);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: strjson - " + strjson, Global.DEBUG_LEVEL);
                                 }
                                 catch (Exception e)
                                 {
-                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: updating perfmonHT - Exception - " + e.Message, 2);
+                                    Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQL :: CollectData :: updating perfmonHT - Exception - " + e.Message, Global.NORMAL_LEVEL);
                                 }
                             }
                             else
-                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: perfmonHT is null!!!", 2);
+                                Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: perfmonHT is null!!!", Global.NORMAL_LEVEL);
                         }
                         else
                         {
-                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQLCollectData :: status down ......", 2);
+                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: SQLCollectData :: status down ......", Global.NORMAL_LEVEL);
                             FinalSQLDC.Add("Version", DataCollection.GetJSONElementKey("SQLSERVER", currentInstance, "VERSION"));
                             FinalSQLDC.Add("mid", currentInstanceMonkey);
                             FinalSQLDC.Add("DCError", sqlApp[instanceNumber].DCErrors);
                             
                             strjson = JSONFormatter.Instance.ToJSON(FinalSQLDC);
-                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: strjson - " + strjson, 2);
+                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: strjson - " + strjson, Global.NORMAL_LEVEL);
                         }
-                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: update data over", 2);
+                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: update data over", Global.NORMAL_LEVEL);
 
                         // Written for every activated instance, whether up or down.
                         sqlApp[instanceNumber].WriteFile(strjson, false);
 
-                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: write data over",2);
+                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: write data over",Global.NORMAL_LEVEL);
                        
                         // Must follow WriteFile, because DCErrors is referenced from the
                         // serialised dictionaries.
@@ -551,7 +551,7 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: Collect DB Data :: Db data not present",2);
+                            Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: Collect DB Data :: Db data not present",Global.NORMAL_LEVEL);
                         }
 
                         // Execute Custom Queries
@@ -561,7 +561,7 @@ namespace GalreTix.Apps
                         // checks.
                         if ( queryChildKeys != null)
                         {
-                            Global.log.PrintText("Going to execute custom queries :: instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("Going to execute custom queries :: instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                             SQLUtil SQLUtilObj = new SQLUtil(instances[instanceNumber], "", null);
                             List<Object> customQueryData = CollectCustomQueryData(SQLUtilObj, instances[instanceNumber], queryChildKeys);
                             if (customQueryData != null && customQueryData.Count > 0)
@@ -569,15 +569,15 @@ namespace GalreTix.Apps
                                 if (finalDBData == null)
                                 {
                                     finalDBData = new Dictionary<string, object>();
-                                    Global.log.PrintText("finalDBData is null :: instance - " + instances[instanceNumber], 4);
+                                    Global.log.PrintText("finalDBData is null :: instance - " + instances[instanceNumber], Global.DEBUG_LEVEL);
                                 }
                                 finalDBData.Add("QUERY_MONITOR", customQueryData);
                             }
                             else
-                                Global.log.PrintText("SQLMonitor :: customQueryData is null or empty :: instance - " + instances[instanceNumber], 2);
+                                Global.log.PrintText("SQLMonitor :: customQueryData is null or empty :: instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                         }
                         else
-                            Global.log.PrintText("SQLMonitor :: No custom query present to be executed :: instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("SQLMonitor :: No custom query present to be executed :: instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                             
 
                         // mid is added only when missing, before the data is split by size under
@@ -587,26 +587,26 @@ namespace GalreTix.Apps
                             if (!finalDBData.ContainsKey("mid"))
                             {
                                 finalDBData.Add("mid", currentInstanceMonkey);
-                                Global.log.PrintText("Adding mid to finalDBData :: instance - " + instances[instanceNumber], 4);
+                                Global.log.PrintText("Adding mid to finalDBData :: instance - " + instances[instanceNumber], Global.DEBUG_LEVEL);
                             }
                             sqlDBApp[instanceNumber].SplitDataBasedOnSize(finalDBData, "DATABASES");
-                            Global.log.PrintText("CollectData :: finalDBData persisted for instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("CollectData :: finalDBData persisted for instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                         }
                         else
-                            Global.log.PrintText("CollectData :: finalDBData is null :: instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("CollectData :: finalDBData is null :: instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                     }
                     else
                     {
-                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: " + instances[instanceNumber] + " Monitor Activated is " + monitorActivated, 2);
+                        Global.log.PrintText("SQLMonitor :: Instance - " + currentInstance + " :: CollectData :: " + instances[instanceNumber] + " Monitor Activated is " + monitorActivated, Global.NORMAL_LEVEL);
                     }
                     
                 }
 
-                Global.log.PrintText("SQLMonitor :: Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId,2);
+                Global.log.PrintText("SQLMonitor :: Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId,Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLCollectData :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLCollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             finally
             {
@@ -625,7 +625,7 @@ namespace GalreTix.Apps
             {
                 sqlService[i].Stop();
 
-                Global.log.PrintText("UpdateAppConfig :: Updated conf file for ...... " + instances[i], 2);
+                Global.log.PrintText("UpdateAppConfig :: Updated conf file for ...... " + instances[i], Global.NORMAL_LEVEL);
             }
         }
 
@@ -652,7 +652,7 @@ namespace GalreTix.Apps
                 
                 if (!string.IsNullOrEmpty(sqlInstances) && !string.Equals(sqlInstances,"NULL",StringComparison.OrdinalIgnoreCase))
                 {
-                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + sqlInstances, 2);
+                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + sqlInstances, Global.NORMAL_LEVEL);
                     
                     // The names are split without trimming. Spaces are removed later by the regex
                     // in Init.
@@ -662,7 +662,7 @@ namespace GalreTix.Apps
 
                 if(!string.IsNullOrEmpty(sqlRemoteInstances) && !string.Equals(sqlRemoteInstances,"NULL",StringComparison.OrdinalIgnoreCase))
                 {
-                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + sqlRemoteInstances, 2);
+                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + sqlRemoteInstances, Global.NORMAL_LEVEL);
                     
                     strRemoteInstances = sqlRemoteInstances.Split(',');
                     remoteInstanceCount = strRemoteInstances.Length;
@@ -680,17 +680,17 @@ namespace GalreTix.Apps
                     { 
                         strRemoteInstances.CopyTo(instances, curInstanceCount);
                     }
-                    Global.log.PrintText("GetSQLInstances :: OverallInstances - " + string.Join(" ",instances), 2);
+                    Global.log.PrintText("GetSQLInstances :: OverallInstances - " + string.Join(" ",instances), Global.NORMAL_LEVEL);
                     result = true;
                 }
                 else
                 {
-                    Global.log.PrintText("GetSQLInstances :: No SQL Instances found!", 2);
+                    Global.log.PrintText("GetSQLInstances :: No SQL Instances found!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLInstances :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetSQLInstances :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return result;
         }
@@ -723,7 +723,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: GetOverallStatus :: Exception - " + e.Message,2);
+                Global.log.PrintText("SQL :: GetOverallStatus :: Exception - " + e.Message,Global.NORMAL_LEVEL);
             }
             return overallState;
         }
@@ -766,7 +766,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLGetStatus :: " + e.ToString(), 2);
+                Global.log.PrintText("SQLGetStatus :: " + e.ToString(), Global.NORMAL_LEVEL);
                 sqlStatus = -1;
             }
             if (sqlStatus != -1)
@@ -798,14 +798,14 @@ namespace GalreTix.Apps
             {
                 if (!string.IsNullOrEmpty(instance))
                 {
-                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, 2);
+                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, Global.NORMAL_LEVEL);
 
                     // Script arguments are the quoted instance name, the data directory and the
                     // timeout.
                     string args = "\"" + instance + "\" '" + Global.monDir + "bin\\data' " + Global.scriptTimeout;
                     string errors = string.Empty;
                     string result = Script.ScriptUtil.ExecuteScript(Global.scriptDir + "S247SQLCluster.ps1", args, null, ref errors);
-                    Global.log.PrintText("GetSQLClusterData :: script output - " + result, 2);   
+                    Global.log.PrintText("GetSQLClusterData :: script output - " + result, Global.NORMAL_LEVEL);   
                    
 
                     if(!string.IsNullOrEmpty(errors))
@@ -819,7 +819,7 @@ namespace GalreTix.Apps
                     if (File.Exists(outputFile))
                     {
                         string outputData = File.ReadAllText(outputFile);
-                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + outputData, 4);
+                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + outputData, Global.DEBUG_LEVEL);
                         // The file is deleted before parsing, so a parse failure loses this run's
                         // output.
                         File.Delete(outputFile);
@@ -830,18 +830,18 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......"+instance, 2);  
+                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......"+instance, Global.NORMAL_LEVEL);  
                     }
 
                 }
                 else
                 {
-                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", 2);
+                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
@@ -857,13 +857,13 @@ namespace GalreTix.Apps
 
             try
             {
-                Global.log.PrintText("Going to execute custom query in instance - " + instanceName, 2);
+                Global.log.PrintText("Going to execute custom query in instance - " + instanceName, Global.NORMAL_LEVEL);
                 if (SQLUtilObj != null && queryChildKeys != null && !string.IsNullOrEmpty(instanceName))
                 {
                     SqlConnection sqlCon = SQLUtilObj.GetSQLConnection();
                     if (sqlCon == null)
                     {
-                        Global.log.PrintText(" sqlCon is null. Custom query execution failed :: instance - " + instanceName, 2);
+                        Global.log.PrintText(" sqlCon is null. Custom query execution failed :: instance - " + instanceName, Global.NORMAL_LEVEL);
                         return null;
                     }
                     
@@ -871,7 +871,7 @@ namespace GalreTix.Apps
 
                     foreach (string queryName in queryChildKeys.Keys)
                     {
-                        Global.log.PrintText("CollectCustomQueryData :: processing custom query with queryName - " + queryName + " :: instanceName - " + instanceName, 2);
+                        Global.log.PrintText("CollectCustomQueryData :: processing custom query with queryName - " + queryName + " :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                         Dictionary<string, object> queryOutputData = new Dictionary<string, object>();
 
                         Hashtable htquery = queryChildKeys[queryName] as Hashtable;
@@ -885,7 +885,7 @@ namespace GalreTix.Apps
                             if (htquery.ContainsKey("templateId"))
                                 templateId = htquery["templateId"] as string;
                             else
-                                Global.log.PrintText("CollectCustomQueryData :: templateId doesn't exist :: instanceName - " + instanceName, 2);
+                                Global.log.PrintText("CollectCustomQueryData :: templateId doesn't exist :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                             string isDB = htquery["isDB"] as string;
                             string dbName = null;
                             // The query runs against DBName only when isDB is "true", compared
@@ -893,17 +893,17 @@ namespace GalreTix.Apps
                             if (htquery.ContainsKey("DBName") && !string.IsNullOrEmpty(isDB) && isDB.ToLower().Equals("true"))
                             {
                                 dbName = htquery["DBName"] as string;
-                                Global.log.PrintText("CollectCustomQueryData :: isDB - true :: dbName - " + dbName + " :: instanceName - " + instanceName, 2);
+                                Global.log.PrintText("CollectCustomQueryData :: isDB - true :: dbName - " + dbName + " :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                             }
                             else
-                                Global.log.PrintText("CollectCustomQueryData :: dbName doesn't exist :: dbName - " + dbName + " :: instanceName - " + instanceName, 2);
+                                Global.log.PrintText("CollectCustomQueryData :: dbName doesn't exist :: dbName - " + dbName + " :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                             
-                            Global.log.PrintText("CollectCustomQueryData :: isDB - " + isDB + " :: instanceName - " + instanceName, 2);
+                            Global.log.PrintText("CollectCustomQueryData :: isDB - " + isDB + " :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                             queryOutputData = SQLUtilObj.ExecuteAndGetQueryResult(sqlCon, query, "SQLSERVER", dbName);
 
                             if (queryOutputData == null)
                             {
-                                Global.log.PrintText("CollectCustomQueryData :: queryOutputData is null :: instanceName - " + instanceName + " :: dbName - " + dbName, 2);
+                                Global.log.PrintText("CollectCustomQueryData :: queryOutputData is null :: instanceName - " + instanceName + " :: dbName - " + dbName, Global.NORMAL_LEVEL);
                                 queryOutputData = new Dictionary<string, object>();
                                 queryOutputData.Add("availability", 0);
                             }
@@ -911,22 +911,22 @@ namespace GalreTix.Apps
                             queryOutputData.Add("cid", customQueryMonitorID);
                             queryOutputData.Add("templateId", templateId);
                             customQueryData.Add(queryOutputData);
-                            Global.log.PrintText("CollectCustomQueryData :: DC completed for queryName - " + queryName + " :: instanceName - " + instanceName + " :: dbName - " + dbName, 2);
+                            Global.log.PrintText("CollectCustomQueryData :: DC completed for queryName - " + queryName + " :: instanceName - " + instanceName + " :: dbName - " + dbName, Global.NORMAL_LEVEL);
                         }
                         else
-                            Global.log.PrintText("CollectCustomQueryData :: skipping query as status is not 0", 2);
+                            Global.log.PrintText("CollectCustomQueryData :: skipping query as status is not 0", Global.NORMAL_LEVEL);
                     }
                     SQLUtilObj.SQLCloseConnection(sqlCon);
                 }
                 else
                 {
-                    Global.log.PrintText("CollectCustomQueryData :: queryChildKeys or instanceName is null :: instanceName - " + instanceName, 2);
+                    Global.log.PrintText("CollectCustomQueryData :: queryChildKeys or instanceName is null :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                 }
 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("CollectCustomQueryData :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("CollectCustomQueryData :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return customQueryData;
         }
@@ -953,14 +953,14 @@ namespace GalreTix.Apps
 
                     if (updatedDic != null)
                     {
-                        Global.log.PrintText("SQL :: UpdateDatabases :: updating dataDic.....", 2);
+                        Global.log.PrintText("SQL :: UpdateDatabases :: updating dataDic.....", Global.NORMAL_LEVEL);
                         UpdateDatabasesFileSize(ref updatedDic);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: UpdateDatabases - Exception - " + e.Message, 2);
+                Global.log.PrintText("SQL :: UpdateDatabases - Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return updatedDic;
@@ -1013,12 +1013,12 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("UpdateDatabasesFileSize :: updatedDic is null",2);
+                    Global.log.PrintText("UpdateDatabasesFileSize :: updatedDic is null",Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: UpdateDatabasesFileSize - Exception -> " + e.Message,2);
+                Global.log.PrintText("SQL :: UpdateDatabasesFileSize - Exception -> " + e.Message,Global.NORMAL_LEVEL);
             }
         }
         #endregion

@@ -37,14 +37,14 @@ namespace GalreTix.Apps
             {
                 if (String.IsNullOrEmpty(instanceName))
                 {
-                    Global.log.PrintText("SQLRemote :: CollectData :: instanceName is null. Hence returning", 2);
+                    Global.log.PrintText("SQLRemote :: CollectData :: instanceName is null. Hence returning", Global.NORMAL_LEVEL);
                     return ret;
                 }
                 SQLUtil sqlutil = new SQLUtil(instanceName);
                 SqlConnection sqlCon = sqlutil.GetSQLConnection();
                 if (sqlCon == null)
                 {
-                    Global.log.PrintText("SQLRemote :: CollectData :: sqlCon is null for instance - " + instanceName, 2);
+                    Global.log.PrintText("SQLRemote :: CollectData :: sqlCon is null for instance - " + instanceName, Global.NORMAL_LEVEL);
                     overallExceptions = new List<string>();
                     overallExceptions.Add("SQLRemote :: unable to connect to the instance - " + instanceName);
                     return 0;
@@ -54,7 +54,7 @@ namespace GalreTix.Apps
                 // that fails on it, so the instance did not answer.
                 if (sqlCon.State != ConnectionState.Open)
                 {
-                    Global.log.PrintText("SQLRemote :: CollectData :: connection lost for instance - " + instanceName, 2);
+                    Global.log.PrintText("SQLRemote :: CollectData :: connection lost for instance - " + instanceName, Global.NORMAL_LEVEL);
                     ret = 0;
                 }
                 sqlutil.SQLCloseConnection(sqlCon);
@@ -67,7 +67,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("SQLRemote :: CollectData :: Exception - " + ex.ToString(), 2);
+                Global.log.PrintText("SQLRemote :: CollectData :: Exception - " + ex.ToString(), Global.NORMAL_LEVEL);
             }
             return ret;
         }
