@@ -67,11 +67,11 @@ namespace GalreTix.Model
                 {
                     apps.Initialise("OFFICE365", lastCreatedJSONNum, null, null, null);
                     apps.AppName = "OFFICE365";
-                    Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", 2);
+                    Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", Global.NORMAL_LEVEL);
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + e.ToString(), 2);
+                    Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             userName = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "USERNAME");
@@ -108,7 +108,7 @@ namespace GalreTix.Model
                 String monitorActivate = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONITORACTIVATED");
                 if (monitorActivate.Equals("TRUE"))
                 {
-                    Global.log.PrintText("Waiting for office 365 connection.........", 2);
+                    Global.log.PrintText("Waiting for office 365 connection.........", Global.NORMAL_LEVEL);
                       String cmdArgs = connectScript + " -userName "+QuoteArgument(userName)+" -password "+QuoteArgument(password);
                       scriptProcess.StartInfo.FileName = "Powershell.exe";
                       scriptProcess.StartInfo.Arguments = "\"" + cmdArgs + "\"";
@@ -119,14 +119,14 @@ namespace GalreTix.Model
                       scriptProcess.StartInfo.RedirectStandardOutput = true;
                       scriptProcess.Start();
                       Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
-                      Global.log.PrintText(connectScript + " -userName " + QuoteArgument(userName) + " -password ********", 2);
+                      Global.log.PrintText(connectScript + " -userName " + QuoteArgument(userName) + " -password ********", Global.NORMAL_LEVEL);
                       String opdata = scriptProcess.StandardOutput.ReadToEnd();
                       // The script signals a timeout by printing exactly "Timeout". Any extra
                       // output, such as a trailing newline, fails this exact match, and the output
                       // is then treated as a successful connection.
                       if (opdata.Equals("Timeout"))
                       {
-                          Global.log.PrintText("office 365 connection timeout", 2);
+                          Global.log.PrintText("office 365 connection timeout", Global.NORMAL_LEVEL);
                           scriptProcess.StandardOutput.Close();
                           this.scriptProcess.StandardOutput.Dispose();
                           scriptProcess.Close();
@@ -135,13 +135,13 @@ namespace GalreTix.Model
                       }
                       if (opdata.Length > 0) 
                       {
-                        Global.log.PrintText("office 365 connected ", 2);
+                        Global.log.PrintText("office 365 connected ", Global.NORMAL_LEVEL);
                       }
                      
                       String errData = errRead.Result;
                       if (errData.Length >0)
                       {
-                          Global.log.PrintText("office 365 connection error " + errData, 2);
+                          Global.log.PrintText("office 365 connection error " + errData, Global.NORMAL_LEVEL);
                           apps.DCErrors.Add(connectScriptName, errData);
                           if (errData.Contains("The user name or password is incorrect") || errData.Contains("Bad username or password"))
                           {
@@ -188,7 +188,7 @@ namespace GalreTix.Model
                     apps.DCErrors.Add(connectScriptName, "Cannot validate argument on parameter 'Session'");
                     SendErrorStatus("10001");
                 }
-                Global.log.PrintText("Office365 CreateConnection Exception " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CreateConnection Exception " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return false;
         }
@@ -204,12 +204,12 @@ namespace GalreTix.Model
                 String monitorActivate = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONITORACTIVATED");
                 if (monitorActivate.Equals("TRUE"))
                 {
-                    Global.log.PrintText("office 365 GetSharepointUrl started.........", 2);
+                    Global.log.PrintText("office 365 GetSharepointUrl started.........", Global.NORMAL_LEVEL);
                     // Tenant names ending in onmicrosoft.com let the admin URL be derived locally;
                     // other domains need a script to find it.
                     if (!userName.Contains("onmicrosoft.com"))
                     {
-                        Global.log.PrintText("office 365 GetSharepointUrl by script.........", 2);
+                        Global.log.PrintText("office 365 GetSharepointUrl by script.........", Global.NORMAL_LEVEL);
                         String cmdArgs = urlScript + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password);
                         scriptProcess.StartInfo.FileName = "Powershell.exe";
                         scriptProcess.StartInfo.Arguments = "\"" + cmdArgs + "\"";
@@ -225,7 +225,7 @@ namespace GalreTix.Model
                         // "Timeout" or "". The caller stores it in spourl as is.
                         if (sharepointUrl.Equals("Timeout") || sharepointUrl.Length == 0)
                         {
-                            Global.log.PrintText("office 365 GetSharepointUrl unable to get " + sharepointUrl, 2);
+                            Global.log.PrintText("office 365 GetSharepointUrl unable to get " + sharepointUrl, Global.NORMAL_LEVEL);
                             scriptProcess.StandardOutput.Close();
                             this.scriptProcess.StandardOutput.Dispose();
                             scriptProcess.Close();
@@ -235,7 +235,7 @@ namespace GalreTix.Model
                             String errData = errRead.Result;
                             if (errData.Length > 0)
                             {
-                                Global.log.PrintText("office 365 GetSharepointUrl error " + errData, 2);
+                                Global.log.PrintText("office 365 GetSharepointUrl error " + errData, Global.NORMAL_LEVEL);
                             }
                             scriptProcess.StandardOutput.Close();
                             this.scriptProcess.StandardOutput.Dispose();
@@ -246,7 +246,7 @@ namespace GalreTix.Model
                     }
                     else
                     {
-                        Global.log.PrintText("office 365 GetSharepointUrl calculation.........", 2);
+                        Global.log.PrintText("office 365 GetSharepointUrl calculation.........", Global.NORMAL_LEVEL);
                         String org = userName.Replace(".onmicrosoft.com", "");
                         // When there is no "@", IndexOf returns -1, and the +1 keeps the whole
                         // string.
@@ -254,12 +254,12 @@ namespace GalreTix.Model
                         org = org.Replace(".", "");
                         sharepointUrl = "https://" + org + "-admin.sharepoint.com";
                     }
-                    Global.log.PrintText("office 365 GetSharepointUrl end.........", 2);
+                    Global.log.PrintText("office 365 GetSharepointUrl end.........", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 GetSharepointUrl Exception " + e.ToString(), 2);
+                Global.log.PrintText("Office365 GetSharepointUrl Exception " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return sharepointUrl;
         }
@@ -319,7 +319,7 @@ namespace GalreTix.Model
                     String errData = errRead.Result;
                     if (errData.Length > 0)
                     {
-                        Global.log.PrintText("office 365 api error " + errData, 2);
+                        Global.log.PrintText("office 365 api error " + errData, Global.NORMAL_LEVEL);
                         apps.DCErrors.Add(statusScriptName, errData);
                     }
                     scriptProcess.StandardOutput.Close();
@@ -353,10 +353,10 @@ namespace GalreTix.Model
                                     reportHash.Add("DCError", apps.DCErrors);
                                     reports = JSONAdaptor.JSONFormatter.Instance.ToJSON(reportHash);
 
-                                    Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
+                                    Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
                                     apps.WriteFile(reports, true);
                                 }
-                                Global.log.PrintText("CollectData :: write data over", 2);
+                                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                             }
 
                             // reData comes from ReadToEnd and is never null. Empty output goes to
@@ -382,15 +382,15 @@ namespace GalreTix.Model
                             serviceData.Add("EC", "");
                             serviceData.Add("DCError", apps.DCErrors);
                             String servicedataJson = JSONAdaptor.JSONFormatter.Instance.ToJSON(serviceData);
-                            Global.log.PrintText("siteanddomainJson"+servicedataJson,4);
-                            Global.log.PrintText("userandgroupJson"+userandGroup,4);
+                            Global.log.PrintText("siteanddomainJson"+servicedataJson,Global.DEBUG_LEVEL);
+                            Global.log.PrintText("userandgroupJson"+userandGroup,Global.DEBUG_LEVEL);
                             // userandGroup is null if the licence script threw, and empty on
                             // timeout. MergeJson receives that value as is.
                             String combinedJson=JSonUtil.MergeJson(servicedataJson,userandGroup);
                             
-                            Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
+                            Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
                             apps.WriteFile(combinedJson, false);
-                            Global.log.PrintText("CollectData :: write data over", 2);
+                            Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                         
                     }
                     // DCErrors is shared by every script run in the cycle. Clearing it here stops
@@ -401,7 +401,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CollectData Exception " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CollectData Exception " + e.ToString(), Global.NORMAL_LEVEL);
             }
 
         }
@@ -422,7 +422,7 @@ namespace GalreTix.Model
                 }
             }
             catch(Exception e){
-                Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return formattedJson;
         }
@@ -437,7 +437,7 @@ namespace GalreTix.Model
         public void UpdateAppConfig()
         {
             DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", apps.fileCount + "");
-            Global.log.PrintText("Updated conf file for ...... OFFICE365", 2);
+            Global.log.PrintText("Updated conf file for ...... OFFICE365", Global.NORMAL_LEVEL);
         }
 
         /*Send error status in case of script error*/
@@ -450,13 +450,13 @@ namespace GalreTix.Model
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                 jsonHash.Add("EC", EC);
                 String json = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
+                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
                 apps.WriteFile(json, false);
-                Global.log.PrintText("CollectData :: write data over", 2);
+                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -482,7 +482,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return returnHash;
         }
@@ -587,7 +587,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ReadXml Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ReadXml Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -643,7 +643,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ParseGroup Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseGroup Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return hashtable;
         }
@@ -727,7 +727,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ParseCategory Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseCategory Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return groupHash;
         }
@@ -743,7 +743,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ParseCounter Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseCounter Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -773,7 +773,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -805,7 +805,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -862,7 +862,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -920,7 +920,7 @@ namespace GalreTix.Model
             }
             catch(Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithInstance Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithInstance Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -978,7 +978,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -1024,7 +1024,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 Adding string Data to  Array........ " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Adding string Data to  Array........ " + e.ToString(), Global.NORMAL_LEVEL);
             }
             // The second stage runs even if the first one failed partway, so rows collected before
             // the failure are still published.
@@ -1051,7 +1051,7 @@ namespace GalreTix.Model
             catch (Exception e)
             {
 
-                Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -1077,14 +1077,14 @@ namespace GalreTix.Model
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("Office365 Reading Json File Details..... " + e.ToString(), 2);
+                            Global.log.PrintText("Office365 Reading Json File Details..... " + e.ToString(), Global.NORMAL_LEVEL);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 Make info file Dictionary ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Make info file Dictionary ..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return tempHash;
         }
@@ -1120,7 +1120,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 Discover Office 365 ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Discover Office 365 ..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return ret;
         }
@@ -1133,7 +1133,7 @@ namespace GalreTix.Model
             ArrayList siteList = null;
             try
             {
-                Global.log.PrintText("Office365 started site and Domain data collection",2);
+                Global.log.PrintText("Office365 started site and Domain data collection",Global.NORMAL_LEVEL);
                 try
                 {
                     String cmdArgs = msolScript + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password);
@@ -1152,7 +1152,7 @@ namespace GalreTix.Model
                     // The two-step error check here decides whether domainList is empty or null.
                     if (opdata.Equals("Timeout"))
                     {
-                         Global.log.PrintText("office 365 msol timeout", 2);
+                         Global.log.PrintText("office 365 msol timeout", Global.NORMAL_LEVEL);
                          scriptProcess.StandardOutput.Close();
                          this.scriptProcess.StandardOutput.Dispose();
                          scriptProcess.Close();
@@ -1164,7 +1164,7 @@ namespace GalreTix.Model
                         String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
-                            Global.log.PrintText("office 365 msol error " + errData, 2);
+                            Global.log.PrintText("office 365 msol error " + errData, Global.NORMAL_LEVEL);
                             apps.DCErrors.Add(msolScriptName, errData);
                         }
                         scriptProcess.StandardOutput.Close();
@@ -1179,7 +1179,7 @@ namespace GalreTix.Model
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("Office 365 SendDomainandSite Domains ..... " + e.ToString(), 2);
+                    Global.log.PrintText("Office 365 SendDomainandSite Domains ..... " + e.ToString(), Global.NORMAL_LEVEL);
 
                 }
 
@@ -1204,7 +1204,7 @@ namespace GalreTix.Model
                     String opdata = scriptProcess.StandardOutput.ReadToEnd();
                     if (opdata.Equals("Timeout"))
                     {
-                        Global.log.PrintText("office 365 spo timeout", 2);
+                        Global.log.PrintText("office 365 spo timeout", Global.NORMAL_LEVEL);
                         scriptProcess.StandardOutput.Close();
                         this.scriptProcess.StandardOutput.Dispose();
                         scriptProcess.Close();
@@ -1216,7 +1216,7 @@ namespace GalreTix.Model
                         String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
-                            Global.log.PrintText("office 365 spo error " + errData, 2);
+                            Global.log.PrintText("office 365 spo error " + errData, Global.NORMAL_LEVEL);
                             apps.DCErrors.Add(spoScriptName, errData);
                         }
                         scriptProcess.StandardOutput.Close();
@@ -1230,9 +1230,9 @@ namespace GalreTix.Model
                 }
                 catch (Exception esp)
                 {
-                    Global.log.PrintText("Office 365 SendDomainandSite Sites ..... " + esp.ToString(), 2);
+                    Global.log.PrintText("Office 365 SendDomainandSite Sites ..... " + esp.ToString(), Global.NORMAL_LEVEL);
                 }
-                Global.log.PrintText("Site and Domain data Collected",2);
+                Global.log.PrintText("Site and Domain data Collected",Global.NORMAL_LEVEL);
                 
                 // Domain entries are Type 1. Status "1" means Verified, "0" means Unverified, and
                 // any other value means Unknown. A missing Status or Name throws and ends the
@@ -1266,7 +1266,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office 365 SendDomainandSite ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office 365 SendDomainandSite ..... " + e.ToString(), Global.NORMAL_LEVEL);
 
             }
             return typeStatus;
@@ -1294,7 +1294,7 @@ namespace GalreTix.Model
                     // The dates hold spaces, so each is quoted as one argument.
                     startDate = prevDate.ToString("MM/dd/yyyy hh:mm:ss tt");
                     endDate = currDate.ToString("MM/dd/yyyy hh:mm:ss tt");
-                    Global.log.PrintText("office 365 report collection started",2);
+                    Global.log.PrintText("office 365 report collection started",Global.NORMAL_LEVEL);
                     // Doubled quotes around the path keep it quoted inside the outer quoted
                     // argument, so the Out-File target survives install paths that contain spaces.
                     String cmdArgs = reportScript + " -startDate " + QuoteArgument(startDate) + " -endDate " + QuoteArgument(endDate) + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password)+" | out-file \"\""+ Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"+"\"\"";
@@ -1316,18 +1316,18 @@ namespace GalreTix.Model
                         scriptProcess.Kill();
                         op = "Timeout";
                     }
-                    Global.log.PrintText("office 365 report collection ::" + op,4);
+                    Global.log.PrintText("office 365 report collection ::" + op,Global.DEBUG_LEVEL);
                     if (!op.Equals("Timeout") && File.Exists(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"))
                     {
                         op = File.ReadAllText(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
                     }
-                    Global.log.PrintText("office 365 report collection ::" + op, 4);
+                    Global.log.PrintText("office 365 report collection ::" + op, Global.DEBUG_LEVEL);
                     // The output file is deleted every run, so the next run cannot pick up stale
                     // output.
                     File.Delete(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
                     if (op.Contains("Timeout"))
                     {
-                        Global.log.PrintText("office 365 report timeout", 2);
+                        Global.log.PrintText("office 365 report timeout", Global.NORMAL_LEVEL);
                         scriptProcess.Close();
                         apps.DCErrors.Add(reportScriptName, reportScript + " Script timeout has happened!");
                     }
@@ -1341,12 +1341,12 @@ namespace GalreTix.Model
                         }
                         else
                         {
-                            Global.log.PrintText("office 365 report Nodata " + op, 2);
+                            Global.log.PrintText("office 365 report Nodata " + op, Global.NORMAL_LEVEL);
                         }
                         String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
-                            Global.log.PrintText("office 365 report error " + errData, 2);
+                            Global.log.PrintText("office 365 report error " + errData, Global.NORMAL_LEVEL);
                             apps.DCErrors.Add(reportScriptName, errData);
                         }
 
@@ -1357,16 +1357,16 @@ namespace GalreTix.Model
                         if(errData.Length==0 && l>=0)
                         {
                             String formattedReports = ParseAndConvertFormat(op);
-                            Global.log.PrintText(formattedReports, 4);
+                            Global.log.PrintText(formattedReports, Global.DEBUG_LEVEL);
                             reports = formattedReports;
-                            Global.log.PrintText("office 365 report collected", 2);
+                            Global.log.PrintText("office 365 report collected", Global.NORMAL_LEVEL);
                         }
                     }
                 }
                 catch (Exception e)
                 {
                     reports = String.Empty;
-                    Global.log.PrintText("Office 365 Get Report ..... " + e.ToString(), 2);
+                    Global.log.PrintText("Office 365 Get Report ..... " + e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             return reports;
@@ -1375,7 +1375,7 @@ namespace GalreTix.Model
         private String GetUserandGroupDetails()
         {
             String userandGroup = null;
-            Global.log.PrintText("Office365 started User and Group data collection",2);
+            Global.log.PrintText("Office365 started User and Group data collection",Global.NORMAL_LEVEL);
             try
             {
                 String cmdArgs = licenceScript + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password);
@@ -1395,7 +1395,7 @@ namespace GalreTix.Model
                 // other scripts. Any output that holds the word "Timeout" is taken as one.
                 if (opdata.Contains("Timeout"))
                 {
-                    Global.log.PrintText("office 365 GetUserandGroupDetails timeout", 2);
+                    Global.log.PrintText("office 365 GetUserandGroupDetails timeout", Global.NORMAL_LEVEL);
                     scriptProcess.StandardOutput.Close();
                     this.scriptProcess.StandardOutput.Dispose();
                     scriptProcess.Close();
@@ -1407,7 +1407,7 @@ namespace GalreTix.Model
                     String errData = errRead.Result;
                     if (errData.Length > 0)
                     {
-                        Global.log.PrintText("office 365 GetUserandGroupDetails error " + errData, 2);
+                        Global.log.PrintText("office 365 GetUserandGroupDetails error " + errData, Global.NORMAL_LEVEL);
                         apps.DCErrors.Add(licenceScriptName, errData);
                     }
                     scriptProcess.StandardOutput.Close();
@@ -1417,12 +1417,12 @@ namespace GalreTix.Model
                     scriptProcess.Close();
                     userandGroup = opdata;
                 }
-                Global.log.PrintText("Office365 User and Group data collection end",2);
+                Global.log.PrintText("Office365 User and Group data collection end",Global.NORMAL_LEVEL);
                 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office 365 GetUserandGroupDetails ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office 365 GetUserandGroupDetails ..... " + e.ToString(), Global.NORMAL_LEVEL);
 
             }
             return userandGroup;
@@ -1439,8 +1439,8 @@ namespace GalreTix.Model
             String reports = GetReports();
             if (!String.IsNullOrEmpty(reports))
             {
-                Global.log.PrintText("Office365 One Time Data...... ", 2);
-                Global.log.PrintText("Office365 One Time Data...... " + reports, 4);
+                Global.log.PrintText("Office365 One Time Data...... ", Global.NORMAL_LEVEL);
+                Global.log.PrintText("Office365 One Time Data...... " + reports, Global.DEBUG_LEVEL);
                 apps.WriteFile(reports, true);
             }
         }
