@@ -62,7 +62,7 @@ namespace GalreTix.Model {
 				{
 					apps.Initialise("OFFICE365", lastCreatedJSONNum,null, null, null);
 					apps.AppName = "OFFICE365";
-					Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", 2);
+					Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", Global.NORMAL_LEVEL);
                     if (Util.ReadReg(Global.regKeyName, "IsOffice365added", false).Equals("ADD"))
                     {
                         isDiscovered = true;
@@ -75,7 +75,7 @@ namespace GalreTix.Model {
 				} 
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + ex.ToString(), 2);
+					Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + ex.ToString(), Global.NORMAL_LEVEL);
                     this.LogDCError("Exception captured while initializing" + ex.ToString(), "O365Rest.Init");
 			    }
 			}
@@ -130,7 +130,7 @@ namespace GalreTix.Model {
 		void IAPPMonitor.UpdateAppConfig()
 		{
 			DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", apps.fileCount + "");
-			Global.log.PrintText("Updated conf file for ...... OFFICE365", 2);
+			Global.log.PrintText("Updated conf file for ...... OFFICE365", Global.NORMAL_LEVEL);
 		}
 
 		#endregion
@@ -167,12 +167,12 @@ namespace GalreTix.Model {
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365","OFFICE365","MONKEY"));
                 jsonHash.Add("EC", EC);
                 jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName,2);
-                Global.log.PrintText("CollectData :: write data over", 2);
+                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName,Global.NORMAL_LEVEL);
+                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), 2);
+                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
             return jsonString;
         }
@@ -689,7 +689,7 @@ namespace GalreTix.Model {
 			}
 			catch (Exception ex)
 			{
-				Global.log.PrintText("Office365 Discover Office 365 ..... " + ex.ToString(), 2);
+				Global.log.PrintText("Office365 Discover Office 365 ..... " + ex.ToString(), Global.NORMAL_LEVEL);
 				result = false;
 			}
 			return result;
@@ -737,7 +737,7 @@ namespace GalreTix.Model {
 		private void LogDCError(string errMsg, string provider = "dc")
 		{
             apps.DCErrors[provider] = errMsg;
-			Global.log.PrintText("The provider " + provider + " has thrown the following error " + errMsg, 2);
+			Global.log.PrintText("The provider " + provider + " has thrown the following error " + errMsg, Global.NORMAL_LEVEL);
 		}
 
 		private static Hashtable MergeIntoHash(Hashtable originalHash, Hashtable newHash)
@@ -767,7 +767,7 @@ namespace GalreTix.Model {
 
 		private void LogData(string format, params object[] values)
 		{
-			Global.log.PrintText(string.Format(format, values), 2);
+			Global.log.PrintText(string.Format(format, values), Global.NORMAL_LEVEL);
 		}
 
         #endregion
@@ -1732,7 +1732,7 @@ namespace GalreTix.Model {
 				}
 				catch (Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + ex.ToString(), 2);
+					Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
 				}
 				return jsonString;
 			}
@@ -1748,13 +1748,13 @@ namespace GalreTix.Model {
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                 jsonHash.Add("EC", EC);
                 string jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
+                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
                 apps.WriteFile(jsonString);
-                Global.log.PrintText("CollectData :: write data over", 2);
+                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), 2);
+                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 			private Hashtable MakeIPJsonHash(string json)
@@ -1774,7 +1774,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				return	ipHash;
 			}
@@ -1856,7 +1856,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ReadXml Exception...... "+ ex.ToString(),2);
+					Global.log.PrintText("Office365 ReadXml Exception...... "+ ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private Hashtable ParseGroup(XmlNode groupNode)
@@ -1913,7 +1913,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseGroup Exception...... " + ex.ToString(), 2);
+					Global.log.PrintText("Office365 ParseGroup Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
 				}
 				return gHash;
 			}
@@ -1993,7 +1993,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseCategory Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 ParseCategory Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				return this.groupHash;
 			}
@@ -2005,7 +2005,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseCounter Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 ParseCounter Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithoutInstanceGen(ref Dictionary<string,int> grouptemp,ArrayList list)
@@ -2033,7 +2033,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithoutInstance(ref Dictionary<string,int> grouptemp, ArrayList list, XmlNode categoryNode)
@@ -2064,7 +2064,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithInstanceGen(ArrayList list,XmlNode categoryNode)
@@ -2122,7 +2122,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithInstance(ArrayList list,XmlNode categoryNode)
@@ -2183,7 +2183,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithInstance Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithInstance Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 
@@ -2246,7 +2246,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithInstanceGenStr(ArrayList list,XmlNode categoryNode)
@@ -2295,7 +2295,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 Adding string Data to  Array........ "+ ex.ToString(),2);
+					Global.log.PrintText("Office365 Adding string Data to  Array........ "+ ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				try
 				{
@@ -2318,7 +2318,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + ex.ToString(),2);
+					Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private Hashtable infofileJsontoHash(string infofile)
@@ -2339,14 +2339,14 @@ namespace GalreTix.Model {
 								}
 								catch(Exception ex)
 								{
-									Global.log.PrintText("Office365 Reading Json File Details..... " + ex.ToString(),2);
+									Global.log.PrintText("Office365 Reading Json File Details..... " + ex.ToString(),Global.NORMAL_LEVEL);
 								}
 							}	
 					}
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 Make info file Dictionary ..... "+ ex.ToString(),2);
+					Global.log.PrintText("Office365 Make info file Dictionary ..... "+ ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				return infoHash;
 			} 
