@@ -97,7 +97,7 @@ namespace GalreTix.Utils
             using (Rijndael rijndaelAlg = Rijndael.Create())
             {
                 rijndaelAlg.Key = CreateHashKey(key);
-                Global.log.PrintText("key - " + rijndaelAlg.Key + "size - " + rijndaelAlg.KeySize, 2);
+                Global.log.PrintText("key - " + rijndaelAlg.Key + "size - " + rijndaelAlg.KeySize, Global.NORMAL_LEVEL);
                 rijndaelAlg.Mode = CipherMode.ECB;
                 rijndaelAlg.Padding = PaddingMode.PKCS7;
                 ICryptoTransform encryptor = rijndaelAlg.CreateEncryptor();
@@ -179,7 +179,7 @@ namespace GalreTix.Utils
 
             catch (Exception ex)
             {
-                Global.log.PrintText("Encrypt - AES Encrypt....." + ex.Message, 2);
+                Global.log.PrintText("Encrypt - AES Encrypt....." + ex.Message, Global.NORMAL_LEVEL);
             }
             return str;
         }
@@ -222,7 +222,7 @@ namespace GalreTix.Utils
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("Decrypt - AES Decrypt....." + ex.Message, 2);
+                Global.log.PrintText("Decrypt - AES Decrypt....." + ex.Message, Global.NORMAL_LEVEL);
             }
             return str.TrimEnd('\0');
         }

@@ -42,7 +42,7 @@ namespace GalreTix.Utils
             {
                 if ((int)response.StatusCode != Constants.RESPONSE_CODE_OK)
                 {
-                    Global.log.PrintText("RESTAPIUtility :: " + url + " answered " + (int)response.StatusCode, 2);
+                    Global.log.PrintText("RESTAPIUtility :: " + url + " answered " + (int)response.StatusCode, Global.NORMAL_LEVEL);
                     return null;
                 }
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
