@@ -534,7 +534,7 @@ namespace GalreTix.Apps
                     if (type.Equals("float", StringComparison.OrdinalIgnoreCase))
                     {
                         double doubleVal = double.Parse(curValStr);
-                        updatedValDouble = Math.Round((double)(doubleVal / factor), 2);
+                        updatedValDouble = Math.Round((doubleVal / factor), 2);
                         updatedVal = updatedValDouble.ToString();
                     }
                     else
@@ -542,7 +542,7 @@ namespace GalreTix.Apps
                         // A value with a decimal point fails long.Parse, so a config Type that
                         // disagrees with GetCounterValue's formatting yields "".
                         long lngVal = long.Parse(curValStr);
-                        updatedValLong = (long)(lngVal / factor);
+                        updatedValLong = (lngVal / factor);
                         updatedVal = updatedValLong.ToString();
                     }
 
@@ -666,7 +666,7 @@ namespace GalreTix.Apps
                 // even after rawDataMap was already updated.
                 if (type.Equals("float", StringComparison.OrdinalIgnoreCase))
                 {
-                    valueStr = Math.Round((double)updatedVal, 2).ToString();
+                    valueStr = Math.Round(updatedVal, 2).ToString();
                 }
                 else
                 {
@@ -704,16 +704,14 @@ namespace GalreTix.Apps
                             // matching the shallow layout UpdateRawDataMap writes for that case.
                             if (String.IsNullOrEmpty(instance) && counterDic.ContainsKey(counter))
                             {
-                                Dictionary<string, object> rawDataDic = counterDic[counter] as Dictionary<string, object>;
-                                return rawDataDic;
+                                return counterDic[counter] as Dictionary<string, object>;
                             }
                             else if (counterDic.ContainsKey(instance))
                             {
                                 Dictionary<string, object> rDataDic = counterDic[instance] as Dictionary<string, object>;
                                 if (rDataDic.ContainsKey(counter))
                                 {
-                                    Dictionary<string, object> rawDataDic = rDataDic[counter] as Dictionary<string, object>;
-                                    return rawDataDic;
+                                    return rDataDic[counter] as Dictionary<string, object>;
                                 }
                             }
                         }
