@@ -1005,7 +1005,7 @@ namespace GalreTix.Apps
                                 // Running this twice on the same dictionary would divide by 1024
                                 // again. Each poll must therefore start from freshly collected
                                 // data.
-                                double newVal = Math.Round((bVal / (double)1024), 4);
+                                double newVal = Math.Round((bVal / 1024), 4);
                                 dataDic[coloumnName] = newVal;
                             }
                         }
