@@ -627,8 +627,7 @@ namespace GalreTix.Apps
 
                             if (Global.sqlClusterInfo.ContainsKey(sqlAGApp[i].instanceName) && Global.sqlClusterInfo[sqlAGApp[i].instanceName] != null)
                             {
-                                Hashtable sqlClusterInfoList = new Hashtable();
-                                sqlClusterInfoList = Global.sqlClusterInfo[sqlAGApp[i].instanceName] as Hashtable;
+                                Hashtable sqlClusterInfoList = Global.sqlClusterInfo[sqlAGApp[i].instanceName] as Hashtable;
 
                                 finalDict.Add("IsClustered", sqlClusterInfoList["IsClustered"]);
 
@@ -1286,13 +1285,13 @@ namespace GalreTix.Apps
         {
             {
                 "Replica" , new Dictionary<string,object>() {
-                    { "Query" , replicaQuery.ToString()},
+                    { "Query" , replicaQuery},
                     { "Metric", replicaMetric}
                 }
             },
             {
                 "Database" , new Dictionary<string,object>() {
-                    { "Query" , databaseQuery.ToString()},
+                    { "Query" , databaseQuery},
                     { "Metric", databaseMetric}
                 }
             }
