@@ -131,8 +131,7 @@ namespace GalreTix
                 // Added last so DCError holds the Perfmon errors and any errors recorded while the
                 // PowerShell script file was parsed.
                 dict.Add("DCError", this.sharepointApp.DCErrors);
-                string finalJSONString = JSONFormatter.Instance.ToJSON(dict);
-                return finalJSONString;
+                return JSONFormatter.Instance.ToJSON(dict);
             }
             catch (Exception exc)
             {

@@ -261,9 +261,7 @@ namespace GalreTix.Model {
 			string rawData = JSONAdaptor.JSONFormatter.Instance.ToJSON(Office365ReportOutput);
     		
             DataFormatter formatter = new DataFormatter(apps);
-			string dailyReportsJson = formatter.ParseAndConvertFormat(rawData);
-
-			return dailyReportsJson;
+			return formatter.ParseAndConvertFormat(rawData);
 		}
 
 		private Hashtable GetExchangeOnlineJson()
@@ -793,9 +791,7 @@ namespace GalreTix.Model {
 				string statusApi = string.Format(API_SERVICE_STATUS, tenantID);
 				APIResponse response = RESTAPIUtility.InvokeRestMethod(statusApi, v1HeaderDict, "", RESTAPIUtility.GET);
 
-				string responseStr = response.Response;
-
-				object responseObj = JSONAdaptor.JSONFormatter.Instance.ToObject(responseStr);
+				object responseObj = JSONAdaptor.JSONFormatter.Instance.ToObject(response.Response);
 				if (responseObj == null)
 				{
 					this.LogData("Json not in the expected format : " + responseObj);

@@ -80,8 +80,7 @@ namespace GalreTix.Utils
         {
             SHA256 sha256 = SHA256.Create();
             byte[] sourceBytes = ASCIIEncoding.ASCII.GetBytes(key);
-            byte[] hashBytes = sha256.ComputeHash(sourceBytes);
-            return hashBytes;
+            return sha256.ComputeHash(sourceBytes);
         }
 
         public static string EncryptECB(string plainText, string key)
