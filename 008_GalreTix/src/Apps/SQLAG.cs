@@ -622,7 +622,7 @@ namespace GalreTix.Apps
                         // Cluster data is only gathered for local instances.
                         if (string.IsNullOrEmpty(isRemoteInst) || !isRemoteInst.Equals("true", StringComparison.OrdinalIgnoreCase))
                         {
-                            //Get cluster data from SQL Cluster Data Collector [NEW]                  
+                            //Get cluster data from SQL Cluster Data Collector
                             SQLUtil.GetSQLClusterData(sqlAGApp[i].instanceName, ref connErr);
 
                             if (Global.sqlClusterInfo.ContainsKey(sqlAGApp[i].instanceName) && Global.sqlClusterInfo[sqlAGApp[i].instanceName] != null)
@@ -653,7 +653,7 @@ namespace GalreTix.Apps
 
                         Global.log.PrintText("SQLAG :: CollectData :: going to map ids....", Global.NORMAL_LEVEL);
 
-                        //Mapping AG IDs [NEW]
+                        //Mapping AG IDs
                         if (!string.IsNullOrEmpty(replicaRole) && replicaRole.Equals("PRIMARY"))
                         {
                             Global.log.PrintText("SQLAG :: CollectData :: replica role - PRIMARY", Global.NORMAL_LEVEL);

@@ -504,7 +504,7 @@ namespace GalreTix.Apps
                                         mssqlGroupMetrics["mid"] = currentInstanceMonkey;
                                     }
 
-                                    //AUT-1762 - Adding Applist
+                                    //Adding Applist
                                     mssqlGroupMetrics["Applist"] = instanceKey;
                                     
 
