@@ -738,8 +738,8 @@ namespace GalreTix
                 // Example: 10 databases with dbPerThread 4 give ceil(2.5) = 3 groups of 4, 4 and
                 // 2. A new group starts whenever the running count is a multiple of dbPerThread,
                 // which must be positive.
-                int tempLimit = 0;
-                int tempDB = 0;
+                int dbCount = 0;
+                int groupCount = 0;
 
                 //Find total number of threads required
                 int totalThreadsRequired = Convert.ToInt32(Math.Ceiling((databases.Count) / (double)Global.dbPerThread));
@@ -750,21 +750,21 @@ namespace GalreTix
                 var doneEvents = new ManualResetEvent[totalThreadsRequired];
 
                 //Temporary Hashtable list to split databases into particular amount of threads based on the configuration.
-                Hashtable temp = null;
-                Hashtable[] temdbsHashtable = new Hashtable[totalThreadsRequired];
+                Hashtable dbGroup = null;
+                Hashtable[] dbGroups = new Hashtable[totalThreadsRequired];
 
                 inProgressThreads = totalUsedThreads = 0;
 
                 //Segregate databases with the given threads
                 foreach (object dName in databases.Keys)
                 {
-                    if ((tempLimit % Global.dbPerThread == 0) || temp == null)
+                    if ((dbCount % Global.dbPerThread == 0) || dbGroup == null)
                     {
-                        temp = new Hashtable();
-                        temdbsHashtable[tempDB++] = temp;
+                        dbGroup = new Hashtable();
+                        dbGroups[groupCount++] = dbGroup;
                     }
-                    temp.Add(dName, databases[dName]);
-                    tempLimit++;
+                    dbGroup.Add(dName, databases[dName]);
+                    dbCount++;
                 }
 
                 //Set MaxThreads in threadpool based on user configured setting.
@@ -779,7 +779,7 @@ namespace GalreTix
                     doneEvents[i] = new ManualResetEvent(false);
                     // All groups share the same finalThreadData and exceptions objects. The
                     // executionLock taken in ConnectAndCollectData keeps their writes apart.
-                    ThreadPool.QueueUserWorkItem(SingleThreadDC, new object[] { finalThreadData, exceptions, temdbsHashtable[i], doneEvents[i] });
+                    ThreadPool.QueueUserWorkItem(SingleThreadDC, new object[] { finalThreadData, exceptions, dbGroups[i], doneEvents[i] });
                 }
                 // Waited for one by one too, so more than 64 groups are fine.
                 Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, Global.NORMAL_LEVEL);
@@ -804,7 +804,7 @@ namespace GalreTix
         }
 
         //SingleThreaded DC
-        private void SingleThreadDC(Object obj)
+        private void SingleThreadDC(Object threadInput)
         {
             try
             {
@@ -814,7 +814,7 @@ namespace GalreTix
                 Interlocked.Increment(ref inProgressThreads);
                 Interlocked.Increment(ref totalUsedThreads);
 
-                object[] inputPara = obj as object[];
+                object[] inputPara = threadInput as object[];
                 Dictionary<string, object> singleThreadData = inputPara[0] as Dictionary<string, object>;
                 List<string> singleThreadExceptions = inputPara[1] as List<string>;
                 Hashtable singleThreadDatabases = inputPara[2] as Hashtable;
@@ -1244,7 +1244,7 @@ namespace GalreTix
                 int rowsCount = 0;
                 string rootMetric = string.Empty;
                 string groupMetricVal = string.Empty;
-                List<object> tempDataList;
+                List<object> rowList;
                 Dictionary<string, object> metric, metricRoot;
                 Dictionary<string, object> rootDictionary = new Dictionary<string, object>();
                 SqlConnection reopenedCon = null;
@@ -1283,7 +1283,7 @@ namespace GalreTix
                             using (SqlCommand sqlCmd = new SqlCommand(query, sqlCon))
                             {
                                 sqlCmd.CommandTimeout = Global.sqlCmdTimeOut;
-                                tempDataList = new List<object>();
+                                rowList = new List<object>();
                                 metricRoot = new Dictionary<string, object>();
                                 using (SqlDataReader sqlReader = sqlCmd.ExecuteReader())
                                 {
@@ -1300,9 +1300,9 @@ namespace GalreTix
                                             metric.Add("id", rowsCount.ToString());
                                         }
 
-                                        for (int tempPat = 0; tempPat < newMetricName.Count; tempPat++)
+                                        for (int colIndex = 0; colIndex < newMetricName.Count; colIndex++)
                                         {
-                                            if (isRawData != null && isRawData[tempPat].Equals("true", StringComparison.OrdinalIgnoreCase))
+                                            if (isRawData != null && isRawData[colIndex].Equals("true", StringComparison.OrdinalIgnoreCase))
                                             {
                                                 // The value is unboxed straight to double, so an
                                                 // IsRawData column must come back as SQL float. Any
@@ -1311,22 +1311,22 @@ namespace GalreTix
                                                 // the catch below, with nothing written to
                                                 // finalData. Each query's row keeps its own slot, by
                                                 // its position in the result.
-                                                metric.Add(newMetricName[tempPat], UpdateRawDataMap(JSONKeyName + "_" + rowsCount + "_" + newMetricName[tempPat], (double)sqlReader[orgMetricName[tempPat]]).ToString());
+                                                metric.Add(newMetricName[colIndex], UpdateRawDataMap(JSONKeyName + "_" + rowsCount + "_" + newMetricName[colIndex], (double)sqlReader[orgMetricName[colIndex]]).ToString());
                                             }
                                             else
                                             {
-                                                string result = sqlReader[orgMetricName[tempPat]].ToString();
+                                                string result = sqlReader[orgMetricName[colIndex]].ToString();
                                                 // A column whose display name is "query", in any
                                                 // case, is masked with GetMaskedSql. The "ip" match
                                                 // below is case-sensitive.
-                                                if (newMetricName[tempPat].ToLower() == "query")
+                                                if (newMetricName[colIndex].ToLower() == "query")
                                                 {
                                                     Global.log.PrintText("ExecuteAndUpdateJSONString :: masking sql query.....", Global.DEBUG_LEVEL);
-                                                    metric.Add(newMetricName[tempPat], GetMaskedSql(result));
+                                                    metric.Add(newMetricName[colIndex], GetMaskedSql(result));
                                                 }
                                                 else
                                                 {
-                                                    if (newMetricName[tempPat].Equals("ip"))
+                                                    if (newMetricName[colIndex].Equals("ip"))
                                                     {
                                                         // Everything but digits and dots is removed,
                                                         // including letters, brackets and colons.
@@ -1335,19 +1335,19 @@ namespace GalreTix
 
                                                     // The root column is also kept in the row. Only the
                                                     // group column below is left out.
-                                                    if (!string.IsNullOrEmpty(rootName) && newMetricName[tempPat].Equals(rootName))
+                                                    if (!string.IsNullOrEmpty(rootName) && newMetricName[colIndex].Equals(rootName))
                                                     {
                                                         rootMetric = result;
                                                     }
 
-                                                    if (!string.IsNullOrEmpty(groupName) && newMetricName[tempPat].Equals(groupName))
+                                                    if (!string.IsNullOrEmpty(groupName) && newMetricName[colIndex].Equals(groupName))
                                                     {
                                                         groupMetricVal = result;
                                                         Global.log.PrintText("ExecuteAndUpdateJSONString :: groupMetricVal - " + groupMetricVal, Global.DEBUG_LEVEL);
                                                     }
                                                     else
                                                     {
-                                                        Type type = (sqlReader[orgMetricName[tempPat]].GetType());
+                                                        Type type = (sqlReader[orgMetricName[colIndex]].GetType());
 
                                                         // Only byte, decimal, float, int and double stay
                                                         // boxed. long, short, bool, DateTime and all other
@@ -1356,12 +1356,12 @@ namespace GalreTix
                                                         {
                                                             if (type == typeof(byte) || type == typeof(decimal) || type == typeof(float) || type == typeof(int) || type == typeof(double))
                                                             {
-                                                                metric.Add(newMetricName[tempPat], sqlReader[orgMetricName[tempPat]]);
+                                                                metric.Add(newMetricName[colIndex], sqlReader[orgMetricName[colIndex]]);
                                                                 continue;
                                                             }
                                                         }
 
-                                                        metric.Add(newMetricName[tempPat], result);
+                                                        metric.Add(newMetricName[colIndex], result);
                                                     }
                                                 }
                                             }
@@ -1387,7 +1387,7 @@ namespace GalreTix
                                         }
                                         else
                                         {
-                                            tempDataList.Add(metric);
+                                            rowList.Add(metric);
                                         }
 
                                         rowsCount++;
@@ -1410,7 +1410,7 @@ namespace GalreTix
                                     }
                                     else if (string.IsNullOrEmpty(rootName))
                                     {
-                                        finalData.Add(JSONKeyName, tempDataList);
+                                        finalData.Add(JSONKeyName, rowList);
                                     }
 
                                     Global.log.PrintText("ExecuteAndUpdateJSONString :: " + JSONKeyName + " data collected Successfully", Global.DEBUG_LEVEL);
@@ -2185,12 +2185,12 @@ namespace GalreTix
 
                 //To use this, ConstructMSSQLConnectionString method
                 string sqlNS = "SQLINSIGHT";
-                Hashtable temp = new Hashtable();
+                Hashtable instances = new Hashtable();
                 // The key must equal this.instanceName, since ConstructMSSQLConnectionString looks
                 // the entry up by instanceName. A null ElementName makes Add throw, and an empty
                 // result is returned.
-                temp.Add(instanceHash["ElementName"], instanceHash);
-                Global.AppConfiguration.Add(sqlNS, temp);
+                instances.Add(instanceHash["ElementName"], instanceHash);
+                Global.AppConfiguration.Add(sqlNS, instances);
 
                 // If a string for instanceName is already cached in the static map, this returns
                 // at once without reading instanceHash. In that case winUserName and winPassword
