@@ -218,7 +218,7 @@ namespace GalreTix.Apps
         /// index, ManualResetEvent }. The event is always set in finally so the scheduler never
         /// blocks, even after an early return or an exception.
         /// </summary>
-        public void CollectDataSpecificInstance(object sqlMonitor)
+        public void CollectDataSpecificInstance(object threadInput)
         {
             ManualResetEvent doneEvent = null;
 
@@ -229,7 +229,7 @@ namespace GalreTix.Apps
                 Interlocked.Increment(ref inProgressThreads);
                 Interlocked.Increment(ref totalUsedThreads);
 
-                object[] input = sqlMonitor as object[];
+                object[] input = threadInput as object[];
                 // This runs before the null and length check below. A null or one-element input
                 // throws here and is handled by the outer catch.
                 doneEvent = input[1] as ManualResetEvent;
@@ -251,9 +251,9 @@ namespace GalreTix.Apps
                 }
 
                 string keys = "";
-                foreach (object o in inputInstanceHash.Keys)
+                foreach (object appKey in inputInstanceHash.Keys)
                 {
-                    keys = keys + o + ",";
+                    keys = keys + appKey + ",";
                 }
                 Global.log.PrintText("SQLMonitor :: appKeys - " + keys, Global.NORMAL_LEVEL);
                 
@@ -742,27 +742,27 @@ namespace GalreTix.Apps
             {
 
 
-                string aName;
+                string agentName;
                 if (instance.Equals("SQLSERVER"))
                 {
-                    aName = "SQLSERVERAGENT";
+                    agentName = "SQLSERVERAGENT";
                 }
                 else if (instance.Equals("_SQLSERVER"))
                 {
-                    aName = "SQLAgent$SQLSERVER";
+                    agentName = "SQLAgent$SQLSERVER";
                 }
                 else
                 {
-                    aName = "SQLAgent$" + instance;
+                    agentName = "SQLAgent$" + instance;
                 }
                 // SQL Browser is one shared service per machine, so every instance reports the
                 // same SBST.
-                string bName = "SQLBrowser";
+                string browserName = "SQLBrowser";
 
                 //Getting status for SQLAgent, SQLBrowser
                 sqlStatus = GetOverallStatus(instance);
-                agentState = Util.IsServiceRunning(aName);
-                browserState = Util.IsServiceRunning(bName);
+                agentState = Util.IsServiceRunning(agentName);
+                browserState = Util.IsServiceRunning(browserName);
             }
             catch (Exception e)
             {
