@@ -50,17 +50,17 @@ namespace GalreTix.Apps
             {
                 instances = new ArrayList();
                 data = JSONFormatter.Instance.ToObject(jsonString) as ArrayList;
-                foreach (Hashtable obj in data)
+                foreach (Hashtable app in data)
                 {
                     try
                     {
-                        string appName = obj["NAME"] as string;
+                        string appName = app["NAME"] as string;
                         if (appName == "SQLINSIGHT")
                         {
-                            Elements = obj["Elements"] as ArrayList;
-                            foreach (Hashtable inObj in Elements)
+                            Elements = app["Elements"] as ArrayList;
+                            foreach (Hashtable element in Elements)
                             {
-                                instances.Add(inObj["ELEMENTNAME"]);
+                                instances.Add(element["ELEMENTNAME"]);
                             }
 
                             break;
@@ -118,7 +118,7 @@ namespace GalreTix.Apps
             }
         }
 
-        public void CollectDataSpecificInstance(object sqlInsight)
+        public void CollectDataSpecificInstance(object threadInput)
         {
             ManualResetEvent doneEvent = null;
 
@@ -128,8 +128,8 @@ namespace GalreTix.Apps
                 Global.log.PrintText(String.Format("SQLInsight :: Thread started :: inProgressThreads - {0} :: totalUsedThreads - {1}", inProgressThreads, totalUsedThreads), (int)PrintLog.Debug);
                 Interlocked.Increment(ref inProgressThreads);
                 Interlocked.Increment(ref totalUsedThreads);
-                int indexI;
-                object[] parameters = sqlInsight as object[];
+                int instanceIndex;
+                object[] parameters = threadInput as object[];
                 doneEvent = parameters[1] as System.Threading.ManualResetEvent;
 
                 if (parameters == null || parameters.Length < 2)
@@ -144,9 +144,9 @@ namespace GalreTix.Apps
                     return;
                 }
                 string appKeys = "";
-                foreach (object listData in dictAppNames.Keys)
+                foreach (object key in dictAppNames.Keys)
                 {
-                    appKeys += listData + ",";
+                    appKeys += key + ",";
                 }
                 Global.log.PrintText("SQLInsight :: appKeys - " + appKeys, (int)PrintLog.Debug);
 
@@ -154,21 +154,21 @@ namespace GalreTix.Apps
                 {
                     Dictionary<string, object> updateDic = new Dictionary<string, object>();
                     {
-                        List<string> errorDic = new List<string>();
+                        List<string> errorList = new List<string>();
 
                         foreach (object appKey in dictAppNames.Keys)
                         {
-                            indexI = (int)dictAppNames[appKey];
+                            instanceIndex = (int)dictAppNames[appKey];
                             updateDic.Clear();
-                            errorDic.Clear();
-                            Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " Applist  Started =>" + appKey, (int)PrintLog.Debug);
-                            Global.log.PrintHeader("SQLInsight :: Instance - " + instances[indexI] + " :: Current instance: " + instances[indexI], (int)PrintLog.Debug);
-                            string appActivated = DataCollection.GetJSONElementKey("SQLINSIGHT", instances[indexI].ToString(), "MONITORACTIVATED");
+                            errorList.Clear();
+                            Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " Applist  Started =>" + appKey, (int)PrintLog.Debug);
+                            Global.log.PrintHeader("SQLInsight :: Instance - " + instances[instanceIndex] + " :: Current instance: " + instances[instanceIndex], (int)PrintLog.Debug);
+                            string appActivated = DataCollection.GetJSONElementKey("SQLINSIGHT", instances[instanceIndex].ToString(), "MONITORACTIVATED");
 
                             if (appActivated.Equals(AgentConstants.TRUE))
                             {
-                                Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " :: CollectData :: 1", (int)PrintLog.Debug);
-                                int st = SQLMonitor.GetOverallStatus(instances[indexI].ToString());
+                                Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " :: CollectData :: 1", (int)PrintLog.Debug);
+                                int st = SQLMonitor.GetOverallStatus(instances[instanceIndex].ToString());
 
                                 if (st != 0)
                                 {
@@ -181,30 +181,30 @@ namespace GalreTix.Apps
                                     updateDic.Add("St", (int)STATUS.DOWN);
                                     updateDic.Add(AgentConstants.EC, "1003");
                                 }
-                                Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " :: CollectData :: 2", (int)PrintLog.Debug);
-                                sqlUtil[indexI].ConnectAndCollectData(ref updateDic, ref errorDic, false, null, null);
-                                Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " :: CollectData :: 3", (int)PrintLog.Debug);
-                                sqlInsightApp[indexI].DCErrors.Add("Exceptions", errorDic);
+                                Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " :: CollectData :: 2", (int)PrintLog.Debug);
+                                sqlUtil[instanceIndex].ConnectAndCollectData(ref updateDic, ref errorList, false, null, null);
+                                Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " :: CollectData :: 3", (int)PrintLog.Debug);
+                                sqlInsightApp[instanceIndex].DCErrors.Add("Exceptions", errorList);
 
                                 UpdateJobs(ref updateDic);
 
-                                Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " :: CollectData :: 4", (int)PrintLog.Debug);
-                                updateDic.Add("mid", DataCollection.GetJSONElementKey("SQLINSIGHT", instances[indexI].ToString(), "MONKEY"));
-                                updateDic.Add("DCError", sqlInsightApp[indexI].DCErrors);
+                                Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " :: CollectData :: 4", (int)PrintLog.Debug);
+                                updateDic.Add("mid", DataCollection.GetJSONElementKey("SQLINSIGHT", instances[instanceIndex].ToString(), "MONKEY"));
+                                updateDic.Add("DCError", sqlInsightApp[instanceIndex].DCErrors);
                                 String strjson = JSONFormatter.Instance.ToJSON(updateDic);
-                                Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " :: CollectData :: strjson - " + strjson, (int)PrintLog.Info);
-                                Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " :: CollectData :: Record data over", (int)PrintLog.Debug);
-                                sqlInsightApp[indexI].WriteFile(strjson, false);
-                                Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " :: CollectData :: write data over", (int)PrintLog.Debug);
-                                Global.log.PrintText("SQLInsight :: DC File size - " + (strjson.Length * 2) + " :: instance - " + instances[indexI], (int)PrintLog.Debug);
+                                Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " :: CollectData :: strjson - " + strjson, (int)PrintLog.Info);
+                                Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " :: CollectData :: Record data over", (int)PrintLog.Debug);
+                                sqlInsightApp[instanceIndex].WriteFile(strjson, false);
+                                Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " :: CollectData :: write data over", (int)PrintLog.Debug);
+                                Global.log.PrintText("SQLInsight :: DC File size - " + (strjson.Length * 2) + " :: instance - " + instances[instanceIndex], (int)PrintLog.Debug);
 
-                                sqlInsightApp[indexI].ClearDCErrors();
+                                sqlInsightApp[instanceIndex].ClearDCErrors();
                             }
                             else
                             {
-                                Global.log.PrintText("SQLInsight :: CollectData :: " + instances[indexI] + " Monitor Activated is " + appActivated, (int)PrintLog.Debug);
+                                Global.log.PrintText("SQLInsight :: CollectData :: " + instances[instanceIndex] + " Monitor Activated is " + appActivated, (int)PrintLog.Debug);
                             }
-                            Global.log.PrintText("SQLInsight :: Instance - " + instances[indexI] + " Applist  Ended  =>" + appKey, (int)PrintLog.Debug);
+                            Global.log.PrintText("SQLInsight :: Instance - " + instances[instanceIndex] + " Applist  Ended  =>" + appKey, (int)PrintLog.Debug);
                         }
 
                         Global.log.PrintText("SQLInsight :: Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, (int)PrintLog.Debug);
