@@ -168,7 +168,7 @@ namespace GalreTix.Apps
         /// the group's Hashtable and a ManualResetEvent that is set in finally, so the scheduler is
         /// released even after an exception.
         /// </summary>
-        public void CollectDataSpecificInstance(object oracleInsight)
+        public void CollectDataSpecificInstance(object threadInput)
         {
             ManualResetEvent doneEvent = null;
             try
@@ -181,7 +181,7 @@ namespace GalreTix.Apps
 
                 int instanceNumber;
 
-                object[] lPassData = oracleInsight as object[];
+                object[] lPassData = threadInput as object[];
 
 				doneEvent = lPassData[1] as ManualResetEvent;
 
