@@ -126,9 +126,9 @@ namespace GalreTix.Apps
         public bool Init()
         {
             // An entry is added only when LastCreatedJSONNum is non-empty, and an empty value
-            // makes Init return at once. Because of that, monkeyIDs[i] always lines up with
+            // makes Init return at once. Because of that, lastCreatedJSONNumList[i] always lines up with
             // agElement[i].
-            List<string> monkeyIDs = new List<string>();
+            List<string> lastCreatedJSONNumList = new List<string>();
             try
             {
                 Global.log.PrintText("GetSQLAG :: inside init()", Global.NORMAL_LEVEL);
@@ -153,23 +153,23 @@ namespace GalreTix.Apps
                         sqlAGApp[i].instanceName = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "InstanceName");
                         Global.log.PrintText("SQLAG :: Perfmon Services " + agElement[i], Global.NORMAL_LEVEL);
 
-                        string monkeyid = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "LastCreatedJSONNum");
+                        string lastCreatedJSONNum = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "LastCreatedJSONNum");
                         sqlAGApp[i].repName = DataCollection.GetJSONElementKey("SQLAG", agElement[i], "ReplicaName");
 
                         Dictionary<string, string> customQueryRplc = new Dictionary<string, string>();
                         // The parts are taken from the first and last '@' pieces, so any middle
                         // pieces are ignored.
-                        string[] tempList = agElement[i].Split('@');
+                        string[] nameParts = agElement[i].Split('@');
 
-                        string instName = tempList[0];
-                        string agName = tempList[tempList.Length - 1];
+                        string instName = nameParts[0];
+                        string agName = nameParts[nameParts.Length - 1];
 
                         customQueryRplc.Add(toReplace, agName);
                         sqlUtil[i] = new SQLUtil(sqlAGApp[i].instanceName, "SQLAGQueries.xml", customQueryRplc);
 
-                        if (!string.IsNullOrEmpty(monkeyid))
+                        if (!string.IsNullOrEmpty(lastCreatedJSONNum))
                         {
-                            monkeyIDs.Add(monkeyid);
+                            lastCreatedJSONNumList.Add(lastCreatedJSONNum);
 
                             Dictionary<string, string> replacements = new Dictionary<string, string>();
 
@@ -200,7 +200,7 @@ namespace GalreTix.Apps
                             // replica role is PRIMARY or SECONDARY.
                             agConfigInfoFile[i] = "SQLAG_" + agElement[i] + "_ID.info";
 
-                            sqlAGApp[i].Initialise("SQLAG_" + agName, monkeyIDs[i], "SQLAGMetricsConfig.xml", replacements, Global.dbFilePath);
+                            sqlAGApp[i].Initialise("SQLAG_" + agName, lastCreatedJSONNumList[i], "SQLAGMetricsConfig.xml", replacements, Global.dbFilePath);
                         }
                         else
                         {
@@ -484,11 +484,11 @@ namespace GalreTix.Apps
                                     if (!string.IsNullOrEmpty(perfData))
                                     {
                                         Global.log.PrintText("SQLAG :: CollectData :: perfData to Dict", Global.NORMAL_LEVEL);
-                                        Hashtable perfDict = JSONFormatter.Instance.ToObject(perfData) as Hashtable;
-                                        if (perfDict != null)
+                                        Hashtable perfHash = JSONFormatter.Instance.ToObject(perfData) as Hashtable;
+                                        if (perfHash != null)
                                         {
-                                            Dictionary<string, object> PerfDict = Util.HashTableToDictionary(perfDict);
-                                            perfDataCombo.Add(sqlAGApp[i].instanceName, PerfDict);
+                                            Dictionary<string, object> perfDict = Util.HashTableToDictionary(perfHash);
+                                            perfDataCombo.Add(sqlAGApp[i].instanceName, perfDict);
                                             Global.log.PrintText("SQLAG :: CollectData :: perfDataDict done", Global.NORMAL_LEVEL);
                                         }
                                     }
@@ -1073,17 +1073,17 @@ namespace GalreTix.Apps
 
                                     Global.log.PrintText("DiscoverSQLAGWithChild :: going to start child discovery", Global.NORMAL_LEVEL);
                                     //start child discoveries for AG'S
-                                    List<object> agNames = newDict["AGDATA"] as List<object>;
+                                    List<object> agRows = newDict["AGDATA"] as List<object>;
 
-                                    foreach (var agName in agNames)
+                                    foreach (var agRow in agRows)
                                     {
-                                        Dictionary<string, object> agDict = agName as Dictionary<string, object>;
+                                        Dictionary<string, object> agDict = agRow as Dictionary<string, object>;
 
                                         if (agDict != null && agDict.ContainsKey("AGN"))
                                         {
                                             Global.log.PrintText("DiscoverSQLAGWithChild :: going to add AGN - " + agDict["AGN"], Global.NORMAL_LEVEL);
 
-                                            agFinalList.Add(agName);
+                                            agFinalList.Add(agRow);
 
                                             //start child discovery
                                             Global.log.PrintText("DiscoverSQLAGWithChild :: going to discover AG child", Global.NORMAL_LEVEL);
@@ -1243,9 +1243,9 @@ namespace GalreTix.Apps
                 List<string> databaseList = new List<string>();
                 // Each row must contain DBName. A missing key throws and leaves databaseDict
                 // unchanged.
-                foreach (Dictionary<string, object> dbName in dbChildList)
+                foreach (Dictionary<string, object> dbRow in dbChildList)
                 {
-                    databaseList.Add(dbName["DBName"].ToString());
+                    databaseList.Add(dbRow["DBName"].ToString());
                 }
                 // An empty result keeps the previous list for this AG instead of clearing it.
                 if (databaseList.Count > 0)
