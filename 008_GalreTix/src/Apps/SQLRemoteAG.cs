@@ -427,7 +427,7 @@ namespace GalreTix.Apps
                                 Dictionary<string, object> categoryDataDic = categoryData as Dictionary<string, object>;
                                 if (categoryDataDic != null)
                                 {
-                                    Dictionary<string, object> counterDicDup = null;
+                                    Dictionary<string, object> counterConfigDic = null;
                                     String counterName = categoryDataDic["Counter"].ToString();
                                     String instanceName = categoryDataDic["Instance"].ToString();
                                     // Samples from a category without instances, and any spelling
@@ -441,12 +441,12 @@ namespace GalreTix.Apps
                                     if (countersDic.ContainsKey(counterName))
                                     {
                                         Boolean addInstance = false;
-                                        counterDicDup = countersDic[counterName] as Dictionary<string, object>;
+                                        counterConfigDic = countersDic[counterName] as Dictionary<string, object>;
                                         // Computed before the instance filter on purpose. Rate and
                                         // average counters must update rawDataMap for every
                                         // instance, or the next delta for that instance would use
                                         // an older sample.
-                                        String valueStr = GetCounterValue(categoryDataList, catName, counterDicDup, categoryDataDic, instanceName);
+                                        String valueStr = GetCounterValue(categoryDataList, catName, counterConfigDic, categoryDataDic, instanceName);
                                         // When allInstances is true the list is ignored; otherwise
                                         // only listed instances are added, besides Total, which is
                                         // always kept.
@@ -456,11 +456,11 @@ namespace GalreTix.Apps
                                             addInstance = true;
                                         }
                                         String updatedVal = "";
-                                        if(counterDicDup.ContainsKey("Factor"))
+                                        if(counterConfigDic.ContainsKey("Factor"))
                                         {
-                                            String factor = counterDicDup["Factor"].ToString();
+                                            String factor = counterConfigDic["Factor"].ToString();
                                             Global.log.PrintText("print - factor - "+factor, Global.DEBUG_LEVEL);
-                                            String type = counterDicDup["Type"].ToString();
+                                            String type = counterConfigDic["Type"].ToString();
                                             // The Type from the config decides between float and
                                             // integer division. For example, with Factor 1024,
                                             // "2048" as integer gives "2" and "1500.5" as float
@@ -479,12 +479,12 @@ namespace GalreTix.Apps
                                             Dictionary<string, Object> countDic = finalGroupDic[instanceName] as Dictionary<string, object>;
                                             // Add throws when two samples share a counter and
                                             // instance, which stops processing of the whole run.
-                                            countDic.Add(counterDicDup["DisplayName"].ToString(), updatedVal);
+                                            countDic.Add(counterConfigDic["DisplayName"].ToString(), updatedVal);
                                         }
                                         else if (instanceName.Equals("Total") || allInstances || addInstance)
                                         {
                                             Dictionary<string, Object> countDic = new Dictionary<string, object>();
-                                            countDic.Add(counterDicDup["DisplayName"].ToString(), updatedVal);
+                                            countDic.Add(counterConfigDic["DisplayName"].ToString(), updatedVal);
                                             finalGroupDic.Add(instanceName, countDic);
                                         }
                                     }
@@ -708,10 +708,10 @@ namespace GalreTix.Apps
                             }
                             else if (counterDic.ContainsKey(instance))
                             {
-                                Dictionary<string, object> rDataDic = counterDic[instance] as Dictionary<string, object>;
-                                if (rDataDic.ContainsKey(counter))
+                                Dictionary<string, object> instanceDataDic = counterDic[instance] as Dictionary<string, object>;
+                                if (instanceDataDic.ContainsKey(counter))
                                 {
-                                    return rDataDic[counter] as Dictionary<string, object>;
+                                    return instanceDataDic[counter] as Dictionary<string, object>;
                                 }
                             }
                         }
