@@ -523,18 +523,18 @@ namespace GalreTix.Model
                         }
                         if (xml.Name == "Group")
                         {
-                            String temp = xml.Attributes["Name"].InnerText;
+                            String groupName = xml.Attributes["Name"].InnerText;
 
                             // groupHash is an instance field that ParseCategory and the counter
                             // methods also write to. Nested parsing reuses it, which is why the
                             // result is copied out before Clear.
                             groupHash = ParseGroup(xml);
-                            Hashtable infotemp = infoHash[temp] as Hashtable;
+                            Hashtable groupInfo = infoHash[groupName] as Hashtable;
                             try
                             {
-                                if (infotemp != null)
+                                if (groupInfo != null)
                                 {
-                                    foreach (String key in infotemp.Keys)
+                                    foreach (String key in groupInfo.Keys)
                                     {
                                         try
                                         {
@@ -542,7 +542,7 @@ namespace GalreTix.Model
                                             // other type, or a missing key, throws, and the empty
                                             // catch skips only that key.
                                             Hashtable groupTempHash = new Hashtable(groupHash[key] as Dictionary<string, object>);
-                                            groupTempHash.Add(temp, infotemp[key].ToString());
+                                            groupTempHash.Add(groupName, groupInfo[key].ToString());
                                             groupHash[key] = groupTempHash;
                                             st = 1;
                                         }
@@ -551,7 +551,7 @@ namespace GalreTix.Model
                                 }
                             }
                             catch { }
-                            HashUtil.AddtoHash(ref jsonHash, temp, groupHash);
+                            HashUtil.AddtoHash(ref jsonHash, groupName, groupHash);
                             // Clear empties the very table just handed to AddtoHash. The nested
                             // data survives only if AddtoHash copies it.
                             groupHash.Clear();
@@ -613,19 +613,19 @@ namespace GalreTix.Model
                         }
                         if (xml.Name == "Group")
                         {
-                            String temp = xml.Attributes["Name"].InnerText;
+                            String groupName = xml.Attributes["Name"].InnerText;
                             groupHash = ParseGroup(xml);
-                            Hashtable infotemp = infoHash[temp] as Hashtable;
+                            Hashtable groupInfo = infoHash[groupName] as Hashtable;
                             try
                             {
-                                if (infotemp != null)
+                                if (groupInfo != null)
                                 {
-                                    foreach (String key in infotemp.Keys)
+                                    foreach (String key in groupInfo.Keys)
                                     {
                                         try
                                         {
                                             Hashtable groupTempHash = new Hashtable(groupHash[key] as Dictionary<string, object>);
-                                            groupTempHash.Add(temp, infotemp[key].ToString());
+                                            groupTempHash.Add(groupName, groupInfo[key].ToString());
                                             groupHash[key] = groupTempHash;
                                             st = 1;
                                         }
@@ -634,7 +634,7 @@ namespace GalreTix.Model
                                 }
                             }
                             catch { }
-                            HashUtil.AddtoHash(ref hashtable, temp, groupHash);
+                            HashUtil.AddtoHash(ref hashtable, groupName, groupHash);
                             groupHash.Clear();
 
                         }
@@ -686,11 +686,11 @@ namespace GalreTix.Model
                         // added to the table left by the previous category.
                         if (categoryNode.Attributes["Type"] == null)
                         {
-                            Dictionary<String, int> grouptemp = new Dictionary<string, int>();
+                            Dictionary<String, int> counterTotals = new Dictionary<string, int>();
                             if (categoryNode.Attributes["CountType"] == null)
-                                CountersWithoutInstanceGen(ref grouptemp, list);
+                                CountersWithoutInstanceGen(ref counterTotals, list);
                             else
-                                CountersWithoutInstance(ref grouptemp, list, categoryNode);
+                                CountersWithoutInstance(ref counterTotals, list, categoryNode);
                         }
                         else
                         {
@@ -750,7 +750,7 @@ namespace GalreTix.Model
         /// Sums every counter over all rows into a single total. Missing values count as 0. For
         /// example, rows {a:2} and {a:3} give a=5 under a's display name.
         /// </summary>
-        private void CountersWithoutInstanceGen(ref Dictionary<String, int> grouptemp, ArrayList list)
+        private void CountersWithoutInstanceGen(ref Dictionary<String, int> counterTotals, ArrayList list)
         {
             try
             {
@@ -760,15 +760,15 @@ namespace GalreTix.Model
                     {
                         // Convert.ToInt32 throws on non-numeric text and on values outside the int
                         // range. That aborts the whole category.
-                        if (grouptemp.ContainsKey(key))
-                            grouptemp[key] = grouptemp[key] + Convert.ToInt32(ht[key]);
+                        if (counterTotals.ContainsKey(key))
+                            counterTotals[key] = counterTotals[key] + Convert.ToInt32(ht[key]);
                         else
-                            grouptemp.Add(key, Convert.ToInt32(ht[key]));
+                            counterTotals.Add(key, Convert.ToInt32(ht[key]));
                     }
                 }
-                foreach (String key in grouptemp.Keys)
+                foreach (String key in counterTotals.Keys)
                 {
-                    groupHash[counterNameHash[key]] = grouptemp[key];
+                    groupHash[counterNameHash[key]] = counterTotals[key];
                 }
             }
             catch (Exception e)
@@ -781,7 +781,7 @@ namespace GalreTix.Model
         /// value. An empty or missing value matches every counter, because every string contains
         /// "".
         /// </summary>
-        private void CountersWithoutInstance(ref Dictionary<String, int> grouptemp, ArrayList list, XmlNode categoryNode)
+        private void CountersWithoutInstance(ref Dictionary<String, int> counterTotals, ArrayList list, XmlNode categoryNode)
         {
             try
             {
@@ -791,16 +791,16 @@ namespace GalreTix.Model
                     {
                         if (key.Contains(Convert.ToString(ht[categoryNode.Attributes["CountType"].InnerText])))
                         {
-                            if (grouptemp.ContainsKey(key))
-                                grouptemp[key] = grouptemp[key] + Convert.ToInt32(ht[key]);
+                            if (counterTotals.ContainsKey(key))
+                                counterTotals[key] = counterTotals[key] + Convert.ToInt32(ht[key]);
                             else
-                                grouptemp.Add(key, Convert.ToInt32(ht[key]));
+                                counterTotals.Add(key, Convert.ToInt32(ht[key]));
                         }
                     }
                 }
-                foreach (String key in grouptemp.Keys)
+                foreach (String key in counterTotals.Keys)
                 {
-                    groupHash[counterNameHash[key]] = grouptemp[key];
+                    groupHash[counterNameHash[key]] = counterTotals[key];
                 }
             }
             catch (Exception e)
@@ -823,39 +823,39 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, int> grouptemp1;
+                        Dictionary<String, int> typeTotals;
                         // typeList and dataList are parallel lists. Index i of one always matches
                         // index i of the other, and every update below keeps that pairing.
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
+                            typeTotals = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
                         else
-                            grouptemp1= new Dictionary<string, int>();
+                            typeTotals= new Dictionary<string, int>();
 
                         foreach (String key in counterNameHash.Keys)
                         {
-                            if (grouptemp1.ContainsKey(key))
-                                grouptemp1[key] = grouptemp1[key] + Convert.ToInt32(itemHash[key]);
+                            if (typeTotals.ContainsKey(key))
+                                typeTotals[key] = typeTotals[key] + Convert.ToInt32(itemHash[key]);
                             else
-                                grouptemp1.Add(key, Convert.ToInt32(itemHash[key]));
+                                typeTotals.Add(key, Convert.ToInt32(itemHash[key]));
                         }
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeTotals;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeTotals);
                         }
                     }
                 }
                   for(int i = 0;i < typeList.Count; i++)
                     {
-                        Dictionary<String, int> temp1 = dataList[i] as Dictionary<String, int>;
+                        Dictionary<String, int> typeTotals = dataList[i] as Dictionary<String, int>;
                         instanceHash = new Hashtable();
-                        foreach (String key in temp1.Keys)
+                        foreach (String key in typeTotals.Keys)
                         {
-                            instanceHash[counterNameHash[key]] = temp1[key];
+                            instanceHash[counterNameHash[key]] = typeTotals[key];
                         }
                         HashUtil.AddtoHash(ref groupHash, Convert.ToString(typeList[i]), instanceHash);
                     }              
@@ -879,41 +879,41 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, int> grouptemp1;
+                        Dictionary<String, int> typeTotals;
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
+                            typeTotals = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
                         else
-                            grouptemp1 = new Dictionary<string, int>();
+                            typeTotals = new Dictionary<string, int>();
 
                         foreach (string key in counterNameHash.Keys)
                         {
                             if (key.Contains(Convert.ToString(itemHash[categoryNode.Attributes["CountType"].InnerText])))
                             {
-                                if (grouptemp1.ContainsKey(key))
-                                    grouptemp1[key] = grouptemp1[key] + Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]);
+                                if (typeTotals.ContainsKey(key))
+                                    typeTotals[key] = typeTotals[key] + Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]);
                                 else
-                                    grouptemp1.Add(key, Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]));
+                                    typeTotals.Add(key, Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]));
                             }
                         }
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeTotals;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeTotals);
                         }
                     }
                 
                 }
                 for (int i = 0; i < typeList.Count; i++)
                 {
-                    Dictionary<String, int> temp1 = dataList[i] as Dictionary<String, int>;
+                    Dictionary<String, int> typeTotals = dataList[i] as Dictionary<String, int>;
                     instanceHash = new Hashtable();
-                    foreach (String key in temp1.Keys)
+                    foreach (String key in typeTotals.Keys)
                     {
-                        instanceHash[counterNameHash[key]] = temp1[key];
+                        instanceHash[counterNameHash[key]] = typeTotals[key];
                     }
                     HashUtil.AddtoHash(ref groupHash, Convert.ToString(typeList[i]), instanceHash);
                 }
@@ -938,40 +938,40 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, int> grouptemp1;
+                        Dictionary<String, int> typeTotals;
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
+                            typeTotals = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
                         else
-                            grouptemp1 = new Dictionary<string, int>();
+                            typeTotals = new Dictionary<string, int>();
 
                         foreach (string key in counterNameHash.Keys)
                         {
                             if (key.Contains(Convert.ToString(itemHash[categoryNode.Attributes["CountType"].InnerText])))
                             {
-                                if (grouptemp1.ContainsKey(key))
-                                    grouptemp1[key] = grouptemp1[key] + 1;
+                                if (typeTotals.ContainsKey(key))
+                                    typeTotals[key] = typeTotals[key] + 1;
                                 else
-                                    grouptemp1.Add(key, 1);
+                                    typeTotals.Add(key, 1);
                             }
                         }
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeTotals;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeTotals);
                         }
                     }
                 }
                 for (int i = 0; i < typeList.Count; i++)
                 {
-                    Dictionary<String, int> temp1 = dataList[i] as Dictionary<String, int>;
+                    Dictionary<String, int> typeTotals = dataList[i] as Dictionary<String, int>;
                     instanceHash = new Hashtable();
-                    foreach (String key in temp1.Keys)
+                    foreach (String key in typeTotals.Keys)
                     {
-                        instanceHash[counterNameHash[key]] = temp1[key];
+                        instanceHash[counterNameHash[key]] = typeTotals[key];
                     }
                     HashUtil.AddtoHash(ref groupHash, Convert.ToString(typeList[i]), instanceHash);
                 }
@@ -996,28 +996,28 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, String> grouptemp2 = new Dictionary<String, String>();
-                        ArrayList grouptemp1;
+                        Dictionary<String, String> rowValues = new Dictionary<String, String>();
+                        ArrayList typeRows;
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
+                            typeRows = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
                         else
-                            grouptemp1 = new ArrayList();
+                            typeRows = new ArrayList();
                         foreach (String key in counterNameHash.Keys)
                         {
                             if (itemHash[key] != null)
-                                grouptemp2.Add(key, itemHash[key].ToString());
+                                rowValues.Add(key, itemHash[key].ToString());
                             else
-                                grouptemp2.Add(key, null);
+                                rowValues.Add(key, null);
                         }
-                        grouptemp1.Add(grouptemp2);
+                        typeRows.Add(rowValues);
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeRows;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeRows);
                         }
                     }
                 }
@@ -1037,11 +1037,11 @@ namespace GalreTix.Model
                     ArrayList listOfListCounter = new ArrayList();
                     for (int j = 0; j < listOfListStr.Count; j++)
                     {
-                        Dictionary<String, String> temp1 = listOfListStr[j] as Dictionary<String, String>;
+                        Dictionary<String, String> rowValues = listOfListStr[j] as Dictionary<String, String>;
                         instanceHash = new Hashtable();
-                        foreach (String key in temp1.Keys)
+                        foreach (String key in rowValues.Keys)
                         {
-                            instanceHash[counterNameHash[key]] = temp1[key];
+                            instanceHash[counterNameHash[key]] = rowValues[key];
                         }
                         listOfListCounter.Add(instanceHash);
                     }
@@ -1063,7 +1063,7 @@ namespace GalreTix.Model
         {
             String jsondata = null;
             String infofilePath = Global.appExecutableDirectory + infofile;
-            Hashtable tempHash = new Hashtable();
+            Hashtable fileHash = new Hashtable();
             try
             {
                 if (File.Exists(infofilePath))
@@ -1073,7 +1073,7 @@ namespace GalreTix.Model
                     {
                         try
                         {
-                            tempHash = JSONAdaptor.JSONFormatter.Instance.ToObject(jsondata) as Hashtable;
+                            fileHash = JSONAdaptor.JSONFormatter.Instance.ToObject(jsondata) as Hashtable;
                         }
                         catch (Exception e)
                         {
@@ -1086,7 +1086,7 @@ namespace GalreTix.Model
             {
                 Global.log.PrintText("Office365 Make info file Dictionary ..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
-            return tempHash;
+            return fileHash;
         }
 
         /// <summary>
@@ -1237,29 +1237,29 @@ namespace GalreTix.Model
                 // Domain entries are Type 1. Status "1" means Verified, "0" means Unverified, and
                 // any other value means Unknown. A missing Status or Name throws and ends the
                 // whole method.
-                foreach (Hashtable temp in domainList)
+                foreach (Hashtable domain in domainList)
                 {
                     
                     Hashtable innertypeHash = new Hashtable();
                     innertypeHash.Add("Type", 1);
-                    if (temp["Status"].ToString() == "1")
+                    if (domain["Status"].ToString() == "1")
                         innertypeHash.Add("Status", "Verified");
-                    else if (temp["Status"].ToString() == "0")
+                    else if (domain["Status"].ToString() == "0")
                         innertypeHash.Add("Status", "Unverified");
                     else
                         innertypeHash.Add("Status", "Unknown");
                     // Keys are domain names or site URLs. A repeated name makes Add throw, and the
                     // rest of the list is dropped.
-                    typeStatus.Add(temp["Name"].ToString(), innertypeHash);
+                    typeStatus.Add(domain["Name"].ToString(), innertypeHash);
                 }
-                foreach (Hashtable temp in siteList)
+                foreach (Hashtable site in siteList)
                 {
                     
                         Hashtable innertypeHash = new Hashtable();
                         innertypeHash.Add("Type", 2);
-                        innertypeHash.Add("Status", temp["Status"].ToString());
+                        innertypeHash.Add("Status", site["Status"].ToString());
                     
-                    typeStatus.Add(temp["Url"].ToString(), innertypeHash);
+                    typeStatus.Add(site["Url"].ToString(), innertypeHash);
 
                 }
                 
@@ -1285,7 +1285,7 @@ namespace GalreTix.Model
             String endDate=null;
             DateTime currDate = DateTime.Now;
             DateTime prevDate = currDate.AddDays(-2);
-            String op=string.Empty;
+            String output=string.Empty;
             String monitorActivate = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONITORACTIVATED");
             if (monitorActivate.Equals("TRUE"))
             {
@@ -1309,23 +1309,23 @@ namespace GalreTix.Model
                     scriptProcess.StartInfo.RedirectStandardOutput = false;
                     scriptProcess.Start();
                     Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
-                    // If the wait times out, the process is killed and op is "Timeout"; the file
+                    // If the wait times out, the process is killed and output is "Timeout"; the file
                     // below is then not read.
                     if (!scriptProcess.WaitForExit(480000))
                     {
                         scriptProcess.Kill();
-                        op = "Timeout";
+                        output = "Timeout";
                     }
-                    Global.log.PrintText("office 365 report collection ::" + op,Global.DEBUG_LEVEL);
-                    if (!op.Equals("Timeout") && File.Exists(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"))
+                    Global.log.PrintText("office 365 report collection ::" + output,Global.DEBUG_LEVEL);
+                    if (!output.Equals("Timeout") && File.Exists(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"))
                     {
-                        op = File.ReadAllText(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
+                        output = File.ReadAllText(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
                     }
-                    Global.log.PrintText("office 365 report collection ::" + op, Global.DEBUG_LEVEL);
+                    Global.log.PrintText("office 365 report collection ::" + output, Global.DEBUG_LEVEL);
                     // The output file is deleted every run, so the next run cannot pick up stale
                     // output.
                     File.Delete(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
-                    if (op.Contains("Timeout"))
+                    if (output.Contains("Timeout"))
                     {
                         Global.log.PrintText("office 365 report timeout", Global.NORMAL_LEVEL);
                         scriptProcess.Close();
@@ -1334,14 +1334,14 @@ namespace GalreTix.Model
                     else
                     {
                         // The JSON starts at the first '['. Text before it is stripped.
-                        int l = op.IndexOf('[');
-                        if (l >= 0)
+                        int jsonStart = output.IndexOf('[');
+                        if (jsonStart >= 0)
                         {
-                            op = op.Remove(0, l);
+                            output = output.Remove(0, jsonStart);
                         }
                         else
                         {
-                            Global.log.PrintText("office 365 report Nodata " + op, Global.NORMAL_LEVEL);
+                            Global.log.PrintText("office 365 report Nodata " + output, Global.NORMAL_LEVEL);
                         }
                         String errData = errRead.Result;
                         if (errData.Length > 0)
@@ -1354,9 +1354,9 @@ namespace GalreTix.Model
                         scriptProcess.StandardError.Dispose();
                         scriptProcess.Close();
 
-                        if(errData.Length==0 && l>=0)
+                        if(errData.Length==0 && jsonStart>=0)
                         {
-                            String formattedReports = ParseAndConvertFormat(op);
+                            String formattedReports = ParseAndConvertFormat(output);
                             Global.log.PrintText(formattedReports, Global.DEBUG_LEVEL);
                             reports = formattedReports;
                             Global.log.PrintText("office 365 report collected", Global.NORMAL_LEVEL);
