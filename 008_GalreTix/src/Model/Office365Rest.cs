@@ -544,8 +544,8 @@ namespace GalreTix.Model {
 
 		private static bool IsHourlyPollingInterval()
 		{
-			int currentTime = DateTime.Now.Hour;
-			return currentTime != lastPollHour;
+			int currentHour = DateTime.Now.Hour;
+			return currentHour != lastPollHour;
 		}
 
 		private static int GetServiceHealthStatus(string healthStatus)
@@ -663,19 +663,19 @@ namespace GalreTix.Model {
 		/// </summary>
 		private bool DiscoverService()
 		{
-			string discoveryint = string.Empty;
+			string discoveryJson = string.Empty;
 			bool result = true;
 			try
 			{
 				if (isDiscovered)
 				{
-					Hashtable disJson = new Hashtable();
-					disJson.Add("discovery", true);
-					disJson.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
-					disJson.Add("ST", "1");
-					disJson.Add("EC", "");
-					discoveryint = JSONAdaptor.JSONFormatter.Instance.ToJSON(disJson);
-					apps.WriteFile(discoveryint);
+					Hashtable discoveryHash = new Hashtable();
+					discoveryHash.Add("discovery", true);
+					discoveryHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
+					discoveryHash.Add("ST", "1");
+					discoveryHash.Add("EC", "");
+					discoveryJson = JSONAdaptor.JSONFormatter.Instance.ToJSON(discoveryHash);
+					apps.WriteFile(discoveryJson);
 				}
 
 				if (result)
@@ -829,7 +829,7 @@ namespace GalreTix.Model {
 					{
 						foreach (object feature in featureArray)
 						{
-							Dictionary<string, object> tempHash = new Dictionary<string, object>();
+							Dictionary<string, object> featureStatus = new Dictionary<string, object>();
 							Hashtable featureHash = feature as Hashtable;
 
 							if (featureHash == null)
@@ -846,14 +846,14 @@ namespace GalreTix.Model {
 
 							string key = string.Format("{0}_{1}", id, serviceName);
 
-							tempHash["SG"] = serviceName;
-							tempHash["SN"] = serviceNick;
+							featureStatus["SG"] = serviceName;
+							featureStatus["SN"] = serviceNick;
 
-							tempHash["SS"] = GetServiceHealthStatus(statusName);
-							tempHash["SD"] = statusDisplayName;
-							tempHash["MG"] = string.Empty;
+							featureStatus["SS"] = GetServiceHealthStatus(statusName);
+							featureStatus["SD"] = statusDisplayName;
+							featureStatus["MG"] = string.Empty;
 
-							workloadHash[key] = tempHash;
+							workloadHash[key] = featureStatus;
 						}
 					}
 					else
@@ -871,7 +871,7 @@ namespace GalreTix.Model {
 		private void FillGroupReport()
 		{
 			long groupDetailCount = 0;
-			long securedEnableGroups = 0;
+			long deletedGroups = 0;
 			
 			try
 			{
@@ -892,7 +892,7 @@ namespace GalreTix.Model {
 					{
 						if (string.Equals(groupDetailArray[i, 1], bool.TrueString, StringComparison.OrdinalIgnoreCase))
 						{
-							securedEnableGroups++;
+							deletedGroups++;
 						}
 					}
 				}
@@ -907,7 +907,7 @@ namespace GalreTix.Model {
 			}
 
 			mbeta_O365_UsageReport[EXCHANGE_MAILGROUP_GROUPCREATED] = groupDetailCount;
-			mbeta_O365_UsageReport[EXCHANGE_MAILGROUP_GROUPDELETED] = securedEnableGroups;
+			mbeta_O365_UsageReport[EXCHANGE_MAILGROUP_GROUPDELETED] = deletedGroups;
 		}
 
 		private void FillSharepointUsage()
@@ -1133,23 +1133,23 @@ namespace GalreTix.Model {
 
 				for (int i = 0; i < activeUserArray.GetLength(0); i++)
 				{
-					long temp;
-					if (Int64.TryParse(activeUserArray[i, 0], out temp))
+					long count;
+					if (Int64.TryParse(activeUserArray[i, 0], out count))
 					{
-						exchangeActiveUsers += temp;
+						exchangeActiveUsers += count;
 					}
-					if (Int64.TryParse(activeUserArray[i, 1], out temp))
+					if (Int64.TryParse(activeUserArray[i, 1], out count))
 					{
-						exchangeInactiveUsers += temp;
+						exchangeInactiveUsers += count;
 					}
 
-					if (Int64.TryParse(activeUserArray[i, 2], out temp))
+					if (Int64.TryParse(activeUserArray[i, 2], out count))
 					{
-						lyncActiveUsers += temp;
+						lyncActiveUsers += count;
 					}
-					if (Int64.TryParse(activeUserArray[i, 3], out temp))
+					if (Int64.TryParse(activeUserArray[i, 3], out count))
 					{
-						lyncInActiveUsers += temp;
+						lyncInActiveUsers += count;
 					}
 				}
 
@@ -1183,28 +1183,28 @@ namespace GalreTix.Model {
 						string[,] sfbAppArray = sfbAppFormatter.GetFields(1, new string[] { "IM", "Audio/Video", "App Sharing", "Web", "Dial-in/out 3rd Party", "Dial-in/out Microsoft" });
 						for (int i = 0; i < sfbAppArray.GetLength(0); i++)
 						{
-							long temp;
-							if (Int64.TryParse(sfbAppArray[i, 0], out temp))
+							long count;
+							if (Int64.TryParse(sfbAppArray[i, 0], out count))
 							{
-								totalIM += temp;
+								totalIM += count;
 							}
-							if (Int64.TryParse(sfbAppArray[i, 1], out temp))
+							if (Int64.TryParse(sfbAppArray[i, 1], out count))
 							{
-								totalAudioVideo += temp;
+								totalAudioVideo += count;
 							}
-							if (Int64.TryParse(sfbAppArray[i, 2], out temp))
+							if (Int64.TryParse(sfbAppArray[i, 2], out count))
 							{
-								totalAppSharing += temp;
-							}
-
-							if (Int64.TryParse(sfbAppArray[i, 3], out temp))
-							{
-								totalWeb += temp;
+								totalAppSharing += count;
 							}
 
-							if (Int64.TryParse(sfbAppArray[i, 4], out temp))
+							if (Int64.TryParse(sfbAppArray[i, 3], out count))
 							{
-								totalPhoneDial += temp;
+								totalWeb += count;
+							}
+
+							if (Int64.TryParse(sfbAppArray[i, 4], out count))
+							{
+								totalPhoneDial += count;
 							}
 
 
@@ -1261,28 +1261,28 @@ namespace GalreTix.Model {
 				string[,] sfbp2pAppArray = sfbp2pAppFormatter.GetFields(1, new string[] { "IM", "Audio", "Video", "App Sharing", "File Transfer" });
 				for (int i = 0; i < sfbp2pAppArray.GetLength(0); i++)
 				{
-					long temp;
-					if (Int64.TryParse(sfbp2pAppArray[i, 0], out temp))
+					long count;
+					if (Int64.TryParse(sfbp2pAppArray[i, 0], out count))
 					{
-						totalIM += temp;
+						totalIM += count;
 					}
-					if (Int64.TryParse(sfbp2pAppArray[i, 1], out temp))
+					if (Int64.TryParse(sfbp2pAppArray[i, 1], out count))
 					{
-						totalAudioVideo += temp;
+						totalAudioVideo += count;
 					}
-					if (Int64.TryParse(sfbp2pAppArray[i, 2], out temp))
+					if (Int64.TryParse(sfbp2pAppArray[i, 2], out count))
 					{
-						totalVideo += temp;
-					}
-
-					if (Int64.TryParse(sfbp2pAppArray[i, 3], out temp))
-					{
-						totalAppShare += temp;
+						totalVideo += count;
 					}
 
-					if (Int64.TryParse(sfbp2pAppArray[i, 4], out temp))
+					if (Int64.TryParse(sfbp2pAppArray[i, 3], out count))
 					{
-						totalFileTransfer += temp;
+						totalAppShare += count;
+					}
+
+					if (Int64.TryParse(sfbp2pAppArray[i, 4], out count))
+					{
+						totalFileTransfer += count;
 					}
 				}
 			}
@@ -1383,30 +1383,30 @@ namespace GalreTix.Model {
 				{
 					string[,] o365ClientArray = o365ClientFormatter.GetFields(1, new string[] { "Product Type", "Windows", "Mac", "Android", "iOS", "Windows 10 Mobile" });
 
-					long temp;
-					if (Int64.TryParse(o365ClientArray[0, 1], out temp))
+					long count;
+					if (Int64.TryParse(o365ClientArray[0, 1], out count))
 					{
-						windowsActiveCount = temp;
+						windowsActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 2], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 2], out count))
 					{
-						macActiveCount = temp;
+						macActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 3], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 3], out count))
 					{
-						androidActiveCount = temp;
+						androidActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 4], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 4], out count))
 					{
-						iosActiveCount = temp;
+						iosActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 5], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 5], out count))
 					{
-						windowsMobileActiveCount = temp;
+						windowsMobileActiveCount = count;
 					}
 				}
 				else
@@ -1446,15 +1446,15 @@ namespace GalreTix.Model {
 
 				string[,] o365SpArray = o365SpFormatter.GetFields(1, new string[] { "Product Type", "Assigned", "Activated" });
 
-				long temp;
-				if (Int64.TryParse(o365SpArray[0, 1], out temp))
+				long count;
+				if (Int64.TryParse(o365SpArray[0, 1], out count))
 				{
-					licenseAssignedCount = temp;
+					licenseAssignedCount = count;
 				}
 
-				if (Int64.TryParse(o365SpArray[0, 2], out temp))
+				if (Int64.TryParse(o365SpArray[0, 2], out count))
 				{
-					licenseAdquiredCount = temp;
+					licenseAdquiredCount = count;
 				}
 			}
 			catch (Exception ex)
@@ -1470,7 +1470,7 @@ namespace GalreTix.Model {
 			long totalUserCount = 0;
 			long licenseUserCount = 0;
 			long mailingEnabledUserCount = 0;
-			long unlicensedUserCount = 0;
+			long enabledUserCount = 0;
 			
 			try
 			{
@@ -1510,7 +1510,7 @@ namespace GalreTix.Model {
 								string accountEnabled = (userData["accountEnabled"] ?? "").ToString();
 								if (string.Equals(accountEnabled, bool.TrueString, StringComparison.OrdinalIgnoreCase))
 								{
-									unlicensedUserCount++;
+									enabledUserCount++;
 								}
 								
 								
@@ -1564,9 +1564,9 @@ namespace GalreTix.Model {
 			metaDataDetails["ULF"] = (totalUserCount - licenseUserCount); // Un licensed users
 
 			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_TOTAL] = totalUserCount;
-			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_USER] = unlicensedUserCount;
+			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_USER] = enabledUserCount;
 			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_USERMAILBOX] = mailingEnabledUserCount;
-			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_ACCOUNTDISABLED] = totalUserCount - unlicensedUserCount;
+			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_ACCOUNTDISABLED] = totalUserCount - enabledUserCount;
 		}
 
 		private void FillGroupDetails()
@@ -1599,13 +1599,13 @@ namespace GalreTix.Model {
 								string mailEnabled = (groupData["mailEnabled"] ?? "").ToString();
 								string secureEnabled = (groupData["securityEnabled"] ?? "").ToString();
 
-								bool flag = false;
-								if (Boolean.TryParse(mailEnabled, out flag) && flag)
+								bool enabled = false;
+								if (Boolean.TryParse(mailEnabled, out enabled) && enabled)
 								{
 									mailEnabledGroups++;
 								}
 
-								if (Boolean.TryParse(secureEnabled, out flag) && flag)
+								if (Boolean.TryParse(secureEnabled, out enabled) && enabled)
 								{
 									securedEnabledGroups++;
 								}
@@ -1802,17 +1802,17 @@ namespace GalreTix.Model {
 								{
 									string grpName = node.Attributes["Name"].InnerText;
 									groupHash = this.ParseGroup(node);
-									Hashtable tmpinfoHash = infoHash[grpName] as Hashtable;
+									Hashtable groupInfo = infoHash[grpName] as Hashtable;
 									try
 									{
-										if(tmpinfoHash != null)
+										if(groupInfo != null)
 										{
-											foreach(string key in tmpinfoHash.Keys)
+											foreach(string key in groupInfo.Keys)
 											{
 												try
 												{
 												Hashtable info = new Hashtable(groupHash [key] as Dictionary<string, object>);
-												info.Add (grpName, tmpinfoHash[key].ToString ());
+												info.Add (grpName, groupInfo[key].ToString ());
 												groupHash [key] = info;
 												st =1;
 											}
@@ -1877,17 +1877,17 @@ namespace GalreTix.Model {
 							{
 								string grpName = node.Attributes["Name"].InnerText;
 								groupHash = this.ParseGroup(node);
-								Hashtable tmpinfoHash = infoHash[grpName] as Hashtable;
+								Hashtable groupInfo = infoHash[grpName] as Hashtable;
 								try
 								{
-									if(tmpinfoHash != null)
+									if(groupInfo != null)
 									{
-										foreach(string key in tmpinfoHash.Keys)
+										foreach(string key in groupInfo.Keys)
 										{
 											try
 											{
 											Hashtable info = new Hashtable(groupHash [key] as Dictionary<string, object>);
-											info.Add (grpName, tmpinfoHash[key].ToString ());
+											info.Add (grpName, groupInfo[key].ToString ());
 											groupHash [key] = info;
 											st =1;
 										}
@@ -1930,9 +1930,9 @@ namespace GalreTix.Model {
 				ArrayList list = ((Hashtable)convertHash[categoryIn])[categoryas] as ArrayList;
 				if(list == null)
 				{
-					Hashtable tempHash = ((Hashtable)convertHash[categoryIn])[categoryas] as Hashtable;
+					Hashtable singleEntry = ((Hashtable)convertHash[categoryIn])[categoryas] as Hashtable;
 					list = new ArrayList();
-					list.Add(tempHash);
+					list.Add(singleEntry);
 				}
 				if(list != null)
 				{
@@ -1940,14 +1940,14 @@ namespace GalreTix.Model {
 					{
 						if(categoryNode.Attributes["Type"] == null)
 						{
-							Dictionary<string,int> grouptemp = new Dictionary<string,int>();
+							Dictionary<string,int> counterTotals = new Dictionary<string,int>();
 							if(categoryNode.Attributes["CountType"] == null)
 							{
-								this.CountersWithoutInstanceGen(ref grouptemp,list);
+								this.CountersWithoutInstanceGen(ref counterTotals,list);
 							}
 							else
 							{
-								this.CountersWithoutInstance(ref grouptemp, list,categoryNode);
+								this.CountersWithoutInstance(ref counterTotals, list,categoryNode);
 							}
 						}
 						else 
@@ -2004,7 +2004,7 @@ namespace GalreTix.Model {
 					Global.log.PrintText("Office365 ParseCounter Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
-			private void CountersWithoutInstanceGen(ref Dictionary<string,int> grouptemp,ArrayList list)
+			private void CountersWithoutInstanceGen(ref Dictionary<string,int> counterTotals,ArrayList list)
 			{
 				try
 				{
@@ -2012,19 +2012,19 @@ namespace GalreTix.Model {
 					{
 						foreach(string key in this.counterNameHash.Keys)
 						{
-							if(grouptemp.ContainsKey(key))
+							if(counterTotals.ContainsKey(key))
 							{
-								grouptemp[key] += Convert.ToInt32(counter[key]);
+								counterTotals[key] += Convert.ToInt32(counter[key]);
 							}
 							else
 							{
-								grouptemp.Add(key,Convert.ToInt32(counter[key]));
+								counterTotals.Add(key,Convert.ToInt32(counter[key]));
 							}
 						}
 					}
-					foreach(string key in grouptemp.Keys)
+					foreach(string key in counterTotals.Keys)
 					{
-						this.groupHash[counterNameHash[key]] = grouptemp[key];
+						this.groupHash[counterNameHash[key]] = counterTotals[key];
 					}
 				}
 				catch(Exception ex)
@@ -2032,7 +2032,7 @@ namespace GalreTix.Model {
 					Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
-			private void CountersWithoutInstance(ref Dictionary<string,int> grouptemp, ArrayList list, XmlNode categoryNode)
+			private void CountersWithoutInstance(ref Dictionary<string,int> counterTotals, ArrayList list, XmlNode categoryNode)
 			{
 				try
 				{
@@ -2042,20 +2042,20 @@ namespace GalreTix.Model {
 						{
 							if(key.Contains(Convert.ToString(counter[categoryNode.Attributes["CountType"].InnerText])))
 							{
-								if(grouptemp.ContainsKey(key))
+								if(counterTotals.ContainsKey(key))
 								{
-									grouptemp[key] += Convert.ToInt32(counter[key]);
+									counterTotals[key] += Convert.ToInt32(counter[key]);
 								}
 								else
 								{
-									grouptemp.Add(key,Convert.ToInt32(counter[key]));
+									counterTotals.Add(key,Convert.ToInt32(counter[key]));
 								}
 							}
 						}
 					}
-					foreach(string key in grouptemp.Keys)
+					foreach(string key in counterTotals.Keys)
 					{
-						this.groupHash[counterNameHash[key]] = grouptemp[key];
+						this.groupHash[counterNameHash[key]] = counterTotals[key];
 					}
 				}
 				catch(Exception ex)
@@ -2067,53 +2067,53 @@ namespace GalreTix.Model {
 			{
 				try
 				{
-					ArrayList type = new ArrayList();
+					ArrayList typeList = new ArrayList();
 					ArrayList finalList = new ArrayList();
 					foreach(Hashtable counter in list)
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,int> grouptemp;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,int> typeTotals;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								grouptemp = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
+								typeTotals = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
 							}
 							else
 							{
-								grouptemp = new Dictionary<string,int>();
+								typeTotals = new Dictionary<string,int>();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
-								if(grouptemp.ContainsKey(key))
+								if(typeTotals.ContainsKey(key))
 								{
-									grouptemp[key] += Convert.ToInt32(counter[key]);
+									typeTotals[key] += Convert.ToInt32(counter[key]);
 								}
 								else
 								{
-									grouptemp.Add(key,Convert.ToInt32(counter[key]));
+									typeTotals.Add(key,Convert.ToInt32(counter[key]));
 								}
 							}
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =grouptemp;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeTotals;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(grouptemp);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeTotals);
 							}
 						}
 					}
 					
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						Dictionary<string,int> temp = finalList[i] as Dictionary<string,int>;
+						Dictionary<string,int> typeTotals = finalList[i] as Dictionary<string,int>;
 						instanceHash = new Hashtable();
-						foreach(string key in temp.Keys)
+						foreach(string key in typeTotals.Keys)
 						{
-							this.instanceHash[counterNameHash[key]] = temp[key];
+							this.instanceHash[counterNameHash[key]] = typeTotals[key];
 						}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),this.instanceHash);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),this.instanceHash);
 					} 
 				}
 				catch(Exception ex)
@@ -2125,56 +2125,56 @@ namespace GalreTix.Model {
 			{
 				try
 				{
-					ArrayList type = new ArrayList();
+					ArrayList typeList = new ArrayList();
 					ArrayList finalList = new ArrayList();
 					foreach(Hashtable counter in list)
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,int> grouptemp;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,int> typeTotals;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								grouptemp = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
+								typeTotals = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
 							}
 							else
 							{
-								grouptemp = new Dictionary<string,int>();
+								typeTotals = new Dictionary<string,int>();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
 								if(key.Contains(Convert.ToString(counter[categoryNode.Attributes["CountType"].InnerText])))
 								{
-									if(grouptemp.ContainsKey(key))
+									if(typeTotals.ContainsKey(key))
 									{
-										grouptemp[key] += Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]);
+										typeTotals[key] += Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]);
 									}
 									else
 									{
-										grouptemp.Add(key,Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]));
+										typeTotals.Add(key,Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]));
 									}
 								}
 							}
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =grouptemp;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeTotals;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(grouptemp);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeTotals);
 							}
 						}
 					}
 					
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						Dictionary<string,int> temp = finalList[i] as Dictionary<string,int>;
+						Dictionary<string,int> typeTotals = finalList[i] as Dictionary<string,int>;
 						instanceHash = new Hashtable();
-						foreach(string key in temp.Keys)
+						foreach(string key in typeTotals.Keys)
 						{
-							this.instanceHash[counterNameHash[key]] = temp[key];
+							this.instanceHash[counterNameHash[key]] = typeTotals[key];
 						}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),this.instanceHash);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),this.instanceHash);
 					} 
 				}
 				catch(Exception ex)
@@ -2188,56 +2188,56 @@ namespace GalreTix.Model {
 			{
 				try
 				{
-					ArrayList type = new ArrayList();
+					ArrayList typeList = new ArrayList();
 					ArrayList finalList = new ArrayList();
 					foreach(Hashtable counter in list)
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,int> grouptemp;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,int> typeTotals;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								grouptemp = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
+								typeTotals = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
 							}
 							else
 							{
-								grouptemp = new Dictionary<string,int>();
+								typeTotals = new Dictionary<string,int>();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
 								if(key.Contains(Convert.ToString(counter[categoryNode.Attributes["CountType"].InnerText])))
 								{
-									if(grouptemp.ContainsKey(key))
+									if(typeTotals.ContainsKey(key))
 									{
-										grouptemp[key] += 1;
+										typeTotals[key] += 1;
 									}
 									else
 									{
-										grouptemp.Add(key,1);
+										typeTotals.Add(key,1);
 									}
 								}
 							}
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =grouptemp;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeTotals;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(grouptemp);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeTotals);
 							}
 						}
 					}
 					
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						Dictionary<string,int> temp = finalList[i] as Dictionary<string,int>;
+						Dictionary<string,int> typeTotals = finalList[i] as Dictionary<string,int>;
 						instanceHash = new Hashtable();
-							foreach(string key in temp.Keys)
+							foreach(string key in typeTotals.Keys)
 							{
-								this.instanceHash[counterNameHash[key]] = temp[key];
+								this.instanceHash[counterNameHash[key]] = typeTotals[key];
 							}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),this.instanceHash);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),this.instanceHash);
 					} 
 				}
 				catch(Exception ex)
@@ -2247,7 +2247,7 @@ namespace GalreTix.Model {
 			}
 			private void CountersWithInstanceGenStr(ArrayList list,XmlNode categoryNode)
 			{
-				ArrayList type = new ArrayList();
+				ArrayList typeList = new ArrayList();
 				ArrayList finalList = new ArrayList();
 				try
 				{
@@ -2255,36 +2255,36 @@ namespace GalreTix.Model {
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,string> grouptemp = new Dictionary<string,string>();
-							ArrayList temparr;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,string> rowValues = new Dictionary<string,string>();
+							ArrayList typeRows;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								temparr = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
+								typeRows = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
 							}
 							else
 							{
-								temparr = new ArrayList();
+								typeRows = new ArrayList();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
 								if(counter[key] != null)
 								{
-									grouptemp.Add(key,counter[key].ToString());
+									rowValues.Add(key,counter[key].ToString());
 								}
 								else
 								{
-									grouptemp.Add(key,null);
+									rowValues.Add(key,null);
 								}
 							}
-							temparr.Add(grouptemp);
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							typeRows.Add(rowValues);
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =temparr;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeRows;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(temparr);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeRows);
 							}
 						}
 					}
@@ -2295,21 +2295,21 @@ namespace GalreTix.Model {
 				}
 				try
 				{
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						ArrayList temparr = finalList[i] as ArrayList;
+						ArrayList typeRows = finalList[i] as ArrayList;
 						ArrayList finalarr = new ArrayList();
-						for(int j=0;j<temparr.Count;j++)
+						for(int j=0;j<typeRows.Count;j++)
 						{
-							Dictionary<string,string> temp = temparr[j] as Dictionary<string,string>;
+							Dictionary<string,string> rowValues = typeRows[j] as Dictionary<string,string>;
 							this.instanceHash = new Hashtable();
-							foreach(string key in temp.Keys)
+							foreach(string key in rowValues.Keys)
 							{
-								this.instanceHash[counterNameHash[key]] = temp[key];
+								this.instanceHash[counterNameHash[key]] = rowValues[key];
 							}
 							finalarr.Add(instanceHash);
 						}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),finalarr);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),finalarr);
 					} 
 				}
 				catch(Exception ex)
@@ -2320,13 +2320,13 @@ namespace GalreTix.Model {
 			private Hashtable infofileJsontoHash(string infofile)
 			{
 				string json = null;
-				string infojson = Global.appExecutableDirectory + infofile;
+				string infofilePath = Global.appExecutableDirectory + infofile;
 				Hashtable infoHash = new Hashtable();
 				try
 				{
-					if(File.Exists(infojson))
+					if(File.Exists(infofilePath))
 					{
-							json = File.ReadAllText(infojson,Encoding.Unicode);
+							json = File.ReadAllText(infofilePath,Encoding.Unicode);
 							if(json != null)
 							{
 								try
