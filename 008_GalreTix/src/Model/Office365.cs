@@ -42,7 +42,7 @@ namespace GalreTix.Model
 
         private Hashtable jsonHash;
         private Hashtable infoHash;
-        private App apps;
+        private App app;
         private int st=0;
         private String lastCreatedJSONNum;
         private bool isDiscoverd = false;
@@ -51,12 +51,12 @@ namespace GalreTix.Model
         private String spourl;
         public String monitorType { get; set; }
         /***************************************************
-         * Method to Create apps and overwrite conf file details
+         * Method to Create app and overwrite conf file details
          * reads the credentials and discovers Office365
          * *************************************************/
         public bool Init()
         {
-            apps = new App();
+            app = new App();
             lastCreatedJSONNum = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum");
             scriptProcess = new Process();
 
@@ -65,8 +65,8 @@ namespace GalreTix.Model
             {
                 try
                 {
-                    apps.Initialise("OFFICE365", lastCreatedJSONNum, null, null, null);
-                    apps.AppName = "OFFICE365";
+                    app.Initialise("OFFICE365", lastCreatedJSONNum, null, null, null);
+                    app.AppName = "OFFICE365";
                     Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", Global.NORMAL_LEVEL);
                 }
                 catch (Exception e)
@@ -130,7 +130,7 @@ namespace GalreTix.Model
                           scriptProcess.StandardOutput.Close();
                           this.scriptProcess.StandardOutput.Dispose();
                           scriptProcess.Close();
-                          apps.DCErrors.Add(connectScriptName, "office 365 connection script timeout");
+                          app.DCErrors.Add(connectScriptName, "office 365 connection script timeout");
                           return false;
                       }
                       if (opdata.Length > 0) 
@@ -142,7 +142,7 @@ namespace GalreTix.Model
                       if (errData.Length >0)
                       {
                           Global.log.PrintText("office 365 connection error " + errData, Global.NORMAL_LEVEL);
-                          apps.DCErrors.Add(connectScriptName, errData);
+                          app.DCErrors.Add(connectScriptName, errData);
                           if (errData.Contains("The user name or password is incorrect") || errData.Contains("Bad username or password"))
                           {
                               SendErrorStatus("10001");
@@ -174,7 +174,7 @@ namespace GalreTix.Model
                       }
                       else if (errData.Contains("because the execution of scripts is disable")|| errData.Contains("because running scripts is disabled on this system"))
                       {
-                          apps.DCErrors.Add(connectScriptName, "running scripts is disabled on this system");
+                          app.DCErrors.Add(connectScriptName, "running scripts is disabled on this system");
                           SendErrorStatus("10007");
                       }
                 }
@@ -185,7 +185,7 @@ namespace GalreTix.Model
                 // a credential failure (10001).
                 if (e.ToString().Contains("Cannot validate argument on parameter 'Session'"))
                 {
-                    apps.DCErrors.Add(connectScriptName, "Cannot validate argument on parameter 'Session'");
+                    app.DCErrors.Add(connectScriptName, "Cannot validate argument on parameter 'Session'");
                     SendErrorStatus("10001");
                 }
                 Global.log.PrintText("Office365 CreateConnection Exception " + e.ToString(), Global.NORMAL_LEVEL);
@@ -320,7 +320,7 @@ namespace GalreTix.Model
                     if (errData.Length > 0)
                     {
                         Global.log.PrintText("office 365 api error " + errData, Global.NORMAL_LEVEL);
-                        apps.DCErrors.Add(statusScriptName, errData);
+                        app.DCErrors.Add(statusScriptName, errData);
                     }
                     scriptProcess.StandardOutput.Close();
                     this.scriptProcess.StandardOutput.Dispose();
@@ -350,11 +350,11 @@ namespace GalreTix.Model
                                     Dictionary<string,Object> reportHash = Util.JSONStringToDictionary(reports);
                                     // Add throws if the report JSON already holds a DCError key.
                                     // The outer catch would then drop the whole cycle.
-                                    reportHash.Add("DCError", apps.DCErrors);
+                                    reportHash.Add("DCError", app.DCErrors);
                                     reports = JSONAdaptor.JSONFormatter.Instance.ToJSON(reportHash);
 
-                                    Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
-                                    apps.WriteFile(reports, true);
+                                    Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                                    app.WriteFile(reports, true);
                                 }
                                 Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                             }
@@ -380,7 +380,7 @@ namespace GalreTix.Model
                             serviceData.Add("ST", 1);
                             serviceData.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                             serviceData.Add("EC", "");
-                            serviceData.Add("DCError", apps.DCErrors);
+                            serviceData.Add("DCError", app.DCErrors);
                             String servicedataJson = JSONAdaptor.JSONFormatter.Instance.ToJSON(serviceData);
                             Global.log.PrintText("siteanddomainJson"+servicedataJson,Global.DEBUG_LEVEL);
                             Global.log.PrintText("userandgroupJson"+userandGroup,Global.DEBUG_LEVEL);
@@ -388,15 +388,15 @@ namespace GalreTix.Model
                             // timeout. MergeJson receives that value as is.
                             String combinedJson=JSonUtil.MergeJson(servicedataJson,userandGroup);
                             
-                            Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
-                            apps.WriteFile(combinedJson, false);
+                            Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                            app.WriteFile(combinedJson, false);
                             Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                         
                     }
                     // DCErrors is shared by every script run in the cycle. Clearing it here stops
                     // errors from carrying over. Keys are script names and Add is used, so the
                     // same script failing twice within a cycle would throw.
-                    apps.ClearDCErrors();
+                    app.ClearDCErrors();
                 }
             }
             catch (Exception e)
@@ -436,7 +436,7 @@ namespace GalreTix.Model
 
         public void UpdateAppConfig()
         {
-            DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", apps.fileCount + "");
+            DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", app.fileCount + "");
             Global.log.PrintText("Updated conf file for ...... OFFICE365", Global.NORMAL_LEVEL);
         }
 
@@ -450,8 +450,8 @@ namespace GalreTix.Model
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                 jsonHash.Add("EC", EC);
                 String json = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
-                apps.WriteFile(json, false);
+                Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                app.WriteFile(json, false);
                 Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
@@ -1107,7 +1107,7 @@ namespace GalreTix.Model
                     jsonHash.Add("ST", "1");
                     jsonHash.Add("EC", "");
                     json = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                    apps.WriteFile(json, false);
+                    app.WriteFile(json, false);
                 }
                 if (ret)
                 {
@@ -1157,7 +1157,7 @@ namespace GalreTix.Model
                          this.scriptProcess.StandardOutput.Dispose();
                          scriptProcess.Close();
                          domainList = new ArrayList();
-                         apps.DCErrors.Add(msolScriptName, "Script timeout has happened!");
+                         app.DCErrors.Add(msolScriptName, "Script timeout has happened!");
                     }
                     else
                     {
@@ -1165,7 +1165,7 @@ namespace GalreTix.Model
                         if (errData.Length > 0)
                         {
                             Global.log.PrintText("office 365 msol error " + errData, Global.NORMAL_LEVEL);
-                            apps.DCErrors.Add(msolScriptName, errData);
+                            app.DCErrors.Add(msolScriptName, errData);
                         }
                         scriptProcess.StandardOutput.Close();
                         this.scriptProcess.StandardOutput.Dispose();
@@ -1209,7 +1209,7 @@ namespace GalreTix.Model
                         this.scriptProcess.StandardOutput.Dispose();
                         scriptProcess.Close();
                         siteList = new ArrayList();
-                        apps.DCErrors.Add(spoScriptName, "Script timeout has happened!");
+                        app.DCErrors.Add(spoScriptName, "Script timeout has happened!");
                     }
                     else
                     {
@@ -1217,7 +1217,7 @@ namespace GalreTix.Model
                         if (errData.Length > 0)
                         {
                             Global.log.PrintText("office 365 spo error " + errData, Global.NORMAL_LEVEL);
-                            apps.DCErrors.Add(spoScriptName, errData);
+                            app.DCErrors.Add(spoScriptName, errData);
                         }
                         scriptProcess.StandardOutput.Close();
                         this.scriptProcess.StandardOutput.Dispose();
@@ -1329,7 +1329,7 @@ namespace GalreTix.Model
                     {
                         Global.log.PrintText("office 365 report timeout", Global.NORMAL_LEVEL);
                         scriptProcess.Close();
-                        apps.DCErrors.Add(reportScriptName, reportScript + " Script timeout has happened!");
+                        app.DCErrors.Add(reportScriptName, reportScript + " Script timeout has happened!");
                     }
                     else
                     {
@@ -1347,7 +1347,7 @@ namespace GalreTix.Model
                         if (errData.Length > 0)
                         {
                             Global.log.PrintText("office 365 report error " + errData, Global.NORMAL_LEVEL);
-                            apps.DCErrors.Add(reportScriptName, errData);
+                            app.DCErrors.Add(reportScriptName, errData);
                         }
 
                         scriptProcess.StandardError.Close();
@@ -1400,7 +1400,7 @@ namespace GalreTix.Model
                     this.scriptProcess.StandardOutput.Dispose();
                     scriptProcess.Close();
                     userandGroup = string.Empty;
-                    apps.DCErrors.Add(licenceScriptName, "Script timeout has happened!");
+                    app.DCErrors.Add(licenceScriptName, "Script timeout has happened!");
                 }
                 else
                 {
@@ -1408,7 +1408,7 @@ namespace GalreTix.Model
                     if (errData.Length > 0)
                     {
                         Global.log.PrintText("office 365 GetUserandGroupDetails error " + errData, Global.NORMAL_LEVEL);
-                        apps.DCErrors.Add(licenceScriptName, errData);
+                        app.DCErrors.Add(licenceScriptName, errData);
                     }
                     scriptProcess.StandardOutput.Close();
                     this.scriptProcess.StandardOutput.Dispose();
@@ -1441,7 +1441,7 @@ namespace GalreTix.Model
             {
                 Global.log.PrintText("Office365 One Time Data...... ", Global.NORMAL_LEVEL);
                 Global.log.PrintText("Office365 One Time Data...... " + reports, Global.DEBUG_LEVEL);
-                apps.WriteFile(reports, true);
+                app.WriteFile(reports, true);
             }
         }
     }

@@ -35,7 +35,7 @@ namespace GalreTix.Model {
 		private Hashtable metaDataDetails = new Hashtable();
 		private Dictionary<string, int> licensePlanDetails = new Dictionary<string, int>();
 
-		private App apps;
+		private App app;
 		private string lastCreatedJSONNum;
 		private bool isDiscovered;
 		private static int lastPollHour = -1;
@@ -50,7 +50,7 @@ namespace GalreTix.Model {
 
 		bool IAPPMonitor.Init()
 		{
-			apps = new App();
+			app = new App();
 			
 			lastCreatedJSONNum = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum");
 
@@ -60,8 +60,8 @@ namespace GalreTix.Model {
 			{
 				try 
 				{
-					apps.Initialise("OFFICE365", lastCreatedJSONNum,null, null, null);
-					apps.AppName = "OFFICE365";
+					app.Initialise("OFFICE365", lastCreatedJSONNum,null, null, null);
+					app.AppName = "OFFICE365";
 					Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", Global.NORMAL_LEVEL);
                     if (Util.ReadReg(Global.regKeyName, "IsOffice365added", false).Equals("ADD"))
                     {
@@ -117,19 +117,19 @@ namespace GalreTix.Model {
 		{
 			string dcData = this.GetOffice365Json();
 			this.LogData("DC Polling data for O365REST : {0}", dcData);
-			apps.WriteFile(dcData);
+			app.WriteFile(dcData);
 		}
 
 		private void WriteDailyPollingData()
 		{
 			string dailyData = this.GetOffice365ReportsJson();
 			this.LogData("Daily Polling data for O365REST : {0}", dailyData);
-			apps.WriteFile(dailyData,true);
+			app.WriteFile(dailyData,true);
 		}
 
 		void IAPPMonitor.UpdateAppConfig()
 		{
-			DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", apps.fileCount + "");
+			DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", app.fileCount + "");
 			Global.log.PrintText("Updated conf file for ...... OFFICE365", Global.NORMAL_LEVEL);
 		}
 
@@ -142,7 +142,7 @@ namespace GalreTix.Model {
 			mbeta_O365_UsageReport.Clear();
 			sharePointSiteList.Clear();
 			featureStatusTable.Clear();
-			apps.ClearDCErrors();
+			app.ClearDCErrors();
 		}
 
 		private void ClearDailyPollingData()
@@ -167,7 +167,7 @@ namespace GalreTix.Model {
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365","OFFICE365","MONKEY"));
                 jsonHash.Add("EC", EC);
                 jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName,Global.NORMAL_LEVEL);
+                Global.log.PrintText("CollectData :: Record data over For " + app.AppName,Global.NORMAL_LEVEL);
                 Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace GalreTix.Model {
 		        office365DcHash["mid"] = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY");
                 office365DcHash["ST"] = 1;
                 office365DcHash["EC"] = "";
-		        office365DcHash["DCError"] = apps.DCErrors;
+		        office365DcHash["DCError"] = app.DCErrors;
 		        office365DcHash.Add("SitesandDomains", GetSitesAndDomainsJson());
 		        office365DcHash.Add("Service", GetServiceHealthJson());
 
@@ -260,7 +260,7 @@ namespace GalreTix.Model {
 
 			string rawData = JSONAdaptor.JSONFormatter.Instance.ToJSON(Office365ReportOutput);
     		
-            DataFormatter formatter = new DataFormatter(apps);
+            DataFormatter formatter = new DataFormatter(app);
 			return formatter.ParseAndConvertFormat(rawData);
 		}
 
@@ -675,7 +675,7 @@ namespace GalreTix.Model {
 					discoveryHash.Add("ST", "1");
 					discoveryHash.Add("EC", "");
 					discoveryJson = JSONAdaptor.JSONFormatter.Instance.ToJSON(discoveryHash);
-					apps.WriteFile(discoveryJson);
+					app.WriteFile(discoveryJson);
 				}
 
 				if (result)
@@ -734,7 +734,7 @@ namespace GalreTix.Model {
 
 		private void LogDCError(string errMsg, string provider = "dc")
 		{
-            apps.DCErrors[provider] = errMsg;
+            app.DCErrors[provider] = errMsg;
 			Global.log.PrintText("The provider " + provider + " has thrown the following error " + errMsg, Global.NORMAL_LEVEL);
 		}
 
@@ -1699,13 +1699,13 @@ namespace GalreTix.Model {
 			Hashtable jsonHash;
 			Hashtable infoHash;
 			int st;
-			private App apps;
+			private App app;
 		#endregion Declaration
 
 		#region Constructor
 		public DataFormatter(App app)
 		{
-			this.apps = app;
+			this.app = app;
 		}
 		#endregion Constructor
 
@@ -1744,8 +1744,8 @@ namespace GalreTix.Model {
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                 jsonHash.Add("EC", EC);
                 string jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, Global.NORMAL_LEVEL);
-                apps.WriteFile(jsonString);
+                Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                app.WriteFile(jsonString);
                 Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
