@@ -1190,10 +1190,10 @@ namespace GalreTix.Model
                     // This script takes positional arguments. spourl is appended unquoted, so a
                     // null URL adds nothing and a URL containing spaces splits into several
                     // arguments.
-                    String cmdArgs1 = spoScript + " " + QuoteArgument(userName) + " " + QuoteArgument(password) + " " + spourl;
+                    String cmdArgs = spoScript + " " + QuoteArgument(userName) + " " + QuoteArgument(password) + " " + spourl;
 
                     scriptProcess.StartInfo.FileName = "Powershell.exe";
-                    scriptProcess.StartInfo.Arguments = "\"" + cmdArgs1 + "\"";
+                    scriptProcess.StartInfo.Arguments = "\"" + cmdArgs + "\"";
                     scriptProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     scriptProcess.StartInfo.CreateNoWindow = true;
                     scriptProcess.StartInfo.UseShellExecute = false;
