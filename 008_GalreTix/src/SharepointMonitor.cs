@@ -158,10 +158,10 @@ namespace GalreTix
                 else
                     servicesStDic.Add("EC", "-");
 
-                Dictionary<string, object> tempDict = new Dictionary<string, object>();
-                tempDict.Add("SP", servicesStDic);
+                Dictionary<string, object> servicesGroup = new Dictionary<string, object>();
+                servicesGroup.Add("SP", servicesStDic);
                 // Passed by ref because the merge returns a dictionary that replaces the caller's.
-                dataDic = Util.MergeDictionaries(dataDic, tempDict);
+                dataDic = Util.MergeDictionaries(dataDic, servicesGroup);
 
             }
             catch (Exception exc)
