@@ -989,18 +989,18 @@ namespace GalreTix.Apps
                         {
                             if (dataDic.ContainsKey(coloumnName))
                             {
-                                object colby = dataDic[coloumnName];
+                                object columnValue = dataDic[coloumnName];
                                 //Logic to convert to MB
                                 double bVal;
-                                if (colby.GetType() == typeof(string))
+                                if (columnValue.GetType() == typeof(string))
                                 {
-                                    bVal = double.Parse(colby.ToString());
+                                    bVal = double.Parse(columnValue.ToString());
                                 }
                                 else
                                 {
                                     // A boxed numeric value that is not a double (int, long or
                                     // decimal) fails this unboxing and ends the conversion.
-                                    bVal = (double)colby;
+                                    bVal = (double)columnValue;
                                 }
                                 // Running this twice on the same dictionary would divide by 1024
                                 // again. Each poll must therefore start from freshly collected
