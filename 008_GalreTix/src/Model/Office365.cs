@@ -42,7 +42,7 @@ namespace GalreTix.Model
 
         private Hashtable jsonHash;
         private Hashtable infoHash;
-        private App apps;
+        private App app;
         private int st=0;
         private String lastCreatedJSONNum;
         private bool isDiscoverd = false;
@@ -51,12 +51,12 @@ namespace GalreTix.Model
         private String spourl;
         public String monitorType { get; set; }
         /***************************************************
-         * Method to Create apps and overwrite conf file details
+         * Method to Create app and overwrite conf file details
          * reads the credentials and discovers Office365
          * *************************************************/
         public bool Init()
         {
-            apps = new App();
+            app = new App();
             lastCreatedJSONNum = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum");
             scriptProcess = new Process();
 
@@ -65,13 +65,13 @@ namespace GalreTix.Model
             {
                 try
                 {
-                    apps.Initialise("OFFICE365", lastCreatedJSONNum, null, null, null);
-                    apps.AppName = "OFFICE365";
-                    Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", 2);
+                    app.Initialise("OFFICE365", lastCreatedJSONNum, null, null, null);
+                    app.AppName = "OFFICE365";
+                    Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", Global.NORMAL_LEVEL);
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + e.ToString(), 2);
+                    Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             userName = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "USERNAME");
@@ -108,7 +108,7 @@ namespace GalreTix.Model
                 String monitorActivate = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONITORACTIVATED");
                 if (monitorActivate.Equals("TRUE"))
                 {
-                    Global.log.PrintText("Waiting for office 365 connection.........", 2);
+                    Global.log.PrintText("Waiting for office 365 connection.........", Global.NORMAL_LEVEL);
                       String cmdArgs = connectScript + " -userName "+QuoteArgument(userName)+" -password "+QuoteArgument(password);
                       scriptProcess.StartInfo.FileName = "Powershell.exe";
                       scriptProcess.StartInfo.Arguments = "\"" + cmdArgs + "\"";
@@ -119,30 +119,30 @@ namespace GalreTix.Model
                       scriptProcess.StartInfo.RedirectStandardOutput = true;
                       scriptProcess.Start();
                       Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
-                      Global.log.PrintText(connectScript + " -userName " + QuoteArgument(userName) + " -password ********", 2);
+                      Global.log.PrintText(connectScript + " -userName " + QuoteArgument(userName) + " -password ********", Global.NORMAL_LEVEL);
                       String opdata = scriptProcess.StandardOutput.ReadToEnd();
                       // The script signals a timeout by printing exactly "Timeout". Any extra
                       // output, such as a trailing newline, fails this exact match, and the output
                       // is then treated as a successful connection.
                       if (opdata.Equals("Timeout"))
                       {
-                          Global.log.PrintText("office 365 connection timeout", 2);
+                          Global.log.PrintText("office 365 connection timeout", Global.NORMAL_LEVEL);
                           scriptProcess.StandardOutput.Close();
                           this.scriptProcess.StandardOutput.Dispose();
                           scriptProcess.Close();
-                          apps.DCErrors.Add(connectScriptName, "office 365 connection script timeout");
+                          app.DCErrors.Add(connectScriptName, "office 365 connection script timeout");
                           return false;
                       }
                       if (opdata.Length > 0) 
                       {
-                        Global.log.PrintText("office 365 connected ", 2);
+                        Global.log.PrintText("office 365 connected ", Global.NORMAL_LEVEL);
                       }
                      
                       String errData = errRead.Result;
                       if (errData.Length >0)
                       {
-                          Global.log.PrintText("office 365 connection error " + errData, 2);
-                          apps.DCErrors.Add(connectScriptName, errData);
+                          Global.log.PrintText("office 365 connection error " + errData, Global.NORMAL_LEVEL);
+                          app.DCErrors.Add(connectScriptName, errData);
                           if (errData.Contains("The user name or password is incorrect") || errData.Contains("Bad username or password"))
                           {
                               SendErrorStatus("10001");
@@ -174,7 +174,7 @@ namespace GalreTix.Model
                       }
                       else if (errData.Contains("because the execution of scripts is disable")|| errData.Contains("because running scripts is disabled on this system"))
                       {
-                          apps.DCErrors.Add(connectScriptName, "running scripts is disabled on this system");
+                          app.DCErrors.Add(connectScriptName, "running scripts is disabled on this system");
                           SendErrorStatus("10007");
                       }
                 }
@@ -185,10 +185,10 @@ namespace GalreTix.Model
                 // a credential failure (10001).
                 if (e.ToString().Contains("Cannot validate argument on parameter 'Session'"))
                 {
-                    apps.DCErrors.Add(connectScriptName, "Cannot validate argument on parameter 'Session'");
+                    app.DCErrors.Add(connectScriptName, "Cannot validate argument on parameter 'Session'");
                     SendErrorStatus("10001");
                 }
-                Global.log.PrintText("Office365 CreateConnection Exception " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CreateConnection Exception " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return false;
         }
@@ -204,12 +204,12 @@ namespace GalreTix.Model
                 String monitorActivate = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONITORACTIVATED");
                 if (monitorActivate.Equals("TRUE"))
                 {
-                    Global.log.PrintText("office 365 GetSharepointUrl started.........", 2);
+                    Global.log.PrintText("office 365 GetSharepointUrl started.........", Global.NORMAL_LEVEL);
                     // Tenant names ending in onmicrosoft.com let the admin URL be derived locally;
                     // other domains need a script to find it.
                     if (!userName.Contains("onmicrosoft.com"))
                     {
-                        Global.log.PrintText("office 365 GetSharepointUrl by script.........", 2);
+                        Global.log.PrintText("office 365 GetSharepointUrl by script.........", Global.NORMAL_LEVEL);
                         String cmdArgs = urlScript + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password);
                         scriptProcess.StartInfo.FileName = "Powershell.exe";
                         scriptProcess.StartInfo.Arguments = "\"" + cmdArgs + "\"";
@@ -225,7 +225,7 @@ namespace GalreTix.Model
                         // "Timeout" or "". The caller stores it in spourl as is.
                         if (sharepointUrl.Equals("Timeout") || sharepointUrl.Length == 0)
                         {
-                            Global.log.PrintText("office 365 GetSharepointUrl unable to get " + sharepointUrl, 2);
+                            Global.log.PrintText("office 365 GetSharepointUrl unable to get " + sharepointUrl, Global.NORMAL_LEVEL);
                             scriptProcess.StandardOutput.Close();
                             this.scriptProcess.StandardOutput.Dispose();
                             scriptProcess.Close();
@@ -235,7 +235,7 @@ namespace GalreTix.Model
                             String errData = errRead.Result;
                             if (errData.Length > 0)
                             {
-                                Global.log.PrintText("office 365 GetSharepointUrl error " + errData, 2);
+                                Global.log.PrintText("office 365 GetSharepointUrl error " + errData, Global.NORMAL_LEVEL);
                             }
                             scriptProcess.StandardOutput.Close();
                             this.scriptProcess.StandardOutput.Dispose();
@@ -246,7 +246,7 @@ namespace GalreTix.Model
                     }
                     else
                     {
-                        Global.log.PrintText("office 365 GetSharepointUrl calculation.........", 2);
+                        Global.log.PrintText("office 365 GetSharepointUrl calculation.........", Global.NORMAL_LEVEL);
                         String org = userName.Replace(".onmicrosoft.com", "");
                         // When there is no "@", IndexOf returns -1, and the +1 keeps the whole
                         // string.
@@ -254,12 +254,12 @@ namespace GalreTix.Model
                         org = org.Replace(".", "");
                         sharepointUrl = "https://" + org + "-admin.sharepoint.com";
                     }
-                    Global.log.PrintText("office 365 GetSharepointUrl end.........", 2);
+                    Global.log.PrintText("office 365 GetSharepointUrl end.........", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 GetSharepointUrl Exception " + e.ToString(), 2);
+                Global.log.PrintText("Office365 GetSharepointUrl Exception " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return sharepointUrl;
         }
@@ -319,8 +319,8 @@ namespace GalreTix.Model
                     String errData = errRead.Result;
                     if (errData.Length > 0)
                     {
-                        Global.log.PrintText("office 365 api error " + errData, 2);
-                        apps.DCErrors.Add(statusScriptName, errData);
+                        Global.log.PrintText("office 365 api error " + errData, Global.NORMAL_LEVEL);
+                        app.DCErrors.Add(statusScriptName, errData);
                     }
                     scriptProcess.StandardOutput.Close();
                     this.scriptProcess.StandardOutput.Dispose();
@@ -350,13 +350,13 @@ namespace GalreTix.Model
                                     Dictionary<string,Object> reportHash = Util.JSONStringToDictionary(reports);
                                     // Add throws if the report JSON already holds a DCError key.
                                     // The outer catch would then drop the whole cycle.
-                                    reportHash.Add("DCError", apps.DCErrors);
+                                    reportHash.Add("DCError", app.DCErrors);
                                     reports = JSONAdaptor.JSONFormatter.Instance.ToJSON(reportHash);
 
-                                    Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
-                                    apps.WriteFile(reports, true);
+                                    Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                                    app.WriteFile(reports, true);
                                 }
-                                Global.log.PrintText("CollectData :: write data over", 2);
+                                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                             }
 
                             // reData comes from ReadToEnd and is never null. Empty output goes to
@@ -380,28 +380,28 @@ namespace GalreTix.Model
                             serviceData.Add("ST", 1);
                             serviceData.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                             serviceData.Add("EC", "");
-                            serviceData.Add("DCError", apps.DCErrors);
+                            serviceData.Add("DCError", app.DCErrors);
                             String servicedataJson = JSONAdaptor.JSONFormatter.Instance.ToJSON(serviceData);
-                            Global.log.PrintText("siteanddomainJson"+servicedataJson,4);
-                            Global.log.PrintText("userandgroupJson"+userandGroup,4);
+                            Global.log.PrintText("siteanddomainJson"+servicedataJson,Global.DEBUG_LEVEL);
+                            Global.log.PrintText("userandgroupJson"+userandGroup,Global.DEBUG_LEVEL);
                             // userandGroup is null if the licence script threw, and empty on
                             // timeout. MergeJson receives that value as is.
                             String combinedJson=JSonUtil.MergeJson(servicedataJson,userandGroup);
                             
-                            Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
-                            apps.WriteFile(combinedJson, false);
-                            Global.log.PrintText("CollectData :: write data over", 2);
+                            Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                            app.WriteFile(combinedJson, false);
+                            Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                         
                     }
                     // DCErrors is shared by every script run in the cycle. Clearing it here stops
                     // errors from carrying over. Keys are script names and Add is used, so the
                     // same script failing twice within a cycle would throw.
-                    apps.ClearDCErrors();
+                    app.ClearDCErrors();
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CollectData Exception " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CollectData Exception " + e.ToString(), Global.NORMAL_LEVEL);
             }
 
         }
@@ -422,7 +422,7 @@ namespace GalreTix.Model
                 }
             }
             catch(Exception e){
-                Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return formattedJson;
         }
@@ -436,8 +436,8 @@ namespace GalreTix.Model
 
         public void UpdateAppConfig()
         {
-            DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", apps.fileCount + "");
-            Global.log.PrintText("Updated conf file for ...... OFFICE365", 2);
+            DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", app.fileCount + "");
+            Global.log.PrintText("Updated conf file for ...... OFFICE365", Global.NORMAL_LEVEL);
         }
 
         /*Send error status in case of script error*/
@@ -450,13 +450,13 @@ namespace GalreTix.Model
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                 jsonHash.Add("EC", EC);
                 String json = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
-                apps.WriteFile(json, false);
-                Global.log.PrintText("CollectData :: write data over", 2);
+                Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                app.WriteFile(json, false);
+                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -482,7 +482,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return returnHash;
         }
@@ -523,18 +523,18 @@ namespace GalreTix.Model
                         }
                         if (xml.Name == "Group")
                         {
-                            String temp = xml.Attributes["Name"].InnerText;
+                            String groupName = xml.Attributes["Name"].InnerText;
 
                             // groupHash is an instance field that ParseCategory and the counter
                             // methods also write to. Nested parsing reuses it, which is why the
                             // result is copied out before Clear.
                             groupHash = ParseGroup(xml);
-                            Hashtable infotemp = infoHash[temp] as Hashtable;
+                            Hashtable groupInfo = infoHash[groupName] as Hashtable;
                             try
                             {
-                                if (infotemp != null)
+                                if (groupInfo != null)
                                 {
-                                    foreach (String key in infotemp.Keys)
+                                    foreach (String key in groupInfo.Keys)
                                     {
                                         try
                                         {
@@ -542,7 +542,7 @@ namespace GalreTix.Model
                                             // other type, or a missing key, throws, and the empty
                                             // catch skips only that key.
                                             Hashtable groupTempHash = new Hashtable(groupHash[key] as Dictionary<string, object>);
-                                            groupTempHash.Add(temp, infotemp[key].ToString());
+                                            groupTempHash.Add(groupName, groupInfo[key].ToString());
                                             groupHash[key] = groupTempHash;
                                             st = 1;
                                         }
@@ -551,7 +551,7 @@ namespace GalreTix.Model
                                 }
                             }
                             catch { }
-                            HashUtil.AddtoHash(ref jsonHash, temp, groupHash);
+                            HashUtil.AddtoHash(ref jsonHash, groupName, groupHash);
                             // Clear empties the very table just handed to AddtoHash. The nested
                             // data survives only if AddtoHash copies it.
                             groupHash.Clear();
@@ -587,7 +587,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ReadXml Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ReadXml Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -613,19 +613,19 @@ namespace GalreTix.Model
                         }
                         if (xml.Name == "Group")
                         {
-                            String temp = xml.Attributes["Name"].InnerText;
+                            String groupName = xml.Attributes["Name"].InnerText;
                             groupHash = ParseGroup(xml);
-                            Hashtable infotemp = infoHash[temp] as Hashtable;
+                            Hashtable groupInfo = infoHash[groupName] as Hashtable;
                             try
                             {
-                                if (infotemp != null)
+                                if (groupInfo != null)
                                 {
-                                    foreach (String key in infotemp.Keys)
+                                    foreach (String key in groupInfo.Keys)
                                     {
                                         try
                                         {
                                             Hashtable groupTempHash = new Hashtable(groupHash[key] as Dictionary<string, object>);
-                                            groupTempHash.Add(temp, infotemp[key].ToString());
+                                            groupTempHash.Add(groupName, groupInfo[key].ToString());
                                             groupHash[key] = groupTempHash;
                                             st = 1;
                                         }
@@ -634,7 +634,7 @@ namespace GalreTix.Model
                                 }
                             }
                             catch { }
-                            HashUtil.AddtoHash(ref hashtable, temp, groupHash);
+                            HashUtil.AddtoHash(ref hashtable, groupName, groupHash);
                             groupHash.Clear();
 
                         }
@@ -643,7 +643,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ParseGroup Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseGroup Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return hashtable;
         }
@@ -686,11 +686,11 @@ namespace GalreTix.Model
                         // added to the table left by the previous category.
                         if (categoryNode.Attributes["Type"] == null)
                         {
-                            Dictionary<String, int> grouptemp = new Dictionary<string, int>();
+                            Dictionary<String, int> counterTotals = new Dictionary<string, int>();
                             if (categoryNode.Attributes["CountType"] == null)
-                                CountersWithoutInstanceGen(ref grouptemp, list);
+                                CountersWithoutInstanceGen(ref counterTotals, list);
                             else
-                                CountersWithoutInstance(ref grouptemp, list, categoryNode);
+                                CountersWithoutInstance(ref counterTotals, list, categoryNode);
                         }
                         else
                         {
@@ -727,7 +727,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ParseCategory Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseCategory Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return groupHash;
         }
@@ -743,14 +743,14 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 ParseCounter Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 ParseCounter Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
         /// Sums every counter over all rows into a single total. Missing values count as 0. For
         /// example, rows {a:2} and {a:3} give a=5 under a's display name.
         /// </summary>
-        private void CountersWithoutInstanceGen(ref Dictionary<String, int> grouptemp, ArrayList list)
+        private void CountersWithoutInstanceGen(ref Dictionary<String, int> counterTotals, ArrayList list)
         {
             try
             {
@@ -760,20 +760,20 @@ namespace GalreTix.Model
                     {
                         // Convert.ToInt32 throws on non-numeric text and on values outside the int
                         // range. That aborts the whole category.
-                        if (grouptemp.ContainsKey(key))
-                            grouptemp[key] = grouptemp[key] + Convert.ToInt32(ht[key]);
+                        if (counterTotals.ContainsKey(key))
+                            counterTotals[key] = counterTotals[key] + Convert.ToInt32(ht[key]);
                         else
-                            grouptemp.Add(key, Convert.ToInt32(ht[key]));
+                            counterTotals.Add(key, Convert.ToInt32(ht[key]));
                     }
                 }
-                foreach (String key in grouptemp.Keys)
+                foreach (String key in counterTotals.Keys)
                 {
-                    groupHash[counterNameHash[key]] = grouptemp[key];
+                    groupHash[counterNameHash[key]] = counterTotals[key];
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -781,7 +781,7 @@ namespace GalreTix.Model
         /// value. An empty or missing value matches every counter, because every string contains
         /// "".
         /// </summary>
-        private void CountersWithoutInstance(ref Dictionary<String, int> grouptemp, ArrayList list, XmlNode categoryNode)
+        private void CountersWithoutInstance(ref Dictionary<String, int> counterTotals, ArrayList list, XmlNode categoryNode)
         {
             try
             {
@@ -791,21 +791,21 @@ namespace GalreTix.Model
                     {
                         if (key.Contains(Convert.ToString(ht[categoryNode.Attributes["CountType"].InnerText])))
                         {
-                            if (grouptemp.ContainsKey(key))
-                                grouptemp[key] = grouptemp[key] + Convert.ToInt32(ht[key]);
+                            if (counterTotals.ContainsKey(key))
+                                counterTotals[key] = counterTotals[key] + Convert.ToInt32(ht[key]);
                             else
-                                grouptemp.Add(key, Convert.ToInt32(ht[key]));
+                                counterTotals.Add(key, Convert.ToInt32(ht[key]));
                         }
                     }
                 }
-                foreach (String key in grouptemp.Keys)
+                foreach (String key in counterTotals.Keys)
                 {
-                    groupHash[counterNameHash[key]] = grouptemp[key];
+                    groupHash[counterNameHash[key]] = counterTotals[key];
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -823,46 +823,46 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, int> grouptemp1;
+                        Dictionary<String, int> typeTotals;
                         // typeList and dataList are parallel lists. Index i of one always matches
                         // index i of the other, and every update below keeps that pairing.
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
+                            typeTotals = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
                         else
-                            grouptemp1= new Dictionary<string, int>();
+                            typeTotals= new Dictionary<string, int>();
 
                         foreach (String key in counterNameHash.Keys)
                         {
-                            if (grouptemp1.ContainsKey(key))
-                                grouptemp1[key] = grouptemp1[key] + Convert.ToInt32(itemHash[key]);
+                            if (typeTotals.ContainsKey(key))
+                                typeTotals[key] = typeTotals[key] + Convert.ToInt32(itemHash[key]);
                             else
-                                grouptemp1.Add(key, Convert.ToInt32(itemHash[key]));
+                                typeTotals.Add(key, Convert.ToInt32(itemHash[key]));
                         }
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeTotals;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeTotals);
                         }
                     }
                 }
                   for(int i = 0;i < typeList.Count; i++)
                     {
-                        Dictionary<String, int> temp1 = dataList[i] as Dictionary<String, int>;
+                        Dictionary<String, int> typeTotals = dataList[i] as Dictionary<String, int>;
                         instanceHash = new Hashtable();
-                        foreach (String key in temp1.Keys)
+                        foreach (String key in typeTotals.Keys)
                         {
-                            instanceHash[counterNameHash[key]] = temp1[key];
+                            instanceHash[counterNameHash[key]] = typeTotals[key];
                         }
                         HashUtil.AddtoHash(ref groupHash, Convert.ToString(typeList[i]), instanceHash);
                     }              
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -879,48 +879,48 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, int> grouptemp1;
+                        Dictionary<String, int> typeTotals;
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
+                            typeTotals = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
                         else
-                            grouptemp1 = new Dictionary<string, int>();
+                            typeTotals = new Dictionary<string, int>();
 
                         foreach (string key in counterNameHash.Keys)
                         {
                             if (key.Contains(Convert.ToString(itemHash[categoryNode.Attributes["CountType"].InnerText])))
                             {
-                                if (grouptemp1.ContainsKey(key))
-                                    grouptemp1[key] = grouptemp1[key] + Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]);
+                                if (typeTotals.ContainsKey(key))
+                                    typeTotals[key] = typeTotals[key] + Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]);
                                 else
-                                    grouptemp1.Add(key, Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]));
+                                    typeTotals.Add(key, Convert.ToInt32(itemHash[categoryNode.Attributes["CounterName"].InnerText]));
                             }
                         }
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeTotals;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeTotals);
                         }
                     }
                 
                 }
                 for (int i = 0; i < typeList.Count; i++)
                 {
-                    Dictionary<String, int> temp1 = dataList[i] as Dictionary<String, int>;
+                    Dictionary<String, int> typeTotals = dataList[i] as Dictionary<String, int>;
                     instanceHash = new Hashtable();
-                    foreach (String key in temp1.Keys)
+                    foreach (String key in typeTotals.Keys)
                     {
-                        instanceHash[counterNameHash[key]] = temp1[key];
+                        instanceHash[counterNameHash[key]] = typeTotals[key];
                     }
                     HashUtil.AddtoHash(ref groupHash, Convert.ToString(typeList[i]), instanceHash);
                 }
             }
             catch(Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithInstance Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithInstance Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -938,47 +938,47 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, int> grouptemp1;
+                        Dictionary<String, int> typeTotals;
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
+                            typeTotals = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<String, int>;
                         else
-                            grouptemp1 = new Dictionary<string, int>();
+                            typeTotals = new Dictionary<string, int>();
 
                         foreach (string key in counterNameHash.Keys)
                         {
                             if (key.Contains(Convert.ToString(itemHash[categoryNode.Attributes["CountType"].InnerText])))
                             {
-                                if (grouptemp1.ContainsKey(key))
-                                    grouptemp1[key] = grouptemp1[key] + 1;
+                                if (typeTotals.ContainsKey(key))
+                                    typeTotals[key] = typeTotals[key] + 1;
                                 else
-                                    grouptemp1.Add(key, 1);
+                                    typeTotals.Add(key, 1);
                             }
                         }
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeTotals;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeTotals);
                         }
                     }
                 }
                 for (int i = 0; i < typeList.Count; i++)
                 {
-                    Dictionary<String, int> temp1 = dataList[i] as Dictionary<String, int>;
+                    Dictionary<String, int> typeTotals = dataList[i] as Dictionary<String, int>;
                     instanceHash = new Hashtable();
-                    foreach (String key in temp1.Keys)
+                    foreach (String key in typeTotals.Keys)
                     {
-                        instanceHash[counterNameHash[key]] = temp1[key];
+                        instanceHash[counterNameHash[key]] = typeTotals[key];
                     }
                     HashUtil.AddtoHash(ref groupHash, Convert.ToString(typeList[i]), instanceHash);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -996,35 +996,35 @@ namespace GalreTix.Model
                 {
                     if (itemHash[categoryNode.Attributes["Type"].InnerText] != null)
                     {
-                        Dictionary<String, String> grouptemp2 = new Dictionary<String, String>();
-                        ArrayList grouptemp1;
+                        Dictionary<String, String> rowValues = new Dictionary<String, String>();
+                        ArrayList typeRows;
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
-                            grouptemp1 = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
+                            typeRows = dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
                         else
-                            grouptemp1 = new ArrayList();
+                            typeRows = new ArrayList();
                         foreach (String key in counterNameHash.Keys)
                         {
                             if (itemHash[key] != null)
-                                grouptemp2.Add(key, itemHash[key].ToString());
+                                rowValues.Add(key, itemHash[key].ToString());
                             else
-                                grouptemp2.Add(key, null);
+                                rowValues.Add(key, null);
                         }
-                        grouptemp1.Add(grouptemp2);
+                        typeRows.Add(rowValues);
                         if (typeList.Contains(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText])))
                         {
-                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = grouptemp1;
+                            dataList[typeList.IndexOf(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]))] = typeRows;
                         }
                         else
                         {
                             typeList.Add(Convert.ToString(itemHash[categoryNode.Attributes["Type"].InnerText]));
-                            dataList.Add(grouptemp1);
+                            dataList.Add(typeRows);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 Adding string Data to  Array........ " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Adding string Data to  Array........ " + e.ToString(), Global.NORMAL_LEVEL);
             }
             // The second stage runs even if the first one failed partway, so rows collected before
             // the failure are still published.
@@ -1037,11 +1037,11 @@ namespace GalreTix.Model
                     ArrayList listOfListCounter = new ArrayList();
                     for (int j = 0; j < listOfListStr.Count; j++)
                     {
-                        Dictionary<String, String> temp1 = listOfListStr[j] as Dictionary<String, String>;
+                        Dictionary<String, String> rowValues = listOfListStr[j] as Dictionary<String, String>;
                         instanceHash = new Hashtable();
-                        foreach (String key in temp1.Keys)
+                        foreach (String key in rowValues.Keys)
                         {
-                            instanceHash[counterNameHash[key]] = temp1[key];
+                            instanceHash[counterNameHash[key]] = rowValues[key];
                         }
                         listOfListCounter.Add(instanceHash);
                     }
@@ -1051,7 +1051,7 @@ namespace GalreTix.Model
             catch (Exception e)
             {
 
-                Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
         /// <summary>
@@ -1063,7 +1063,7 @@ namespace GalreTix.Model
         {
             String jsondata = null;
             String infofilePath = Global.appExecutableDirectory + infofile;
-            Hashtable tempHash = new Hashtable();
+            Hashtable fileHash = new Hashtable();
             try
             {
                 if (File.Exists(infofilePath))
@@ -1073,20 +1073,20 @@ namespace GalreTix.Model
                     {
                         try
                         {
-                            tempHash = JSONAdaptor.JSONFormatter.Instance.ToObject(jsondata) as Hashtable;
+                            fileHash = JSONAdaptor.JSONFormatter.Instance.ToObject(jsondata) as Hashtable;
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("Office365 Reading Json File Details..... " + e.ToString(), 2);
+                            Global.log.PrintText("Office365 Reading Json File Details..... " + e.ToString(), Global.NORMAL_LEVEL);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 Make info file Dictionary ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Make info file Dictionary ..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
-            return tempHash;
+            return fileHash;
         }
 
         /// <summary>
@@ -1107,7 +1107,7 @@ namespace GalreTix.Model
                     jsonHash.Add("ST", "1");
                     jsonHash.Add("EC", "");
                     json = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                    apps.WriteFile(json, false);
+                    app.WriteFile(json, false);
                 }
                 if (ret)
                 {
@@ -1120,7 +1120,7 @@ namespace GalreTix.Model
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office365 Discover Office 365 ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office365 Discover Office 365 ..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return ret;
         }
@@ -1133,7 +1133,7 @@ namespace GalreTix.Model
             ArrayList siteList = null;
             try
             {
-                Global.log.PrintText("Office365 started site and Domain data collection",2);
+                Global.log.PrintText("Office365 started site and Domain data collection",Global.NORMAL_LEVEL);
                 try
                 {
                     String cmdArgs = msolScript + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password);
@@ -1152,20 +1152,20 @@ namespace GalreTix.Model
                     // The two-step error check here decides whether domainList is empty or null.
                     if (opdata.Equals("Timeout"))
                     {
-                         Global.log.PrintText("office 365 msol timeout", 2);
+                         Global.log.PrintText("office 365 msol timeout", Global.NORMAL_LEVEL);
                          scriptProcess.StandardOutput.Close();
                          this.scriptProcess.StandardOutput.Dispose();
                          scriptProcess.Close();
                          domainList = new ArrayList();
-                         apps.DCErrors.Add(msolScriptName, "Script timeout has happened!");
+                         app.DCErrors.Add(msolScriptName, "Script timeout has happened!");
                     }
                     else
                     {
                         String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
-                            Global.log.PrintText("office 365 msol error " + errData, 2);
-                            apps.DCErrors.Add(msolScriptName, errData);
+                            Global.log.PrintText("office 365 msol error " + errData, Global.NORMAL_LEVEL);
+                            app.DCErrors.Add(msolScriptName, errData);
                         }
                         scriptProcess.StandardOutput.Close();
                         this.scriptProcess.StandardOutput.Dispose();
@@ -1179,7 +1179,7 @@ namespace GalreTix.Model
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("Office 365 SendDomainandSite Domains ..... " + e.ToString(), 2);
+                    Global.log.PrintText("Office 365 SendDomainandSite Domains ..... " + e.ToString(), Global.NORMAL_LEVEL);
 
                 }
 
@@ -1190,10 +1190,10 @@ namespace GalreTix.Model
                     // This script takes positional arguments. spourl is appended unquoted, so a
                     // null URL adds nothing and a URL containing spaces splits into several
                     // arguments.
-                    String cmdArgs1 = spoScript + " " + QuoteArgument(userName) + " " + QuoteArgument(password) + " " + spourl;
+                    String cmdArgs = spoScript + " " + QuoteArgument(userName) + " " + QuoteArgument(password) + " " + spourl;
 
                     scriptProcess.StartInfo.FileName = "Powershell.exe";
-                    scriptProcess.StartInfo.Arguments = "\"" + cmdArgs1 + "\"";
+                    scriptProcess.StartInfo.Arguments = "\"" + cmdArgs + "\"";
                     scriptProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     scriptProcess.StartInfo.CreateNoWindow = true;
                     scriptProcess.StartInfo.UseShellExecute = false;
@@ -1204,20 +1204,20 @@ namespace GalreTix.Model
                     String opdata = scriptProcess.StandardOutput.ReadToEnd();
                     if (opdata.Equals("Timeout"))
                     {
-                        Global.log.PrintText("office 365 spo timeout", 2);
+                        Global.log.PrintText("office 365 spo timeout", Global.NORMAL_LEVEL);
                         scriptProcess.StandardOutput.Close();
                         this.scriptProcess.StandardOutput.Dispose();
                         scriptProcess.Close();
                         siteList = new ArrayList();
-                        apps.DCErrors.Add(spoScriptName, "Script timeout has happened!");
+                        app.DCErrors.Add(spoScriptName, "Script timeout has happened!");
                     }
                     else
                     {
                         String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
-                            Global.log.PrintText("office 365 spo error " + errData, 2);
-                            apps.DCErrors.Add(spoScriptName, errData);
+                            Global.log.PrintText("office 365 spo error " + errData, Global.NORMAL_LEVEL);
+                            app.DCErrors.Add(spoScriptName, errData);
                         }
                         scriptProcess.StandardOutput.Close();
                         this.scriptProcess.StandardOutput.Dispose();
@@ -1230,43 +1230,43 @@ namespace GalreTix.Model
                 }
                 catch (Exception esp)
                 {
-                    Global.log.PrintText("Office 365 SendDomainandSite Sites ..... " + esp.ToString(), 2);
+                    Global.log.PrintText("Office 365 SendDomainandSite Sites ..... " + esp.ToString(), Global.NORMAL_LEVEL);
                 }
-                Global.log.PrintText("Site and Domain data Collected",2);
+                Global.log.PrintText("Site and Domain data Collected",Global.NORMAL_LEVEL);
                 
                 // Domain entries are Type 1. Status "1" means Verified, "0" means Unverified, and
                 // any other value means Unknown. A missing Status or Name throws and ends the
                 // whole method.
-                foreach (Hashtable temp in domainList)
+                foreach (Hashtable domain in domainList)
                 {
                     
                     Hashtable innertypeHash = new Hashtable();
                     innertypeHash.Add("Type", 1);
-                    if (temp["Status"].ToString() == "1")
+                    if (domain["Status"].ToString() == "1")
                         innertypeHash.Add("Status", "Verified");
-                    else if (temp["Status"].ToString() == "0")
+                    else if (domain["Status"].ToString() == "0")
                         innertypeHash.Add("Status", "Unverified");
                     else
                         innertypeHash.Add("Status", "Unknown");
                     // Keys are domain names or site URLs. A repeated name makes Add throw, and the
                     // rest of the list is dropped.
-                    typeStatus.Add(temp["Name"].ToString(), innertypeHash);
+                    typeStatus.Add(domain["Name"].ToString(), innertypeHash);
                 }
-                foreach (Hashtable temp in siteList)
+                foreach (Hashtable site in siteList)
                 {
                     
                         Hashtable innertypeHash = new Hashtable();
                         innertypeHash.Add("Type", 2);
-                        innertypeHash.Add("Status", temp["Status"].ToString());
+                        innertypeHash.Add("Status", site["Status"].ToString());
                     
-                    typeStatus.Add(temp["Url"].ToString(), innertypeHash);
+                    typeStatus.Add(site["Url"].ToString(), innertypeHash);
 
                 }
                 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office 365 SendDomainandSite ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office 365 SendDomainandSite ..... " + e.ToString(), Global.NORMAL_LEVEL);
 
             }
             return typeStatus;
@@ -1285,7 +1285,7 @@ namespace GalreTix.Model
             String endDate=null;
             DateTime currDate = DateTime.Now;
             DateTime prevDate = currDate.AddDays(-2);
-            String op=string.Empty;
+            String output=string.Empty;
             String monitorActivate = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONITORACTIVATED");
             if (monitorActivate.Equals("TRUE"))
             {
@@ -1294,7 +1294,7 @@ namespace GalreTix.Model
                     // The dates hold spaces, so each is quoted as one argument.
                     startDate = prevDate.ToString("MM/dd/yyyy hh:mm:ss tt");
                     endDate = currDate.ToString("MM/dd/yyyy hh:mm:ss tt");
-                    Global.log.PrintText("office 365 report collection started",2);
+                    Global.log.PrintText("office 365 report collection started",Global.NORMAL_LEVEL);
                     // Doubled quotes around the path keep it quoted inside the outer quoted
                     // argument, so the Out-File target survives install paths that contain spaces.
                     String cmdArgs = reportScript + " -startDate " + QuoteArgument(startDate) + " -endDate " + QuoteArgument(endDate) + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password)+" | out-file \"\""+ Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"+"\"\"";
@@ -1309,64 +1309,64 @@ namespace GalreTix.Model
                     scriptProcess.StartInfo.RedirectStandardOutput = false;
                     scriptProcess.Start();
                     Task<String> errRead = scriptProcess.StandardError.ReadToEndAsync();
-                    // If the wait times out, the process is killed and op is "Timeout"; the file
+                    // If the wait times out, the process is killed and output is "Timeout"; the file
                     // below is then not read.
                     if (!scriptProcess.WaitForExit(480000))
                     {
                         scriptProcess.Kill();
-                        op = "Timeout";
+                        output = "Timeout";
                     }
-                    Global.log.PrintText("office 365 report collection ::" + op,4);
-                    if (!op.Equals("Timeout") && File.Exists(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"))
+                    Global.log.PrintText("office 365 report collection ::" + output,Global.DEBUG_LEVEL);
+                    if (!output.Equals("Timeout") && File.Exists(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt"))
                     {
-                        op = File.ReadAllText(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
+                        output = File.ReadAllText(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
                     }
-                    Global.log.PrintText("office 365 report collection ::" + op, 4);
+                    Global.log.PrintText("office 365 report collection ::" + output, Global.DEBUG_LEVEL);
                     // The output file is deleted every run, so the next run cannot pick up stale
                     // output.
                     File.Delete(Global.agentInstallDir + @"monitoring\conf\script-output\office365report.txt");
-                    if (op.Contains("Timeout"))
+                    if (output.Contains("Timeout"))
                     {
-                        Global.log.PrintText("office 365 report timeout", 2);
+                        Global.log.PrintText("office 365 report timeout", Global.NORMAL_LEVEL);
                         scriptProcess.Close();
-                        apps.DCErrors.Add(reportScriptName, reportScript + " Script timeout has happened!");
+                        app.DCErrors.Add(reportScriptName, reportScript + " Script timeout has happened!");
                     }
                     else
                     {
                         // The JSON starts at the first '['. Text before it is stripped.
-                        int l = op.IndexOf('[');
-                        if (l >= 0)
+                        int jsonStart = output.IndexOf('[');
+                        if (jsonStart >= 0)
                         {
-                            op = op.Remove(0, l);
+                            output = output.Remove(0, jsonStart);
                         }
                         else
                         {
-                            Global.log.PrintText("office 365 report Nodata " + op, 2);
+                            Global.log.PrintText("office 365 report Nodata " + output, Global.NORMAL_LEVEL);
                         }
                         String errData = errRead.Result;
                         if (errData.Length > 0)
                         {
-                            Global.log.PrintText("office 365 report error " + errData, 2);
-                            apps.DCErrors.Add(reportScriptName, errData);
+                            Global.log.PrintText("office 365 report error " + errData, Global.NORMAL_LEVEL);
+                            app.DCErrors.Add(reportScriptName, errData);
                         }
 
                         scriptProcess.StandardError.Close();
                         scriptProcess.StandardError.Dispose();
                         scriptProcess.Close();
 
-                        if(errData.Length==0 && l>=0)
+                        if(errData.Length==0 && jsonStart>=0)
                         {
-                            String formattedReports = ParseAndConvertFormat(op);
-                            Global.log.PrintText(formattedReports, 4);
+                            String formattedReports = ParseAndConvertFormat(output);
+                            Global.log.PrintText(formattedReports, Global.DEBUG_LEVEL);
                             reports = formattedReports;
-                            Global.log.PrintText("office 365 report collected", 2);
+                            Global.log.PrintText("office 365 report collected", Global.NORMAL_LEVEL);
                         }
                     }
                 }
                 catch (Exception e)
                 {
                     reports = String.Empty;
-                    Global.log.PrintText("Office 365 Get Report ..... " + e.ToString(), 2);
+                    Global.log.PrintText("Office 365 Get Report ..... " + e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             return reports;
@@ -1375,7 +1375,7 @@ namespace GalreTix.Model
         private String GetUserandGroupDetails()
         {
             String userandGroup = null;
-            Global.log.PrintText("Office365 started User and Group data collection",2);
+            Global.log.PrintText("Office365 started User and Group data collection",Global.NORMAL_LEVEL);
             try
             {
                 String cmdArgs = licenceScript + " -userName " + QuoteArgument(userName) + " -password " + QuoteArgument(password);
@@ -1395,20 +1395,20 @@ namespace GalreTix.Model
                 // other scripts. Any output that holds the word "Timeout" is taken as one.
                 if (opdata.Contains("Timeout"))
                 {
-                    Global.log.PrintText("office 365 GetUserandGroupDetails timeout", 2);
+                    Global.log.PrintText("office 365 GetUserandGroupDetails timeout", Global.NORMAL_LEVEL);
                     scriptProcess.StandardOutput.Close();
                     this.scriptProcess.StandardOutput.Dispose();
                     scriptProcess.Close();
                     userandGroup = string.Empty;
-                    apps.DCErrors.Add(licenceScriptName, "Script timeout has happened!");
+                    app.DCErrors.Add(licenceScriptName, "Script timeout has happened!");
                 }
                 else
                 {
                     String errData = errRead.Result;
                     if (errData.Length > 0)
                     {
-                        Global.log.PrintText("office 365 GetUserandGroupDetails error " + errData, 2);
-                        apps.DCErrors.Add(licenceScriptName, errData);
+                        Global.log.PrintText("office 365 GetUserandGroupDetails error " + errData, Global.NORMAL_LEVEL);
+                        app.DCErrors.Add(licenceScriptName, errData);
                     }
                     scriptProcess.StandardOutput.Close();
                     this.scriptProcess.StandardOutput.Dispose();
@@ -1417,12 +1417,12 @@ namespace GalreTix.Model
                     scriptProcess.Close();
                     userandGroup = opdata;
                 }
-                Global.log.PrintText("Office365 User and Group data collection end",2);
+                Global.log.PrintText("Office365 User and Group data collection end",Global.NORMAL_LEVEL);
                 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Office 365 GetUserandGroupDetails ..... " + e.ToString(), 2);
+                Global.log.PrintText("Office 365 GetUserandGroupDetails ..... " + e.ToString(), Global.NORMAL_LEVEL);
 
             }
             return userandGroup;
@@ -1439,9 +1439,9 @@ namespace GalreTix.Model
             String reports = GetReports();
             if (!String.IsNullOrEmpty(reports))
             {
-                Global.log.PrintText("Office365 One Time Data...... ", 2);
-                Global.log.PrintText("Office365 One Time Data...... " + reports, 4);
-                apps.WriteFile(reports, true);
+                Global.log.PrintText("Office365 One Time Data...... ", Global.NORMAL_LEVEL);
+                Global.log.PrintText("Office365 One Time Data...... " + reports, Global.DEBUG_LEVEL);
+                app.WriteFile(reports, true);
             }
         }
     }

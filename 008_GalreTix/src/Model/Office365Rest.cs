@@ -35,7 +35,7 @@ namespace GalreTix.Model {
 		private Hashtable metaDataDetails = new Hashtable();
 		private Dictionary<string, int> licensePlanDetails = new Dictionary<string, int>();
 
-		private App apps;
+		private App app;
 		private string lastCreatedJSONNum;
 		private bool isDiscovered;
 		private static int lastPollHour = -1;
@@ -50,7 +50,7 @@ namespace GalreTix.Model {
 
 		bool IAPPMonitor.Init()
 		{
-			apps = new App();
+			app = new App();
 			
 			lastCreatedJSONNum = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum");
 
@@ -60,9 +60,9 @@ namespace GalreTix.Model {
 			{
 				try 
 				{
-					apps.Initialise("OFFICE365", lastCreatedJSONNum,null, null, null);
-					apps.AppName = "OFFICE365";
-					Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", 2);
+					app.Initialise("OFFICE365", lastCreatedJSONNum,null, null, null);
+					app.AppName = "OFFICE365";
+					Global.log.PrintText("GetMonitorDetails  :: OFFICE365 found", Global.NORMAL_LEVEL);
                     if (Util.ReadReg(Global.regKeyName, "IsOffice365added", false).Equals("ADD"))
                     {
                         isDiscovered = true;
@@ -75,7 +75,7 @@ namespace GalreTix.Model {
 				} 
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + ex.ToString(), 2);
+					Global.log.PrintText("Office365  GetMonitorDetails Storing Data.... :: " + ex.ToString(), Global.NORMAL_LEVEL);
                     this.LogDCError("Exception captured while initializing" + ex.ToString(), "O365Rest.Init");
 			    }
 			}
@@ -117,20 +117,20 @@ namespace GalreTix.Model {
 		{
 			string dcData = this.GetOffice365Json();
 			this.LogData("DC Polling data for O365REST : {0}", dcData);
-			apps.WriteFile(dcData);
+			app.WriteFile(dcData);
 		}
 
 		private void WriteDailyPollingData()
 		{
 			string dailyData = this.GetOffice365ReportsJson();
 			this.LogData("Daily Polling data for O365REST : {0}", dailyData);
-			apps.WriteFile(dailyData,true);
+			app.WriteFile(dailyData,true);
 		}
 
 		void IAPPMonitor.UpdateAppConfig()
 		{
-			DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", apps.fileCount + "");
-			Global.log.PrintText("Updated conf file for ...... OFFICE365", 2);
+			DataCollection.SetJSONElementKey("OFFICE365", "OFFICE365", "LastCreatedJSONNum", app.fileCount + "");
+			Global.log.PrintText("Updated conf file for ...... OFFICE365", Global.NORMAL_LEVEL);
 		}
 
 		#endregion
@@ -142,7 +142,7 @@ namespace GalreTix.Model {
 			mbeta_O365_UsageReport.Clear();
 			sharePointSiteList.Clear();
 			featureStatusTable.Clear();
-			apps.ClearDCErrors();
+			app.ClearDCErrors();
 		}
 
 		private void ClearDailyPollingData()
@@ -167,12 +167,12 @@ namespace GalreTix.Model {
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365","OFFICE365","MONKEY"));
                 jsonHash.Add("EC", EC);
                 jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName,2);
-                Global.log.PrintText("CollectData :: write data over", 2);
+                Global.log.PrintText("CollectData :: Record data over For " + app.AppName,Global.NORMAL_LEVEL);
+                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), 2);
+                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
             return jsonString;
         }
@@ -186,7 +186,7 @@ namespace GalreTix.Model {
 		        office365DcHash["mid"] = DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY");
                 office365DcHash["ST"] = 1;
                 office365DcHash["EC"] = "";
-		        office365DcHash["DCError"] = apps.DCErrors;
+		        office365DcHash["DCError"] = app.DCErrors;
 		        office365DcHash.Add("SitesandDomains", GetSitesAndDomainsJson());
 		        office365DcHash.Add("Service", GetServiceHealthJson());
 
@@ -260,10 +260,8 @@ namespace GalreTix.Model {
 
 			string rawData = JSONAdaptor.JSONFormatter.Instance.ToJSON(Office365ReportOutput);
     		
-            DataFormatter formatter = new DataFormatter(apps);
-			string dailyReportsJson = formatter.ParseAndConvertFormat(rawData);
-
-			return dailyReportsJson;
+            DataFormatter formatter = new DataFormatter(app);
+			return formatter.ParseAndConvertFormat(rawData);
 		}
 
 		private Hashtable GetExchangeOnlineJson()
@@ -546,8 +544,8 @@ namespace GalreTix.Model {
 
 		private static bool IsHourlyPollingInterval()
 		{
-			int currentTime = DateTime.Now.Hour;
-			return currentTime != lastPollHour;
+			int currentHour = DateTime.Now.Hour;
+			return currentHour != lastPollHour;
 		}
 
 		private static int GetServiceHealthStatus(string healthStatus)
@@ -665,19 +663,19 @@ namespace GalreTix.Model {
 		/// </summary>
 		private bool DiscoverService()
 		{
-			string discoveryint = string.Empty;
+			string discoveryJson = string.Empty;
 			bool result = true;
 			try
 			{
 				if (isDiscovered)
 				{
-					Hashtable disJson = new Hashtable();
-					disJson.Add("discovery", true);
-					disJson.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
-					disJson.Add("ST", "1");
-					disJson.Add("EC", "");
-					discoveryint = JSONAdaptor.JSONFormatter.Instance.ToJSON(disJson);
-					apps.WriteFile(discoveryint);
+					Hashtable discoveryHash = new Hashtable();
+					discoveryHash.Add("discovery", true);
+					discoveryHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
+					discoveryHash.Add("ST", "1");
+					discoveryHash.Add("EC", "");
+					discoveryJson = JSONAdaptor.JSONFormatter.Instance.ToJSON(discoveryHash);
+					app.WriteFile(discoveryJson);
 				}
 
 				if (result)
@@ -689,7 +687,7 @@ namespace GalreTix.Model {
 			}
 			catch (Exception ex)
 			{
-				Global.log.PrintText("Office365 Discover Office 365 ..... " + ex.ToString(), 2);
+				Global.log.PrintText("Office365 Discover Office 365 ..... " + ex.ToString(), Global.NORMAL_LEVEL);
 				result = false;
 			}
 			return result;
@@ -736,8 +734,8 @@ namespace GalreTix.Model {
 
 		private void LogDCError(string errMsg, string provider = "dc")
 		{
-            apps.DCErrors[provider] = errMsg;
-			Global.log.PrintText("The provider " + provider + " has thrown the following error " + errMsg, 2);
+            app.DCErrors[provider] = errMsg;
+			Global.log.PrintText("The provider " + provider + " has thrown the following error " + errMsg, Global.NORMAL_LEVEL);
 		}
 
 		private static Hashtable MergeIntoHash(Hashtable originalHash, Hashtable newHash)
@@ -767,7 +765,7 @@ namespace GalreTix.Model {
 
 		private void LogData(string format, params object[] values)
 		{
-			Global.log.PrintText(string.Format(format, values), 2);
+			Global.log.PrintText(string.Format(format, values), Global.NORMAL_LEVEL);
 		}
 
         #endregion
@@ -793,9 +791,7 @@ namespace GalreTix.Model {
 				string statusApi = string.Format(API_SERVICE_STATUS, tenantID);
 				APIResponse response = RESTAPIUtility.InvokeRestMethod(statusApi, v1HeaderDict, "", RESTAPIUtility.GET);
 
-				string responseStr = response.Response;
-
-				object responseObj = JSONAdaptor.JSONFormatter.Instance.ToObject(responseStr);
+				object responseObj = JSONAdaptor.JSONFormatter.Instance.ToObject(response.Response);
 				if (responseObj == null)
 				{
 					this.LogData("Json not in the expected format : " + responseObj);
@@ -833,7 +829,7 @@ namespace GalreTix.Model {
 					{
 						foreach (object feature in featureArray)
 						{
-							Dictionary<string, object> tempHash = new Dictionary<string, object>();
+							Dictionary<string, object> featureStatus = new Dictionary<string, object>();
 							Hashtable featureHash = feature as Hashtable;
 
 							if (featureHash == null)
@@ -850,14 +846,14 @@ namespace GalreTix.Model {
 
 							string key = string.Format("{0}_{1}", id, serviceName);
 
-							tempHash["SG"] = serviceName;
-							tempHash["SN"] = serviceNick;
+							featureStatus["SG"] = serviceName;
+							featureStatus["SN"] = serviceNick;
 
-							tempHash["SS"] = GetServiceHealthStatus(statusName);
-							tempHash["SD"] = statusDisplayName;
-							tempHash["MG"] = string.Empty;
+							featureStatus["SS"] = GetServiceHealthStatus(statusName);
+							featureStatus["SD"] = statusDisplayName;
+							featureStatus["MG"] = string.Empty;
 
-							workloadHash[key] = tempHash;
+							workloadHash[key] = featureStatus;
 						}
 					}
 					else
@@ -875,7 +871,7 @@ namespace GalreTix.Model {
 		private void FillGroupReport()
 		{
 			long groupDetailCount = 0;
-			long securedEnableGroups = 0;
+			long deletedGroups = 0;
 			
 			try
 			{
@@ -896,7 +892,7 @@ namespace GalreTix.Model {
 					{
 						if (string.Equals(groupDetailArray[i, 1], bool.TrueString, StringComparison.OrdinalIgnoreCase))
 						{
-							securedEnableGroups++;
+							deletedGroups++;
 						}
 					}
 				}
@@ -911,7 +907,7 @@ namespace GalreTix.Model {
 			}
 
 			mbeta_O365_UsageReport[EXCHANGE_MAILGROUP_GROUPCREATED] = groupDetailCount;
-			mbeta_O365_UsageReport[EXCHANGE_MAILGROUP_GROUPDELETED] = securedEnableGroups;
+			mbeta_O365_UsageReport[EXCHANGE_MAILGROUP_GROUPDELETED] = deletedGroups;
 		}
 
 		private void FillSharepointUsage()
@@ -1137,23 +1133,23 @@ namespace GalreTix.Model {
 
 				for (int i = 0; i < activeUserArray.GetLength(0); i++)
 				{
-					long temp;
-					if (Int64.TryParse(activeUserArray[i, 0], out temp))
+					long count;
+					if (Int64.TryParse(activeUserArray[i, 0], out count))
 					{
-						exchangeActiveUsers += temp;
+						exchangeActiveUsers += count;
 					}
-					if (Int64.TryParse(activeUserArray[i, 1], out temp))
+					if (Int64.TryParse(activeUserArray[i, 1], out count))
 					{
-						exchangeInactiveUsers += temp;
+						exchangeInactiveUsers += count;
 					}
 
-					if (Int64.TryParse(activeUserArray[i, 2], out temp))
+					if (Int64.TryParse(activeUserArray[i, 2], out count))
 					{
-						lyncActiveUsers += temp;
+						lyncActiveUsers += count;
 					}
-					if (Int64.TryParse(activeUserArray[i, 3], out temp))
+					if (Int64.TryParse(activeUserArray[i, 3], out count))
 					{
-						lyncInActiveUsers += temp;
+						lyncInActiveUsers += count;
 					}
 				}
 
@@ -1187,28 +1183,28 @@ namespace GalreTix.Model {
 						string[,] sfbAppArray = sfbAppFormatter.GetFields(1, new string[] { "IM", "Audio/Video", "App Sharing", "Web", "Dial-in/out 3rd Party", "Dial-in/out Microsoft" });
 						for (int i = 0; i < sfbAppArray.GetLength(0); i++)
 						{
-							long temp;
-							if (Int64.TryParse(sfbAppArray[i, 0], out temp))
+							long count;
+							if (Int64.TryParse(sfbAppArray[i, 0], out count))
 							{
-								totalIM += temp;
+								totalIM += count;
 							}
-							if (Int64.TryParse(sfbAppArray[i, 1], out temp))
+							if (Int64.TryParse(sfbAppArray[i, 1], out count))
 							{
-								totalAudioVideo += temp;
+								totalAudioVideo += count;
 							}
-							if (Int64.TryParse(sfbAppArray[i, 2], out temp))
+							if (Int64.TryParse(sfbAppArray[i, 2], out count))
 							{
-								totalAppSharing += temp;
-							}
-
-							if (Int64.TryParse(sfbAppArray[i, 3], out temp))
-							{
-								totalWeb += temp;
+								totalAppSharing += count;
 							}
 
-							if (Int64.TryParse(sfbAppArray[i, 4], out temp))
+							if (Int64.TryParse(sfbAppArray[i, 3], out count))
 							{
-								totalPhoneDial += temp;
+								totalWeb += count;
+							}
+
+							if (Int64.TryParse(sfbAppArray[i, 4], out count))
+							{
+								totalPhoneDial += count;
 							}
 
 
@@ -1265,28 +1261,28 @@ namespace GalreTix.Model {
 				string[,] sfbp2pAppArray = sfbp2pAppFormatter.GetFields(1, new string[] { "IM", "Audio", "Video", "App Sharing", "File Transfer" });
 				for (int i = 0; i < sfbp2pAppArray.GetLength(0); i++)
 				{
-					long temp;
-					if (Int64.TryParse(sfbp2pAppArray[i, 0], out temp))
+					long count;
+					if (Int64.TryParse(sfbp2pAppArray[i, 0], out count))
 					{
-						totalIM += temp;
+						totalIM += count;
 					}
-					if (Int64.TryParse(sfbp2pAppArray[i, 1], out temp))
+					if (Int64.TryParse(sfbp2pAppArray[i, 1], out count))
 					{
-						totalAudioVideo += temp;
+						totalAudioVideo += count;
 					}
-					if (Int64.TryParse(sfbp2pAppArray[i, 2], out temp))
+					if (Int64.TryParse(sfbp2pAppArray[i, 2], out count))
 					{
-						totalVideo += temp;
-					}
-
-					if (Int64.TryParse(sfbp2pAppArray[i, 3], out temp))
-					{
-						totalAppShare += temp;
+						totalVideo += count;
 					}
 
-					if (Int64.TryParse(sfbp2pAppArray[i, 4], out temp))
+					if (Int64.TryParse(sfbp2pAppArray[i, 3], out count))
 					{
-						totalFileTransfer += temp;
+						totalAppShare += count;
+					}
+
+					if (Int64.TryParse(sfbp2pAppArray[i, 4], out count))
+					{
+						totalFileTransfer += count;
 					}
 				}
 			}
@@ -1387,30 +1383,30 @@ namespace GalreTix.Model {
 				{
 					string[,] o365ClientArray = o365ClientFormatter.GetFields(1, new string[] { "Product Type", "Windows", "Mac", "Android", "iOS", "Windows 10 Mobile" });
 
-					long temp;
-					if (Int64.TryParse(o365ClientArray[0, 1], out temp))
+					long count;
+					if (Int64.TryParse(o365ClientArray[0, 1], out count))
 					{
-						windowsActiveCount = temp;
+						windowsActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 2], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 2], out count))
 					{
-						macActiveCount = temp;
+						macActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 3], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 3], out count))
 					{
-						androidActiveCount = temp;
+						androidActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 4], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 4], out count))
 					{
-						iosActiveCount = temp;
+						iosActiveCount = count;
 					}
 
-					if (Int64.TryParse(o365ClientArray[0, 5], out temp))
+					if (Int64.TryParse(o365ClientArray[0, 5], out count))
 					{
-						windowsMobileActiveCount = temp;
+						windowsMobileActiveCount = count;
 					}
 				}
 				else
@@ -1450,15 +1446,15 @@ namespace GalreTix.Model {
 
 				string[,] o365SpArray = o365SpFormatter.GetFields(1, new string[] { "Product Type", "Assigned", "Activated" });
 
-				long temp;
-				if (Int64.TryParse(o365SpArray[0, 1], out temp))
+				long count;
+				if (Int64.TryParse(o365SpArray[0, 1], out count))
 				{
-					licenseAssignedCount = temp;
+					licenseAssignedCount = count;
 				}
 
-				if (Int64.TryParse(o365SpArray[0, 2], out temp))
+				if (Int64.TryParse(o365SpArray[0, 2], out count))
 				{
-					licenseAdquiredCount = temp;
+					licenseAdquiredCount = count;
 				}
 			}
 			catch (Exception ex)
@@ -1474,7 +1470,7 @@ namespace GalreTix.Model {
 			long totalUserCount = 0;
 			long licenseUserCount = 0;
 			long mailingEnabledUserCount = 0;
-			long unlicensedUserCount = 0;
+			long enabledUserCount = 0;
 			
 			try
 			{
@@ -1514,7 +1510,7 @@ namespace GalreTix.Model {
 								string accountEnabled = (userData["accountEnabled"] ?? "").ToString();
 								if (string.Equals(accountEnabled, bool.TrueString, StringComparison.OrdinalIgnoreCase))
 								{
-									unlicensedUserCount++;
+									enabledUserCount++;
 								}
 								
 								
@@ -1568,9 +1564,9 @@ namespace GalreTix.Model {
 			metaDataDetails["ULF"] = (totalUserCount - licenseUserCount); // Un licensed users
 
 			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_TOTAL] = totalUserCount;
-			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_USER] = unlicensedUserCount;
+			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_USER] = enabledUserCount;
 			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_USERMAILBOX] = mailingEnabledUserCount;
-			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_ACCOUNTDISABLED] = totalUserCount - unlicensedUserCount;
+			mbeta_O365_UsageReport[EXCHANGE_MAILUSERS_ACCOUNTDISABLED] = totalUserCount - enabledUserCount;
 		}
 
 		private void FillGroupDetails()
@@ -1603,13 +1599,13 @@ namespace GalreTix.Model {
 								string mailEnabled = (groupData["mailEnabled"] ?? "").ToString();
 								string secureEnabled = (groupData["securityEnabled"] ?? "").ToString();
 
-								bool flag = false;
-								if (Boolean.TryParse(mailEnabled, out flag) && flag)
+								bool enabled = false;
+								if (Boolean.TryParse(mailEnabled, out enabled) && enabled)
 								{
 									mailEnabledGroups++;
 								}
 
-								if (Boolean.TryParse(secureEnabled, out flag) && flag)
+								if (Boolean.TryParse(secureEnabled, out enabled) && enabled)
 								{
 									securedEnabledGroups++;
 								}
@@ -1703,13 +1699,13 @@ namespace GalreTix.Model {
 			Hashtable jsonHash;
 			Hashtable infoHash;
 			int st;
-			private App apps;
+			private App app;
 		#endregion Declaration
 
 		#region Constructor
 		public DataFormatter(App app)
 		{
-			this.apps = app;
+			this.app = app;
 		}
 		#endregion Constructor
 
@@ -1732,7 +1728,7 @@ namespace GalreTix.Model {
 				}
 				catch (Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + ex.ToString(), 2);
+					Global.log.PrintText("Office365 ParseAndConvertFormat Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
 				}
 				return jsonString;
 			}
@@ -1748,13 +1744,13 @@ namespace GalreTix.Model {
                 jsonHash.Add("mid", DataCollection.GetJSONElementKey("OFFICE365", "OFFICE365", "MONKEY"));
                 jsonHash.Add("EC", EC);
                 string jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
-                Global.log.PrintText("CollectData :: Record data over For " + apps.AppName, 2);
-                apps.WriteFile(jsonString);
-                Global.log.PrintText("CollectData :: write data over", 2);
+                Global.log.PrintText("CollectData :: Record data over For " + app.AppName, Global.NORMAL_LEVEL);
+                app.WriteFile(jsonString);
+                Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), 2);
+                Global.log.PrintText("Office365 SendErrorStatus Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 			private Hashtable MakeIPJsonHash(string json)
@@ -1774,7 +1770,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 MakeIPJsonHash Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				return	ipHash;
 			}
@@ -1806,17 +1802,17 @@ namespace GalreTix.Model {
 								{
 									string grpName = node.Attributes["Name"].InnerText;
 									groupHash = this.ParseGroup(node);
-									Hashtable tmpinfoHash = infoHash[grpName] as Hashtable;
+									Hashtable groupInfo = infoHash[grpName] as Hashtable;
 									try
 									{
-										if(tmpinfoHash != null)
+										if(groupInfo != null)
 										{
-											foreach(string key in tmpinfoHash.Keys)
+											foreach(string key in groupInfo.Keys)
 											{
 												try
 												{
 												Hashtable info = new Hashtable(groupHash [key] as Dictionary<string, object>);
-												info.Add (grpName, tmpinfoHash[key].ToString ());
+												info.Add (grpName, groupInfo[key].ToString ());
 												groupHash [key] = info;
 												st =1;
 											}
@@ -1856,7 +1852,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ReadXml Exception...... "+ ex.ToString(),2);
+					Global.log.PrintText("Office365 ReadXml Exception...... "+ ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private Hashtable ParseGroup(XmlNode groupNode)
@@ -1881,17 +1877,17 @@ namespace GalreTix.Model {
 							{
 								string grpName = node.Attributes["Name"].InnerText;
 								groupHash = this.ParseGroup(node);
-								Hashtable tmpinfoHash = infoHash[grpName] as Hashtable;
+								Hashtable groupInfo = infoHash[grpName] as Hashtable;
 								try
 								{
-									if(tmpinfoHash != null)
+									if(groupInfo != null)
 									{
-										foreach(string key in tmpinfoHash.Keys)
+										foreach(string key in groupInfo.Keys)
 										{
 											try
 											{
 											Hashtable info = new Hashtable(groupHash [key] as Dictionary<string, object>);
-											info.Add (grpName, tmpinfoHash[key].ToString ());
+											info.Add (grpName, groupInfo[key].ToString ());
 											groupHash [key] = info;
 											st =1;
 										}
@@ -1913,7 +1909,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseGroup Exception...... " + ex.ToString(), 2);
+					Global.log.PrintText("Office365 ParseGroup Exception...... " + ex.ToString(), Global.NORMAL_LEVEL);
 				}
 				return gHash;
 			}
@@ -1934,9 +1930,9 @@ namespace GalreTix.Model {
 				ArrayList list = ((Hashtable)convertHash[categoryIn])[categoryas] as ArrayList;
 				if(list == null)
 				{
-					Hashtable tempHash = ((Hashtable)convertHash[categoryIn])[categoryas] as Hashtable;
+					Hashtable singleEntry = ((Hashtable)convertHash[categoryIn])[categoryas] as Hashtable;
 					list = new ArrayList();
-					list.Add(tempHash);
+					list.Add(singleEntry);
 				}
 				if(list != null)
 				{
@@ -1944,14 +1940,14 @@ namespace GalreTix.Model {
 					{
 						if(categoryNode.Attributes["Type"] == null)
 						{
-							Dictionary<string,int> grouptemp = new Dictionary<string,int>();
+							Dictionary<string,int> counterTotals = new Dictionary<string,int>();
 							if(categoryNode.Attributes["CountType"] == null)
 							{
-								this.CountersWithoutInstanceGen(ref grouptemp,list);
+								this.CountersWithoutInstanceGen(ref counterTotals,list);
 							}
 							else
 							{
-								this.CountersWithoutInstance(ref grouptemp, list,categoryNode);
+								this.CountersWithoutInstance(ref counterTotals, list,categoryNode);
 							}
 						}
 						else 
@@ -1993,7 +1989,7 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseCategory Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 ParseCategory Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				return this.groupHash;
 			}
@@ -2005,10 +2001,10 @@ namespace GalreTix.Model {
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 ParseCounter Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 ParseCounter Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
-			private void CountersWithoutInstanceGen(ref Dictionary<string,int> grouptemp,ArrayList list)
+			private void CountersWithoutInstanceGen(ref Dictionary<string,int> counterTotals,ArrayList list)
 			{
 				try
 				{
@@ -2016,27 +2012,27 @@ namespace GalreTix.Model {
 					{
 						foreach(string key in this.counterNameHash.Keys)
 						{
-							if(grouptemp.ContainsKey(key))
+							if(counterTotals.ContainsKey(key))
 							{
-								grouptemp[key] += Convert.ToInt32(counter[key]);
+								counterTotals[key] += Convert.ToInt32(counter[key]);
 							}
 							else
 							{
-								grouptemp.Add(key,Convert.ToInt32(counter[key]));
+								counterTotals.Add(key,Convert.ToInt32(counter[key]));
 							}
 						}
 					}
-					foreach(string key in grouptemp.Keys)
+					foreach(string key in counterTotals.Keys)
 					{
-						this.groupHash[counterNameHash[key]] = grouptemp[key];
+						this.groupHash[counterNameHash[key]] = counterTotals[key];
 					}
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithoutInstanceGen Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
-			private void CountersWithoutInstance(ref Dictionary<string,int> grouptemp, ArrayList list, XmlNode categoryNode)
+			private void CountersWithoutInstance(ref Dictionary<string,int> counterTotals, ArrayList list, XmlNode categoryNode)
 			{
 				try
 				{
@@ -2046,144 +2042,144 @@ namespace GalreTix.Model {
 						{
 							if(key.Contains(Convert.ToString(counter[categoryNode.Attributes["CountType"].InnerText])))
 							{
-								if(grouptemp.ContainsKey(key))
+								if(counterTotals.ContainsKey(key))
 								{
-									grouptemp[key] += Convert.ToInt32(counter[key]);
+									counterTotals[key] += Convert.ToInt32(counter[key]);
 								}
 								else
 								{
-									grouptemp.Add(key,Convert.ToInt32(counter[key]));
+									counterTotals.Add(key,Convert.ToInt32(counter[key]));
 								}
 							}
 						}
 					}
-					foreach(string key in grouptemp.Keys)
+					foreach(string key in counterTotals.Keys)
 					{
-						this.groupHash[counterNameHash[key]] = grouptemp[key];
+						this.groupHash[counterNameHash[key]] = counterTotals[key];
 					}
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithoutInstance Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithInstanceGen(ArrayList list,XmlNode categoryNode)
 			{
 				try
 				{
-					ArrayList type = new ArrayList();
+					ArrayList typeList = new ArrayList();
 					ArrayList finalList = new ArrayList();
 					foreach(Hashtable counter in list)
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,int> grouptemp;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,int> typeTotals;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								grouptemp = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
+								typeTotals = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
 							}
 							else
 							{
-								grouptemp = new Dictionary<string,int>();
+								typeTotals = new Dictionary<string,int>();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
-								if(grouptemp.ContainsKey(key))
+								if(typeTotals.ContainsKey(key))
 								{
-									grouptemp[key] += Convert.ToInt32(counter[key]);
+									typeTotals[key] += Convert.ToInt32(counter[key]);
 								}
 								else
 								{
-									grouptemp.Add(key,Convert.ToInt32(counter[key]));
+									typeTotals.Add(key,Convert.ToInt32(counter[key]));
 								}
 							}
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =grouptemp;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeTotals;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(grouptemp);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeTotals);
 							}
 						}
 					}
 					
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						Dictionary<string,int> temp = finalList[i] as Dictionary<string,int>;
+						Dictionary<string,int> typeTotals = finalList[i] as Dictionary<string,int>;
 						instanceHash = new Hashtable();
-						foreach(string key in temp.Keys)
+						foreach(string key in typeTotals.Keys)
 						{
-							this.instanceHash[counterNameHash[key]] = temp[key];
+							this.instanceHash[counterNameHash[key]] = typeTotals[key];
 						}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),this.instanceHash);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),this.instanceHash);
 					} 
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithInstanceGen Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithInstance(ArrayList list,XmlNode categoryNode)
 			{
 				try
 				{
-					ArrayList type = new ArrayList();
+					ArrayList typeList = new ArrayList();
 					ArrayList finalList = new ArrayList();
 					foreach(Hashtable counter in list)
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,int> grouptemp;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,int> typeTotals;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								grouptemp = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
+								typeTotals = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
 							}
 							else
 							{
-								grouptemp = new Dictionary<string,int>();
+								typeTotals = new Dictionary<string,int>();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
 								if(key.Contains(Convert.ToString(counter[categoryNode.Attributes["CountType"].InnerText])))
 								{
-									if(grouptemp.ContainsKey(key))
+									if(typeTotals.ContainsKey(key))
 									{
-										grouptemp[key] += Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]);
+										typeTotals[key] += Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]);
 									}
 									else
 									{
-										grouptemp.Add(key,Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]));
+										typeTotals.Add(key,Convert.ToInt32(counter[categoryNode.Attributes["CounterName"].InnerText]));
 									}
 								}
 							}
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =grouptemp;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeTotals;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(grouptemp);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeTotals);
 							}
 						}
 					}
 					
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						Dictionary<string,int> temp = finalList[i] as Dictionary<string,int>;
+						Dictionary<string,int> typeTotals = finalList[i] as Dictionary<string,int>;
 						instanceHash = new Hashtable();
-						foreach(string key in temp.Keys)
+						foreach(string key in typeTotals.Keys)
 						{
-							this.instanceHash[counterNameHash[key]] = temp[key];
+							this.instanceHash[counterNameHash[key]] = typeTotals[key];
 						}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),this.instanceHash);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),this.instanceHash);
 					} 
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithInstance Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithInstance Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 
@@ -2192,66 +2188,66 @@ namespace GalreTix.Model {
 			{
 				try
 				{
-					ArrayList type = new ArrayList();
+					ArrayList typeList = new ArrayList();
 					ArrayList finalList = new ArrayList();
 					foreach(Hashtable counter in list)
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,int> grouptemp;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,int> typeTotals;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								grouptemp = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
+								typeTotals = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as Dictionary<string,int>;
 							}
 							else
 							{
-								grouptemp = new Dictionary<string,int>();
+								typeTotals = new Dictionary<string,int>();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
 								if(key.Contains(Convert.ToString(counter[categoryNode.Attributes["CountType"].InnerText])))
 								{
-									if(grouptemp.ContainsKey(key))
+									if(typeTotals.ContainsKey(key))
 									{
-										grouptemp[key] += 1;
+										typeTotals[key] += 1;
 									}
 									else
 									{
-										grouptemp.Add(key,1);
+										typeTotals.Add(key,1);
 									}
 								}
 							}
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =grouptemp;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeTotals;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(grouptemp);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeTotals);
 							}
 						}
 					}
 					
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						Dictionary<string,int> temp = finalList[i] as Dictionary<string,int>;
+						Dictionary<string,int> typeTotals = finalList[i] as Dictionary<string,int>;
 						instanceHash = new Hashtable();
-							foreach(string key in temp.Keys)
+							foreach(string key in typeTotals.Keys)
 							{
-								this.instanceHash[counterNameHash[key]] = temp[key];
+								this.instanceHash[counterNameHash[key]] = typeTotals[key];
 							}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),this.instanceHash);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),this.instanceHash);
 					} 
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + ex.ToString(),2);
+					Global.log.PrintText("Office365 CountersWithInstanceStr Exception...... " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private void CountersWithInstanceGenStr(ArrayList list,XmlNode categoryNode)
 			{
-				ArrayList type = new ArrayList();
+				ArrayList typeList = new ArrayList();
 				ArrayList finalList = new ArrayList();
 				try
 				{
@@ -2259,78 +2255,78 @@ namespace GalreTix.Model {
 					{
 						if(counter[categoryNode.Attributes["Type"].InnerText] != null)
 						{
-							Dictionary<string,string> grouptemp = new Dictionary<string,string>();
-							ArrayList temparr;
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							Dictionary<string,string> rowValues = new Dictionary<string,string>();
+							ArrayList typeRows;
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								temparr = finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
+								typeRows = finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] as ArrayList;
 							}
 							else
 							{
-								temparr = new ArrayList();
+								typeRows = new ArrayList();
 							}
 							foreach(string key in counterNameHash.Keys)
 							{
 								if(counter[key] != null)
 								{
-									grouptemp.Add(key,counter[key].ToString());
+									rowValues.Add(key,counter[key].ToString());
 								}
 								else
 								{
-									grouptemp.Add(key,null);
+									rowValues.Add(key,null);
 								}
 							}
-							temparr.Add(grouptemp);
-							if(type.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
+							typeRows.Add(rowValues);
+							if(typeList.Contains(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText])))
 							{
-								finalList[type.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =temparr;
+								finalList[typeList.IndexOf(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]))] =typeRows;
 							}
 							else
 							{
-								type.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
-								finalList.Add(temparr);
+								typeList.Add(Convert.ToString(counter[categoryNode.Attributes["Type"].InnerText]));
+								finalList.Add(typeRows);
 							}
 						}
 					}
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 Adding string Data to  Array........ "+ ex.ToString(),2);
+					Global.log.PrintText("Office365 Adding string Data to  Array........ "+ ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				try
 				{
-					for (int i = 0; i< type.Count; i++)
+					for (int i = 0; i< typeList.Count; i++)
 					{
-						ArrayList temparr = finalList[i] as ArrayList;
+						ArrayList typeRows = finalList[i] as ArrayList;
 						ArrayList finalarr = new ArrayList();
-						for(int j=0;j<temparr.Count;j++)
+						for(int j=0;j<typeRows.Count;j++)
 						{
-							Dictionary<string,string> temp = temparr[j] as Dictionary<string,string>;
+							Dictionary<string,string> rowValues = typeRows[j] as Dictionary<string,string>;
 							this.instanceHash = new Hashtable();
-							foreach(string key in temp.Keys)
+							foreach(string key in rowValues.Keys)
 							{
-								this.instanceHash[counterNameHash[key]] = temp[key];
+								this.instanceHash[counterNameHash[key]] = rowValues[key];
 							}
 							finalarr.Add(instanceHash);
 						}
-						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(type[i]),finalarr);
+						HashUtil.AddtoHash(ref this.groupHash,Convert.ToString(typeList[i]),finalarr);
 					} 
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + ex.ToString(),2);
+					Global.log.PrintText("Office365 Adding string Data Array to group Hash........ " + ex.ToString(),Global.NORMAL_LEVEL);
 				}
 			}
 			private Hashtable infofileJsontoHash(string infofile)
 			{
 				string json = null;
-				string infojson = Global.appExecutableDirectory + infofile;
+				string infofilePath = Global.appExecutableDirectory + infofile;
 				Hashtable infoHash = new Hashtable();
 				try
 				{
-					if(File.Exists(infojson))
+					if(File.Exists(infofilePath))
 					{
-							json = File.ReadAllText(infojson,Encoding.Unicode);
+							json = File.ReadAllText(infofilePath,Encoding.Unicode);
 							if(json != null)
 							{
 								try
@@ -2339,14 +2335,14 @@ namespace GalreTix.Model {
 								}
 								catch(Exception ex)
 								{
-									Global.log.PrintText("Office365 Reading Json File Details..... " + ex.ToString(),2);
+									Global.log.PrintText("Office365 Reading Json File Details..... " + ex.ToString(),Global.NORMAL_LEVEL);
 								}
 							}	
 					}
 				}
 				catch(Exception ex)
 				{
-					Global.log.PrintText("Office365 Make info file Dictionary ..... "+ ex.ToString(),2);
+					Global.log.PrintText("Office365 Make info file Dictionary ..... "+ ex.ToString(),Global.NORMAL_LEVEL);
 				}
 				return infoHash;
 			} 

@@ -80,8 +80,7 @@ namespace GalreTix.Utils
         {
             SHA256 sha256 = SHA256.Create();
             byte[] sourceBytes = ASCIIEncoding.ASCII.GetBytes(key);
-            byte[] hashBytes = sha256.ComputeHash(sourceBytes);
-            return hashBytes;
+            return sha256.ComputeHash(sourceBytes);
         }
 
         public static string EncryptECB(string plainText, string key)
@@ -97,7 +96,7 @@ namespace GalreTix.Utils
             using (Rijndael rijndaelAlg = Rijndael.Create())
             {
                 rijndaelAlg.Key = CreateHashKey(key);
-                Global.log.PrintText("key - " + rijndaelAlg.Key + "size - " + rijndaelAlg.KeySize, 2);
+                Global.log.PrintText("key - " + rijndaelAlg.Key + "size - " + rijndaelAlg.KeySize, Global.NORMAL_LEVEL);
                 rijndaelAlg.Mode = CipherMode.ECB;
                 rijndaelAlg.Padding = PaddingMode.PKCS7;
                 ICryptoTransform encryptor = rijndaelAlg.CreateEncryptor();
@@ -179,7 +178,7 @@ namespace GalreTix.Utils
 
             catch (Exception ex)
             {
-                Global.log.PrintText("Encrypt - AES Encrypt....." + ex.Message, 2);
+                Global.log.PrintText("Encrypt - AES Encrypt....." + ex.Message, Global.NORMAL_LEVEL);
             }
             return str;
         }
@@ -222,7 +221,7 @@ namespace GalreTix.Utils
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("Decrypt - AES Decrypt....." + ex.Message, 2);
+                Global.log.PrintText("Decrypt - AES Decrypt....." + ex.Message, Global.NORMAL_LEVEL);
             }
             return str.TrimEnd('\0');
         }
